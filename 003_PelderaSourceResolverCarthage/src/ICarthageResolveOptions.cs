@@ -1,0 +1,9 @@
+namespace Peldera.SourceResolver.Carthage
+{
+    public interface ICarthageResolveOptions
+    {
+        string ManifestFile{ get; }
+        string PrivateManifestFile{ get; }
+        string ResolvedManifestFile{ get; }
+    }
+}

@@ -1,0 +1,3 @@
+namespace Peldera.SourceResolver.RubyGems;
+
+public sealed class AssemblyAnchor { }

@@ -1,0 +1,28 @@
+using Autofac;
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+using System.Reflection;
+using Peldera.SourceResolver.Carthage.Providers;
+using Peldera.SourceResolver.GitHubClientBalancer.Autofac;
+
+namespace Peldera.SourceResolver.Carthage
+{
+    public sealed class CarthageRegistrarModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterAssemblyTypes(typeof(AssemblyAnchor).Assembly)
+                .AsImplementedInterfaces()
+                .InstancePerDependency();
+
+            builder.RegisterType<CarthageDisposableFolder>()
+                .AsImplementedInterfaces()
+                .InstancePerLifetimeScope();
+
+            builder.RegisterType<CarthageDependencyResolver>()
+                .Named<IDependencyResolver>(nameof(CarthageDependencyResolver));
+
+            builder.RegisterGithubClientBalancer();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
+{
+    public class PrivateDependencyInfo : IPrivateDependencyInfo
+    {
+        public string PrivateDependencyName { get; }
+        public string PrivateDependencyVersion { get; }
+        public string PrivateDependencyType { get; }
+
+        public PrivateDependencyInfo()
+            : this(string.Empty, string.Empty, string.Empty)
+        {
+        }
+
+        public PrivateDependencyInfo(string privateDependencyName, string privateDependencyVersion, string privateDependencyType)
+        {
+            PrivateDependencyName = privateDependencyName;
+            PrivateDependencyVersion = privateDependencyVersion;
+            PrivateDependencyType = privateDependencyType;
+        }
+    }
+}

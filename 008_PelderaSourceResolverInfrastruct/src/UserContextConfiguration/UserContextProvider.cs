@@ -1,0 +1,15 @@
+using System.Threading;
+
+namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
+{
+    public sealed class UserContextProvider : IUserContextProvider
+    {
+        private readonly AsyncLocal<IUserContext> _userContext;
+
+        public UserContextProvider() { _userContext = new AsyncLocal<IUserContext>(); }
+
+        public void SetUserContext(IUserContext userContext) { _userContext.Value = userContext; }
+
+        public IUserContext GetUserContext() { return _userContext.Value; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Peldera.SourceResolver.Infrastructure.Utils
+{
+    public static class GenericExtensions
+    {
+        public static Task<T> ToTask<T>(this T source) { return Task.FromResult(source); }
+    }
+}

@@ -1,0 +1,22 @@
+using Peldera.SourceResolver.Docker.AuthorizationToken;
+using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
+
+namespace Peldera.SourceResolver.Docker.ImageExtractor.RegistryExtractor;
+
+public sealed class MicrosoftExtractor : IRepositoryExtractor
+{
+    private const string Repository = "mcr.microsoft.com";
+
+    public int Priority => 1;
+
+    public ContainerRegistryInfoDto? GetContainerRegistry(string image)
+    {
+        if (!image.StartsWith(Repository))
+        {
+            return null;
+        }
+        
+        var imageName = image[(image.IndexOf('/') + 1)..];
+        return new ContainerRegistryInfoDto(ContainerRegistry.MCR, imageName, Repository);
+    }
+}

@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+
+namespace Peldera.SourceResolver.Maven.MavenApi;
+
+/// <summary>
+/// A node as deserialized from the resolver's JSON; property names must match its field names.
+/// </summary>
+internal class MavenDependencyNode
+{
+    public string ArtifactId { get; set; }
+
+    public string GroupId { get; set; }
+
+    public string Extension { get; set; }
+
+    public string Classifier { get; set; }
+
+    public string Version { get; set; }
+
+    public ICollection<string> Repositories { get; set; }
+
+    public string Scope { get; set; }
+
+    public bool IsOptional { get; set; }
+
+    /// <summary>
+    /// A non-empty list means the node is skipped and reported as a potential private package.
+    /// </summary>
+    public ICollection<ResolutionFailure> Failures { get; set; }
+
+    public string PremanagedVersion { get; set; }
+
+    public string PremanagedScope { get; set; }
+
+    public HierarchicalMavenDependencyNode OverridingNode { get; set; }
+
+    public bool NestedNodeResolutionFailed { get; set; }
+
+    /// <summary>
+    /// Coordinates used in log messages.
+    /// </summary>
+    public override string ToString()
+        => $"{GroupId}:{ArtifactId}:{Version}";
+}

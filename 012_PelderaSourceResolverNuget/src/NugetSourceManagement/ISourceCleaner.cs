@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Nuget.NugetSourceManagement;
+
+public interface ISourceCleaner
+{
+    Task CleanNugetConfigSources(string nugetConfigPath);
+}

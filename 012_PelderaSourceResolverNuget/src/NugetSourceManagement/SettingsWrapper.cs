@@ -1,0 +1,9 @@
+using NuGet.Configuration;
+
+namespace Peldera.SourceResolver.Nuget.NugetSourceManagement;
+
+public sealed class SettingsWrapper : ISettingsWrapper
+{
+    public ISettings LoadSpecificSettings(string rootDirectory, string configFileName)
+        => Settings.LoadSpecificSettings(rootDirectory, configFileName);
+}

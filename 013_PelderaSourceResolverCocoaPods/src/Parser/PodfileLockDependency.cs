@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+
+namespace Peldera.SourceResolver.CocoaPods.Parser
+{
+    internal sealed class PodfileLockDependency
+    {
+        public PodfileLockDependency()
+        {
+        }
+
+        public PodfileLockDependency(string name, string version, bool isDirect)
+        {
+            Name = name;
+            Version = version;
+            IsDirect = isDirect;
+        }
+
+        public readonly string Name;
+        public readonly string Version;
+        public readonly bool IsDirect;
+        public readonly ICollection<string> Children = new HashSet<string>();
+    }
+}

@@ -1,0 +1,11 @@
+using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
+using Peldera.SourceResolver.Infrastructure.Utils;
+using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+
+namespace Peldera.SourceResolver.RubyGems
+{
+    public class RubyGemsResolutionConfiguration : IResolutionConfiguration
+    {
+        public ScanFilePattern SupportedFilePatterns => new("Gemfile,Gemfile.lock");
+    }
+}

@@ -1,0 +1,7 @@
+namespace BusinessLogic.BuiltImagesResolver.DockerCommandExecuter;
+
+
+public static class DockerUtils
+{
+    public static readonly string DockerVersionArg = "version";
+}

@@ -1,0 +1,15 @@
+using Domain;
+
+namespace BusinessLogic.Cache;
+
+public sealed class DockerCacheDto
+{
+    public IEnumerable<SystemPackageDto>? Packages { get; }
+    public string? Distribution { get; }
+
+    public DockerCacheDto(IEnumerable<SystemPackageDto>? packages, string? distribution)
+    {
+        Packages = packages;
+        Distribution = distribution;
+    }
+}

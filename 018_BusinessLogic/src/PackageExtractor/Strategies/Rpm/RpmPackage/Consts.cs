@@ -1,0 +1,7 @@
+namespace BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage
+{
+    public class Consts
+    {
+        public const int EntryInfroSize = 16;
+    }
+}

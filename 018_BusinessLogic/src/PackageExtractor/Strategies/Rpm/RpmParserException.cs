@@ -1,0 +1,9 @@
+using System;
+
+namespace BusinessLogic.PackageExtractor.Strategies.Rpm
+{
+    public class RpmParserException : Exception
+    {
+        public RpmParserException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,24 @@
+using Peldera.SourceResolver.Infrastructure;
+using Peldera.SourceResolver.PackageManagersDomain.Models;
+
+namespace Peldera.SourceResolver.Carthage
+{
+	public class CarthageResolveOptions : ResolveOptions
+	{
+		public string ManifestFile { get; }
+		public bool IsPrivate { get; }
+		/// <summary>
+		/// When this is true, the resolver skips building a tree and leaves dependencies to the
+		/// sibling Cartfile.resolved.
+		/// </summary>
+		public bool FileShouldNotBeResolved { get; }
+
+		public CarthageResolveOptions(string manifestFile, bool isPrivate, bool fileShouldNotBeResolved = false)
+			: base(DependencyType.Carthage, nameof(CarthageDependencyResolver))
+		{
+			ManifestFile = manifestFile;
+			IsPrivate = isPrivate;
+			FileShouldNotBeResolved = fileShouldNotBeResolved;
+		}
+	}
+}

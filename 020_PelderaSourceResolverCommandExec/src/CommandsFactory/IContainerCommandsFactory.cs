@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.CommandExecution.Container.CommandsFactory;
+
+public interface IContainerCommandsFactory
+{
+    string CreateExecuteCommand(string containerName, string commandToExecute);
+}

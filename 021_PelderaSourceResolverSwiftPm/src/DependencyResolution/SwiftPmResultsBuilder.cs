@@ -1,0 +1,96 @@
+using Peldera.Logging.Apm.Extensions;
+using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
+using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+using Peldera.SourceResolver.SwiftPm.Parser;
+
+namespace Peldera.SourceResolver.SwiftPm.DependencyResolution;
+
+public sealed class SwiftPmResultsBuilder : ISwiftPmResultsBuilder
+{
+    private readonly IDependencyResolutionService _dependencyResolutionService;
+    private readonly ISwiftPmReportParser _reportParser;
+    private readonly IScanArguments _scanArguments;
+    private readonly IExtendedLogger _logger;
+
+    public SwiftPmResultsBuilder(IDependencyResolutionService dependencyResolutionService,
+        ISwiftPmReportParser reportParser, IScanArgumentsProvider scanArgumentsProvider, IExtendedLogger logger)
+    {
+        _dependencyResolutionService = dependencyResolutionService;
+        _scanArguments = scanArgumentsProvider.GetScanArguments();
+        _reportParser = reportParser;
+        _logger = logger;
+    }
+
+    public DependencyResolutionResult GetResolutionResults(string manifestFileRelativePath, string commandOutput)
+        => _logger.CaptureSpan(nameof(SwiftPmResultsBuilder),
+            () => BuildDependencyResolutionResult(manifestFileRelativePath, commandOutput));
+
+    public DependencyResolutionResult GetFailedResult(string manifestFileRelativePath, string errorMessage)
+    {
+        _dependencyResolutionService.ResetDependencyResolution();
+        _dependencyResolutionService.SetMessage(errorMessage);
+        _dependencyResolutionService.SetPackageManagerFile(manifestFileRelativePath);
+        _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.SwiftPm);
+        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.DependencyCouldNotBeResolved);
+
+        return _scanArguments.ShouldUseNewTreeStructure
+            ? _dependencyResolutionService.EndDependencyResolution()
+            : _dependencyResolutionService.EndDependencyResolutionOldTree();
+    }
+
+    public DependencyResolutionResult GetShouldNotBeResolvedResult(string manifestFileRelativePath)
+    {
+        _dependencyResolutionService.ResetDependencyResolution();
+        _dependencyResolutionService.SetPackageManagerFile(manifestFileRelativePath);
+        _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.SwiftPm);
+        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.DependencyResolutionSkipped);
+
+        return _scanArguments.ShouldUseNewTreeStructure
+            ? _dependencyResolutionService.EndDependencyResolution()
+            : _dependencyResolutionService.EndDependencyResolutionOldTree();
+    }
+
+    public DependencyResolutionResult GetSwiftPmNotAvailableResult(string manifestFileRelativePath,
+        string errorMessage)
+    {
+        _dependencyResolutionService.ResetDependencyResolution();
+        _dependencyResolutionService.SetMessage(errorMessage);
+        _dependencyResolutionService.SetPackageManagerFile(manifestFileRelativePath);
+        _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.SwiftPm);
+        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.SwiftPmNotAvailable);
+
+        return _scanArguments.ShouldUseNewTreeStructure
+            ? _dependencyResolutionService.EndDependencyResolution()
+            : _dependencyResolutionService.EndDependencyResolutionOldTree();
+    }
+
+    private DependencyResolutionResult BuildDependencyResolutionResult(string manifestFileRelativePath,
+        string commandOutput)
+    {
+        PopulateDependencyResolutionService(manifestFileRelativePath, commandOutput);
+        return _scanArguments.ShouldUseNewTreeStructure
+            ? _dependencyResolutionService.EndDependencyResolution()
+            : _dependencyResolutionService.EndDependencyResolutionOldTree();
+    }
+
+    private void PopulateDependencyResolutionService(string manifestFileRelativePath,
+        string commandOutput)
+    {
+        _dependencyResolutionService.ResetDependencyResolution();
+        _dependencyResolutionService.SetPackageManagerFile(manifestFileRelativePath);
+        _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.SwiftPm);
+        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.DependencyCouldNotBeResolved);
+
+        if (manifestFileRelativePath.EndsWith(Constants.ResolvedManifestFileName))
+        {
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.DependencyResolutionSkipped);
+            return;
+        }
+        
+        _reportParser.ResolveReport(commandOutput, _dependencyResolutionService);
+        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.SuccessfulResolution);
+    }
+}

@@ -1,0 +1,14 @@
+using Autofac;
+using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+
+namespace Peldera.SourceResolver.SwiftPm;
+
+public sealed class SwiftPmRegistrarModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        builder.RegisterAssemblyTypes(typeof(AssemblyAnchor).Assembly).AsImplementedInterfaces().InstancePerDependency();
+        builder.RegisterType<SwiftDependencyResolver>()
+            .Named<IDependencyResolver>("SwiftDependencyResolver");
+    }
+}

@@ -1,0 +1,11 @@
+using Peldera.SourceResolver.Infrastructure.Diagnostics;
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
+using System.Threading.Tasks;
+
+namespace Peldera.SourceResolver.SwiftPm.DependencyResolution
+{
+    public interface ISwiftPmFallbackSystem
+    {
+        Task<DependencyResolutionResult> GetResolutionResults(IScanMetadataCollectionScope scope, string relativeFilePath);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.FolderAnalysis.FileExtract;
+
+public interface ICompressedFileExtractor
+{
+    Task<IReadOnlyList<string>> ExtractArchives(string projectPath);
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.FolderAnalysis.FileExtract;
+
+public interface IFileExtractorFactory
+{
+    Task<IFileExtractor?> GetExtractor(string archivePath);
+}

@@ -1,0 +1,9 @@
+namespace Peldera.SourceResolver.RubyGems.LockFileProcessor.Parser.DTO
+{
+    public sealed class GemPlatform
+    {
+        public GemPlatform()
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Diagnostics.CodeAnalysis;
+using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
+using Peldera.SourceResolver.RubyGems.CommandExecution;
+
+namespace Peldera.SourceResolver.RubyGems;
+
+[ExcludeFromCodeCoverage]
+internal sealed class RubyGemsExecutionEnvironmentInfoRequestHandler 
+    : BaseExecutionEnvironmentInfoRequestHandler<RubyGemsExecutionEnvironmentInfoRequest>
+{
+    public RubyGemsExecutionEnvironmentInfoRequestHandler
+        (IExtendedLogger logger, IRubyGemsCommandExecutorService commandExecutor)
+        : base(commandExecutor, logger)
+    { }
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Npm.Models;
+
+public class NpmListResult
+{
+    public Dictionary<string, PackageLockDependency> Dependencies { get; set; } = new();
+}

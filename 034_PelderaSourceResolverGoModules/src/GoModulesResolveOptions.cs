@@ -1,0 +1,20 @@
+using Peldera.SourceResolver.Infrastructure;
+using Peldera.SourceResolver.PackageManagersDomain.Models;
+
+namespace Peldera.SourceResolver.GoModules
+{
+    public sealed class GoModulesResolveOptions : ResolveOptions
+    {
+        public string ManifestFile { get; }
+        public string LockFile { get; }
+        public bool FileShouldNotBeResolved { get; }
+
+        public GoModulesResolveOptions(string manifestFile, string? lockFile = null,
+            bool fileShouldNotBeResolved = false) : base(DependencyType.GoModules, nameof(GoModulesDependencyResolver))
+        {
+            FileShouldNotBeResolved = fileShouldNotBeResolved;
+            ManifestFile = manifestFile;
+            LockFile = lockFile;
+        }
+    }
+}

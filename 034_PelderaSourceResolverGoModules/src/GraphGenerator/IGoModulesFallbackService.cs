@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Peldera.SourceResolver.GoModules.GraphGenerator
+{
+    public interface IGoModulesFallbackService
+    {
+        Task ApplyFallbackSystem(string manifestFilePath, string originalFileContent);
+    }
+}

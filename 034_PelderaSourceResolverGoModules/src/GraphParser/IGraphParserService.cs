@@ -1,0 +1,10 @@
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+
+namespace Peldera.SourceResolver.GoModules.GraphParser
+{
+    public interface IGraphParserService
+    {
+        void ParseGraph(IDependencyResolutionService dependencyResolutionService, string graph);
+    }
+}

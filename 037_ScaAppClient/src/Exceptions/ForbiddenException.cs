@@ -1,0 +1,13 @@
+#region Algemene toolss
+
+#endregion
+
+namespace ScaAppClient.Exceptions;
+
+public class ForbiddenException : ScaAppClientException
+{
+    public ForbiddenException(string message, Exception? innerException = null)
+        : base(message, innerException)
+    {
+    }
+}

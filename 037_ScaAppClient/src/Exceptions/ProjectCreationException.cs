@@ -1,0 +1,14 @@
+#region Algemene toolss
+
+#endregion
+
+namespace ScaAppClient.Exceptions;
+
+public sealed class ProjectCreationException : ScaAppClientException
+{
+    public ProjectCreationException(string message, Exception inner)
+        : base(message, inner)
+    {
+
+    }
+}

@@ -1,0 +1,14 @@
+#region Algemene toolss
+
+#endregion
+
+namespace ScaAppClient.Exceptions;
+
+public sealed class ProjectUpdateException : ScaAppClientException
+{
+    public ProjectUpdateException(string message, Exception inner)
+        : base(message, inner)
+    {
+
+    }
+}

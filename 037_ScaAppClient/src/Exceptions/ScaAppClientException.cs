@@ -1,0 +1,10 @@
+#region Algemene toolss
+
+#endregion
+
+namespace ScaAppClient.Exceptions;
+
+public class ScaAppClientException : Exception
+{
+    protected ScaAppClientException(string message, Exception? innerException = null) : base(message, innerException) { }
+}

@@ -1,0 +1,13 @@
+#region Algemene toolss
+
+#endregion
+
+namespace ScaAppClient.Exceptions;
+
+public class SsoNotSupportedException : ScaAppClientException
+{
+    public SsoNotSupportedException(string providerName, string authProviderType, Exception? innerException = null) 
+        : base($"SSO: {providerName} with type: {authProviderType}", innerException)
+    {
+    }
+}

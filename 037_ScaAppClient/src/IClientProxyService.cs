@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace ScaAppClient
+{
+    public interface IClientProxyService
+    {
+        public WebProxy? GetClientProxy();
+    }
+}

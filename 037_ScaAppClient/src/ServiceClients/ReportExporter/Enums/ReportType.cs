@@ -1,0 +1,8 @@
+namespace ScaAppClient.ServiceClients.ReportExporter.Enums;
+
+public enum ReportType
+{
+    None = 0,
+    Risk = 1,
+    CycloneDx = 2
+}

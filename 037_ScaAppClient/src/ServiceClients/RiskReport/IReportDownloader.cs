@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace ScaAppClient.ServiceClients.RiskReport
+{
+    public interface IReportDownloader
+    {
+        Task DownloadReport(string reportDownloadUrlCloud, string reportFilePath, string reportDownloadUrlApi);
+    }
+}

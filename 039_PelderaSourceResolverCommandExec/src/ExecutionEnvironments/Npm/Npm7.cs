@@ -1,0 +1,16 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Peldera.SourceResolver.CommandExecution.ExecutionEnvironments.Npm;
+
+[ExcludeFromCodeCoverage]
+public sealed class Npm7 : ExecutionEnvironment
+{
+    internal Npm7(bool allocateEnvironment = false) 
+        : base(nameof(Npm7), DependencyType.NpmCli, "cx-npm-cli:7939b56", allocateEnvironment)
+    {
+    }
+
+    protected override string MemoryRequest => "420Mi";
+    protected override string MemoryLimit => "840Mi";
+    protected override string CpuRequest => "600m";
+}

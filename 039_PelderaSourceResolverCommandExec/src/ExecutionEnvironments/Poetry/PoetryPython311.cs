@@ -1,0 +1,15 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Peldera.SourceResolver.CommandExecution.ExecutionEnvironments.Poetry;
+
+[ExcludeFromCodeCoverage]
+public sealed class PoetryPython311 : ExecutionEnvironment
+{
+    internal PoetryPython311() : base(nameof(PoetryPython311), DependencyType.PoetryPython311, "cx-poetry-python311-cli:5163b82")
+    {
+    }
+    
+    protected override string MemoryRequest => "15Mi";
+    protected override string MemoryLimit => "200Mi";
+    protected override string CpuRequest => "935m";
+}

@@ -1,0 +1,15 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Peldera.SourceResolver.CommandExecution.ExecutionEnvironments.Python;
+ 
+[ExcludeFromCodeCoverage]
+public sealed class PipPython311 : ExecutionEnvironment
+{
+    internal PipPython311(bool allocateEnvironment = false) 
+        : base(nameof(PipPython311), DependencyType.PipPython27, "cx-pip-python311-cli:fb1e8be", allocateEnvironment)
+    {
+    }
+    protected override string MemoryRequest => "280Mi";
+    protected override string MemoryLimit => "560Mi";
+    protected override string CpuRequest => "1370m";
+}

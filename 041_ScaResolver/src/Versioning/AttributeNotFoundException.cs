@@ -1,0 +1,3 @@
+namespace ScaResolver.Versioning;
+
+public class AttributeNotFoundException(string message) : Exception(message);

@@ -1,0 +1,3 @@
+namespace ScaResolver.Versioning;
+
+public readonly record struct ScaResolverVersionInfo(string Version, DateTime BuildDate){}

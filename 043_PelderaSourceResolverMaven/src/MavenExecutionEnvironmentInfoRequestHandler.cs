@@ -1,0 +1,18 @@
+using System.Diagnostics.CodeAnalysis;
+using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
+using Peldera.SourceResolver.Maven.CommandExecutor;
+using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
+
+namespace Peldera.SourceResolver.Maven;
+
+[ExcludeFromCodeCoverage]
+internal sealed class MavenExecutionEnvironmentInfoRequestHandler :
+    BaseExecutionEnvironmentInfoRequestHandler<MavenExecutionEnvironmentInfoRequest>
+{
+    public MavenExecutionEnvironmentInfoRequestHandler(
+        IExtendedLogger logger,
+        IMavenCommandExecutor commandExecutor) : base(commandExecutor, logger)
+    {
+    }
+}

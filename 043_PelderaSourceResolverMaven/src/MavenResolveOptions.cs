@@ -1,0 +1,18 @@
+using Peldera.SourceResolver.Infrastructure;
+using Peldera.SourceResolver.PackageManagersDomain.Models;
+
+namespace Peldera.SourceResolver.Maven;
+
+public sealed class MavenResolveOptions : ResolveOptions
+{
+    public MavenResolveOptions(
+        bool ignorePrivateRepos = false,
+        string? configFullPath = null) : base(DependencyType.Direct, "MavenDependencyResolver")
+    {
+        IgnorePrivateRepos = ignorePrivateRepos;
+        ConfigFileFullPath = configFullPath;
+    }
+
+    public string? ConfigFileFullPath { get; }
+    public bool IgnorePrivateRepos { get; }
+}

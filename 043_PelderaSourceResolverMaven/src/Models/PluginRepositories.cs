@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Xml.Serialization;
+using JetBrains.Annotations;
+
+namespace Peldera.SourceResolver.Maven.Models;
+
+[ExcludeFromCodeCoverage]
+[PublicAPI]
+public sealed class PluginRepositories
+{
+    [XmlElement("pluginRepository")] public List<PluginRepository> PluginRepository { get; set; }
+}

@@ -1,0 +1,10 @@
+using Peldera.SourceResolver.Infrastructure.Diagnostics;
+using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+using Peldera.SourceResolver.Pip.CommandExecution;
+
+namespace Peldera.SourceResolver.Pip.DependencyResolution;
+
+internal interface IPipResolutionService
+{
+    Task ResolveDependencies(IDependencyResolutionService dependencyResolutionService, IPipCommandExecutor pipCommandExecutor, IScanMetadataCollectionScope scope, string manifestFilePath);
+}

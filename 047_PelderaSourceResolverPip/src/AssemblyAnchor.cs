@@ -1,0 +1,4 @@
+namespace Peldera.SourceResolver.Pip;
+internal sealed class AssemblyAnchor
+{
+}

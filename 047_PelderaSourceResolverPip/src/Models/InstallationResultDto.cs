@@ -1,0 +1,14 @@
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
+
+namespace Peldera.SourceResolver.Pip.Models;
+
+public sealed class InstallationResultDto
+{
+    public bool IsPartialResult { get; init; }
+    public IEnumerable<Package> PotentialPrivate { get; init; }
+
+    public InstallationResultDto()
+    {
+        PotentialPrivate = new List<Package>();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.Poetry.Services;
+
+public interface IPoetryDependenciesVersionsParserService
+{
+    // <dependencyName, dependencyVersion>
+    IDictionary<string, string> ParseDependenciesVersions(string dependenciesVersions);
+}

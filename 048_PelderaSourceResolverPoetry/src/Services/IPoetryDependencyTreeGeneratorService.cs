@@ -1,0 +1,10 @@
+using Peldera.SourceResolver.Poetry.Models;
+
+namespace Peldera.SourceResolver.Poetry.Services;
+
+public interface IPoetryDependencyTreeGeneratorService
+{
+    Task<IReadOnlyCollection<PoetryTextTreeRow>> GenerateDependencyTree(
+        string workingDirectory
+    );
+}

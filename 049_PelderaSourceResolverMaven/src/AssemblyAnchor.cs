@@ -1,0 +1,5 @@
+namespace Peldera.SourceResolver.Maven;
+
+internal sealed class AssemblyAnchor
+{
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Ivy;
+
+public sealed class AssemblyAnchor
+{
+	public AssemblyAnchor() { }
+}

@@ -1,0 +1,22 @@
+#region
+
+using Peldera.SourceResolver.Infrastructure;
+using Peldera.SourceResolver.PackageManagersDomain.Models;
+
+#endregion
+
+#nullable enable
+
+namespace Peldera.SourceResolver.Bower
+{
+    public sealed class BowerResolveOptions : ResolveOptions
+    {
+        public string ConfigFilePath { get; }
+
+        public BowerResolveOptions(string? configFilePath = null) :
+            base(DependencyType.Development, nameof(BowerDependencyResolver))
+        {
+            ConfigFilePath = configFilePath ?? string.Empty;
+        }
+    }
+}

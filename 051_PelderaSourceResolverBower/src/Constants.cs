@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.Bower;
+
+public static class Constants
+{
+    public const string ManifestFileName = "bower.json";
+    public const string ConfigurationFileName = ".bowerrc";
+}

@@ -1,0 +1,9 @@
+namespace Peldera.SourceResolver.CommandExecution;
+
+public enum CommandExecutionTimeoutType
+{
+    Default,
+    Short,
+    Medium,
+    Long
+}

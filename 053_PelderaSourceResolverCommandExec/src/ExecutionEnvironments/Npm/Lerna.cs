@@ -1,0 +1,14 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Peldera.SourceResolver.CommandExecution.ExecutionEnvironments.Npm;
+
+[ExcludeFromCodeCoverage]
+public sealed class Lerna : ExecutionEnvironment
+{
+    internal Lerna(bool allocateEnvironment = false) : base(nameof(Lerna), Infrastructure.DependencyType.Npm, "cx-npm-cli:7939b56", allocateEnvironment)
+    {
+    }
+    protected override string MemoryRequest => "420Mi";
+    protected override string MemoryLimit => "840Mi";
+    protected override string CpuRequest => "600m";
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.GoModules.GraphGenerator;
+
+public interface IGoModulesFallbackService
+{
+    Task ApplyFallbackSystem(string manifestFilePath, string originalFileContent);
+}

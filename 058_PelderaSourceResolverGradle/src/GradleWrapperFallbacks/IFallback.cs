@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Gradle.GradleWrapperFallbacks;
+
+public interface IFallback
+{
+    void Apply();
+}

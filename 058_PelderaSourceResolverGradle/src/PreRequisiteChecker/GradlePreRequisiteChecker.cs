@@ -1,0 +1,74 @@
+using System.Text.RegularExpressions;
+using Peldera.SourceResolver.CommandExecution;
+using Peldera.SourceResolver.Gradle.GradleWrapperFallbacks;
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
+using Peldera.Infra;
+using Peldera.Logging.Abstractions.Interfaces;
+
+namespace Peldera.SourceResolver.Gradle.PreRequisiteChecker;
+
+public sealed class GradlePreRequisiteChecker
+{
+    private readonly IPreRequisite[] _preRequisites;
+    private readonly IExtendedLogger _logger;
+
+    public GradlePreRequisiteChecker(IExtendedLogger logger, params IPreRequisite[] preRequisites)
+    {
+        _preRequisites = preRequisites;
+        _logger = logger;
+    }
+
+    public async Task<string> Check()
+    {
+        for (var index = 0; index < _preRequisites.Length; index++)
+        {
+            var preRequisite = _preRequisites[index];
+            var output = await preRequisite.ExecuteCommand(preRequisite.Command);
+
+            if (preRequisite.FailCondition(output) && index + 1 == _preRequisites.Length)
+            {
+                throw new PrerequisiteException("Could not install the required gradle wrapper version",
+                    ResolvingModuleType.Gradle, preRequisite.Command, output.Error, output.Output);
+            }
+
+            if (preRequisite.FailCondition(output))
+            {
+                preRequisite.Fallback?.Apply();
+                continue;
+            }
+
+            var wrapperVersion = CollectWrapperVersion(output.Output);
+            if (wrapperVersion.IsNullOrEmpty())
+            {
+                _logger.Info("Unable to collect the wrapper version.");
+            }
+
+            return wrapperVersion;
+        }
+
+        _logger.Info("Unable to collect the wrapper version.");
+        return string.Empty;
+    }
+
+    private static readonly Regex VersionMatcher
+        = new($"{Environment.NewLine}Gradle (?<version>.*){Environment.NewLine}", RegexOptions.Compiled);
+
+
+    private static string CollectWrapperVersion(string output)
+    {
+        var versionWasSuccessful = VersionMatcher.Match(output);
+
+        if (!versionWasSuccessful.Success)
+        {
+            return string.Empty;
+        }
+
+        if (!versionWasSuccessful.Groups["version"].Success)
+        {
+            return string.Empty;
+        }
+
+        return versionWasSuccessful.Groups["version"].Value;
+    }
+}

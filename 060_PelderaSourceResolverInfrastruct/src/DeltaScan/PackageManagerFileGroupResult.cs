@@ -1,0 +1,3 @@
+namespace Peldera.SourceResolver.Infrastructure.DeltaScan;
+
+public readonly record struct PackageManagerFileGroupResult(string PackageManager, string Hash, bool FixedPackagesVersions);

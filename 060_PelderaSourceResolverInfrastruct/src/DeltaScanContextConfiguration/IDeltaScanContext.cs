@@ -1,0 +1,7 @@
+using Peldera.SourceResolver.Infrastructure.DeltaScan;
+namespace Peldera.SourceResolver.Infrastructure.DeltaScanContextConfiguration;
+
+public interface IDeltaScanContext
+{
+    DeltaScanInfo DeltaScanInfo { get; set; }
+}

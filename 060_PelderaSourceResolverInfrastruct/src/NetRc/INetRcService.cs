@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+using Peldera.SourceResolver.Infrastructure.HttpRequests;
+using RestSharp;
+
+namespace Peldera.SourceResolver.Infrastructure.NetRc
+{
+    public interface INetRcService
+    {
+        Task<IRestResponse> RequestCall(IRestClient httpClient, RestRequest request);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Infrastructure.OperatingSystem;
+
+public interface IEnvironmentVariableProvider
+{
+    string GetEnvironmentVariable(string environmentVariable);
+}

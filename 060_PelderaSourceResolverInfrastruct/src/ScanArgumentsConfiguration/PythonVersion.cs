@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+
+public enum PythonVersion
+{
+    V2,
+    V3
+}

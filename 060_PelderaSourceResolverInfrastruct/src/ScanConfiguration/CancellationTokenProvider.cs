@@ -1,0 +1,29 @@
+namespace Peldera.SourceResolver.Infrastructure.ScanConfiguration;
+
+public sealed class CancellationTokenProvider : ICancellationTokenProvider
+{
+    private readonly AsyncLocal<CancellationTokenContext> _cancellationToken;
+
+    public CancellationTokenProvider()
+    {
+        _cancellationToken = new AsyncLocal<CancellationTokenContext>();
+    }
+
+    public CancellationTokenContext SetScanCancellationToken(int scanTimeoutInSeconds,
+        CancellationToken externalCancellationToken = default)
+    {
+        var cancellationTokenContext = scanTimeoutInSeconds == 0
+            ? CancellationTokenContext.Empty()
+            : CancellationTokenContext.Create(
+                new CancellationTokenSource(scanTimeoutInSeconds * 1000).Token,
+                externalCancellationToken);
+
+        _cancellationToken.Value = cancellationTokenContext;
+        return cancellationTokenContext;
+    }
+
+    public CancellationTokenContext GetScanCancellationToken()
+    {
+        return _cancellationToken.Value ?? CancellationTokenContext.Empty();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Nuget.DepsJson
+{
+    internal readonly record struct DotnetLibrary(string Type)
+    {
+    }
+}

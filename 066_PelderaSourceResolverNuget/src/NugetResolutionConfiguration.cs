@@ -1,0 +1,12 @@
+using System.Diagnostics.CodeAnalysis;
+using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
+using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
+
+namespace Peldera.SourceResolver.Nuget
+{
+    [ExcludeFromCodeCoverage]
+    public class NugetResolutionConfiguration : IResolutionConfiguration
+    {
+        public ScanFilePattern SupportedFilePatterns => Constants.ManifestFilePattern;
+    }
+}

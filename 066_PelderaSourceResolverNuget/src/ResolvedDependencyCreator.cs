@@ -1,0 +1,19 @@
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
+
+namespace Peldera.SourceResolver.Nuget;
+
+public static class ResolvedDependencyCreator
+{
+    public static ResolvedDependencyV2 CreateNuget(string name, string version, bool isDirect)
+    {
+        return new ResolvedDependencyV2(Guid.NewGuid(), name, version, isDirect, false, ResolvingModuleType.Nuget, false, false, null, Array.Empty<ChildDependencyId>(),
+            Array.Empty<string>());
+    }
+    
+    public static ResolvedDependencyV2 CreateNuget(Guid nodeId, string name, string version, bool isDirect, IEnumerable<ChildDependencyId> children, IEnumerable<string> targetFrameworks)
+    {
+        return new ResolvedDependencyV2(nodeId, name, version, isDirect, false, ResolvingModuleType.Nuget, false, false, null, children, 
+            targetFrameworks);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.PackageManagersDomain.CloudConnections;
+
+public interface ICloudConnectionsClient
+{
+    Task<string> GetIntegrationId(string integrationName);
+    Task<IntegrationDetails> GetIntegrationDetails(string integrationId, string integrationName);
+}

@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.PackageManagersDomain.ConfigurationManager.Legacy;
+
+public interface IConfigurationFileProvider
+{
+    string GetConfigurationFilePath(string baseDirectory, string configurationFileName,
+        ResolvingModuleType resolvingModuleType);
+}

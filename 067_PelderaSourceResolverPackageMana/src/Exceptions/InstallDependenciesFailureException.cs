@@ -1,0 +1,12 @@
+namespace Peldera.SourceResolver.PackageManagersDomain.Exceptions;
+
+public sealed class InstallDependenciesFailureException : PackageManagerException
+{
+    public InstallDependenciesFailureException(string message, ResolvingModuleType resolvingModuleType, string command, string error, string output) 
+        : base(message, resolvingModuleType, command, error, output)
+    {
+    }
+    public InstallDependenciesFailureException(string message, ResolvingModuleType resolvingModuleType) 
+        : this(message, resolvingModuleType, null, null, null)
+        => ResolvingModuleType = resolvingModuleType;
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.PackageManagersDomain.Models;
+
+public interface IManifestFileResolveParams
+{
+    string ManifestFileRelativePath { get; }
+}

@@ -1,0 +1,7 @@
+namespace Peldera.SourceResolver.Pip.Services
+{
+    public interface IPipServiceFactory
+    {
+        IPipService Create();
+    }
+}

@@ -1,0 +1,9 @@
+namespace ScaResolver.Configuration
+{
+    public enum ExecutionMode
+    {
+        Online,
+        Offline,
+        Upload
+    }
+}

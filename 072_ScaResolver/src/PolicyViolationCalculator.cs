@@ -1,0 +1,13 @@
+using ScaAppClient.ServiceClients.PolicyManagement.DTO;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ScaResolver;
+
+public static class PolicyViolationCalculator
+{
+	public static bool ShouldBreakBuild(IEnumerable<PolicyDto> policies)
+	{
+		return policies.Any(p => p.IsViolated && (p.Actions?.BreakBuild ?? false));
+	}
+}

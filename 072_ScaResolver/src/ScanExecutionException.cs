@@ -1,0 +1,30 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace ScaResolver;
+
+[Serializable]
+public class ScanExecutionException : Exception
+{
+    public ScanExecutionException()
+    {
+    }
+
+    public ScanExecutionException(string message, ErrorCodes errorCode) : base(message)
+    {
+        ErrorCode = errorCode;
+    }
+
+    public ScanExecutionException(string message, ErrorCodes errorCode, Exception inner) : base(message, inner)
+    {
+        ErrorCode = errorCode;
+    }
+
+    protected ScanExecutionException(
+      SerializationInfo info,
+      StreamingContext context) : base(info, context)
+    {
+    }
+
+    public ErrorCodes ErrorCode { get; }
+}

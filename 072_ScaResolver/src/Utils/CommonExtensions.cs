@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ScaResolver.Utils;
+
+public static class CommonExtensions
+{
+    public static IEnumerable<string> Trim(this IEnumerable<string> value)
+    {
+        return value?.Select(x => x.Trim());
+    }
+
+    public static T Or<T>(this T value, T replacement, T defaultValue = default)
+    {
+        return value == null ? replacement : value.Equals(defaultValue) ? replacement : value;
+    }
+
+    public static string ThrowIfNull(this string argument, string argumentName)
+    {
+        return argument ?? throw new ArgumentException($"\"{argumentName}\" is not configured (-h for help)");
+    }
+}
