@@ -1,6 +1,6 @@
-using BusinessLogic.Pattern;
+using ImageResolver.BusinessLogic.Pattern;
 
-namespace BusinessLogic;
+namespace ImageResolver.BusinessLogic;
 
 public static class Constants
 {

@@ -1,14 +1,14 @@
 using System.Collections;
 
-namespace BusinessLogic;
+namespace ImageResolver.BusinessLogic;
 
-using BusinessLogic.Cache;
-using BusinessLogic.HttpRequests;
-using BusinessLogic.ImageExtractor;
-using BusinessLogic.LayerDownloader;
-using BusinessLogic.LayersPackageExtractor;
-using Domain;
-using Domain.Proxy;
+using ImageResolver.BusinessLogic.Cache;
+using ImageResolver.BusinessLogic.HttpRequests;
+using ImageResolver.BusinessLogic.ImageExtractor;
+using ImageResolver.BusinessLogic.LayerDownloader;
+using ImageResolver.BusinessLogic.LayersPackageExtractor;
+using ImageResolver.Domain;
+using ImageResolver.Domain.Proxy;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 

@@ -97,6 +97,10 @@ internal sealed class MavenDependencyResolver : IDependencyResolver
                     "Maven",
                     fallback:true);
             }
+            catch (PackageManagerException)
+            {
+                // the Maven service has already set the status and message of the failure
+            }
         }
 
         return _dependencyResolutionService.EndDependencyResolution().ToArray();

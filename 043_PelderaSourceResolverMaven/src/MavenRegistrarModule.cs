@@ -10,7 +10,7 @@ public sealed class MavenRegistrarModule : Module
     protected override void Load(ContainerBuilder builder)
     {
         builder.RegisterAssemblyTypes(
-            typeof(IAssemblyAnchor).Assembly)
+            typeof(AssemblyAnchor).Assembly)
             .AsImplementedInterfaces()
             .InstancePerDependency();
 

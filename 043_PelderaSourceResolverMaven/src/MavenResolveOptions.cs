@@ -7,7 +7,7 @@ public sealed class MavenResolveOptions : ResolveOptions
 {
     public MavenResolveOptions(
         bool ignorePrivateRepos = false,
-        string? configFullPath = null) : base(DependencyType.Direct, "MavenDependencyResolver")
+        string? configFullPath = null) : base(DependencyType.Maven, "MavenDependencyResolver")
     {
         IgnorePrivateRepos = ignorePrivateRepos;
         ConfigFileFullPath = configFullPath;

@@ -5,12 +5,12 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using Castle.Core.Internal;
+using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.CommandExecution;
 using Peldera.SourceResolver.Infrastructure;
-using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
+using System.IO.Abstractions;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.Utils;
 using Peldera.SourceResolver.Maven.CommandExecutor;
@@ -20,7 +20,6 @@ using Peldera.SourceResolver.Maven.Models;
 using Peldera.SourceResolver.Maven.Proxy;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
-using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using Peldera.SourceResolver.PackageManagersDomain.TextTreeParser;
 
@@ -34,7 +33,6 @@ namespace Peldera.SourceResolver.Maven
         private readonly IMavenFileSystemProvider _mavenFileSystemProvider;
         private readonly IFileSystem _fileSystem;
         private readonly IMavenProxyBuilder _proxyBuilder;
-        private readonly IDependencyResolutionService _dependencyResolutionService;
         private readonly IScanArguments _scanArguments;
         private readonly IExtendedLogger _logger;
 
@@ -49,10 +47,8 @@ namespace Peldera.SourceResolver.Maven
                                 IFileSystem fileSystem,
                                 IMavenProxyBuilder proxyBuilder,
                                 IScanArgumentsProvider scanArgumentsProvider,
-                                IDependencyResolutionService dependencyResolutionService,
                                 IExtendedLogger logger)
         {
-            _dependencyResolutionService = dependencyResolutionService;
             _scanArguments = scanArgumentsProvider.GetScanArguments();
             _mavenFileSystemProvider = mavenFileSystemProvider;
             _mavenCommandGenerator = mavenCommandGenerator;
@@ -62,24 +58,17 @@ namespace Peldera.SourceResolver.Maven
             _logger = logger;
         }
 
-        public async Task<IEnumerable<DependencyResolutionResult>> TryResolveDependencies(
-            IScanMetadataCollectionScope scope,
+        public async Task<bool> TryResolveDependencies(
+            IDependencyResolutionService dependencyResolutionService,
             MavenResolveOptions options,
             string workingDirectory,
             string relativeFilePath,
             string pathSettingsFile)
         {
-            var resolutionResult = new DependencyResolutionResultV2(null, null)
-            {
-                PackageManagerFile = relativeFilePath,
-                ResolvingModuleType = ResolvingModuleType.Maven,
-                DependencyResolverStatus = DependencyResolverStatus.OtherFailure
-            };
-
             if (!await _mavenCommandExecutor.IsMavenInstalled())
             {
-                resolutionResult.DependencyResolverStatus = DependencyResolverStatus.MissingDependencies;
-                return resolutionResult.ToArray();
+                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.MissingDependencies);
+                return false;
             }
 
             var originalSettingsFileContent = string.Empty;
@@ -90,8 +79,8 @@ namespace Peldera.SourceResolver.Maven
                 pathSettingsFile = options.ConfigFileFullPath.IsNullOrEmpty()
                     ? Path.Combine(workingDirectory, "settings.xml") : options.ConfigFileFullPath;
 
-                originalSettingsFileContent = _fileSystem.FileExists(pathSettingsFile)
-                    ? await _fileSystem.ReadFileAsync(pathSettingsFile)
+                originalSettingsFileContent = _fileSystem.File.Exists(pathSettingsFile)
+                    ? _fileSystem.ReadFile(pathSettingsFile, _logger)
                     : string.Empty;
 
                 var xmlProxies = _proxyBuilder.GetProxy(_scanArguments.Proxies);
@@ -103,9 +92,9 @@ namespace Peldera.SourceResolver.Maven
             var outputFilePath = _mavenFileSystemProvider.GetOutputFile(workingDirectory);
             var disposeOutputFile = new Disposable(() =>
             {
-                if (_fileSystem.FileExists(outputFilePath))
+                if (_fileSystem.File.Exists(outputFilePath))
                 {
-                    _fileSystem.DeleteFile(outputFilePath);
+                    _fileSystem.DeleteFile(outputFilePath, _logger);
                 }
             }, _logger);
 
@@ -119,10 +108,10 @@ namespace Peldera.SourceResolver.Maven
             
             try
             {
-                if (!_fileSystem.FileExists(outputFilePath))
+                if (!_fileSystem.File.Exists(outputFilePath))
                 {
                     var cliArgs = _mavenCommandGenerator.BuildArgs(pathSettingsFile, subModules);
-                    await InvokeCliForDependencyResolution(workingDirectory, cliArgs, scope);
+                    await InvokeCliForDependencyResolution(workingDirectory, cliArgs);
                 }
                 else
                 {
@@ -130,24 +119,22 @@ namespace Peldera.SourceResolver.Maven
                 }
 
                 // handle output and build dependency tree
-                DependencyResolutionResult(outputFilePath, relativeFilePath);
+                DependencyResolutionResult(dependencyResolutionService, outputFilePath, relativeFilePath);
 
-                return _scanArguments.ShouldUseNewTreeStructure
-                    ? _dependencyResolutionService.EndDependencyResolution().ToArray()
-                    : _dependencyResolutionService.EndDependencyResolutionOldTree().ToArray();
+                return true;
             }
             catch (PackageManagerException ex)
             {
                 ex.Log(_logger);
-                resolutionResult.DependencyResolverStatus = ex.Status;
-                resolutionResult.Message = $"Maven package manager failed - {ex.Message}";
+                dependencyResolutionService.SetDependencyResolverStatus(ex.Status);
+                dependencyResolutionService.SetMessage($"Maven package manager failed - {ex.Message}");
                 throw;
             }
             catch (Exception e)
             {
                 _logger.Warning("MavenDependencyResolver failed.", e);
-                resolutionResult.DependencyResolverStatus = DependencyResolverStatus.OtherFailure;
-                resolutionResult.Message = $"MavenDependencyResolver failed - {e.Message}";
+                dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.OtherFailure);
+                dependencyResolutionService.SetMessage($"MavenDependencyResolver failed - {e.Message}");
                 throw;
             }
             finally
@@ -157,14 +144,14 @@ namespace Peldera.SourceResolver.Maven
             }
         }
 
-        private static void HandleProxies(string pathSettingsFile,string originalSettingsFileContent,
+        private void HandleProxies(string pathSettingsFile,string originalSettingsFileContent,
             IEnumerable<Models.Proxy> xmlProxies)
         {
             var settingXmlContent = originalSettingsFileContent.IsNullOrEmpty()
                 ? CreateSettingsXml(xmlProxies)
                 : AppendProxyToSettingsXml(originalSettingsFileContent, xmlProxies);
 
-            WriteSettingsXmlFile(pathSettingsFile, settingXmlContent);
+            _fileSystem.WriteFile(pathSettingsFile, WriteSettingsXml(settingXmlContent));
         }
 
         private static Settings AppendProxyToSettingsXml(string originalFileSettingsContent, IEnumerable<Models.Proxy> proxies)
@@ -205,65 +192,62 @@ namespace Peldera.SourceResolver.Maven
             return setting;
         }
 
-        private static void WriteSettingsXmlFile(string pathSettingsFile, Settings mavenSettingsXml)
+        private static string WriteSettingsXml(Settings mavenSettingsXml)
         {
             var xmlSerializer = new XmlSerializer(typeof(Settings));
-            var sw = new StreamWriter(pathSettingsFile);
+            using var sw = new StringWriter();
             xmlSerializer.Serialize(sw, mavenSettingsXml);
-            sw.Close();
+            return sw.ToString();
         }
 
         private void RestoreSettingsXmlFile(string pathSettingsFile, string originalFileSettingsContent)
         {
             if (string.IsNullOrEmpty(originalFileSettingsContent))
             {
-                _fileSystem.DeleteFile(pathSettingsFile);
+                _fileSystem.DeleteFile(pathSettingsFile, _logger);
                 return;
             }
 
             _fileSystem.WriteFile(pathSettingsFile, originalFileSettingsContent);
         }
 
-        private async Task InvokeCliForDependencyResolution(string workingDirectory, string command, IScanMetadataCollectionScope scope)
+        private async Task InvokeCliForDependencyResolution(string workingDirectory, string command)
         {
             var result = await _mavenCommandExecutor.InvokeCliService(workingDirectory, command);
 
             if (result.ExitCode != 0)
             {
                 _logger.Debug($"Maven dependency resolution step has failed with exit code {result.ExitCode}");
-                throw ParseDependencyTreeCommandError(command, result.Output, result.Error, scope);
+                throw ParseDependencyTreeCommandError(command, result.Output, result.Error);
             }
         }
 
-        private void DependencyResolutionResult(string outputFilePath, string manifestFileRelativePath)
+        private void DependencyResolutionResult(IDependencyResolutionService dependencyResolutionService, string outputFilePath, string manifestFileRelativePath)
         {
-            var dependenciesTextFileContent = _fileSystem.ReadFile(outputFilePath);
+            var dependenciesTextFileContent = _fileSystem.ReadFile(outputFilePath, _logger);
             _logger.Debug("Dependency tree: " + dependenciesTextFileContent);
 
-            var rows = MavenTextTreeRow.Parse(dependenciesTextFileContent);
+            var rows = MavenTextTreeRow.Parse(new Dictionary<string, string>(), dependenciesTextFileContent);
 
-            _dependencyResolutionService.ResetDependencyResolution();
-            _dependencyResolutionService.SetPackageManagerFile(manifestFileRelativePath);
-            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Maven);
-            TextTreeDependencyResolver<MavenTextTreeRow>.ResolveTreeDependencies(rows, _dependencyResolutionService);
-            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
+            dependencyResolutionService.ResetDependencyResolution();
+            dependencyResolutionService.SetPackageManagerFile(manifestFileRelativePath);
+            dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Maven);
+            TextTreeDependencyResolver<MavenTextTreeRow>.ResolveTreeDependencies(rows, dependencyResolutionService);
+            dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
         }
 
-        private static Exception ParseDependencyTreeCommandError(string command, string processOutput, string processError, IScanMetadataCollectionScope diagnosticsScope)
+        private static Exception ParseDependencyTreeCommandError(string command, string processOutput, string processError)
         {
             if (Regex.IsMatch(processOutput, BadPomFiles))
             {
-                diagnosticsScope.AddDiagnosticStringValue("CommandResult_Failure", "Invalid Manifest file");
                 return new InvalidFileException("Invalid POM file", ResolvingModuleType.Maven, command, processError, processOutput);
             }
 
             var result = Regex.Match(processOutput, PrivateArtifactoryErrorRegex);
             if (!result.Success)
             {
-                diagnosticsScope.AddDiagnosticStringValue("CommandResult_Failure", "Dependency installation failure");
                 return new InstallDependenciesFailureException("Failed to install dependencies", ResolvingModuleType.Maven, command, processError, processOutput);
             }
-            diagnosticsScope.AddDiagnosticStringValue("privateRepository_Failure", "Private repositories");
 
             var unresolvedRepositories = ExtractUnresolvedRepositories(result);
             return new PrivateArtifactoryInaccessibleException($"{"Failed to install dependencies"} {Environment.NewLine} {string.Join(Environment.NewLine, unresolvedRepositories)}", ResolvingModuleType.Maven, command, processError, processOutput);

@@ -6,26 +6,24 @@ namespace Peldera.SourceResolver.Maven
 {
     internal static class ResolvedDependencyCreatorV2
     {
-        public static ResolvedDependencyV2 CreateMaven(Guid nodeId, string groupId, string artifactId, string version, bool isDirect, bool isDevelopment)
+        public static ResolvedDependencyV2 CreateMaven(Guid nodeId, string groupId, string artifactId, string version, bool isDirect, bool isDevelopment,
+            bool potentialPrivate = false, ResolvingModuleType resolvingModuleType = ResolvingModuleType.Maven)
         {
             return new ResolvedDependencyV2(
                 nodeId: nodeId,
-                fullName: groupId + ":" + artifactId,
+                name: groupId + ":" + artifactId,
                 version: version,
                 isDirect: isDirect,
-                isDev: isDevelopment,
-                type: ResolvingModuleType.Maven,
-                parentsAreDev: false,
-                hasAnyDirectParent: false,
+                isDevelopment: isDevelopment,
+                resolvingModuleType: resolvingModuleType,
+                isPluginDependency: false,
+                isTestDependency: false,
                 additionalData: new ResolvedDependencyAdditionalData
                 {
                     ArtifactId = artifactId,
                     GroupId = groupId
                 },
-                childDependencies: null,
-                parents: null,
-                needsResolving: false,
-                dependencyMissing: false);
+                potentialPrivate: potentialPrivate);
         }
     }        
 }

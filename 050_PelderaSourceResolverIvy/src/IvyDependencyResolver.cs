@@ -13,7 +13,6 @@ using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
-using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder.Extensions;
 using static Peldera.Infra.Ensure;
 using static Peldera.Infra.StringExtensions;
 using static Peldera.SourceResolver.Ivy.Constants;
@@ -53,7 +52,7 @@ namespace Peldera.SourceResolver.Ivy
         public Task<IEnumerable<DependencyResolutionResult>> ResolveDependencies(string baseDirectory, string relativeFilePath,
             ResolveOptions resolveOptions) =>
             _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(() => Resolve(baseDirectory, relativeFilePath, resolveOptions),
-                flowName: "DependencyResolver", relativeFilePath: relativeFilePath, "Ivy");
+                metricName: "DependencyResolver", manifestFile: relativeFilePath, "Ivy");
 
         private async Task<IEnumerable<DependencyResolutionResult>> Resolve(string baseDirectory, string relativeFilePath,
             ResolveOptions resolveOptions)
@@ -71,8 +70,8 @@ namespace Peldera.SourceResolver.Ivy
 
             That($"{nameof(resolveOptions)} is not {nameof(IvyResolveOptions)}",
                 resolveOptions is IvyResolveOptions);
-            That($"{resolveOptions.DependencyType} is not {DependencyType.IVY}",
-                resolveOptions.DependencyType == DependencyType.IVY);
+            That($"{resolveOptions.DependencyType} is not {DependencyType.Ivy}",
+                resolveOptions.DependencyType == DependencyType.Ivy);
             NotNullOrWhitespace(nameof(relativeFilePath), relativeFilePath);
 
             if (!await _ivyCommandExecutor.IsIvyAvailable())
@@ -93,6 +92,7 @@ namespace Peldera.SourceResolver.Ivy
         {
             var ivyReportFilesDir = GetIvyReportFilesDirectory(baseDirectory, options);
 
+            using var ivyReportsFolder = _ivyFileUtils.CreateIvyReportsDisposableFolder(ivyReportFilesDir);
             var buildFileOriginalContent = await _ivyFileUtils
                 .GetBuildFileOriginalContent(baseDirectory, options.BuildFileRelativePath)
                 .ConfigureAwait(false);
@@ -150,13 +150,11 @@ namespace Peldera.SourceResolver.Ivy
                 await _ivyFileUtils.PrepareBuildFile(baseDirectory, buildFileRelativePath, relativeFilePath)
                     .ConfigureAwait(false);
 
-                _ivyFileUtils.CreateIvyReportsDisposableFolder(ivyReportFilesDir);
                 await _ivyCommandExecutor.GenerateReportFiles(baseDirectory, buildFileRelativePath)
                     .ConfigureAwait(false);
             }
             else
             {
-                _ivyFileUtils.CreateIvyReportsDisposableFolder(ivyReportFilesDir);
                 await _ivyCommandExecutor.GenerateReportFiles(baseDirectory, buildFileRelativePath, _scanArguments.IvyReportTarget)
                     .ConfigureAwait(false);
             }

@@ -7,7 +7,7 @@ namespace Peldera.SourceResolver.Ivy
     {
         protected override void Load(ContainerBuilder builder)
         {
-            builder.RegisterAssemblyTypes(typeof(IAssemblyAnchor).Assembly)
+            builder.RegisterAssemblyTypes(typeof(AssemblyAnchor).Assembly)
                 .AsImplementedInterfaces().InstancePerDependency();
 
             builder.RegisterType<IvyDependencyResolver>()

@@ -8,7 +8,7 @@ namespace Peldera.SourceResolver.Ivy
         public string BuildFileRelativePath { get; }
         public string ReportFilesDir { get; }
         public IvyResolveOptions(string buildFileRelativePath, string reportFilesDir) 
-            : base(DependencyType.IVY, nameof(IvyDependencyResolver), checkIfCanRunCommand: false)
+            : base(DependencyType.Ivy, nameof(IvyDependencyResolver), isAdditionalFile: false)
         {
             BuildFileRelativePath = buildFileRelativePath;
             ReportFilesDir = reportFilesDir;

@@ -110,7 +110,7 @@ public sealed class IvyResolveOptionsAnalyzer : IResolveOptionsAnalyzer
             baseDirectory,
             _scanArguments,
             filesToStore,
-            StoreManifestFiles.Constants.SettingsFilePattern);
+            Constants.SettingsFilePattern);
 
         return dependencyResolutionConfiguration;
     }

@@ -62,7 +62,7 @@ namespace Peldera.SourceResolver.Bower
             await CheckPreRequisites(relativeFilePath);
 
             if (resolveOptions is not BowerResolveOptions options ||
-                resolveOptions.DependencyType != DependencyType.Development)
+                resolveOptions.DependencyType != DependencyType.Bower)
             {
                 _logger.PackageManagerShouldNotResolve(nameof(Bower), relativeFilePath);
                 _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Skipped);

@@ -2,6 +2,7 @@
 
 using System.Reflection;
 using Autofac;
+using Module = Autofac.Module;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 
 #endregion

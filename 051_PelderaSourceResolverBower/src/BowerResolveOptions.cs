@@ -14,7 +14,7 @@ namespace Peldera.SourceResolver.Bower
         public string ConfigFilePath { get; }
 
         public BowerResolveOptions(string? configFilePath = null) :
-            base(DependencyType.Development, nameof(BowerDependencyResolver))
+            base(DependencyType.Bower, nameof(BowerDependencyResolver))
         {
             ConfigFilePath = configFilePath ?? string.Empty;
         }

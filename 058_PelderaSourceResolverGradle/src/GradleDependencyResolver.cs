@@ -80,10 +80,6 @@ public sealed class GradleDependencyResolver : IDependencyResolver
         var buildFilePath = _fileSystem.Path.Combine(baseDirectory, relativeFilePath);
 
         await KeepBuildFile(originalContentOfFiles, buildFilePath);
-        if (originalContentOfFiles.TryGetValue(buildFilePath, out var newContent))
-        {
-            await ChangeTasksToUseDoLast(path: buildFilePath, fileContent: newContent!);
-        }
 
         var workingDirectory = _fileSystem.Path.GetDirectoryName(buildFilePath)!;
 
@@ -108,6 +104,11 @@ public sealed class GradleDependencyResolver : IDependencyResolver
 
         try
         {
+            if (originalContentOfFiles.TryGetValue(buildFilePath, out var newContent))
+            {
+                await ChangeTasksToUseDoLast(path: buildFilePath, fileContent: newContent!);
+            }
+
             return await GenerateDependencyTree(baseDirectory, workingDirectory, relativeFilePath,
                 resGradleOptions, originalContentOfFiles);
         }
@@ -124,6 +125,13 @@ public sealed class GradleDependencyResolver : IDependencyResolver
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
             _dependencyResolutionService.SetMessage("GradleDependencyResolver failed - " + exception.Message);
             return _dependencyResolutionService.EndDependencyResolution().ToArray();
+        }
+        finally
+        {
+            if (originalContentOfFiles.TryGetValue(buildFilePath, out var originalContent))
+            {
+                await _fileSystem.WriteFileAsync(buildFilePath, originalContent, _cancellationToken.ScanCombinedCancellationToken);
+            }
         }
     }
 
@@ -176,7 +184,7 @@ public sealed class GradleDependencyResolver : IDependencyResolver
             return await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
                 () => TryToFallback(projectDirectory, workingDirectory, relativeFilePath, resolveOptions, originalContentOfFiles),
                 "DependencyResolver",
-                relativeFilePath, "Gradle", isFallback: true);
+                relativeFilePath, "Gradle", fallback: true);
         }
     }
     

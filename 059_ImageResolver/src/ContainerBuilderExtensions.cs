@@ -19,6 +19,8 @@ using ImageResolver.ResolutionResultFormatHandler;
 using Peldera.CommandLineExecution.Abstractions;
 using Peldera.CommandLineExecution.Implementations;
 using Peldera.Infra;
+using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.Logging.Enrichers;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -34,7 +36,10 @@ public static class ContainerBuilderExtensions
             typeof(AssemblyAnchor).Assembly,
             typeof(BusinessLogic.AssemblyAnchor).Assembly,
             typeof(ImageResolver.BusinessLogic.AssemblyAnchor).Assembly
-        ).AsImplementedInterfaces().SingleInstance();
+        ).Where(type => !typeof(IPackageInfoMapper).IsAssignableFrom(type)) // registered below, once
+        .AsImplementedInterfaces().SingleInstance();
+
+        builder.RegisterType<ExtendedLoggerContextEnricher>().As<IExtendedLoggerEnricher>().SingleInstance();
 
         builder.RegisterConfiguration<IDockerHubConfiguration>();
         builder.RegisterConfiguration<IDockerCacheConfiguration>();

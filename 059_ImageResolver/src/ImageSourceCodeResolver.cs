@@ -37,7 +37,7 @@ public class ImageSourceCodeResolver : IImageSourceCodeResolver
 
             sw.Start();
             var containerResolution =
-                await _formatHandler.HandleInputAndResolve(input.ProjectFolderPath, input.TenantId,input.ProjectFolderPath, images, input.InputFilesToScan);
+                await _formatHandler.HandleInputAndResolve(input.ScanId.ToString(), input.TenantId,input.ProjectFolderPath, images, input.InputFilesToScan);
             sw.Stop();
 
             _logger.Info($"Successfully finished to resolve source code images and resolve packages for request at miliseconds:{sw.ElapsedMilliseconds}. Input: {input}");

@@ -26,7 +26,7 @@ public sealed class InfrastructureRegistrar : Module
         ArgumentNullException.ThrowIfNull(builder);
 
         builder.RegisterType<ClientProxyService>().As<IClientProxyService>().InstancePerDependency();
-        builder.RegisterType<FileSystem>().As<IFileSystem>().InstancePerDependency();
+        builder.RegisterType<System.IO.Abstractions.FileSystem>().As<IFileSystem>().InstancePerDependency();
         builder.RegisterType<RestClient>().As<IRestClient>().InstancePerDependency();
         builder.RegisterType<OperatingSystemProvider>().As<IOperatingSystemProvider>().InstancePerDependency();
         builder.RegisterType<EnvironmentVariableProvider>().As<IEnvironmentVariableProvider>().InstancePerDependency();
@@ -37,6 +37,7 @@ public sealed class InfrastructureRegistrar : Module
         builder.RegisterType<EmbeddedResourceProvider>().As<IEmbeddedResourceProvider>().SingleInstance();
         builder.RegisterType<CancellationTokenProvider>().As<ICancellationTokenProvider>().SingleInstance();
         builder.RegisterType<FeatureFlagsProvider>().As<IFeatureFlagsProvider>().SingleInstance();
+        builder.RegisterType<CustomFeatureFlagsEvaluator>().As<ICustomFeatureFlagsEvaluator>().InstancePerDependency();
         builder.RegisterType<NetRcParser>().As<INetRcParser>().SingleInstance();
         builder.RegisterType<NetRcService>().As<INetRcService>().InstancePerLifetimeScope();
         builder.RegisterType<ExecutionTimeCollector>().As<IExecutionTimeCollector>().InstancePerDependency();

@@ -4,7 +4,6 @@
  * enumerate their input more than once, so lazy sequences are evaluated again on each pass.
  */
 using System;
-using System.Collections.Async;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -19,12 +18,14 @@ namespace Peldera.Infra
         }
         
         /// <summary>
-        /// Items are processed one at a time through the AsyncEnumerable library, each awaited
-        /// before the next starts.
+        /// Items are processed one at a time, each awaited before the next starts.
         /// </summary>
         public static async Task ForEachAsync<T>(this IEnumerable<T> value, Func<T, Task> actionAsync)
         {
-            await value.ToAsyncEnumerable().ForEachAsync(async _ => await actionAsync(_));
+            foreach (var item in value)
+            {
+                await actionAsync(item);
+            }
         }
 
         /// <summary>

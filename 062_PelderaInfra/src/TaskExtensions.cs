@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using AsyncUtilities;
 
 namespace Peldera.Infra
 {
@@ -119,7 +118,7 @@ namespace Peldera.Infra
         public static Task IgnoreTaskCanceledException(this Task task)
         {
             Ensure.NotNull(nameof(task), task);
-            return task.ContinueWithSynchronously(a =>
+            return task.ContinueWith(a =>
             {
                 // A cancelled task completes quietly; for any other task, Await surfaces its
                 // exception.
@@ -127,10 +126,10 @@ namespace Peldera.Infra
                 {
                     a.Await();
                 }
-            });
+            }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         }
 
-        public static Task<T> RunPeriodicUntilAsync<T>(Func<Task<T>> actionAsync, TimeSpan interval, CancellationToken cancellationToken = default, Func<T, bool>? until = null, long maxRetries = -1)
+        public static Task<T> RunPeriodicUntilAsync<T>(this Func<Task<T>> actionAsync, TimeSpan interval, CancellationToken cancellationToken = default, Func<T, bool>? until = null, long maxRetries = -1)
         {
             Ensure.NotNull(nameof(actionAsync), actionAsync);
             // With no condition given, the loop stops only on cancellation or when maxRetries is

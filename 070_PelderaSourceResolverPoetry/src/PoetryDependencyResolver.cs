@@ -77,7 +77,7 @@ public sealed class PoetryDependencyResolver : IDependencyResolver
         if (resolveOptions is not PoetryResolveOptions
             ||
             resolveOptions.DependencyType !=
-            DependencyType.PoetryPackage)
+            DependencyType.Poetry)
         {
             _logger.Debug("This project should not be resolved by Poetry");
 

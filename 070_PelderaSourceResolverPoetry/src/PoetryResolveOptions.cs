@@ -1,6 +1,6 @@
 /*
  * Per-file settings handed from the options analyzer to PoetryDependencyResolver. The base always
- * gets PoetryPackage and the resolver's name, so the resolver's dependency type check passes for
+ * gets Poetry and the resolver's name, so the resolver's dependency type check passes for
  * every instance.
  */
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
@@ -22,7 +22,7 @@ public sealed class PoetryResolveOptions : ResolveOptions
     public ExecutionEnvironment TargetExecutionEnvironment { get; }
 
     public PoetryResolveOptions(string manifestFile, ExecutionEnvironment targetExecutionEnvironment, string? lockFile = null,
-                                bool fileShouldNotBeResolved = false) : base(DependencyType.PoetryPackage, nameof(PoetryDependencyResolver))
+                                bool fileShouldNotBeResolved = false) : base(DependencyType.Poetry, nameof(PoetryDependencyResolver))
     {
         ManifestFile = manifestFile;
         LockFile = lockFile;

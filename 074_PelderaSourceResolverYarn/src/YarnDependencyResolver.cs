@@ -80,10 +80,10 @@ public sealed class YarnDependencyResolver : IDependencyResolver
         var workingDirectory = _fileSystem.Path.GetDirectoryName(fullFilePath) ?? string.Empty;
 
         var (yarnrcFile, configFileOriginalContent) =
-            await CollectYarnRcFile(workingDirectory, yarnResolveOptions.YarnRc);
+            await CollectYarnRcFile(workingDirectory, yarnResolveOptions.YarnRc, Constants.ConfigurationFileName);
 
         var (yarnRcYmlFile, ymlConfigOriginalContent) =
-            await CollectYarnRcFile(workingDirectory, yarnResolveOptions.YarnRcYml);
+            await CollectYarnRcFile(workingDirectory, yarnResolveOptions.YarnRcYml, Constants.ConfigurationFileNameYml);
 
         var configList = new List<string> { yarnrcFile, yarnRcYmlFile };
 
@@ -134,12 +134,12 @@ public sealed class YarnDependencyResolver : IDependencyResolver
         return results ?? _dependencyResolutionService.EndDependencyResolution().ToArray();
     }
 
-    private async Task<(string yarnrc, string fileOriginalContent)> CollectYarnRcFile(string manifestFileLocation, string yarnrcFile)
+    private async Task<(string yarnrc, string fileOriginalContent)> CollectYarnRcFile(string manifestFileLocation, string yarnrcFile, string defaultFileName)
     {
         var fileOriginalContent = string.Empty;
         if (yarnrcFile.IsNullOrEmpty())
         {
-            yarnrcFile = _fileSystem.Path.Combine(manifestFileLocation, ".yarnrc");
+            yarnrcFile = _fileSystem.Path.Combine(manifestFileLocation, defaultFileName);
         }
         else
         {

@@ -449,8 +449,8 @@ public sealed class NpmDependencyResolver : IDependencyResolver
             isDirect,
             isDevelopment,
             ResolvingModuleType.Regular,
-            isSourceVerified: false,
-            isTextSearchVerified: false,
+            isPluginDependency: false,
+            isTestDependency: false,
             additionalData,
             isNpmVerified: isSignaturesVerified);
     }

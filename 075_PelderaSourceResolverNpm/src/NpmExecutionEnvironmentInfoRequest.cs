@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
-using Peldera.SourceResolver.PackageManagersDomain.Factories;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.Npm.Services;

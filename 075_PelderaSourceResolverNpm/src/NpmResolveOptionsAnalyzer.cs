@@ -1,6 +1,7 @@
 using System.IO.Abstractions;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;

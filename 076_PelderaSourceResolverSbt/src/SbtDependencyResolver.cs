@@ -83,7 +83,10 @@ namespace Peldera.SourceResolver.Sbt
 
             try
             {
-                await GenerateDependencyTree(fullFilePath, relativeFilePath);
+                var isPartialResults = await GenerateDependencyTree(fullFilePath, relativeFilePath);
+                _dependencyResolutionService.SetDependencyResolverStatus(isPartialResults
+                    ? DependencyResolverStatus.PartialTreeResult
+                    : DependencyResolverStatus.Success);
             }
             catch (PackageManagerException exception)
             {
@@ -101,20 +104,20 @@ namespace Peldera.SourceResolver.Sbt
             return _dependencyResolutionService.EndDependencyResolution().ToArray();
         }
 
-        private async Task GenerateDependencyTree(string fullFilePath,
+        private async Task<bool> GenerateDependencyTree(string fullFilePath,
             string relativeFilePath)
         {
             try
             {
-                await _executionTimeCollector
+                return await _executionTimeCollector
                     .CollectExecutionTimeForPackageManagerAsync(
-                        () => ResolveTreeDependencies(fullFilePath), relativeFilePath);
+                        () => ResolveTreeDependencies(fullFilePath), relativeFilePath, new Dictionary<string, string> { { "PackageManager", "Sbt" } });
             }
             catch (PackageManagerException exception) when (!string.IsNullOrWhiteSpace(exception.Output))
             {
-                await _executionTimeCollector
+                return await _executionTimeCollector
                     .CollectExecutionTimeForPackageManagerAsync(
-                        () => ResolveTreeDependencies(fullFilePath, exception.Output), relativeFilePath);
+                        () => ResolveTreeDependencies(fullFilePath, exception.Output), relativeFilePath, new Dictionary<string, string> { { "PackageManager", "Sbt" } });
             }
         }
 

@@ -47,7 +47,7 @@ namespace Peldera.SourceResolver.Sbt
                 try
                 {
                     _logger.Debug("Found sbt file: " + absolutePath);
-                    dependencyResolutionConfiguration.FileResolveConfigurations.Add(absolutePath, new ResolveOptions(Infrastructure.DependencyType.ExcludeDev, nameof(SbtDependencyResolver), false));
+                    dependencyResolutionConfiguration.FileResolveConfigurations.Add(absolutePath, new ResolveOptions(Infrastructure.DependencyType.Sbt, nameof(SbtDependencyResolver), false));
                 }
                 catch (System.Exception exception)
                 {

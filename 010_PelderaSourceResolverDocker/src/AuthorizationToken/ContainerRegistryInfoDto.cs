@@ -1,6 +1,6 @@
-using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
+using ImageResolver.Domain.Registry;
 
-namespace Peldera.SourceResolver.Docker.AuthorizationToken;
+namespace ImageResolver.BusinessLogic.ImageExtractor.RegistryExtractor;
 
 /// <summary>
 /// Identifies the registry and image a token is requested for; Host is empty unless given.

@@ -1,4 +1,4 @@
-namespace Peldera.SourceResolver.Docker.AuthorizationToken;
+namespace ImageResolver.BusinessLogic.AuthorizationToken;
 
 /// <summary>
 /// Holds the authorization scheme ("Bearer" or "Basic") and the token value.

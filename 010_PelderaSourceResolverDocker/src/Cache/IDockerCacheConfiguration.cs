@@ -1,6 +1,6 @@
 using Peldera.Infra;
 
-namespace Peldera.SourceResolver.Docker.Cache
+namespace ImageResolver.BusinessLogic.Cache
 {
     public interface IDockerCacheConfiguration
     {

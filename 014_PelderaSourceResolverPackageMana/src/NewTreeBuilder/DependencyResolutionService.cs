@@ -35,6 +35,11 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
         _dependencyNodeManager.MarkDependenciesAsDirect(isDirectDependency);
     }
 
+    public void MarkDependencyAsNonDev(string name, string version)
+    {
+        _dependencyNodeManager.MarkAsNonDev(name, version);
+    }
+
     public bool HasDependencies()
     {
         return _dependencyNodeManager.ContainsAnyDependency();
@@ -124,7 +129,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
     {
         if (!_dependencyNodeManager.ContainsAnyDirectDependency())
         {
-            return new DependencyResolutionResultV2(null, null)
+            return new DependencyResolutionResult(null)
             {
                 PackageManagerFile = _packageManagerFile,
                 ResolvingModuleType = _resolvingModuleType,
@@ -137,7 +142,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
         var dependencyPath = BuildDependenciesPath(dependencyNodes, dependencies, devDependencies);
         var filteredDependencies = GetFilteredDependencies(dependencyNodes.Values, dependencies, devDependencies, dependencyPath);
 
-        return new DependencyResolutionResultV2(filteredDependencies, dependencyPath)
+        return new DependencyResolutionResult(ToResolvedDependenciesV1(filteredDependencies, dependencyNodes))
         {
             PackageManagerFile = _packageManagerFile,
             ResolvingModuleType = _resolvingModuleType,
@@ -150,7 +155,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
     {
         if (!_dependencyNodeManager.ContainsAnyDirectDependency())
         {
-            return new DependencyResolutionResultV1(null)
+            return new DependencyResolutionResult(null)
             {
                 PackageManagerFile = _packageManagerFile,
                 ResolvingModuleType = _resolvingModuleType,
@@ -161,7 +166,7 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
         var resolvedDependenciesOld = ResolvedDependenciesOldTree(dependencies, devDependencies);
 
-        return new DependencyResolutionResultV1(resolvedDependenciesOld)
+        return new DependencyResolutionResult(resolvedDependenciesOld)
         {
             PackageManagerFile = _packageManagerFile,
             ResolvingModuleType = _resolvingModuleType,
@@ -270,9 +275,14 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
 
     private IEnumerable<ResolvedDependencyV1> ResolvedDependenciesOldTree(IEnumerable<ResolvedDependencyId> dependencies, IEnumerable<ResolvedDependencyId> devDependencies)
     {
-        var resolvedDependencies = new List<ResolvedDependencyV1>();
         var dependencyNodes = _dependencyNodeManager.GetClonedDependencies();
-        foreach (DependencyNode dependencyNode in GetFilteredDependencies(dependencyNodes.Values, dependencies, devDependencies))
+        return ToResolvedDependenciesV1(GetFilteredDependencies(dependencyNodes.Values, dependencies, devDependencies), dependencyNodes);
+    }
+
+    private static IEnumerable<ResolvedDependencyV1> ToResolvedDependenciesV1(IEnumerable<DependencyNode> nodes, IDictionary<Guid, DependencyNode> dependencyNodes)
+    {
+        var resolvedDependencies = new List<ResolvedDependencyV1>();
+        foreach (DependencyNode dependencyNode in nodes)
         {
             var childrenIDs = new List<ResolvedDependencyId>();
             foreach (Guid child in dependencyNode.Children)
@@ -304,15 +314,14 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
         return flatPath;
     }
 
-    private IEnumerable<ResolvedDependencyV2> GetFilteredDependencies(IEnumerable<DependencyNode> dependencyNodes, IEnumerable<ResolvedDependencyId> dependencies, IEnumerable<ResolvedDependencyId> devDependencies, IDictionary<Guid, DependencyPath> dependencyPath)
+    private IEnumerable<DependencyNode> GetFilteredDependencies(IEnumerable<DependencyNode> dependencyNodes, IEnumerable<ResolvedDependencyId> dependencies, IEnumerable<ResolvedDependencyId> devDependencies, IDictionary<Guid, DependencyPath> dependencyPath)
     {
         var flatPath = GetFlatPath(dependencyPath);
 
         return GetFilteredDependencies(
             dependencyNodes.Where(dependencyNode => flatPath.Contains(dependencyNode.ResolvedDependency.Id.NodeId)), 
             dependencies, 
-            devDependencies)
-                .Select(p => p.ResolvedDependency);
+            devDependencies);
     }
 
     private static IEnumerable<DependencyNode> GetFilteredDependencies(IEnumerable<DependencyNode> dependencyNodes, IEnumerable<ResolvedDependencyId> dependencies, IEnumerable<ResolvedDependencyId> devDependencies)

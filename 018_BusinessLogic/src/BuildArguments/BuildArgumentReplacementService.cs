@@ -1,7 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace BusinessLogic.BuildArguments
+namespace ImageResolver.BusinessLogic.BuildArguments
 {
     public sealed class BuildArgumentReplacementService : IBuildArgumentReplacementService
     {

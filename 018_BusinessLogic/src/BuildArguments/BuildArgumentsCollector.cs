@@ -1,9 +1,9 @@
-using Constants;
-using FileSystem;
+using static ImageResolver.BusinessLogic.Constants;
+using ImageResolver.BusinessLogic.FileSystem;
 using System.IO;
 using System.Runtime.CompilerServices;
 
-namespace BusinessLogic.BuildArguments
+namespace ImageResolver.BusinessLogic.BuildArguments
 {
     public sealed class BuildArgumentsCollector : IBuildArgumentsCollector
     {

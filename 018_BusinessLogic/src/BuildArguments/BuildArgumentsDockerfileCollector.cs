@@ -1,8 +1,8 @@
-using Constants;
-using FileSystem;
+using static ImageResolver.BusinessLogic.Constants;
+using ImageResolver.BusinessLogic.FileSystem;
 using System.Text.RegularExpressions;
 
-namespace BusinessLogic.BuildArguments;
+namespace ImageResolver.BusinessLogic.BuildArguments;
 
 public sealed class BuildArgumentsDockerfileCollector
 {
@@ -29,7 +29,7 @@ public sealed class BuildArgumentsDockerfileCollector
         if (!ContainerScanFilePattern.IsMatchingAnyPattern(Path.Combine(basePath, relativePath)))
             return new Dictionary<string, string>();
 
-        var lines = _fileSystem.ReadAllLinesAsync(relativePath).Result;
+        var lines = _fileSystem.ReadAllLinesAsync(Path.Combine(basePath, relativePath)).Result;
 
         var itemsFound = lines.
             Select(line => _argInstructionMatcher.Match(line)).

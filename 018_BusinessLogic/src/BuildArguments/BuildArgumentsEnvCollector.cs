@@ -1,9 +1,9 @@
-using FileSystem;
+using ImageResolver.BusinessLogic.FileSystem;
 using DotNetEnv;
 using System.Runtime.CompilerServices;
 using System.Runtime;
 
-namespace BusinessLogic.BuildArguments;
+namespace ImageResolver.BusinessLogic.BuildArguments;
     
 public sealed class BuildArgumentsEnvCollector
 {

@@ -1,13 +1,13 @@
-using BusinessLogic.BuiltImagesResolver.DockerCommandExecuter;
-using BusinessLogic.BuiltImagesResolver.LayerSettings;
-using BusinessLogic.Cache;
-using BusinessLogic.ImageExtractor;
-using BusinessLogic.LayerDownloader;
-using BusinessLogic.LayersPackageExtractor;
-using Domain;
+using ImageResolver.BusinessLogic.BuiltImagesResolver.DockerCommandExecuter;
+using ImageResolver.BusinessLogic.BuiltImagesResolver.LayerSettings;
+using ImageResolver.BusinessLogic.Cache;
+using ImageResolver.BusinessLogic.ImageExtractor;
+using ImageResolver.BusinessLogic.LayerDownloader;
+using ImageResolver.BusinessLogic.LayersPackageExtractor;
+using ImageResolver.Domain;
 using Newtonsoft.Json;
 
-namespace BusinessLogic.BuiltImagesResolver;
+namespace ImageResolver.BusinessLogic.BuiltImagesResolver;
 
 public class BuiltImagesResolver : IBuiltImagesResolver
 {

@@ -1,6 +1,6 @@
 using Peldera.Distributed.Cache;
 
-namespace BusinessLogic.Cache;
+namespace ImageResolver.BusinessLogic.Cache;
 
 public sealed class DistributedCacheProviderDecorator : IDistributedCacheProvider
 {

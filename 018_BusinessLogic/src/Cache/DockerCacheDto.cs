@@ -1,6 +1,6 @@
-using Domain;
+using ImageResolver.Domain;
 
-namespace BusinessLogic.Cache;
+namespace ImageResolver.BusinessLogic.Cache;
 
 public sealed class DockerCacheDto
 {

@@ -1,8 +1,8 @@
-using Domain;
+using ImageResolver.Domain;
 using Peldera.Distributed.Cache;
 using Peldera.Logging.Abstractions.Interfaces;
 
-namespace BusinessLogic.Cache;
+namespace ImageResolver.BusinessLogic.Cache;
 
 public sealed class DockerCacheHandler : IDockerCacheHandler
 {

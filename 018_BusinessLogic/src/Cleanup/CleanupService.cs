@@ -1,8 +1,8 @@
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.CommandLineExecution.Abstractions;
-using BusinessLogic.Exceptions;
+using ImageResolver.BusinessLogic.Exceptions;
 
-namespace BusinessLogic.Cleanup;
+namespace ImageResolver.BusinessLogic.Cleanup;
 
 public class CleanupService : ICleanupService
 {

@@ -1,11 +1,11 @@
 using System.Text.RegularExpressions;
-using BusinessLogic.BuildArguments;
-using BusinessLogic.FileSystem;
-using BusinessLogic.ImageExtractor.RegistryExtractor;
-using Domain;
-using Domain.Registry;
+using ImageResolver.BusinessLogic.BuildArguments;
+using ImageResolver.BusinessLogic.FileSystem;
+using ImageResolver.BusinessLogic.ImageExtractor.RegistryExtractor;
+using ImageResolver.Domain;
+using ImageResolver.Domain.Registry;
 
-namespace BusinessLogic.ImageExtractor;
+namespace ImageResolver.BusinessLogic.ImageExtractor;
 
 public sealed class ImageExtractor : IImageExtractor
 {
@@ -82,6 +82,6 @@ public sealed class ImageExtractor : IImageExtractor
     }
 
     private static IEnumerable<ContainerStage> FilterResults(IList<ContainerStage> stages) =>
-        stages.Distinct().Where(r => string.IsNullOrEmpty(r.Name) || stages.All(x => r.ImageName != x.Name))
+        stages.Distinct().Where(r => stages.All(x => r.ImageName != x.Name))
         .Select(x => new ContainerStage(x.ContainerRegistry, x.ContainerRegistryHost, x.ImageName, x.ImageTag, x.Name));
 }

@@ -1,9 +1,9 @@
-using BusinessLogic.BuildArguments;
-using Domain;
+using ImageResolver.BusinessLogic.BuildArguments;
+using ImageResolver.Domain;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
 
-namespace BusinessLogic.ImageExtractor;
+namespace ImageResolver.BusinessLogic.ImageExtractor;
 
 public sealed class ImageExtractorStep : IImageExtractorStep
 {

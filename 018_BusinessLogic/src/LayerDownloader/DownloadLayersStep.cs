@@ -1,10 +1,10 @@
-using BusinessLogic.Disposable;
-using BusinessLogic.OperatingSystem;
-using Domain;
+using ImageResolver.BusinessLogic.Disposable;
+using ImageResolver.BusinessLogic.OperatingSystem;
+using ImageResolver.Domain;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
 
-namespace BusinessLogic.LayerDownloader;
+namespace ImageResolver.BusinessLogic.LayerDownloader;
 
 public sealed class DownloadLayersStep : IDownloadLayersStep
 {

@@ -1,15 +1,15 @@
 using System.Net;
 using Amazon.ECR;
-using BusinessLogic.Disposable;
-using BusinessLogic.FileSystem;
-using BusinessLogic.OperatingSystem;
-using BusinessLogic.RepositoryInteractor;
-using Domain;
-using Domain.Registry;
+using ImageResolver.BusinessLogic.Disposable;
+using ImageResolver.BusinessLogic.FileSystem;
+using ImageResolver.BusinessLogic.OperatingSystem;
+using ImageResolver.BusinessLogic.RepositoryInteractor;
+using ImageResolver.Domain;
+using ImageResolver.Domain.Registry;
 using Peldera.Logging.Abstractions.Interfaces;
 using Newtonsoft.Json;
 
-namespace BusinessLogic.LayerDownloader;
+namespace ImageResolver.BusinessLogic.LayerDownloader;
 
 public sealed class LayerDownloader : ILayerDownloader
 {

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace BusinessLogic.LayerDownloader;
+namespace ImageResolver.BusinessLogic.LayerDownloader;
 
 public sealed class LayerNode
 {

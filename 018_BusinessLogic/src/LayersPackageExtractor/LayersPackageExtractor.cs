@@ -1,11 +1,11 @@
-using BusinessLogic.Cache;
-using BusinessLogic.DistributionExtractor;
-using BusinessLogic.LayerDownloader;
-using BusinessLogic.PackageExtractor;
-using BusinessLogic.ResultBuilder;
-using Domain;
+using ImageResolver.BusinessLogic.Cache;
+using ImageResolver.BusinessLogic.DistributionExtractor;
+using ImageResolver.BusinessLogic.LayerDownloader;
+using ImageResolver.BusinessLogic.PackageExtractor;
+using ImageResolver.BusinessLogic.ResultBuilder;
+using ImageResolver.Domain;
 
-namespace BusinessLogic.LayersPackageExtractor;
+namespace ImageResolver.BusinessLogic.LayersPackageExtractor;
 
 public class LayersPackageExtractor : ILayersPackageExtractor
 {

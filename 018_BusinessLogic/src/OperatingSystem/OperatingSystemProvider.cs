@@ -1,8 +1,8 @@
 using System.Runtime.InteropServices;
 
-namespace BusinessLogic.OperatingSystem;
+namespace ImageResolver.BusinessLogic.Os;
 
-public sealed class OperatingSystemProvider : IOperatingSystemProvider
+public sealed class OsInfoProvider : IOsInfoProvider
 {
     public bool IsWindows() => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
     public bool IsMacOs() => RuntimeInformation.IsOSPlatform(OSPlatform.OSX);

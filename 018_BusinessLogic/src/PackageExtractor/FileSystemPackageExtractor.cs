@@ -2,9 +2,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Peldera.Logging.Abstractions.Interfaces;
-using Domain;
+using ImageResolver.Domain;
 
-namespace BusinessLogic.PackageExtractor;
+namespace ImageResolver.BusinessLogic.PackageExtractor;
 
 public sealed class FileSystemPackageExtractor : IPackageExtractor
 {

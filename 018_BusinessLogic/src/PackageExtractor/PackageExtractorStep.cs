@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
-using Domain;
-using BusinessLogic.LayerDownloader;
+using ImageResolver.Domain;
+using ImageResolver.BusinessLogic.LayerDownloader;
 
-namespace BusinessLogic.PackageExtractor;
+namespace ImageResolver.BusinessLogic.PackageExtractor;
 
 public sealed class PackageExtractorStep : IPackageExtractorStep
 {

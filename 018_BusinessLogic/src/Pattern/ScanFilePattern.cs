@@ -4,7 +4,7 @@ using System.IO;
 using System.Collections.Generic;
 using Peldera.Infra;
 
-namespace BusinessLogic.Pattern;
+namespace ImageResolver.BusinessLogic.Pattern;
 
 public class ScanFilePattern
 {

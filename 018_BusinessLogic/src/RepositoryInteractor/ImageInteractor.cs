@@ -2,13 +2,13 @@ using System;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
-using BusinessLogic.AuthorizationToken;
-using BusinessLogic.HttpRequests;
-using Domain.Registry;
+using ImageResolver.BusinessLogic.AuthorizationToken;
+using ImageResolver.BusinessLogic.HttpRequests;
+using ImageResolver.Domain.Registry;
 using Peldera.Logging.Abstractions.Interfaces;
 using RestSharp;
 
-namespace BusinessLogic.RepositoryInteractor
+namespace ImageResolver.BusinessLogic.RepositoryInteractor
 {
     public sealed class ImageInteractor : IImageInteractor
     {

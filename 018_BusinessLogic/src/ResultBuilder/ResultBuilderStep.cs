@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using BusinessLogic.LayerDownloader;
-using Domain;
+using ImageResolver.BusinessLogic.LayerDownloader;
+using ImageResolver.Domain;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
 using Peldera.Infra;
 
-namespace BusinessLogic.ResultBuilder
+namespace ImageResolver.BusinessLogic.ResultBuilder
 {
     /// <summary>
     /// This Step is responsible for the result of a containers dependencies and the containers structure.

@@ -1,11 +1,11 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using BusinessLogic.FileSystem;
+using ImageResolver.BusinessLogic.FileSystem;
 using Peldera.Collectors.Storage.Abstractions;
 using Peldera.Logging.Abstractions.Interfaces;
 
-namespace BusinessLogic.S3
+namespace ImageResolver.BusinessLogic.S3
 {
     public class S3Service : IS3Service
     {

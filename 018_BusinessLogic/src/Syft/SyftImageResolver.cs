@@ -3,75 +3,72 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using BusinessLogic.BuiltImagesResolver;
-using BusinessLogic.FileSystem;
-using BusinessLogic.ImageExtractor;
-using Domain;
-using Domain.QueueMessages.Consumer;
-using Domain.QueueMessages.Provider;
-using Domain.Registry;
-using Domain.Syft;
+using ImageResolver.BusinessLogic.FileSystem;
+using ImageResolver.BusinessLogic.ImageExtractor;
+using ImageResolver.Domain;
+using ImageResolver.Domain.Models;
+using ImageResolver.Domain.PackageNameExtractor;
+using ImageResolver.Domain.Syft;
 using Peldera.ContainerPackageTypes;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
 using Newtonsoft.Json;
 
-namespace BusinessLogic.Syft
+namespace ImageResolver.BusinessLogic.Syft
 {
-    public class SyftImageResolver : ISyftImageResolver, IBuiltImagesResolver
+    public class SyftImageResolver : ISyftImageResolver
     {
         private readonly IFileSystem _fileSystem;
         private readonly IImageExtractor _imageExtractor;
         private readonly IExtendedLogger _logger;
         private readonly ISyftCommandExecuter _syftCommandExecuter;
+        private readonly IPackageInfoEnricher _packageInfoEnricher;
 
-        public SyftImageResolver(IFileSystem fileSystem, IImageExtractor imageExtractor, IExtendedLogger logger, ISyftCommandExecuter syftCommandExecuter)
+        public SyftImageResolver(IFileSystem fileSystem, IImageExtractor imageExtractor, IExtendedLogger logger, ISyftCommandExecuter syftCommandExecuter, IPackageInfoEnricher packageInfoEnricher)
         {
+            _packageInfoEnricher = packageInfoEnricher;
             _fileSystem = fileSystem;
             _imageExtractor = imageExtractor;
             _logger = logger;
             _syftCommandExecuter = syftCommandExecuter;
         }
 
-        public async Task<ContainerResolutionResult> GetPackagesFromBuiltImages(ICollection<string> images, string cacheDir, string scanId, string tenantId, string outputFilePath)
+        public bool IsSyftInstalled(string workingDirectory) => _syftCommandExecuter.IsSyftInstalled(workingDirectory);
+
+        public async Task<ContainerResolution> GetContainerResolutionFromBuiltImages(List<ImagePath> images, string cacheDir, string scanId, string tenantId, string outputFilePath)
         {
-            var result = new ContainerResolutionResult();
+            var result = new ContainerResolution();
             
-            foreach (var image in images)
+            foreach (var image in images.GroupBy(i => i.Image))
             {
                 try
                 {
-                    await GetPackagesForSingleImage(cacheDir, image, result);
+                    await GetPackagesForSingleImage(cacheDir, image.Key, image.ToList(), result);
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error($"Could not get packages from built image",ex, new {scanId, tenantId, image});
+                    _logger.Error($"Could not get packages from built image",ex, new {scanId, tenantId, image = image.Key});
                 }
             }
             
             // write the result to file
-            await _fileSystem.WriteFileAsync(outputFilePath, JsonConvert.SerializeObject(result));
+            if (!outputFilePath.IsNullOrEmpty())
+            {
+                await _fileSystem.WriteFileAsync(outputFilePath, JsonConvert.SerializeObject(result));
+            }
 
             return result;
         }
 
-        private async Task GetPackagesForSingleImage(string cacheDir, string image, ContainerResolutionResult result)
+        private async Task GetPackagesForSingleImage(string cacheDir, string image, List<ImagePath> locations, ContainerResolution result)
         {
             _logger.Info($"Start resolve image: {image} using Syft");
             
             var syftOutput = await GetSyftOutput(cacheDir, image);
-            var resolvedDockerImage = _imageExtractor.GetResolvedDockerFromBuiltImage($"FROM {image}");
+            var stage = _imageExtractor.GetResolvedDockerFromBuiltImage($"FROM {image}").Stages.First();
 
-            foreach (var stage in resolvedDockerImage.Stages)
-            {
-                // fix the value of "docker inspect image"
-                stage.ImageId = syftOutput?.Source.Target.ImageId;
-            }
-
-            result.ImagePaths.Add(resolvedDockerImage);
-            
-            _logger.Info($"Found {syftOutput?.Artifacts.Count} packages and {syftOutput?.Source.Target.Layers.Count} layers by Syft for image: {image} [imageId:{syftOutput?.Source.Target.ImageId}] with distro: {syftOutput?.Distro?.Distribution}");
+            _logger.Info($"Found {syftOutput?.Artifacts.Count} packages and {syftOutput?.Source?.Target?.Layers.Count} layers by Syft for image: {image} [imageId:{syftOutput?.Source?.Target?.ImageId}] with distro: {syftOutput?.Distro?.Distribution}");
 
             var artifactsWithoutAType = syftOutput?.Artifacts.Where(a => string.IsNullOrEmpty(a.Name) || string.IsNullOrEmpty(a.Version)).ToList();
 
@@ -80,66 +77,29 @@ namespace BusinessLogic.Syft
                 _logger.Warning($"Syft found {artifactsWithoutAType.Count} packages without version / name. Remove them from output analysis");
             }
 
-            var zeroStageLayers = new Dictionary<string, ContainerLayer>();
-            for (var i = 0; i < syftOutput?.Source.Target.Layers.Count; i++)
+            var imageId = SyftExtractor.RemoveSha256(syftOutput?.Source?.Target?.ImageId);
+
+            result.ContainerImages.Add(new ContainerImage
             {
-                var parentLayerId = i > 0 ? GetLayerHash(syftOutput.Source.Target.Layers[i - 1].Digest) : string.Empty;
-                var layerId = GetLayerHash(syftOutput.Source.Target.Layers[i].Digest);
+                ImageName = image.EndsWith(":" + stage.ImageTag) ? image[..^(stage.ImageTag.Length + 1)] : image,
+                ImageTag = stage.ImageTag,
+                ImageId = imageId,
+                Distribution = syftOutput?.Distro?.Distribution,
+                Layers = syftOutput?.Source?.Target?.Layers.Select(l => GetLayerHash(l.Digest)).ToList() ?? new List<string>(),
+                ImageLocations = locations
+            });
 
-                zeroStageLayers.Add(layerId,
-                    new ContainerLayer(parentLayerId,
-                        i == syftOutput.Source.Target.Layers.Count - 1
-                            ? SyftExtractor.ExtractPackages(syftOutput.Artifacts.DistinctBy(a => a.Identifier)
-                                .Where(a => !a.Name.IsNullOrEmpty() && !a.Version.IsNullOrEmpty()))
-                            : null));
-            }
-
-            resolvedDockerImage.Stages.First().Distribution = syftOutput?.Distro?.Distribution;
-            resolvedDockerImage.Stages.Last().LayerId =
-                zeroStageLayers.Any() ? zeroStageLayers.Last().Key : string.Empty;
-
-            foreach (var layer in zeroStageLayers)
+            if (syftOutput != null)
             {
-                if (!result.Layers.ContainsKey(layer.Key))
-                {
-                    result.Layers.Add(layer);
-                }
+                var packages = ExtractPackages(syftOutput, image);
+                packages.ForEach(p => p.ImageId = imageId);
+                result.ContainerPackages.AddRange(packages);
             }
         }
 
         private string GetLayerHash(string layerBlobSum)
         {
             return layerBlobSum.Split(':').Last();
-        }
-
-        public async Task<ImagePackagesDto> GetPackagesFromImage(ImageDto image, string cacheDir)
-        {
-            if (!_fileSystem.CreateDirectory(cacheDir))
-            {
-                return null;
-            }
-
-            _logger.Info("Start resolve image: " + image.FullName + " using Syft");
-            var data = await GetSyftOutput(cacheDir, image.FullName);
-
-            return data is null
-                ? null
-                : new ImagePackagesDto
-                {
-                    Name = image.ImageName,
-                    Tag = image.ImageTag,
-                    Digest = image.Digest,
-                    Distribution = SyftExtractor.ExtractDistro(data.Distro),
-                    LastUpdated = image.UpdatedAt,
-                    Packages = ExtractPackages(data, image.FullName),
-                    ImageDataJson = image.ImageDataJson,
-                    TagDataJson = image.TagDataJson,
-                    ImageId = SyftExtractor.RemoveSha256(data.Source?.Target?.ImageId),
-
-                    ImageHistoryList = data.Source?.Target?.Config != null
-                        ? SyftExtractor.ExtractLayers(data.Source.Target)
-                        : new List<Layer>()
-                };
         }
 
         private async Task<SyftOutput> GetSyftOutput(string cacheDir, string image)
@@ -154,16 +114,16 @@ namespace BusinessLogic.Syft
             return JsonConvert.DeserializeObject<SyftOutput>(outputSyftFile);
         }
 
-        public List<PackageDto> ExtractPackages(SyftOutput syftOutput, string image)
+        public List<ContainerPackage> ExtractPackages(SyftOutput syftOutput, string image)
         {
             if (!syftOutput.Artifacts.IsNullOrEmpty())
                 return syftOutput.Artifacts
                     .Where(a => !a.Name.IsNullOrEmpty() && !a.Version.IsNullOrEmpty())
                     .DistinctBy(a => a.Identifier)
-                    .Select(a => new PackageDto
+                    .Select(a => new ContainerPackage
                     {
                         Type = ExtractScaPackageType(a.Type),
-                        Name = a.Name,
+                        Name = _packageInfoEnricher.GetPackageName(a),
                         Version = a.Version,
                         Distribution = syftOutput.Distro?.Distribution,
                         SourcePackageName = a.Metadata?.Source is string ? a.Metadata?.Source.ToString() : null,
@@ -173,7 +133,7 @@ namespace BusinessLogic.Syft
                     }).ToList();
 
             _logger.Info("No packages were extracted from image " + image);
-            return new List<PackageDto>();
+            return new List<ContainerPackage>();
         }
 
         private static string ExtractScaPackageType(string syftType)

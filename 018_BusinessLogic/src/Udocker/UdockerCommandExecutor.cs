@@ -1,8 +1,8 @@
-using BusinessLogic.Exceptions;
+using ImageResolver.BusinessLogic.Exceptions;
 using Peldera.CommandLineExecution.Abstractions;
 using Peldera.Logging.Abstractions.Interfaces;
 
-namespace BusinessLogic.Udocker;
+namespace ImageResolver.BusinessLogic.Udocker;
 
 public class UdockerCommandExecutor : IUdockerCommandExecutor
 {

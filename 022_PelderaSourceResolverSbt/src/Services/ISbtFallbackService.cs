@@ -7,6 +7,6 @@ public interface ISbtFallbackService
     /// <summary>
     /// Returns paths of generated files created from sbt command output.
     /// </summary>
-    IEnumerable<string> GenerateFallbackFiles(string commandOutput);
+    Task<IEnumerable<string>> GenerateFallbackFiles(string commandOutput);
     void RemoveFallbackFiles(IEnumerable<string> folders);
 }

@@ -32,10 +32,10 @@ namespace Peldera.SourceResolver.Maven.CommandExecutor
             return _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command, environmentVariables, ExecutionEnvironment.Maven));
         }
 
-        public async Task<IDictionary<string, string>> GetExecutionEnvironmentInfo(
+        public async Task<ExecutionEnvironmentInfo> GetExecutionEnvironmentInfo(
             ExecutionEnvironment executionEnvironment)
         {
-            var executionEnvironmentInfo = new Dictionary<string, string>();
+            var executionEnvironmentInfo = ExecutionEnvironmentInfo.Empty;
             var javaVersionOutput = await GetToolVersionOutput(executionEnvironment, Constants.PackageManager, CheckMavenInstallCommand);
             if (string.IsNullOrWhiteSpace(javaVersionOutput))
             {
@@ -45,13 +45,11 @@ namespace Peldera.SourceResolver.Maven.CommandExecutor
 
             var javaVersion = ToolVersionParser.ParseToolVersion(_logger, Constants.Tool, javaVersionOutput,
                 ParseJavaVersionRegex);
-            executionEnvironmentInfo.Add(Constants.Tool, javaVersion);
 
             var packageManagerVersion = ToolVersionParser.ParseToolVersion(_logger, Constants.PackageManager,
                 javaVersionOutput, ParsePackageManagerVersionRegex);
-            executionEnvironmentInfo.Add(Constants.Info, packageManagerVersion);
-
-            return executionEnvironmentInfo;
+            return executionEnvironmentInfo.WithPackageManagerInfo(Constants.PackageManager, packageManagerVersion)
+                .WithLanguageInfo(Constants.Tool, javaVersion);
         }
 
         public async Task<bool> IsMavenInstalled()

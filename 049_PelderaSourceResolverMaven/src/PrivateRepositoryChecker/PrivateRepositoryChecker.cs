@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Abstractions;
 using System.Linq;
 using System.Threading.Tasks;
 using Peldera.Logging.Abstractions.Interfaces;
@@ -47,7 +48,7 @@ namespace Peldera.SourceResolver.Maven.PrivateRepositoryChecker
 
         public async Task<bool> HasPrivateRepositories(string workingDirectory, string relativeFilePath)
         {
-            using var localRepositoryFolder = MavenResolution.GetLocalRepository(workingDirectory, _logger, _operatingSystemProvider);
+            using var localRepositoryFolder = MavenResolution.GetLocalRepository(workingDirectory, _logger, _fileSystem, _operatingSystemProvider);
 
             var outputFilePath = _userContext.GetTempFilePath();
             var disposableOutputFilePath = new Disposable(() =>
@@ -104,7 +105,7 @@ namespace Peldera.SourceResolver.Maven.PrivateRepositoryChecker
             RepositoriesDto repositoriesResponse;
             try
             {
-                var fileContent = await _fileSystem.ReadFileAsync(outputFilePath);
+                var fileContent = await _fileSystem.ReadFileAsync(outputFilePath, _logger, default);
                 _logger.Debug("Response data from maven resolver library: " + fileContent);
                 repositoriesResponse = JsonConvert.DeserializeObject<RepositoriesDto>(fileContent);
             }

@@ -49,12 +49,12 @@ public sealed class BowerCommandExecutor : IBowerCommandExecutor
     {
         var command = string.Format(BowerIsDependencyInstalledCommand, resolver);
             
-        _logger.PackageManagerExecutingCommand(PackageManager: PackageManager, command: command);
+        _logger.PackageManagerExecutingCommand(packageManager: PackageManager, command: command);
 
         var processOutput = await _commandExecutor.ExecuteCommandAndReadOutputFile(new CommandRequest(string.Empty, command, ExecutionEnvironment.Bower), new CommandExecutionTimeout(CommandExecutionTimeoutType.GetToolVersion));
         if (processOutput.ExitCode != 0)
         {
-            _logger.PackageManagerExecutingCommandFailed(PackageManager: PackageManager, command: command, null, null, null, new { processOutput.ExitCode, processOutput.Output });
+            _logger.PackageManagerExecutingCommandFailed(packageManager: PackageManager, command: command, null, null, null, new { processOutput.ExitCode, processOutput.Output });
         }
 
         return processOutput;
@@ -64,7 +64,7 @@ public sealed class BowerCommandExecutor : IBowerCommandExecutor
     {
         var command = string.Format(InfoCommand, name) + " " + additionalParameters;
             
-        _logger.PackageManagerExecutingCommand(PackageManager: PackageManager, command: command);
+        _logger.PackageManagerExecutingCommand(packageManager: PackageManager, command: command);
         var processOutput = await _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command, ExecutionEnvironment.Bower), new CommandExecutionTimeout(CommandExecutionTimeoutType.Install));
 
         if (processOutput.ExitCode == 0)
@@ -72,7 +72,7 @@ public sealed class BowerCommandExecutor : IBowerCommandExecutor
             return processOutput;
         }
             
-        _logger.PackageManagerExecutingCommandFailed(PackageManager: PackageManager, command: command, null, null, null, new { processOutput.ExitCode, processOutput.Output, processOutput.Error });
+        _logger.PackageManagerExecutingCommandFailed(packageManager: PackageManager, command: command, null, null, null, new { processOutput.ExitCode, processOutput.Output, processOutput.Error });
 
         if (!_scanArguments.ShouldResolvePartialResults)
         {
@@ -98,12 +98,12 @@ public sealed class BowerCommandExecutor : IBowerCommandExecutor
 
     private async Task<string> GetToolVersionOutput(ExecutionEnvironment executionEnvironment, string packageManager, string command, string tool = null)
     {
-        _logger.PackageManagerExecutingCommand(PackageManager: packageManager, command: command, tool: tool);
+        _logger.PackageManagerExecutingCommand(packageManager: packageManager, command: command, tool: tool);
 
         var processOutput = await _commandExecutor.ExecuteCommand(new CommandRequest(string.Empty, command, executionEnvironment), new CommandExecutionTimeout(CommandExecutionTimeoutType.GetToolVersion));
         if (processOutput.Success) return processOutput.Output;
 
-        _logger.PackageManagerExecutingCommandFailed(PackageManager: packageManager, command: command, tool: tool);
+        _logger.PackageManagerExecutingCommandFailed(packageManager: packageManager, command: command, tool: tool);
 
         return null;
     }

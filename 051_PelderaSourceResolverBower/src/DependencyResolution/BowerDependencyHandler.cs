@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO.Abstractions;
 using System.Linq;
 using System.Threading.Tasks;
-using AsyncUtilities;
+using Nito.AsyncEx;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Infra;
 using Peldera.SourceResolver.Bower.CommandExecution;
@@ -73,7 +73,7 @@ public sealed class BowerDependencyHandler : IBowerDependencyHandler
         var manifestFile = _fileSystem.Path.Combine(workingDirectory, "bower.json");
         try
         {
-            _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.Normal, out var additionalParameters);
+            _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.Bower, out var additionalParameters);
             await _bowerConfigHandler.PrepareDependencyResolution(workingDirectory, configFilePath);
             var jsonManifest = _jsonFileParser.Parse<PackageJsonDto>(manifestFile);
             

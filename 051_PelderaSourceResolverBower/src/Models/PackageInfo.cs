@@ -55,12 +55,14 @@ namespace Peldera.SourceResolver.Bower.Models
         public ResolvedDependencyV2 ToResolvedDependencyV2()
         {
             return new ResolvedDependencyV2(
-                id: Guid.NewGuid(),
+                nodeId: Guid.NewGuid(),
                 name: GetName(),
                 version: GetVersion(),
                 isDirect: IsDirect,
                 isDevelopment: IsDevelopment,
-                resolvingModuleType: ResolvingModuleType.Bower
+                resolvingModuleType: ResolvingModuleType.Bower,
+                isPluginDependency: false,
+                isTestDependency: false
             );
         }
     }

@@ -17,10 +17,12 @@ public abstract class ExecutionEnvironment : Infrastructure.Enumeration
     public static readonly ExecutionEnvironment GradleJdk11 = new GradleJdk11(true);
     public static readonly ExecutionEnvironment GradleJdk17 = new GradleJdk17();
     public static readonly ExecutionEnvironment GradleJdk21 = new GradleJdk21();
+    public static readonly ExecutionEnvironment GradleJdk25 = new GradleJdk25();
     public static readonly ExecutionEnvironment Ivy = new Ivy.Ivy();
     public static readonly ExecutionEnvironment Maven = new Maven.Maven(true);
     public static readonly ExecutionEnvironment NugetDotnet8 = new NugetDotnet8(true);
     public static readonly ExecutionEnvironment NugetDotnet9 = new NugetDotnet9(true);
+    public static readonly ExecutionEnvironment NugetDotnet10 = new NugetDotnet10();
     public static readonly ExecutionEnvironment Lerna = new Lerna();
     public static readonly ExecutionEnvironment Npm6 = new Npm6();
     public static readonly ExecutionEnvironment Npm7 = new Npm7(true);
@@ -28,9 +30,11 @@ public abstract class ExecutionEnvironment : Infrastructure.Enumeration
     public static readonly ExecutionEnvironment PipPython311 = new PipPython311(true);
     public static readonly ExecutionEnvironment PipPython312 = new PipPython312();
     public static readonly ExecutionEnvironment PipPython313 = new PipPython313();
+    public static readonly ExecutionEnvironment PipPython314 = new PipPython314();
     public static readonly ExecutionEnvironment PoetryPython311 = new PoetryPython311();
     public static readonly ExecutionEnvironment PoetryPython312 = new PoetryPython312();
     public static readonly ExecutionEnvironment PoetryPython313 = new PoetryPython313();
+    public static readonly ExecutionEnvironment PoetryPython314 = new PoetryPython314();
     public static readonly ExecutionEnvironment RubyGems = new RubyGems.RubyGems();
     public static readonly ExecutionEnvironment Sbt = new Sbt.Sbt();
     public static readonly ExecutionEnvironment SwiftPm = new SwiftPm.SwiftPm();
@@ -47,9 +51,9 @@ public abstract class ExecutionEnvironment : Infrastructure.Enumeration
     {
     }
 
-    protected ExecutionEnvironment(string env, Infrastructure.DependencyType dependencyType, string value = "",
+    protected ExecutionEnvironment(string executionEnvironment, Infrastructure.DependencyType dependencyType, string imageName = "",
         bool allocateEnvironment = false) :
-        base(env, dependencyType.ToString(), value)
+        base(executionEnvironment, dependencyType.ToString(), imageName)
     {
         AllocateEnvironment = allocateEnvironment;
     }
@@ -95,10 +99,12 @@ public abstract class ExecutionEnvironment : Infrastructure.Enumeration
             "GradleJdk11" => GradleJdk11,
             "GradleJdk17" => GradleJdk17,
             "GradleJdk21" => GradleJdk21,
+            "GradleJdk25" => GradleJdk25,
             "Ivy" => Ivy,
             "Maven" => Maven,
             "NugetDotnet8" => NugetDotnet8,
             "NugetDotnet9" => NugetDotnet9,
+            "NugetDotnet10" => NugetDotnet10,
             "Lerna" => Lerna,
             "Npm6" => Npm6,
             "Npm7" => Npm7,
@@ -106,9 +112,11 @@ public abstract class ExecutionEnvironment : Infrastructure.Enumeration
             "PipPython311" => PipPython311,
             "PipPython312" => PipPython312,
             "PipPython313" => PipPython313,
+            "PipPython314" => PipPython314,
             "PoetryPython311" => PoetryPython311,
             "PoetryPython312" => PoetryPython312,
             "PoetryPython313" => PoetryPython313,
+            "PoetryPython314" => PoetryPython314,
             "RubyGems" => RubyGems,
             "Sbt" => Sbt,
             "SwiftPm" => SwiftPm,

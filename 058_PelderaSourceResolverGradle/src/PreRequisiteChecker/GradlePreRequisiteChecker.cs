@@ -38,6 +38,11 @@ public sealed class GradlePreRequisiteChecker
                 continue;
             }
 
+            if (output.ExitCode != 0)
+            {
+                return null;
+            }
+
             var wrapperVersion = CollectWrapperVersion(output.Output);
             if (wrapperVersion.IsNullOrEmpty())
             {

@@ -220,7 +220,7 @@ public sealed class GradleCommandExecutor : IGradleCommandExecutor, IExecutionEn
            var wrapPath = executionModule + " --version";
            var preRequisiteChecker = new GradlePreRequisiteChecker(_logger,
                _preRequisitesFactory.Create(wrapPath, CheckWrapperVersion(workingDirectory, envVars), WrapperDownloadFail, 
-                   new SwitchGradleDownloadUrl(_util, workingDirectory, url: null)),
+                   new SwitchGradleDownloadUrl(_util, workingDirectory, gradleVersion: null)),
                _preRequisitesFactory.Create(wrapPath, CheckWrapperVersion(workingDirectory, envVars), WrapperDownloadFail, 
                    new SwitchGradleDownloadUrl(_util, workingDirectory, _environmentVariableProvider.GetEnvironmentVariable("GRADLE_VERSION"))), 
                _preRequisitesFactory.Create(wrapPath, CheckWrapperVersion(workingDirectory, envVars), output => output.ExitCode != 0));

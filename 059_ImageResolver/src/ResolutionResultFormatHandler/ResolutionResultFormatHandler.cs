@@ -56,6 +56,7 @@ public class ResolutionResultFormatHandler : IResolutionResultFormatHandler
 
     public async Task<ContainerResolution> HandleInputAndResolve(string scanId,string tenantId,string baseDirectory, IEnumerable<string> images, InputFilesToScan filesToScan)
     {
+        string cacheDirectory = null;
         try
         {
             if (!_syftImageResolver.IsSyftInstalled(baseDirectory))
@@ -64,12 +65,21 @@ public class ResolutionResultFormatHandler : IResolutionResultFormatHandler
                 return new ContainerResolution();
             }
             var imagesWithPaths = HandleInput(baseDirectory, images, filesToScan);
-            var resolution = await _syftImageResolver.GetContainerResolutionFromBuiltImages(imagesWithPaths, baseDirectory, scanId, tenantId, "");
+            // syft's output goes to a folder of its own, not into the folder the source resolution reads meanwhile
+            cacheDirectory = Directory.CreateTempSubdirectory("containers-scan-").FullName;
+            var resolution = await _syftImageResolver.GetContainerResolutionFromBuiltImages(imagesWithPaths, cacheDirectory, scanId, tenantId, "");
             return resolution;
         }
         catch (Exception e)
         {
             throw new ImageResolutionException("Could not handle input and resolve packages. Error: " + e.Message);
+        }
+        finally
+        {
+            if (cacheDirectory != null)
+            {
+                Directory.Delete(cacheDirectory, true);
+            }
         }
 
     }

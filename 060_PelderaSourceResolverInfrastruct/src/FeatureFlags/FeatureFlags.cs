@@ -12,5 +12,6 @@ namespace Peldera.SourceResolver.Infrastructure.FeatureFlags
         public bool RegistriesConfigurationEnabled { get; init; }
         public bool ScaResolveNugetWithAssetFileEnabled { get; init; }
         public bool UseQuickAnalysis { get; init; }
+        public bool ScaPnpmScanEnabled { get; init; } = true;
     }
 }

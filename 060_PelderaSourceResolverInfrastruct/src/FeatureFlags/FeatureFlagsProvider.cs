@@ -29,6 +29,7 @@ namespace Peldera.SourceResolver.Infrastructure.FeatureFlags
                 RegistriesConfigurationEnabled = GetFlagBoolValue("SCA_REGISTRIES_CONFIGURATION_ENABLED", context),
                 ScaResolveNugetWithAssetFileEnabled = GetFlagBoolValue("SCA_RESOLVE_NUGET_WITH_ASSETSFILE_ENABLED", context),
                 UseQuickAnalysis = GetFlagBoolValue("SCA_SOURCERESOLVER_QUICKANALYSIS_ENABLED", context),
+                ScaPnpmScanEnabled = GetFlagBoolValue("SCA_PNPM_SCAN_ENABLED", context),
             };
         }
 

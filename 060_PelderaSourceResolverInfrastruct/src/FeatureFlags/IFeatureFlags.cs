@@ -12,4 +12,5 @@ public interface IFeatureFlags
     bool RegistriesConfigurationEnabled { get; }
     bool ScaResolveNugetWithAssetFileEnabled { get; }
     bool UseQuickAnalysis { get; }
+    bool ScaPnpmScanEnabled { get; }
 }

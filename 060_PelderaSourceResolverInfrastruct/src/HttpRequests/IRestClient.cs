@@ -7,6 +7,7 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
 {
     public interface IRestClient
     {
+        IRestResponse Execute(RestRequest request);
         Task<IRestResponse> ExecuteAsync(RestRequest request);
         Task<IRestResponse> ExecuteAsync(RestRequest request, string username, string password);
         void AddBasicAuthentication(RestRequest request, string username, string password);
@@ -17,6 +18,8 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
     public enum ProxyType
     {
         HTTP,
-        HTTPS
+        HTTPS,
+        Http = HTTP,
+        Https = HTTPS
     }
 }

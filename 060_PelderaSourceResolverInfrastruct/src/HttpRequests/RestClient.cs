@@ -17,6 +17,11 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
             _scanCancellationToken = cancellationTokenProvider.GetScanCancellationToken();
         }
 
+        public IRestResponse Execute(RestRequest request)
+        {
+            return _httpClient.Execute(request);
+        }
+
         public async Task<IRestResponse> ExecuteAsync(RestRequest request)
         {
             return await _httpClient.ExecuteAsync(request, _scanCancellationToken.ScanCombinedCancellationToken);

@@ -57,6 +57,25 @@ public sealed class ExecutionTimeCollector : IExecutionTimeCollector
         return await CollectExecutionTime(method, metric);
     }
 
+    /// <summary>
+    /// Runs the methods in order and returns the result of the first one that does not throw;
+    /// when all of them throw, the last exception is rethrown.
+    /// </summary>
+    public async Task<T> CollectExecutionTimeForPackageManagerUntil<T>(IList<Func<Task<T>>> methods, string metricName, Dictionary<string, string>? dimensions)
+    {
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                return await CollectExecutionTimeForPackageManagerAsync(methods[i], metricName, dimensions);
+            }
+            catch (Exception) when (i < methods.Count - 1)
+            {
+                _logger.Debug($"{metricName}: flow {i + 1} of {methods.Count} failed, trying the next one");
+            }
+        }
+    }
+
     private IMetric BuildMetric(string metricName)
     {
         return new ExtendedMetric(metricName)

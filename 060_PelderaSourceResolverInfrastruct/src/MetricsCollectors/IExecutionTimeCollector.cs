@@ -12,6 +12,8 @@ namespace Peldera.SourceResolver.Infrastructure.MetricsCollectors
         Task<T> CollectExecutionTimeForManifestFileByFlowAsync<T>(Func<Task<T>> method, string metricName,
             string manifestFile, string packageManager, bool fallback = false);
         Task<T> CollectExecutionTimeForPackageManagerAsync<T>(Func<Task<T>> method, string metricName,
+            Dictionary<string, string> dimensions = null);
+        Task<T> CollectExecutionTimeForPackageManagerUntil<T>(IList<Func<Task<T>>> methods, string metricName,
             Dictionary<string, string> dimensions);
     }
 }

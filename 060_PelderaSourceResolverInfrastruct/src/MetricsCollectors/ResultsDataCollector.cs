@@ -5,7 +5,6 @@ using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Metrics;
 using Peldera.Logging.Metrics.Extensions;
-using Peldera.SourceResolver.Infrastructure.DependencyResolver;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 
 namespace Peldera.SourceResolver.Infrastructure.MetricsCollectors;

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using RestSharp;
+using IRestClient = Peldera.SourceResolver.Infrastructure.HttpRequests.IRestClient;
 
 namespace Peldera.SourceResolver.Infrastructure.NetRc
 {

@@ -11,6 +11,8 @@ public interface IScanContext
     /// </summary>
     string TemporaryFilesPath { get; }
     
+    T GetContextValue<T>(string key);
+
     T GetOrAddContextValue<T>(string key, Func<T> valueFactory);
 
     T AddOrUpdateContextValue<T>(string key, Func<T> valueFactory, Func<T, T> updateFactory);

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Peldera.Infra;
+using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 
@@ -21,6 +22,7 @@ public sealed class ProjectContext : IProjectContext, IScanContext, IDisposable
         ScanArguments = scanArguments;
         TemporaryFilesPath = temporaryFilesPath;
         PrivateDependencyInfo = privateDependencyInfo;
+        this.InitializeDiagnosticsScope<ScanMetadataCollectionScope>();
     }
 
     public string ProjectPath { get; }
@@ -34,6 +36,11 @@ public sealed class ProjectContext : IProjectContext, IScanContext, IDisposable
     public IScanArguments ScanArguments { get; }
 
     public IPrivateDependencyInfo PrivateDependencyInfo { get; }
+
+    public T GetContextValue<T>(string key)
+    {
+        return TryConvert<T>(key, _contextValues[key]);
+    }
 
     public T GetOrAddContextValue<T>(string key, Func<T> valueFactory)
     {
@@ -49,6 +56,12 @@ public sealed class ProjectContext : IProjectContext, IScanContext, IDisposable
 
     private static T TryConvert<T>(string key, object contextValue)
     {
+        // A context value may be stored as a PipelineContextValue, if so we extract it
+        if (contextValue is PipelineContextValue<T> pipelineValue)
+        {
+            return pipelineValue.Value;
+        }
+
         if (contextValue is T convertedContextValue)
         {
             return convertedContextValue;

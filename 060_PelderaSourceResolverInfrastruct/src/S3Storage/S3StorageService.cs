@@ -1,8 +1,6 @@
 using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
-using Peldera.AwsInfra.Utils.Extensions;
-using Peldera.FileHashing.Extensions;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Infrastructure.S3Storage.Exceptions;

@@ -3,5 +3,7 @@ namespace Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 public enum PythonVersion
 {
     V2,
-    V3
+    V3,
+    Python2 = V2,
+    Python3 = V3
 }

@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using System.Text.Json.Serialization;
+using Newtonsoft.Json;
 
 using Peldera.Infra;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;

@@ -6,6 +6,8 @@ public sealed record CancellationTokenContext(CancellationToken TimeoutCancellat
     public CancellationToken ScanCombinedCancellationToken =>
         CancellationTokenSource.CreateLinkedTokenSource(TimeoutCancellationToken, ExternalCancellationToken).Token;
 
+    public CancellationToken CombinedCancellationToken => ScanCombinedCancellationToken;
+
     public static CancellationTokenContext Empty()
     {
         return new CancellationTokenContext(CancellationToken.None, CancellationToken.None);

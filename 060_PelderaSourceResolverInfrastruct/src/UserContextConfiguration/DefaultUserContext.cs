@@ -41,7 +41,7 @@ public sealed class DefaultUserContext : IUserContext, ICommandExecutionIntercep
 
     public string GetUserFilePath()
     {
-        return _operatingSystemProvider.IsWindows() ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) : "/home/" + Username;
+        return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     }
 
     public string GetUserTempPath()

@@ -17,11 +17,11 @@ public sealed class DisposableFolder : IDisposable
         string path,
         IExtendedLogger logger,
         IOperatingSystemProvider operatingSystemProvider,
-        IFileSystem fileSystem)
+        IFileSystem? fileSystem = null)
     {
         _folderCleaner = new Disposable(DisposeFolder, logger);
         _operatingSystemProvider = operatingSystemProvider;
-        _fileSystem = fileSystem;
+        _fileSystem = fileSystem ?? new System.IO.Abstractions.FileSystem();
         _logger = logger;
         Path = path;
     }

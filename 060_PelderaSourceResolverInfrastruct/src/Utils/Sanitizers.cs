@@ -6,7 +6,7 @@ namespace Peldera.SourceResolver.Infrastructure.Utils;
 
 public static class Sanitizers
 {
-    public static IScanArguments SanitizeScanArguments(IScanArguments scanArguments, IExtendedLogger logger)
+    public static IScanArguments SanitizeScanArguments(this IScanArguments scanArguments, IExtendedLogger logger)
     {
         if (!scanArguments.ParameterSanitization)
         {

@@ -94,15 +94,26 @@ public sealed class DependencyNodeManager : IDependencyNodeManager
 
     public void MarkDependenciesAsDirect(Func<ResolvedDependency, bool> isDirectDependency)
     {
+        Mark(isDirectDependency, dependency => dependency.IsDirect = true);
+    }
+
+    public void MarkAsNonDev(string name, string version)
+    {
+        Mark(dependency => dependency.Id.Name == name && dependency.Id.Version == version,
+            dependency => dependency.IsDevelopment = false);
+    }
+
+    private void Mark(Func<ResolvedDependency, bool> predicate, Action<ResolvedDependency> mark)
+    {
         IList<DependencyNode> dependencyNodes = _dependencyNodes.Values
-            .Where(dependencyNode => isDirectDependency(dependencyNode.ResolvedDependency))
+            .Where(dependencyNode => predicate(dependencyNode.ResolvedDependency))
             .ToList();
 
         foreach (var dependencyNode in dependencyNodes)
         {
             var oldHashCode = dependencyNode.ResolvedDependency.GetHashCodeIgnoringNodeId();
 
-            dependencyNode.ResolvedDependency.IsDirect = true;
+            mark(dependencyNode.ResolvedDependency);
 
             var newHashCode = dependencyNode.ResolvedDependency.GetHashCodeIgnoringNodeId();
             _dependencyNodes.Remove(oldHashCode);

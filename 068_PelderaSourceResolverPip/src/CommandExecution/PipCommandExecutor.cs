@@ -299,7 +299,7 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
                      "requiresDist = metadata.get_all('Requires-Dist'); " +
                      "print(f'Requires-Dist: {requiresDist}');";
 
-        return !_operatingSystemProvider.IsWindows() ? "-c \\\"" + script + "\\\"" : "-c \"" + script + "\"";
+        return "-c \"" + script + "\"";
     }
 
     private string CombineCommandWithActivation(string venvPath, string command)

@@ -116,14 +116,15 @@ namespace Peldera.SourceResolver.Pip.DependencyResolution
       await commandExecutor.InstallPipDependencyTreeModule(proxyEnvVars, venvPath, baseDirectory);
       await commandExecutor.InstallGraphvizModule(proxyEnvVars, venvPath, baseDirectory);
 
-      _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.PyPi, out string? pipAdditionalParameters);
+      _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.Pip, out string? pipAdditionalParameters);
 
+      InstallationResultDto? lastResult = null;
       var result = await _installPipDependenciesStrategies
         .OrderBy(x => x.Priority)
         .Where(strategy => strategy.CanInstall())
         .ToAsyncEnumerable()
-        .SelectAwait(async strategy => await strategy.TryInstall(venvPath, baseDirectory, requirementsFilePath, pipAdditionalParameters, commandExecutor, proxyEnvVars))
-        .FirstOrDefaultAsync(installResult => installResult.IsSuccess, _cancellationToken.ScanCombinedCancellationToken);
+        .SelectAwait(async strategy => lastResult = await strategy.TryInstall(venvPath, baseDirectory, requirementsFilePath, pipAdditionalParameters, commandExecutor, proxyEnvVars))
+        .FirstOrDefaultAsync(installResult => installResult.IsSuccess, _cancellationToken.ScanCombinedCancellationToken) ?? lastResult;
 
       if (result is { IsSuccess: false, Exception: not null })
       {

@@ -87,7 +87,7 @@ namespace Peldera.SourceResolver.Pip.DependencyResolution
 
         // Core project and core dev dependencies
         await commandExecutor.InstallPipDependencyTreeModule(proxyEnvVars, venvPath, baseDirectory);
-        _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.PyPi, out string? pipAdditionalParameters);
+        _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.Pip, out string? pipAdditionalParameters);
         var coreProjectResult = await InstallDependencies(proxyEnvVars, commandExecutor, pipAdditionalParameters, baseDirectory, manifestDirectoryRelativePath, venvPath);
         var projectName = GetProjectName(coreProjectResult.Output);
         var requiredDependenciesOutput = await commandExecutor.GenerateDependencyTree(venvPath, baseDirectory, projectName);
@@ -140,9 +140,7 @@ namespace Peldera.SourceResolver.Pip.DependencyResolution
       }
       else
       {
-        optionalScopes = _operatingSystemProvider.IsWindows()
-          ? $"\"{optionalScopes}\""
-          : @$"\""{optionalScopes}\""";
+        optionalScopes = $"\"{optionalScopes}\"";
       }
 
       return manifestDirectoryRelativePath != "."

@@ -20,7 +20,6 @@ public sealed class PnpmParserUtils : IPnpmParserUtils
 			null,
 			null,
 			isPrivate,
-			false,
 			false
 			);
 

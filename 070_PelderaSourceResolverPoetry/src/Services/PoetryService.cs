@@ -48,7 +48,7 @@ public sealed class PoetryService : IPoetryService
         if (resolveOptions.LockFile == null)
         {
             var additionalParameters = string.Empty;
-            _scanArguments.AdditionalScanArguments?.TryGetValue(DependencyType.PoetryFile, out additionalParameters);
+            _scanArguments.AdditionalScanArguments?.TryGetValue(DependencyType.Poetry, out additionalParameters);
 
             await _poetryCommandExecutor.InstallDependencies(workingDirectory, additionalParameters, executionEnvironment);
         }

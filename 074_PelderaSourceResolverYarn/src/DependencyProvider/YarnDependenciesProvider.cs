@@ -9,7 +9,6 @@ using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.Models.PackageJson;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using Peldera.SourceResolver.PackageManagersDomain.Services;
-using Peldera.SourceResolver.Yarn.Models.PackageManager;
 using Peldera.SourceResolver.Yarn.Services;
 
 namespace Peldera.SourceResolver.Yarn.DependencyProvider;

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Peldera.SourceResolver.Yarn.Models.PackageManager;
 
 namespace Peldera.SourceResolver.Yarn.DependencyProvider;
 

@@ -45,12 +45,12 @@ public sealed class YarnFallbackService : IYarnFallbackService
 
             var registryInUse = await _yarnCommandExecutor.GetYarnRegistryInUse(workingDirectory);
             var useDefaultRegistry = !string.IsNullOrEmpty(registryInUse)
-                                     && await _restClient.UrlIsUnreachable(registryInUse, RestSharp.Method.Head);
+                                     && await _restClient.UrlIsUnreachable(registryInUse, RestSharp.Method.HEAD);
             if (!useDefaultRegistry)
             {
                 registryInUse = await _yarnCommandExecutor.GetNpmRegistryInUse(workingDirectory);
                 useDefaultRegistry = !string.IsNullOrEmpty(registryInUse)
-                                     && await _restClient.UrlIsUnreachable(registryInUse, RestSharp.Method.Head);
+                                     && await _restClient.UrlIsUnreachable(registryInUse, RestSharp.Method.HEAD);
             }
 
             var failedMain = await _yarnCommandExecutor.InstallMainFileDependencies(workingDirectory, originalFileContent, ignoreDevDependencies, useDefaultRegistry);

@@ -8,13 +8,10 @@ using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.Extensions;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Npm.Models;
-using Peldera.SourceResolver.PackageManagersDomain.DependenciesResult;
 using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
 using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
 using Peldera.SourceResolver.PackageManagersDomain.Extensions;
-using Peldera.SourceResolver.PackageManagersDomain.ResultsParser;
 using Peldera.SourceResolver.PackageManagersDomain.Services;
-using Peldera.SourceResolver.PackageManagersDomain.Telemetry;
 using System.IO.Abstractions;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -219,7 +216,7 @@ public class NpmCommandExecutor : INpmCommandExecutor, IExecutionEnvironmentInfo
         if (!processOutput.Success)
         {
             _logger.PackageManagerExecutingCommandFailed(PackageManager, command, workingDirectory,
-                details: new { processOutput.Error, processOutput.Output, processOutput.ExitCode });
+                additionalInfo: new { processOutput.Error, processOutput.Output, processOutput.ExitCode });
         }
 
         return processOutput;

@@ -3,6 +3,7 @@ using Peldera.SourceResolver.Infrastructure.Extensions;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.Npm.Models;
 using RestSharp;
+using IRestClient = Peldera.SourceResolver.Infrastructure.HttpRequests.IRestClient;
 using System.Threading.Tasks;
 
 namespace Peldera.SourceResolver.Npm.Services;
@@ -50,7 +51,7 @@ public sealed class NpmPartialResultFallbackService : INpmService
         var result = !string.IsNullOrEmpty(registry);
         if (result)
         {
-            result = await _restClient.UrlIsUnreachable(registry, Method.Head);
+            result = await _restClient.UrlIsUnreachable(registry, Method.HEAD);
         }
 
         return result;

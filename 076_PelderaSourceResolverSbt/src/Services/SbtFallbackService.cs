@@ -117,7 +117,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
 
     private async Task<string> ReadIvyDependencyTemplate()
     {
-        await using var workflowFile = _resourceProvider.GetResourceStream<INamespaceProvider>(@"Resources.ivy.xml");
+        await using var workflowFile = _resourceProvider.GetResourceStream<NamespaceProvider>(@"Resources.ivy.xml");
         using var reader = new StreamReader(workflowFile);
 
         return await reader.ReadToEndAsync(_cancellationToken.ScanCombinedCancellationToken);
@@ -142,7 +142,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
         try 
         {
             var fileName = _fileSystem.Path.Combine(fileDir, @"jars", $"{module}.jar");
-            await using var workflowFile = _resourceProvider.GetResourceStream<INamespaceProvider>(@"Resources.jar-file.jar");
+            await using var workflowFile = _resourceProvider.GetResourceStream<NamespaceProvider>(@"Resources.jar-file.jar");
 
             await _fileSystem.CopyTo(workflowFile, fileName, _cancellationToken.ScanCombinedCancellationToken);
         }

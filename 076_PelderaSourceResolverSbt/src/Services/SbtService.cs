@@ -58,7 +58,7 @@ public sealed class SbtService : ISbtService
     /// </summary>
     public async Task<IEnumerable<DependencyServiceResolutionResult<SbtTextTreeRow>>> ResolveDependencies(string fullFilePath)
     {
-        _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.Maven, out var sbtAdditionalParameters);
+        _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.Sbt, out var sbtAdditionalParameters);
 
         var dirPath = _fileSystem.Path.GetDirectoryName(fullFilePath) ?? "";
         var sbtOptsFile = _fileSystem.Path.Combine(dirPath, ".sbtopts");

@@ -1,7 +1,6 @@
-using Peldera.SourceResolver.Docker.AuthorizationToken;
-using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
+using ImageResolver.Domain.Registry;
 
-namespace Peldera.SourceResolver.Docker.ImageExtractor.RegistryExtractor;
+namespace ImageResolver.BusinessLogic.ImageExtractor.RegistryExtractor;
 
 public sealed class DockerExtractor : IRepositoryExtractor
 {

@@ -1,8 +1,7 @@
 using System.Text.RegularExpressions;
-using Peldera.SourceResolver.Docker.AuthorizationToken;
-using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
+using ImageResolver.Domain.Registry;
 
-namespace Peldera.SourceResolver.Docker.ImageExtractor.RegistryExtractor;
+namespace ImageResolver.BusinessLogic.ImageExtractor.RegistryExtractor;
 
 public sealed class EcrExtractor : IRepositoryExtractor
 {

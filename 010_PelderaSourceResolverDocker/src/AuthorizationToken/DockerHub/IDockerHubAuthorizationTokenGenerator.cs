@@ -1,6 +1,6 @@
 using Peldera.Infra;
 
-namespace Peldera.SourceResolver.Docker.AuthorizationToken.DockerHub;
+namespace ImageResolver.BusinessLogic.AuthorizationToken.DockerHub;
 
 /// <summary>
 /// Requests a pull token scoped to a single image.

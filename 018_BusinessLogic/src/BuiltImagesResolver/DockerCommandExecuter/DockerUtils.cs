@@ -1,4 +1,4 @@
-namespace BusinessLogic.BuiltImagesResolver.DockerCommandExecuter;
+namespace ImageResolver.BusinessLogic.BuiltImagesResolver.DockerCommandExecuter;
 
 
 public static class DockerUtils

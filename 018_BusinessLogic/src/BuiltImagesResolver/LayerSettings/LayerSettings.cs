@@ -1,4 +1,4 @@
-namespace BusinessLogic.BuiltImagesResolver.LayerSettings;
+namespace ImageResolver.BusinessLogic.BuiltImagesResolver.LayerSettings;
 
 public class LayerSettings : ILayersSettings
 {

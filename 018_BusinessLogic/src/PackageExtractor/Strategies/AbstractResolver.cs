@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Peldera.Logging.Abstractions.Interfaces;
-using BusinessLogic.FileSystem;
-using Domain;
+using ImageResolver.BusinessLogic.FileSystem;
+using ImageResolver.Domain;
 
-namespace BusinessLogic.PackageExtractor.Strategies;
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies;
 
 public abstract class AbstractResolver : ILayerPackageResolver
 {

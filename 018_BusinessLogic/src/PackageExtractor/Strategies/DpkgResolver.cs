@@ -1,8 +1,8 @@
 using System.Text.RegularExpressions;
 using Peldera.Logging.Abstractions.Interfaces;
-using BusinessLogic.FileSystem;
+using ImageResolver.BusinessLogic.FileSystem;
 
-namespace BusinessLogic.PackageExtractor.Strategies;
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies;
 
 public sealed class DpkgResolver : AbstractResolver
 {

@@ -9,10 +9,10 @@ public sealed class DependencyResolutionResult {
     public List<ResolvedDependencyV1> Dependencies { get; } = new();
     public string PackageManagerFile { get; set; }
 
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(DeclaredEnumNameConverter))]
     public ResolvingModuleType ResolvingModuleType { get; set; }
 
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(DeclaredEnumNameConverter))]
     public DependencyResolverStatus DependencyResolverStatus { get; set; }
 
     public string Message { get; set; }

@@ -11,7 +11,7 @@ public abstract class ResolvedDependency {
     public bool IsDirect { get; set; }
     public bool IsDevelopment { get; set; }
 
-    [JsonConverter(typeof(StringEnumConverter))]
+    [JsonConverter(typeof(DeclaredEnumNameConverter))]
     public ResolvingModuleType ResolvingModuleType { get; set; }
 
     public ResolvedDependencyAdditionalData AdditionalData { get; set; } = new();

@@ -3,13 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using Peldera.Logging.Abstractions.Interfaces;
-using BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage;
-using BusinessLogic.PackageExtractor.Strategies.Rpm.SqLite;
-using BusinessLogic.FileSystem;
-using BusinessLogic.PackageExtractor.Strategies.Rpm.Berkeley;
-using Domain;
+using ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage;
+using ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.SqLite;
+using ImageResolver.BusinessLogic.FileSystem;
+using ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.Berkeley;
+using ImageResolver.Domain;
 
-namespace BusinessLogic.PackageExtractor.Strategies.Rpm;
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm;
 
 public class RpmDatabaseParser : ILayerPackageResolver
 {

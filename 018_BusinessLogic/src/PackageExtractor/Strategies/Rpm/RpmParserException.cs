@@ -1,6 +1,6 @@
 using System;
 
-namespace BusinessLogic.PackageExtractor.Strategies.Rpm
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm
 {
     public class RpmParserException : Exception
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Buffers.Binary;
 
-namespace BusinessLogic.PackageExtractor.Strategies.Rpm
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm
 {
     public static class StreamReaderExtenstions
     {

@@ -1,7 +1,7 @@
-using BusinessLogic.PackageExtractor.Strategies.Rpm.Berkeley.Types;
+using ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.Berkeley.Types;
 using Peldera.Logging.Abstractions.Interfaces;
 
-namespace BusinessLogic.PackageExtractor.Strategies.Rpm.Berkeley;
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.Berkeley;
 
 /// <summary>
 /// Parses Berkeley DB databases.

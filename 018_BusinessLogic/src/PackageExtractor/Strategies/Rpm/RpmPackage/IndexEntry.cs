@@ -1,4 +1,4 @@
-namespace BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage
 {
     public class IndexEntry
     {

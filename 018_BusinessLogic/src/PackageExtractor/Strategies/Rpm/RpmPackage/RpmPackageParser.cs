@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage
 {
     public class RpmPackageParser
     {

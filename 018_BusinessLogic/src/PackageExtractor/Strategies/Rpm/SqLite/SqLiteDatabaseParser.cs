@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Data.Sqlite;
 using Peldera.Logging.Abstractions.Interfaces;
 
-namespace BusinessLogic.PackageExtractor.Strategies.Rpm.SqLite
+namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.SqLite
 {
     public class SqLiteDatabaseParser : ISqLiteDatabaseParser
     {

@@ -1,0 +1,5 @@
+namespace ImageResolver.BusinessLogic;
+
+public class AssemblyAnchor
+{
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+using Peldera.SourceResolver.PackageManagersDomain.Services;
+
+namespace Peldera.SourceResolver.Maven.Proxy
+{
+    public interface IMavenProxyBuilder : IProxyBuilder<IEnumerable<Models.Proxy>>
+    {
+    }
+}

@@ -1,0 +1,60 @@
+namespace Peldera.SourceResolver.PackageManagersDomain;
+
+/// <summary>
+/// The package manager (module) that resolved a manifest or a dependency; written by name into the results.
+/// The names after the first block are other names the package managers use for the same module.
+/// </summary>
+public enum ResolvingModuleType
+{
+    Unknown,
+    Bower,
+    Maven,
+    Npm,
+    Nuget,
+    Pip,
+    Gradle,
+    Yarn,
+    Composer,
+    Sbt,
+    Ivy,
+    CocoaPods,
+    Carthage,
+    SwiftPm,
+    GoModules,
+    RubyGems,
+    Poetry,
+    Unity,
+    Cpan,
+    Pnpm,
+    Docker,
+
+    None = Unknown,
+    Undefined = Unknown,
+    DependencyResolver = Maven,
+    MavenPackage = Maven,
+    Package = Maven,
+    SourceCode = Maven,
+    Analysis = Maven,
+    Regular = Npm,
+    NugetDepsJson = Nuget,
+    Python = Pip,
+    PipSource = Pip,
+    Strong = Pip,
+    CommandExecutor = Pip,
+    PackageManagerManifest = Pip,
+    DirectScan = Gradle,
+    Production = Gradle,
+    Dependencies = Yarn,
+    COMPOSER = Composer,
+    ComposerDependencyResolver = Composer,
+    IVY = Ivy,
+    Cocoapods = CocoaPods,
+    CocoaPodsDependencyResolver = CocoaPods,
+    PodsFile = CocoaPods,
+    DependencyName = Carthage,
+    Go = GoModules,
+    RubyGem = RubyGems,
+    PoetryFile = Poetry,
+    PackageManager = Poetry,
+    PackageJson = Unity
+}

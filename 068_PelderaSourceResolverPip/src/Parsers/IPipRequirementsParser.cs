@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Pip.Parsers;
+
+public interface IPipRequirementsParser
+{
+    IEnumerable<string> ParsePackagesNames(IEnumerable<string> requirementsFileLines);
+}

@@ -1,0 +1,5 @@
+namespace ImageResolver.Domain;
+
+public class AssemblyAnchor
+{
+}

@@ -1,0 +1,8 @@
+namespace ImageResolver.Domain.Registry;
+
+public enum ContainerRegistry
+{
+    Docker,
+    MCR,
+    ECR
+}

@@ -1,0 +1,67 @@
+using Peldera.SourceResolver.Gradle;
+using Peldera.SourceResolver.PackageManagersDomain;
+using Xunit;
+
+namespace ScaResolver.Tests.JvmResolvers;
+
+public sealed class GradleResolverTests
+{
+    private static string BuildGradle(string repository, string extraDependency = "") => $$"""
+        apply plugin: 'java'
+        repositories { maven { url "file://{{repository}}" } }
+        dependencies {
+            compile 'com.example:liba:1.0'{{extraDependency}}
+            testCompile 'com.example:testlib:3.0'
+        }
+        task hello << { println 'hello' }
+        """;
+
+    [Fact]
+    public async Task BuildGradleResolvesThroughGradleDependenciesAndIsRestored()
+    {
+        using var scan = new JvmScan(new GradleRegistrarModule());
+        var buildGradle = BuildGradle(scan.WriteMavenRepository());
+        scan.Write("build.gradle", buildGradle);
+
+        var result = Assert.Single(await scan.Resolve("build.gradle"));
+
+        Assert.Equal(DependencyResolverStatus.Complete, result.DependencyResolverStatus);
+        var liba = Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:liba");
+        var libb = Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:libb");
+        var testlib = Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:testlib");
+        Assert.Equal(("1.0", true, false), (liba.Id.Version, liba.IsDirect, liba.IsDevelopment));
+        Assert.False(libb.IsDirect);
+        Assert.True(testlib.IsDevelopment);
+        Assert.Equal(buildGradle, scan.Read("build.gradle"));
+    }
+
+    [Fact]
+    public async Task MissingArtifactMarksTheResultPartial()
+    {
+        using var scan = new JvmScan(new GradleRegistrarModule());
+        scan.Write("build.gradle", BuildGradle(scan.WriteMavenRepository(), "\n    compile 'com.example:missing:9.9'"));
+
+        var result = Assert.Single(await scan.Resolve("build.gradle"));
+
+        Assert.Equal(DependencyResolverStatus.CompleteWithPartialDependencies, result.DependencyResolverStatus);
+        Assert.Contains(result.Dependencies, d => d.Id.Name == "com.example:liba");
+        Assert.DoesNotContain(result.Dependencies, d => d.Id.Name == "com.example:missing");
+    }
+
+    [Fact]
+    public async Task LockFileResolvesWithoutTool()
+    {
+        using var scan = new JvmScan(new GradleRegistrarModule());
+        scan.Write("gradle/dependency-locks/compileClasspath.lockfile", """
+            # This is a Gradle generated file for dependency locking.
+            com.example:liba:1.0=compileClasspath,runtimeClasspath
+            com.example:libb:2.0=compileClasspath
+            """);
+
+        var result = Assert.Single(await scan.Resolve("gradle/dependency-locks/compileClasspath.lockfile"));
+
+        Assert.Equal(DependencyResolverStatus.Complete, result.DependencyResolverStatus);
+        Assert.Equal(["com.example:liba 1.0", "com.example:libb 2.0"],
+            result.Dependencies.Select(d => $"{d.Id.Name} {d.Id.Version}").Order());
+    }
+}
