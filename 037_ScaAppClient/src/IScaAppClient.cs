@@ -15,7 +15,11 @@ namespace ScaAppClient
     {
         Failed,
         Done,
-        Scanning
+        Scanning,
+        Pending,
+        Unknown,
+        Success = Done,
+        Completed = Done
     }
 
     public interface IScaAppClient

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using RestSharp;
 using ScaAppClient.Infrastructure.Http;
+using ScaAppClient.Infrastructure.Http.ErrorHandling;
 using ScaAppClient.Infrastructure.Logging;
 using ScaAppClient.Infrastructure.Retry;
 
@@ -35,6 +36,7 @@ public class RestClientService : IRestClientService
 			_microserviceRestClient
 				.UseAuthorization(authorizationToken);
 		client.Options.RestClientFactory = RestClientFactory;
+		client.Options.ErrorHandler = HttpErrorMapper.Map;
 
 		return client;
 	}

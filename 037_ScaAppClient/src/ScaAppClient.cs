@@ -164,6 +164,6 @@ public sealed class ScaAppClient : IScaAppClient
 	private Task<ScanStatusCode> SampleRequestStateUntilFinishedAsync(Guid scanId)
 	{
 		Func<Task<ScanStatusCode>> pollScanStatus = async () => await GetScanStatusAsync(scanId); // Ensures GetScanStatusAsync is NOT invoked only once during the retry cycles.
-		return pollScanStatus.RunPeriodicUntilAsync(TimeSpan.FromSeconds(_scaAppConfiguration.ScanReportWaitForFinishDelayInSeconds), default(CancellationToken), status => status is ScanStatusCode.Scanning or ScanStatusCode.Pending, _scaAppConfiguration.ScanReportMaxRetries); 
+		return pollScanStatus.RunPeriodicUntilAsync(TimeSpan.FromSeconds(_scaAppConfiguration.ScanReportWaitForFinishDelayInSeconds), default(CancellationToken), status => status is not (ScanStatusCode.Scanning or ScanStatusCode.Pending), _scaAppConfiguration.ScanReportMaxRetries); 
 	}
 }

@@ -400,7 +400,7 @@ namespace ScaResolver
 
             foreach (var warning in riskReportWarnings)
                 _logger.Warning($"Scan warning: {warning.WarningCode}",
-                    new { warning.WarningCode, warning.AffectedFiles });
+                    additionalInfo: new { warning.WarningCode, warning.AffectedFiles });
         }
 
         private static void PrintScanSummary(ScaAppResult result, IMultiSourceConfiguration opts)

@@ -17,7 +17,7 @@ namespace Peldera.SourceResolver.Maven;
 [ExcludeFromCodeCoverage]
 internal sealed class MavenExecutionEnvironmentAnalyzer : IExecutionEnvironmentAnalyzer
 {
-    [NotNull]
+    [JetBrains.Annotations.NotNull]
     private readonly IExtendedLogger _logger;
 
     public MavenExecutionEnvironmentAnalyzer(

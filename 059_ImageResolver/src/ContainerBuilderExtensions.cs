@@ -32,11 +32,11 @@ public static class ContainerBuilderExtensions
 {
     public static ContainerBuilder RegisterImageResolver(this ContainerBuilder builder, bool shouldRegisterStorageService = true)
     {
-        builder.RegisterAssemblyTypes(
+        builder.RegisterAssemblyTypes(new[] {
             typeof(AssemblyAnchor).Assembly,
             typeof(BusinessLogic.AssemblyAnchor).Assembly,
             typeof(ImageResolver.BusinessLogic.AssemblyAnchor).Assembly
-        ).Where(type => !typeof(IPackageInfoMapper).IsAssignableFrom(type)) // registered below, once
+        }.Distinct().ToArray()).Where(type => !typeof(IPackageInfoMapper).IsAssignableFrom(type)) // registered below, once
         .AsImplementedInterfaces().SingleInstance();
 
         builder.RegisterType<ExtendedLoggerContextEnricher>().As<IExtendedLoggerEnricher>().SingleInstance();

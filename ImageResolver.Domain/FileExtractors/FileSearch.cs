@@ -4,7 +4,7 @@ namespace ImageResolver.Domain.FileExtractors;
 
 internal static class FileSearch
 {
-    private static readonly EnumerationOptions AllFolders = new() { RecurseSubdirectories = true, IgnoreInaccessible = true };
+    private static readonly EnumerationOptions AllFolders = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
 
     /// <summary>Full paths of the files under <paramref name="baseDirectory"/> whose name passes <paramref name="isWanted"/>
     /// and whose path relative to it (or name) matches none of <paramref name="exclude"/>.</summary>

@@ -183,6 +183,8 @@ namespace Config.Net.Core
 
 namespace Config.Net.Json.Stores
 {
+    using System.Globalization;
+
     /// <summary>Reads dotted keys ("Parent.Child") from a JSON file; read-only.</summary>
     public sealed class JsonFileConfigStore : IConfigStore
     {
@@ -198,6 +200,11 @@ namespace Config.Net.Json.Stores
         public bool CanWrite => false;
 
         public string Read(string key) =>
+            Core.FlatArrays.IsArrayLength(key, Lookup, out var length) ? length.ToString(CultureInfo.InvariantCulture)
+            : Core.FlatArrays.IsArrayElement(key, Lookup, out var element) ? element
+            : Lookup(key);
+
+        private string Lookup(string key) =>
             _json.SelectToken(key) switch
             {
                 null => null,

@@ -123,7 +123,7 @@ public sealed class ResolutionResultsAggregator : IResolutionResultsAggregator
                     // the report, logged as a warning instead of info.
                     if (dependencyResults.GetDependenciesCount() == 0)
                     {
-                        _logger.Warning("Resolved 0 dependencies for manifest file [path="+dependencyResults.PackageManagerFile+"]", data: packageManagerResults);
+                        _logger.Warning("Resolved 0 dependencies for manifest file [path="+dependencyResults.PackageManagerFile+"]", additionalInfo: packageManagerResults);
                         dependencyAnalysisResults.Add(dependencyResults);
                         continue;
                     }

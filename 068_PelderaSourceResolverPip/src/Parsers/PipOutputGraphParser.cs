@@ -125,7 +125,7 @@ public sealed class PipOutputGraphParser(IExtendedLogger logger) : IPipOutputGra
             name,
             version,
             isDirect,
-            isDev: false,
+            isDevelopment: false,
             ResolvingModuleType.Python
         );
 }

@@ -25,13 +25,13 @@ public sealed class InfrastructureRegistrarTests : IDisposable
 
     public InfrastructureRegistrarTests()
     {
-        LogManager.Initialize(new ExtendedLoggerFactory(new CustomLoggerConfiguration
+        var logger = new ExtendedLoggerFactory(new CustomLoggerConfiguration
         {
             LogFileLocation = _dir, EnableStdout = false, LogEventLevel = "Debug", EnableMetrics = false
-        }));
+        }).Create(typeof(InfrastructureRegistrarTests));
         var builder = new ContainerBuilder();
         builder.RegisterModule<InfrastructureRegistrar>();
-        builder.Register(_ => LogManager.GetLogger(typeof(InfrastructureRegistrarTests))).AsImplementedInterfaces();
+        builder.Register(_ => logger).AsImplementedInterfaces();
         builder.RegisterInstance(new FlagsEvaluator()).As<IContextFeatureFlagsEvaluator>();
         _container = builder.Build();
     }

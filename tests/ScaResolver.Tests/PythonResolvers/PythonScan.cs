@@ -1,5 +1,7 @@
 using System.IO.Compression;
 using Autofac;
+using Config.Net;
+using Config.Net.Json.Stores;
 using Peldera.FeatureFlags;
 using Peldera.FeatureFlags.Context;
 using Peldera.Infra;
@@ -97,18 +99,29 @@ internal sealed class PythonScan : IDisposable
         return results.ToArray();
     }
 
-    private static IContainer CreateContainer(Module packageManagerModule)
+    private IContainer CreateContainer(Module packageManagerModule)
     {
         var builder = new ContainerBuilder();
         builder.RegisterModule<InfrastructureRegistrar>();
         builder.RegisterModule<PackageManagersDomainRegistrar>();
         builder.RegisterModule<LocalCommandExecutorRegistrar>();
         builder.RegisterModule(packageManagerModule);
-        builder.RegisterConfiguration<ISourceResolverConfiguration>();
+        builder.RegisterInstance(CommandLineConfiguration).As<ISourceResolverConfiguration>();
         builder.Register(_ => Logger).As<IExtendedLogger>();
         builder.RegisterType<FlagsOff>().As<IContextFeatureFlagsEvaluator>();
         builder.RegisterType<NoManifestStore>().As<IStoreManifestFiles>();
         return builder.Build();
+    }
+
+    /// <summary>The settings' defaults, with IsCloud off as on the command line.</summary>
+    private ISourceResolverConfiguration CommandLineConfiguration
+    {
+        get
+        {
+            var file = Path.Combine(Root, "configuration.json");
+            System.IO.File.WriteAllText(file, "{\"IsCloud\": false}");
+            return new ConfigurationBuilder<ISourceResolverConfiguration>().UseConfigStore(new JsonFileConfigStore(file, true)).Build();
+        }
     }
 
     private static readonly IExtendedLogger Logger = new ExtendedLoggerFactory(

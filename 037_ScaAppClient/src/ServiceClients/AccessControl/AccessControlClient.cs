@@ -23,7 +23,7 @@ public sealed class AccessControlClient : IAccessControlClient
     private const string ClientId = "sca_resource_owner";
     private const string OAuthScope = "sca_api";
 
-    private readonly IRestClient _restClient;
+    private readonly RestSharp.IRestClient _restClient;
     private readonly IEnumerable<IExternalAuth> _accessControlAuths;
     private readonly IAccessControlTokenParser _tokenParser;
     private readonly IExtendedLogger _logger;
@@ -37,7 +37,7 @@ public sealed class AccessControlClient : IAccessControlClient
 
     public AccessControlClient(IEnumerable<IExternalAuth> accessControlAuths, IScaAppClientConfiguration clientConfiguration, IClientProxyService clientProxyService, IAccessControlTokenParser tokenParser, IExtendedLogger logger)
     {
-        _restClient = new RestClient(clientConfiguration.AuthenticationServerUrl);
+        _restClient = new RestSharp.RestClient(clientConfiguration.AuthenticationServerUrl);
         if (clientConfiguration.Proxies != null)
         {
             if (clientConfiguration.Proxies.ContainsKey(ProxyType.Http) || clientConfiguration.Proxies.ContainsKey(ProxyType.Https))

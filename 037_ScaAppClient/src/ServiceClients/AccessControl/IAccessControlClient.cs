@@ -7,7 +7,7 @@ namespace ScaAppClient.ServiceClients.AccessControl
     {
         Task AuthenticateAsync(AccessControlCredentials accessControlCredentials);
 
-        Task<(string authHeader, string authToken)> GetAuthorizationHeaderAsync();
+        Task<(string HeaderKey, string HeaderValue)> GetAuthorizationHeaderAsync();
         Task<string> GetAuthorizationTokenAsync();
     }
 }

@@ -15,14 +15,14 @@ public sealed class ExportServiceClient : IExportServiceClient
         _maximumNumberOfAttempts = 6;
     }
 
-    public async Task<(string ApiReportDownloadUrl, string BrimeDorReportDownloadUrl)> ExportReportAsync(ExportRequestDto exportRequest)
+    public async Task<(string DownloadUrlCloud, string DownloadUrlApi)> ExportReportAsync(ExportRequestDto exportRequest)
     {
         var restClient = await _restClientService.CreateRestClient();
         var reportId = await PostRequestsExportReport(restClient, exportRequest);
         var reportDownloadUrlApi = GetExportReportDownloadUrlApi(reportId);
         var reportDownloadUrlCloud = await GetRequestsExportReport(restClient, reportId);
 
-        return (reportDownloadUrlApi, reportDownloadUrlCloud);
+        return (reportDownloadUrlCloud, reportDownloadUrlApi);
 
     }
 

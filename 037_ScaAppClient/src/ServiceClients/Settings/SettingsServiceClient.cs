@@ -47,7 +47,7 @@ public class SettingsServiceClient : ISettingsServiceClient
     {
         var restClient = await _restClientService.CreateHttpClient(_baseUrl);
 
-        var request = new RestRequest(new Uri($"{_baseUrl}/projects/{projectId}"), Method.Put);
+        var request = new RestRequest(new Uri($"{_baseUrl}/projects/{projectId}"), Method.PUT);
         request.AddJsonBody(projectSettingsDto);
 
         _logger.Debug($"Updating project settings to: {nameof(ProjectSettingsDto.EnableExploitablePath)}->{projectSettingsDto.EnableExploitablePath}, {nameof(ProjectSettingsDto.PythonVersion)}->{projectSettingsDto.PythonVersion}");

@@ -25,7 +25,7 @@ public class SamlAuth : IExternalAuth
     private readonly IScaAppClientConfiguration _clientConfiguration;
     private readonly IAccessControlTokenParser _accessControlTokenParser;
     private readonly IExtendedLogger _logger;
-    private readonly RestClient _restClient;
+    private readonly RestSharp.RestClient _restClient;
     private string? _state;
 
     #endregion
@@ -49,7 +49,7 @@ public class SamlAuth : IExternalAuth
         _clientConfiguration = clientConfiguration;
         _accessControlTokenParser = accessControlTokenParser;
         _logger = logger;
-        _restClient = new RestClient(clientConfiguration.AuthenticationServerUrl);
+        _restClient = new RestSharp.RestClient(clientConfiguration.AuthenticationServerUrl);
         if (clientConfiguration.Proxies != null)
         {
             if (clientConfiguration.Proxies.ContainsKey(ProxyType.Http) || clientConfiguration.Proxies.ContainsKey(ProxyType.Https))

@@ -4,5 +4,7 @@ public enum ReportType
 {
     None = 0,
     Risk = 1,
-    CycloneDx = 2
+    CycloneDx = 2,
+    PolicyEvaluation = 3,
+    UseConfigFile = 4
 }

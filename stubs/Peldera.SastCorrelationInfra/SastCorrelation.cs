@@ -1,0 +1,104 @@
+// Stand-in for Peldera.SastCorrelationInfra, the maker's client of an on-premises SAST server (missing from the sources,
+// and no SAST server can be had here). It holds the types ScaResolver's Program and SastService use; the proxy provider
+// runs no SAST scan and returns an empty correlation result, so scans go on without SAST correlation.
+
+using System.Net;
+using Autofac;
+using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SastCorrelationInfra.Interfaces;
+using Peldera.SastCorrelationInfra.Model;
+
+namespace Peldera.SastCorrelationInfra.Model
+{
+    public sealed record SastServerAuthenticationDetails(string Type, string Value);
+
+    public sealed record SastServerSettings(string Server, string UserName, SastServerAuthenticationDetails AuthenticationDetails,
+        string ScanPath, string ProjectId, string ProjectName, WebProxy Proxy, object AdditionalSettings);
+
+    public sealed record SastProxyScanRequest(SastServerSettings ServerSettings);
+}
+
+namespace Peldera.SastCorrelationInfra.Interfaces
+{
+    public interface ISastEnvironmentVariableNames
+    {
+        string SastServerUrlKeyName { get; }
+        string SastServerUserKeyName { get; }
+        string SastProjectIdKeyName { get; }
+        string SastProjectNameKeyName { get; }
+        string SastCredentialsTypeKeyName { get; }
+        string SastCredentialsValueKeyName { get; }
+    }
+
+    public interface ISastClientConfiguration
+    {
+        string SastProxyHost { get; }
+        int StatusCheckIntervalInSeconds { get; }
+        string SastProxyApiVersion { get; }
+        int ScanTimeoutInMinutes { get; }
+        int ParallelScans { get; }
+        int Retries { get; }
+        int OldResultsThresholdMinutes { get; }
+        int EngineResultsSendTimeOut { get; }
+        int EngineResultsReceiveTimeOut { get; }
+        bool UseSastEngineDiscovery { get; }
+        string SastUnSupportedLanguagesString { get; }
+        ISastEnvironmentVariableNames SastEnvironmentVariableNames { get; }
+        int StartScanTimeoutSeconds { get; }
+    }
+
+    /// <summary>Gives the clients of the SAST servers.</summary>
+    public interface IClientsProvider
+    {
+    }
+
+    /// <summary>A SAST server's latest results.</summary>
+    public interface ISastServerProvider
+    {
+    }
+
+    public interface ISastProxyProvider
+    {
+        /// <summary>Runs a SAST scan for the request and returns its correlation results as JSON ("" when there are none).</summary>
+        Task<string> RunSastProxyScanAsync(SastProxyScanRequest request);
+    }
+}
+
+namespace Peldera.SastCorrelationInfra
+{
+    public sealed class ClientsProvider : IClientsProvider
+    {
+    }
+
+    public sealed class SastServerProvider : ISastServerProvider
+    {
+        public SastServerProvider(IClientsProvider clientsProvider, IExtendedLogger logger, TimeSpan oldResultsThreshold, object cache)
+        {
+        }
+    }
+
+    public sealed class SastProxyProvider : ISastProxyProvider
+    {
+        private readonly IExtendedLogger _logger;
+
+        public SastProxyProvider(IExtendedLogger logger)
+        {
+            _logger = logger;
+        }
+
+        public Task<string> RunSastProxyScanAsync(SastProxyScanRequest request)
+        {
+            _logger.Warning($"No SAST server can be reached from this build; SAST server {request.ServerSettings.Server} is not scanned");
+            return Task.FromResult(string.Empty);
+        }
+    }
+
+    public sealed class SastProviderRegistrar : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterType<ClientsProvider>().As<IClientsProvider>().SingleInstance();
+            builder.RegisterType<SastProxyProvider>().As<ISastProxyProvider>().SingleInstance();
+        }
+    }
+}
