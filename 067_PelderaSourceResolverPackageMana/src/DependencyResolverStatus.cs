@@ -1,9 +1,9 @@
 namespace Peldera.SourceResolver.PackageManagersDomain;
 
 /// <summary>
-/// How the resolution of a manifest ended; written by name into the results.
-/// Success up to SuccessWithErrors are the successful outcomes (compared as a range).
-/// The names after the first block are other names the package managers use for the same outcome.
+/// How the resolution of a manifest ended. Success up to SuccessWithErrors are the successful outcomes (compared as a range).
+/// The names after the first block are other names the package managers use for the same outcome;
+/// the results carry the first name of each value (DeclaredEnumNameConverter).
 /// </summary>
 public enum DependencyResolverStatus
 {
@@ -72,10 +72,8 @@ public enum DependencyResolverStatus
     DependencyResolutionFailure = Failed,
     ResolveFailed = Failed,
     ResolveError = Failed,
-    NotResolved = Failed,
     UnResolvedDependencies = Failed,
     MissingDependencies = Failed,
-    Incomplete = Failed,
     Blocked = Failed,
     Errored = Failed,
     ErrorResolved = Failed,
@@ -89,7 +87,6 @@ public enum DependencyResolverStatus
     UnknownFailed = Failed,
     OtherFailure = Failed,
     PackageManagerFailed = Failed,
-    FailedToCompilePackageManager = Failed,
 
     InvalidManifestFile = InvalidFile,
     FailedToParseManifestFile = InvalidFile,
@@ -101,6 +98,10 @@ public enum DependencyResolverStatus
     Npm_PrerequisiteExceptionV7 = PrerequisiteFailed,
 
     PackageManagerNotFound = PackageManagerNotInstalled,
+    // the resolvers that set these when they start report them when the package manager is missing
+    NotResolved = PackageManagerNotInstalled,
+    Incomplete = PackageManagerNotInstalled,
+    FailedToCompilePackageManager = PackageManagerNotInstalled,
     ResolverNotInstalled = PackageManagerNotInstalled,
     NativeSourceResolverNotInstalled = PackageManagerNotInstalled,
     MissingNugetPackageManager = PackageManagerNotInstalled,

@@ -1,8 +1,9 @@
 namespace Peldera.SourceResolver.PackageManagersDomain;
 
 /// <summary>
-/// The package manager (module) that resolved a manifest or a dependency; written by name into the results.
-/// The names after the first block are other names the package managers use for the same module.
+/// The package manager (module) that resolved a manifest or a dependency.
+/// The names after the first block are other names the package managers use for the same module;
+/// the results carry the first name of each value (DeclaredEnumNameConverter).
 /// </summary>
 public enum ResolvingModuleType
 {

@@ -7,6 +7,7 @@ using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Infrastructure.Utils;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Extensions;
+using Peldera.SourceResolver.PackageManagersDomain.ManifestFileConfiguration;
 
 namespace Peldera.SourceResolver.Npm;
 

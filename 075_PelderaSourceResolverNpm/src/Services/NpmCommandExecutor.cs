@@ -8,6 +8,7 @@ using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.Extensions;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Npm.Models;
+using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
 using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
 using Peldera.SourceResolver.PackageManagersDomain.Extensions;
@@ -17,6 +18,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Linq;
 using MongoDB.Driver.Core.Misc;
+using Ensure = Peldera.Infra.Ensure;
 
 namespace Peldera.SourceResolver.Npm.Services;
 

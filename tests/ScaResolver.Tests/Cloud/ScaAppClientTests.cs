@@ -40,7 +40,7 @@ public sealed class ScaAppClientTests : IAsyncLifetime
         _cloud = ScaCloudServer.Create(ScaCloudOptions.Parse(new[]
         {
             "--port", "0", "--advisories", advisories, "--user", "demo:alice:secret", "--read-only-user", "demo:bob:secret",
-            "--break-build-severity", "High"
+            "--break-build-severity", "High", "--sso-provider", "CorpSaml"
         }));
         await _cloud.StartAsync();
         _url = _cloud.Urls.First();
@@ -92,6 +92,30 @@ public sealed class ScaAppClientTests : IAsyncLifetime
         await client.AuthenticateAsync(new AccessControlCredentials("bob", "secret", "demo"));
 
         await Assert.ThrowsAsync<ForbiddenException>(() => client.GetOrCreateProjectAsync("web"));
+    }
+
+    [Fact]
+    public async Task SamlSignInTakesTheTokenTheBrowserPostsBack()
+    {
+        // The stand-in browser (stubs/xdg-open) signs in at the cloud and posts the final location to SamlAuth's listener.
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "ScaResolver.sln"))) root = root.Parent!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root.FullName, "stubs", "xdg-open") + ":" + path);
+        try
+        {
+            using var container = CreateContainer();
+            var client = container.Resolve<IScaAppClient>();
+            await client.AuthenticateAsync(new AccessControlCredentials("CorpSaml", "demo"));
+
+            Assert.NotEqual(Guid.Empty, await client.GetOrCreateProjectAsync("web"));
+            await Assert.ThrowsAsync<AuthenticationFailedException>(() =>
+                client.AuthenticateAsync(new AccessControlCredentials("OtherSaml", "demo")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 
     [Fact]

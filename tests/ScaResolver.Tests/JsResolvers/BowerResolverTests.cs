@@ -22,8 +22,8 @@ public sealed class BowerResolverTests : IDisposable
     {
         var libb = Path.GetDirectoryName(_scan.Write("packages/libb/bower.json", """{"name":"libb","version":"2.0.0"}"""))!;
         var liba = Path.GetDirectoryName(_scan.Write("packages/liba/bower.json",
-            $$"""{"name":"liba","version":"1.0.0","dependencies":{"libb":"{{libb}}"}}"""))!;
-        _scan.Write("app/bower.json", $$"""{"name":"app","dependencies":{"liba":"{{liba}}"}}""");
+            $$$"""{"name":"liba","version":"1.0.0","dependencies":{"libb":"{{{libb}}}"}}"""))!;
+        _scan.Write("app/bower.json", $$$"""{"name":"app","dependencies":{"liba":"{{{liba}}}"}}""");
 
         var result = Assert.Single(await _scan.Resolve("app/bower.json"));
 
@@ -41,7 +41,7 @@ public sealed class BowerResolverTests : IDisposable
     [Fact]
     public async Task Fails_when_bower_cannot_find_a_package()
     {
-        _scan.Write("bower.json", $$"""{"name":"app","dependencies":{"gone":"{{Path.Combine(_scan.Root, "gone")}}"}}""");
+        _scan.Write("bower.json", $$$"""{"name":"app","dependencies":{"gone":"{{{Path.Combine(_scan.Root, "gone")}}}"}}""");
 
         var result = Assert.Single(await _scan.Resolve("bower.json"));
 

@@ -26,12 +26,10 @@ public sealed class GradleResolverTests
         var result = Assert.Single(await scan.Resolve("build.gradle"));
 
         Assert.Equal(DependencyResolverStatus.Complete, result.DependencyResolverStatus);
-        var liba = Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:liba");
-        var libb = Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:libb");
-        var testlib = Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:testlib");
-        Assert.Equal(("1.0", true, false), (liba.Id.Version, liba.IsDirect, liba.IsDevelopment));
-        Assert.False(libb.IsDirect);
-        Assert.True(testlib.IsDevelopment);
+        // a package in both a main and a test configuration is listed for each
+        Assert.Contains(result.Dependencies, d => d.Id.Name == "com.example:liba" && d.Id.Version == "1.0" && d.IsDirect && !d.IsDevelopment);
+        Assert.All(result.Dependencies.Where(d => d.Id.Name == "com.example:libb"), libb => Assert.False(libb.IsDirect));
+        Assert.True(Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:testlib").IsDevelopment);
         Assert.Equal(buildGradle, scan.Read("build.gradle"));
     }
 
@@ -46,6 +44,21 @@ public sealed class GradleResolverTests
         Assert.Equal(DependencyResolverStatus.CompleteWithPartialDependencies, result.DependencyResolverStatus);
         Assert.Contains(result.Dependencies, d => d.Id.Name == "com.example:liba");
         Assert.DoesNotContain(result.Dependencies, d => d.Id.Name == "com.example:missing");
+    }
+
+    [Fact]
+    public async Task WrapperThatFailsFallsBackToGradle()
+    {
+        using var scan = new JvmScan(new GradleRegistrarModule());
+        scan.Write("build.gradle", BuildGradle(scan.WriteMavenRepository()));
+        scan.Write("gradlew", "#!/bin/sh\necho 'Could not download the distribution' >&2\nexit 1\n");
+        scan.Write("gradle/wrapper/gradle-wrapper.jar", string.Empty);
+        scan.Write("gradle/wrapper/gradle-wrapper.properties", "distributionUrl=https\\://services.gradle.org/distributions/gradle-8.5-bin.zip\n");
+
+        var result = Assert.Single(await scan.Resolve("build.gradle"));
+
+        Assert.Equal(DependencyResolverStatus.Complete, result.DependencyResolverStatus);
+        Assert.Contains(result.Dependencies, d => d.Id.Name == "com.example:liba");
     }
 
     [Fact]

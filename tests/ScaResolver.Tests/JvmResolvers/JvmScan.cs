@@ -40,7 +40,7 @@ internal sealed class JvmScan : IDisposable
         builder.RegisterType<EmptyPermissionsManager>().As<IPermissionsManager>();
         builder.RegisterType<FlagsOff>().As<IContextFeatureFlagsEvaluator>();
         builder.RegisterType<CliConfiguration>().As<ISourceResolverConfiguration>();
-        builder.RegisterType<StoreManifestFiles>().As<IStoreManifestFiles>();
+        builder.RegisterType<NoManifestStore>().As<IStoreManifestFiles>();
         _container = builder.Build();
     }
 
@@ -125,6 +125,13 @@ internal sealed class JvmScan : IDisposable
     private sealed class FlagsOff : IContextFeatureFlagsEvaluator
     {
         public string EvaluateFlag(string featureFlagKey, FeatureFlagsEvaluationContext context) => "off";
+    }
+
+    /// <summary>Storing manifests for upload belongs to the program (ScaResolver), not to the resolvers.</summary>
+    private sealed class NoManifestStore : IStoreManifestFiles
+    {
+        public Task Store(string workingDirectory, IScanArguments scanArguments, IEnumerable<string> manifestFilesRelativePaths,
+            ScanFilePattern additionalSupportedFilePatterns = null) => Task.CompletedTask;
     }
 
     /// <summary>The CLI's settings (030 ScaResolverConfiguration): not in the cloud.</summary>

@@ -47,7 +47,6 @@ public sealed class PipResolverTests : IDisposable
             dev = ["libd"]
             """);
 
-        try { await _scan.Resolve(new PipRegistrarModule(), "app/pyproject.toml"); } catch (Peldera.SourceResolver.PackageManagersDomain.Exceptions.PackageManagerException e) { Assert.Fail(e.Command + "\n" + e.Error + "\n" + e.Output); }
         var result = Assert.Single(await _scan.Resolve(new PipRegistrarModule(), "app/pyproject.toml"));
 
         Assert.Equal(DependencyResolverStatus.SUCCESS, result.DependencyResolverStatus);
