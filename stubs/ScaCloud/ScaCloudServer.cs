@@ -2,7 +2,6 @@
 
 using System.Net;
 using System.Text.Json.Nodes;
-using System.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;

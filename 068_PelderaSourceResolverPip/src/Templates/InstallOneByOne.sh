@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Installs the requirements one by one. PipCommandExecutor.ExecuteScriptCommand fills in
-# {packages} (packages[i:0] = requirement, packages[i:1] = its install command) and {packagesCount}.
+# Installs the requirements one by one. PipCommandExecutor.ExecuteScriptCommand fills in the
+# packages (packages[i:0] = requirement, packages[i:1] = its install command) and their count.
 # stdout: pip's output plus one "Successfully installed <requirement>" line per installed requirement;
 # stderr: the requirements that failed, one a line. Exits non-zero when any failed.
 declare -A packages

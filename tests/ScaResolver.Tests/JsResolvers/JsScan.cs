@@ -2,6 +2,7 @@ using Autofac;
 using Peldera.FeatureFlags;
 using Peldera.FeatureFlags.Context;
 using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.Logging.Logger;
 using Peldera.SourceResolver.CommandExecution.Local;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
@@ -24,6 +25,9 @@ namespace ScaResolver.Tests.JsResolvers;
 /// </summary>
 internal sealed class JsScan : IDisposable
 {
+    private static readonly IExtendedLogger Logger = new ExtendedLoggerFactory(
+        new CustomLoggerConfiguration { EnableStdout = true, LogEventLevel = "Debug", EnableMetrics = false }).Create(typeof(JsScan));
+
     private readonly IContainer _container;
     private readonly System.Reflection.Assembly _resolverAssembly;
 
@@ -36,7 +40,7 @@ internal sealed class JsScan : IDisposable
         builder.RegisterModule<PackageManagersDomainRegistrar>();
         builder.RegisterModule<LocalCommandExecutorRegistrar>();
         builder.RegisterModule(resolverModule);
-        builder.Register(_ => Peldera.Logging.LogManager.GetLogger(typeof(JsScan))).As<IExtendedLogger>();
+        builder.Register(_ => Logger).As<IExtendedLogger>();
         builder.RegisterType<FlagsOff>().As<IContextFeatureFlagsEvaluator>();
         builder.RegisterType<KeepNoFiles>().As<IStoreManifestFiles>().As<IStoreScanFiles>();
         _container = builder.Build();

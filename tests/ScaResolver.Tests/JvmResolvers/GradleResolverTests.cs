@@ -62,9 +62,10 @@ public sealed class GradleResolverTests
     }
 
     [Fact]
-    public async Task LockFileResolvesWithoutTool()
+    public async Task LockFileResolvesWithoutToolInQuickAnalysis()
     {
         using var scan = new JvmScan(new GradleRegistrarModule());
+        scan.Arguments.UseQuickAnalysis = true;
         scan.Write("gradle/dependency-locks/compileClasspath.lockfile", """
             # This is a Gradle generated file for dependency locking.
             com.example:liba:1.0=compileClasspath,runtimeClasspath

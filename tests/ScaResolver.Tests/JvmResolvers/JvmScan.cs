@@ -69,7 +69,7 @@ internal sealed class JvmScan : IDisposable
 
         var results = new List<DependencyResolutionResult>();
         var analyzers = _container.Resolve<IEnumerable<IResolveOptionsAnalyzer>>()
-            .Where(analyzer => analyzer.GetType().Assembly == _resolverAssembly);
+            .Where(analyzer => analyzer.GetType().Assembly == _resolverAssembly && analyzer.IsQuickAnalyzer == Arguments.UseQuickAnalysis);
         foreach (var analyzer in analyzers)
         {
             var configuration = await analyzer.GenerateResolveOptions(relativePaths, Root);
