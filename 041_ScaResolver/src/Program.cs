@@ -43,6 +43,7 @@ using ScaResolver.Verbs;
 using ScaResolver.Versioning;
 using SastClientConfiguration = ScaResolver.Configuration.Sast.SastClientConfiguration;
 using ISastClientConfiguration = Peldera.SastCorrelationInfra.Interfaces.ISastClientConfiguration;
+using LogLevel = Serilog.Events.LogEventLevel;
 
 namespace ScaResolver
 {
@@ -209,11 +210,11 @@ namespace ScaResolver
             var reportResult = await scanExecutor.ScanProjectAsync(
                 opts.ProjectName,
                 opts.ScanPath,
-                scanArgs: GenerateScanArguments(opts),
-                authCredentials: acContetials,
-                appClientUrl: opts.ScaAppUrl,
+                scanArguments: GenerateScanArguments(opts),
+                accessControlCredentials: acContetials,
+                scaAppUrl: opts.ScaAppUrl,
                 saveEvidencePath: opts.SaveEvidencePath,
-                disableEvidenceCloudAnalysis: opts.DisableEvidenceCloudAnalysis,
+                disableCloudAnalysis: opts.DisableEvidenceCloudAnalysis,
                 noUploadManifest: opts.NoUploadManifest,
                 sastScanArguments:
                 new SastScanArguments
@@ -221,13 +222,13 @@ namespace ScaResolver
                     SastUserName = opts.SastUserName, SastPassword = opts.SastPassword, SastServer = opts.SastServer,
                     SastProjectId = opts.SastProjectId, SastProjectName = opts.SastProjectName
                 },
-                cliVersion: _scaResolverVersionInfo.Version,
+                version: _scaResolverVersionInfo.Version,
                 privateDependencyInfo: GeneratePrivateDependencyInfo(opts),
                 scanTags: opts.ScanTags,
                 breakOnManifestFailure: opts.BreakOnManifestFailure,
-                containersResultDirectoryPath: opts.ContainersResultPath,
-                containerScan: opts.EnableContainerScan,
-                containersImages: opts.ContainersImages);
+                saveContainersPath: opts.ContainersResultPath,
+                enableContainerScan: opts.EnableContainerScan,
+                containerImages: opts.ContainersImages);
 
             await RunCloudLogic(container, reportResult, opts);
         }
@@ -253,7 +254,7 @@ namespace ScaResolver
                 opts.ScanPath,
                 opts.ResolverResultPath,
                 opts.BreakOnManifestFailure,
-                scanArgs: GenerateScanArguments(opts),
+                scanArguments: GenerateScanArguments(opts),
                 sastScanArguments:
                 new SastScanArguments()
                 {
@@ -262,9 +263,9 @@ namespace ScaResolver
                     SastResultPath = opts.SastResultPath
                 },
                 privateDependencyInfo: GeneratePrivateDependencyInfo(opts),
-                containersResultDirectoryPath: opts.ContainersResultPath,
-                containerScan: opts.EnableContainerScan,
-                containersImages: opts.ContainersImages);
+                containerResultsPath: opts.ContainersResultPath,
+                enableContainerScan: opts.EnableContainerScan,
+                containerImages: opts.ContainersImages);
 
             _logger.Info($"Scan Id: {result.ScanId}");
             if (result.ScanStatusCode != ScanStatusCode.Success)
@@ -304,10 +305,10 @@ namespace ScaResolver
                     SastResultPath = opts.SastResultPath
                 },
                 acContetials,
-                cliVersion: _scaResolverVersionInfo.Version,
+                version: _scaResolverVersionInfo.Version,
                 scanTags: opts.ScanTags,
                 breakOnManifestFailure: opts.BreakOnManifestFailure,
-                containerScanResultDirectoryPath: opts.ContainersResultPath);
+                containersResultPath: opts.ContainersResultPath);
 
             await RunCloudLogic(container, reportResult, opts);
         }

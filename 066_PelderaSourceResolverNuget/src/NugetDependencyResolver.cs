@@ -166,7 +166,7 @@ public sealed class NugetDependencyResolver(
 
 	private static bool NotSupportedDependencyType(NugetDependencyType dependencyType)
 	{
-		return dependencyType is not (NugetDependencyType.PackageReference or NugetDependencyType.Direct);
+		return dependencyType is not (NugetDependencyType.Transitive or NugetDependencyType.Direct);
 	}
 
 
@@ -387,6 +387,6 @@ public sealed class NugetDependencyResolver(
 
 	private static bool IsDotNetFramework(DotNetPlatform standardTargetFramework)
 	{
-		return standardTargetFramework is >= DotNetPlatform.NetFrameworkBase and <= DotNetPlatform.NetFramework48;
+		return standardTargetFramework is >= DotNetPlatform.Net11 and <= DotNetPlatform.Net48;
 	}
 }

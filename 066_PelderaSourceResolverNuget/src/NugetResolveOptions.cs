@@ -2,7 +2,6 @@ using Peldera.Infra;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
-using Peldera.SourceResolver.Infrastructure.ScanConfiguration.FilePatternAnalyzer;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 

@@ -4,7 +4,6 @@ using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
-using Peldera.SourceResolver.Infrastructure.ScanConfiguration.FilePatternAnalyzer;
 using Peldera.SourceResolver.Nuget.DotnetFramework;
 using Peldera.SourceResolver.PackageManagersDomain.ConfigurationManager.Legacy;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;

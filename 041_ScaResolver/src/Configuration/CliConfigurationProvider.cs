@@ -100,7 +100,7 @@ namespace ScaResolver.Configuration
 
         private ParserResult<object> GetParsedArgs(IEnumerable<string> args)
         {
-            var parser = new Parser(settings =>
+            var parser = new CommandLine.Parser(settings =>
             {
                 settings.AutoHelp = true;
                 settings.AutoVersion = false;

@@ -24,11 +24,9 @@ namespace ScaResolver.Configuration
                     if (parts.Length == 2)
                     {
                         var argName = parts[0].Replace("_", "-");
-                        // Space added to value so CommandLIneParser would not try to convert value to Separated Values
-                        var argValue = $" {parts[1]}";
 
-                        processedArguments.Add(argName);
-                        processedArguments.Add(argValue);
+                        // One token, so the parser takes the value as typed, even when it starts with '-'
+                        processedArguments.Add(argName.StartsWith("--") ? $"{argName}={parts[1]}" : argName + parts[1]);
                     }
                     else
                     {

@@ -46,7 +46,7 @@ public sealed class DepsJsonDependencyResolver : IDependencyResolver
 
         try
         {
-            _dependencyResolutionService.SetDependencyResolverStatus();
+            _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Success);
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
             _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.NugetDepsJson);
             

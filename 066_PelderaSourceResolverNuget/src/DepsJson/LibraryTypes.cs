@@ -5,10 +5,10 @@ namespace Peldera.SourceResolver.Nuget.DepsJson
     /// </summary>
     internal static class LibraryTypes
     {
-        internal static string Package => "package";
+        internal const string Package = "package";
 
-        internal static string Project => "project";
+        internal const string Project = "project";
 
-        internal static string Reference => "reference";
+        internal const string Reference = "reference";
     }
 }

@@ -4,6 +4,7 @@ using Peldera.SourceResolver.Infrastructure.Extensions;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using NuGet.Configuration;
 using RestSharp;
+using IRestClient = Peldera.SourceResolver.Infrastructure.HttpRequests.IRestClient;
 
 namespace Peldera.SourceResolver.Nuget.NugetSourceManagement;
 

@@ -4,6 +4,7 @@ namespace ScaResolver.Configuration
     {
         Online,
         Offline,
-        Upload
+        Upload,
+        Version
     }
 }

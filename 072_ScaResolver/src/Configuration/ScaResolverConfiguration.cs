@@ -144,6 +144,18 @@ public class ScaResolverConfiguration : IScaResolverConfiguration, IMultiSourceC
 
     public bool BreakOnManifestFailure { get; set; }
 
+    public string Errors { get; set; }
+
+    public string ContainersResultPath { get; set; }
+
+    public bool IgnoreTestDependencies { get; set; }
+
+    public string GraphvizVersion { get; set; }
+
+    public IDictionary<string, ICollection<string>> AdditionalManifestPatterns { get; set; }
+
+    public bool DisableParameterSanitization { get; set; }
+
     public void AdditionalPackageManagerParameters(string parameters, DependencyType packageManager)
     {
         if (string.IsNullOrEmpty(parameters))

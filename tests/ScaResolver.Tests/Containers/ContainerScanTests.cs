@@ -17,7 +17,9 @@ namespace ScaResolver.Tests.Containers;
 /// <summary>
 /// Container scanning as the program joins it (RegisterImageResolver), with stubs/docker and stubs/syft on the PATH the
 /// resolver hands to them; the "images" are root filesystems the tests make under STUB_IMAGES_DIR.
+/// Runs alone, as other tests also change PATH for a while.
 /// </summary>
+[Collection(nameof(ContainerScanTests))]
 public sealed class ContainerScanTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("containers-tests-").FullName;
@@ -185,4 +187,9 @@ public sealed class ContainerScanTests : IDisposable
             lock (events) events.Add(logEvent);
         }
     }
+}
+
+[CollectionDefinition(nameof(ContainerScanTests), DisableParallelization = true)]
+public sealed class ContainerScanCollection
+{
 }

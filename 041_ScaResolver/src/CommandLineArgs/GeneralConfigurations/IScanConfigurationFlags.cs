@@ -37,9 +37,6 @@ namespace ScaResolver.CommandLineArgs.GeneralConfigurations
         [Option("containers-images", Separator = ',', HelpText = "Comma separated container images to scan")]
         ICollection<string> ContainersImages { get; set; }
 
-        [Option("containers-images-cache-directory", HelpText = "Directory to cache the pulled container images in")]
-        string ContainersImagesCacheDirectory { get; set; }
-
         [Option("private-dependency-type", HelpText = "Package manager of the private dependency (or the environment variable holding it)")]
         string PrivateDependencyType { get; set; }
 
@@ -63,8 +60,9 @@ namespace ScaResolver.CommandLineArgs.GeneralConfigurations
             configurationsToBePopulated.ExtractArchives = flags.ExtractArchives.Trim().EmptyIfNull().ToList();
             configurationsToBePopulated.ExtractDepth = flags.ExtractDepth;
             configurationsToBePopulated.EnableContainerScan = flags.EnableContainerScan.Or(configurationFile.EnableContainerScan, false);
-            configurationsToBePopulated.ContainersImages = flags.ContainersImages.Trim().EmptyIfNull().ToList()
-                .Or(configurationFile.ContainersImages?.ToList() ?? new List<string>(), new List<string>());
+            configurationsToBePopulated.ContainersImages = (flags.ContainersImages.IsNullOrEmpty()
+                ? configurationFile.ContainersImages
+                : flags.ContainersImages).Trim().EmptyIfNull().ToList();
             configurationsToBePopulated.PrivateDependencyType = flags.PrivateDependencyType.Or(configurationFile.PrivateDependencyType);
             configurationsToBePopulated.PrivateDependencyName = flags.PrivateDependencyName.Or(configurationFile.PrivateDependencyName);
             configurationsToBePopulated.PrivateDependencyVersion = flags.PrivateDependencyVersion.Or(configurationFile.PrivateDependencyVersion);

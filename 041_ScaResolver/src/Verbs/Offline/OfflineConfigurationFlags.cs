@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using CommandLine;
-using Infrastructure.Utils;
+using Peldera.Infra;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using ScaResolver.CommandLineArgs.CloudConfiguration;
 using ScaResolver.CommandLineArgs.GeneralConfigurations;

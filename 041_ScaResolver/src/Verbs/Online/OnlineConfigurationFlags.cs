@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CommandLine;
-using Infrastructure.Utils;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using CommandLine;
-using Infrastructure.Utils;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using ScaAppClient.ServiceClients.ReportExporter.Enums;

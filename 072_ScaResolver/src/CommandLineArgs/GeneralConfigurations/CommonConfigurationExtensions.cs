@@ -14,7 +14,7 @@ namespace ScaResolver.CommandLineArgs.GeneralConfigurations
             configurationsToBePopulated.Quiet = flags.IsQuiet;
             configurationsToBePopulated.LogLevel = flags.LogLevel.Or(configurationFile.LogLevel);
             configurationsToBePopulated.ProjectName = flags.ProjectName.Or(configurationFile.ProjectName).ThrowIfNull("ProjectName");
-            configurationsToBePopulated.LogsDirectory = configurationFile.LogsDirectory.ThrowIfNull("LogsDirectory");
+            configurationsToBePopulated.LogsDirectory = flags.LogsDirectory.Or(configurationFile.LogsDirectory).ThrowIfNull("LogsDirectory");
             configurationsToBePopulated.BypassExitCode = flags.BypassExitCode.Or(configurationFile.BypassExitCode, false);
             configurationsToBePopulated.Proxies = new Dictionary<ProxyType, Proxy>();
             configurationsToBePopulated.ProxiesParameters(flags.Proxies);
@@ -22,6 +22,7 @@ namespace ScaResolver.CommandLineArgs.GeneralConfigurations
                 configurationFile.ContainersImagesCacheDirectory.ThrowIfNull("ContainersImagesCacheDirectory");
             configurationsToBePopulated.BreakOnManifestFailure =
                 flags.BreakOnManifestFailure.Or(configurationFile.BreakOnManifestFailure, false);
+            configurationsToBePopulated.DisableParameterSanitization = flags.DisableParameterSanitization;
         }
     }
 }
