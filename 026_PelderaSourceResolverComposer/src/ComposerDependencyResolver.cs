@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Autofac.Features.Indexed;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
-using Peldera.Logging.Apm.Extensions;
-using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.Utils;
@@ -43,24 +41,14 @@ namespace Peldera.SourceResolver.Composer
             _executionTimeCollector = executionTimeCollector;
         }
 
-        public async Task<IEnumerable<DependencyResolutionResult>> ResolveDependencies(string baseDirectory, string relativeFilePath,
-			ResolveOptions resolveOptions, IScanMetadataCollectionScope scope)
+        public Task<IEnumerable<DependencyResolutionResult>> ResolveDependencies(string baseDirectory, string relativeFilePath,
+			ResolveOptions resolveOptions)
         {
-			return await _logger.CaptureSpanAsync($"File: {relativeFilePath}", () => Resolve(scope, baseDirectory, relativeFilePath,
-				service => service.EndDependencyResolutionOldTree(null, null)), "ComposerDependencyResolver: old tree").ConfigureAwait(false);
+			return Resolve(baseDirectory, relativeFilePath, service => service.EndDependencyResolution(null, null));
 		}
 
-		public async Task<IEnumerable<DependencyResolutionResult>> ResolveDependenciesNewTree(IScanMetadataCollectionScope scope,
-			ResolveOptions resolveOptions, string baseDirectory, string relativeFilePath)
+		private async Task<IEnumerable<DependencyResolutionResult>> Resolve(string baseDirectory, string relativeFilePath, Func<IDependencyResolutionService, DependencyResolutionResult> endResolution)
 		{
-			return await _logger.CaptureSpanAsync($"File: {relativeFilePath}", () => Resolve(scope, baseDirectory, relativeFilePath,
-				service => service.EndDependencyResolution(null, null)), "ComposerDependencyResolver: new tree").ConfigureAwait(false);
-		}
-
-		private async Task<IEnumerable<DependencyResolutionResult>> Resolve(IScanMetadataCollectionScope scope, string baseDirectory, string relativeFilePath, Func<IDependencyResolutionService, DependencyResolutionResult> endResolution)
-		{
-			using var internalScope = scope.StartNewScope(nameof(ComposerDependencyResolver));
-
 			Ensure.NotNullOrWhitespace(nameof(baseDirectory), baseDirectory);
 			Ensure.NotNullOrWhitespace(nameof(relativeFilePath), relativeFilePath);
 			string fullFilePath = Path.Combine(baseDirectory, relativeFilePath);

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Autofac;
+using Module = Autofac.Module;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.Composer.Services;
 

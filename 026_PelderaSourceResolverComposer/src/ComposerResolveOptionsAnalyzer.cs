@@ -25,12 +25,14 @@ namespace Peldera.SourceResolver.Composer
             _executionTimeCollector = executionTimeCollector;
         }
 
+        public bool IsQuickAnalyzer => false;
+
         public async Task<DependencyResolutionConfiguration> GenerateResolveOptions(
-            IEnumerable<string> relativeFilePaths, string baseDirectory, IScanArguments scanArguments)
+            IEnumerable<string> relativeFilePaths, string baseDirectory)
         {
             return await _executionTimeCollector.CollectExecutionTimeForPackageManagerAsync(
                 () => GenerateResolveOptionsAnalyzer(relativeFilePaths),
-                "ResolveOptionsAnalyzer", ResolvingModuleType.ComposerDependencyResolver.ToString());
+                "ResolveOptionsAnalyzer", new Dictionary<string, string> { { "PackageManager", nameof(Composer) } });
         }
 
         private Task<DependencyResolutionConfiguration> GenerateResolveOptionsAnalyzer(IEnumerable<string> relativeFilePaths)

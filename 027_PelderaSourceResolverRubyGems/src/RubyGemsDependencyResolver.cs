@@ -46,7 +46,7 @@ public sealed class RubyGemsDependencyResolver : IDependencyResolver
     {
         return _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
             () => Resolve(resolveOptions, baseDirectory, relativeFilePath),
-            nameof(DependencyResolver),
+            "DependencyResolver",
             relativeFilePath,
             "RubyGems",
             false);
@@ -68,7 +68,7 @@ public sealed class RubyGemsDependencyResolver : IDependencyResolver
 
         var fullManifestPath = _fileSystem.Path.Combine(baseDirectory, relativeFilePath);
         var workingDirectory = _fileSystem.Path.GetDirectoryName(fullManifestPath)!;
-        var lockFile = _fileSystem.Path.Combine(workingDirectory, Constants.Gemfilelock);
+        var lockFile = _fileSystem.Path.Combine(workingDirectory, Constants.LockFileName);
 
         if (!_fileSystem.File.Exists(lockFile))
         {

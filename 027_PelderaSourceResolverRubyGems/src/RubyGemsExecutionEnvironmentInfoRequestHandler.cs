@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Peldera.Logging.Abstractions.Interfaces;
+using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
 using Peldera.SourceResolver.RubyGems.CommandExecution;
 
@@ -10,7 +11,8 @@ internal sealed class RubyGemsExecutionEnvironmentInfoRequestHandler
     : BaseExecutionEnvironmentInfoRequestHandler<RubyGemsExecutionEnvironmentInfoRequest>
 {
     public RubyGemsExecutionEnvironmentInfoRequestHandler
-        (IExtendedLogger logger, IRubyGemsCommandExecutorService commandExecutor)
-        : base(commandExecutor, logger)
+        (IExtendedLogger logger, IRubyGemsCommandExecutorService commandExecutor,
+        IExecutionEnvironmentCollector executionEnvironmentCollector)
+        : base(commandExecutor, logger, executionEnvironmentCollector)
     { }
 }

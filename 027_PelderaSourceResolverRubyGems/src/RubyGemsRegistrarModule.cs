@@ -7,7 +7,7 @@ public sealed class RubyGemsRegistrarModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
-        builder.RegisterAssemblyTypes(typeof(IAssemblyAnchor).Assembly)
+        builder.RegisterAssemblyTypes(typeof(AssemblyAnchor).Assembly)
            .AsImplementedInterfaces()
            .InstancePerDependency();
 

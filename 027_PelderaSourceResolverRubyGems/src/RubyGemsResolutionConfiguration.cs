@@ -5,5 +5,5 @@ namespace Peldera.SourceResolver.RubyGems;
 
 public class RubyGemsResolutionConfiguration : IResolutionConfiguration
 {
-    public ScanFilePattern SupportedFilePatterns => new([Constants.Gemfile, Constants.Gemfilelock]);
+    public ScanFilePattern SupportedFilePatterns => new([Constants.ManifestFileName, Constants.LockFileName]);
 }

@@ -39,10 +39,10 @@ public sealed class RubyGemsResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         IEnumerable<string> relativeFilePaths,
         string baseDirectory)
     {
-        var tag = new Dictionary<string, string>() { { Constants.PackageManager, "RubyGems" } };
+        var tag = new Dictionary<string, string>() { { "PackageManager", "RubyGems" } };
         return await _executionTimeCollector.CollectExecutionTimeForPackageManagerAsync(()
             => GenerateResolveOptionsAnalyzer(relativeFilePaths, baseDirectory),
-            $"{nameof(ResolveOptionsAnalyzer)}PM", tag);
+            "ResolveOptionsAnalyzerPM", tag);
     }
 
     private async Task<DependencyResolutionConfiguration> GenerateResolveOptionsAnalyzer(
@@ -86,13 +86,13 @@ public sealed class RubyGemsResolveOptionsAnalyzer : IResolveOptionsAnalyzer
     private IEnumerable<string> GetManifests(IEnumerable<string> relativeFilePaths)
     {
         return relativeFilePaths.Where(filePath => _fileSystem.Path
-            .GetFileName(filePath).EqualsIgnoreCase(Constants.Gemfile));
+            .GetFileName(filePath).EqualsIgnoreCase(Constants.ManifestFileName));
     }
 
     private string GetLockFilePath(string manifestFilePath)
     {
         var directory = _fileSystem.Path.GetDirectoryName(manifestFilePath) ?? string.Empty;
-        var lockFilePath = _fileSystem.Path.Combine(directory, Constants.Gemfilelock);
+        var lockFilePath = _fileSystem.Path.Combine(directory, Constants.LockFileName);
 
         if (!_fileSystem.File.Exists(lockFilePath))
         {

@@ -1,6 +1,6 @@
 namespace Peldera.SourceResolver.Unity;
 
 /// <summary> Marker type for assembly scanning/registration of Unity services. </summary>
-public sealed class AssemblyAnchor
+public interface IAssemblyAnchor
 {
 }

@@ -4,7 +4,6 @@ using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
-using Peldera.SourceResolver.PackageManagersDomain.Logic;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
@@ -126,10 +125,10 @@ public sealed class UnityDependencyResolver : IDependencyResolver
     {
         foreach (var transitiveManifestPath in unityResolveOptions.TransitiveManifestPaths)
         {
-            var packageDirectory = _fileSystem.Path.GetDirectoryName(transitiveManifestPath)!;
+            var packageName = _fileSystem.Path.GetFileName(_fileSystem.Path.GetDirectoryName(transitiveManifestPath)!);
             var transitiveDependencies = _client.ResolveTransitive(baseDirectory, transitiveManifestPath);
             
-            if (dependencies.TryGetValue(packageDirectory, out var manifestDependency))
+            if (dependencies.TryGetValue(packageName, out var manifestDependency))
             {
                 foreach ((var name, var version) in await transitiveDependencies)
                 {

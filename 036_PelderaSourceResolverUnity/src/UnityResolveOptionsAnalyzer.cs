@@ -106,13 +106,18 @@ public sealed class UnityResolveOptionsAnalyzer : IResolveOptionsAnalyzer
             Constants.LockFileName);
     }
 
-    private ValueTask<List<string>> GetManifests(string baseDirectory, IEnumerable<string> relativeFilePaths)
+    private async ValueTask<List<string>> GetManifests(string baseDirectory, IEnumerable<string> relativeFilePaths)
     {
-        return relativeFilePaths
-            .ToAsyncEnumerable()
-            .Where(filename => Constants.ManifestFileName.Equals(_fileSystem.Path.GetFileName(filename)))
-            .WhereAwait(f => IsUnityManifest(baseDirectory, f))
-            .ToListAsync();
+        var manifests = new List<string>();
+        foreach (var filename in relativeFilePaths.Where(filename => Constants.ManifestFileName.Equals(_fileSystem.Path.GetFileName(filename))))
+        {
+            if (await IsUnityManifest(baseDirectory, filename))
+            {
+                manifests.Add(filename);
+            }
+        }
+
+        return manifests;
     }
 
     private async ValueTask<bool> IsUnityManifest(string baseDirectory, string relativePath)

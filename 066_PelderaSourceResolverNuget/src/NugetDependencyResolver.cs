@@ -63,7 +63,7 @@ public sealed class NugetDependencyResolver(
 		var directory = fileSystem.Path.GetDirectoryName(fullFilePath);
 		var lockfilePath = fileSystem.Path.Combine(directory ?? throw new InvalidOperationException(), "packages.lock.json");
 		dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-		dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.DependencyResolver);
+		dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Nuget);
 		dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.MissingNugetPackageManager);
 		if (await nugetService.IsUnableToResolveThroughCli(baseDirectory, nugetResolveOptions.ExecutionEnvironment))
 		{

@@ -1,10 +1,12 @@
 using System.IO.Abstractions;
+using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.Nuget.DotnetFramework;
+using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.ConfigurationManager.Legacy;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;

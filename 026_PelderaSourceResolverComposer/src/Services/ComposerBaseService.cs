@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Abstractions;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Composer.Models;
 using Peldera.Infra;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Peldera.SourceResolver.CommandExecution;
+using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 using Peldera.SourceResolver.Composer.Proxy;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
@@ -26,7 +27,7 @@ public sealed class ComposerCommandExecutor : IComposerCommandExecutor
 
     public Task<bool> IsComposerInstalled(string composerPath)
     {
-        return _commandExecutor.IsCommandSuccessfullyExecuted(new CommandRequest($"{composerPath} --version"));
+        return _commandExecutor.IsCommandSuccessfullyExecuted(new CommandRequest(string.Empty, $"{composerPath} --version", ExecutionEnvironment.Composer));
     }
         
     public Task<CommandResult> ExecuteComposerCommand(string workingDirectory, string composerPath, string args)
@@ -42,7 +43,7 @@ public sealed class ComposerCommandExecutor : IComposerCommandExecutor
         var command = $"{composerPath} {args}";
         
         return !proxyEnvironment.IsNullOrEmpty() ? 
-            _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command, proxyEnvironment)) : 
-            _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command));
+            _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command, proxyEnvironment, ExecutionEnvironment.Composer)) : 
+            _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command, ExecutionEnvironment.Composer));
     }
 }

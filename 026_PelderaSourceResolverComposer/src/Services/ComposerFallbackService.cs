@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Peldera.SourceResolver.Infrastructure;
+using System.IO.Abstractions;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.Infra;
@@ -32,7 +33,7 @@ public sealed class ComposerFallbackService : ComposerBaseService
     
     public override async Task<bool> IsInstalled()
     {
-        var exist = _fileSystem.FileExists(ComposerPath);
+        var exist = _fileSystem.File.Exists(ComposerPath);
         if (exist)
         {
             exist = await _composerCommandExecutor.IsComposerInstalled(ComposerPath);
@@ -70,6 +71,6 @@ public sealed class ComposerFallbackService : ComposerBaseService
     private bool IsAnyDependenciesInstalled(string dirPath)
     {
         var vendorFolderPath = Path.Combine(dirPath, "vendor");
-        return _fileSystem.DirectoryExists(vendorFolderPath) && _fileSystem.GetDirectories(vendorFolderPath).Any();
+        return _fileSystem.Directory.Exists(vendorFolderPath) && _fileSystem.Directory.GetDirectories(vendorFolderPath).Any();
     }
 }

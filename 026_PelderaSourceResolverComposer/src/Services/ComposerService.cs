@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Peldera.SourceResolver.Infrastructure;
+using System.IO.Abstractions;
 using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain.Services;

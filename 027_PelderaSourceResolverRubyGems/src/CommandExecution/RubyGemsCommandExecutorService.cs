@@ -25,8 +25,6 @@ namespace Peldera.SourceResolver.RubyGems.CommandExecution
         private const string PackageManager = "RubyGems";
         private const string Tool = "Bundler";
 
-        private const string InfoRubyGems = "RubyGems package manager";
-        
         public RubyGemsCommandExecutorService(IExtendedLogger logger, ICommandExecutor commandExecutor,
             IProjectContextProvider projectContextProvider, IFileSystem fileSystem)
         {
@@ -36,9 +34,9 @@ namespace Peldera.SourceResolver.RubyGems.CommandExecution
             _projectPath = projectContextProvider.GetProjectContext().ProjectPath;
         }
 
-        public async Task<IDictionary<string, string>> GetExecutionEnvironmentInfo(ExecutionEnvironment executionEnvironment)
+        public async Task<ExecutionEnvironmentInfo> GetExecutionEnvironmentInfo(ExecutionEnvironment executionEnvironment)
         {
-            var executionEnvironmentInfo = new Dictionary<string, string>();
+            var executionEnvironmentInfo = ExecutionEnvironmentInfo.Empty;
             
             var gemToolOutput = await GetToolVersionOutput(executionEnvironment, PackageManager, CheckGemCommand);
 
@@ -48,7 +46,7 @@ namespace Peldera.SourceResolver.RubyGems.CommandExecution
             var parsedGemVersionString =
                 ToolVersionParser.ParseToolVersion(_logger, PackageManager, gemToolOutput);
                     
-            executionEnvironmentInfo.Add(InfoRubyGems, parsedGemVersionString);
+            executionEnvironmentInfo = executionEnvironmentInfo.WithPackageManagerInfo(PackageManager, parsedGemVersionString);
                     
             var bundlerToolOutput =
                 await GetToolVersionOutput(executionEnvironment, PackageManager, CheckBundlerCommand, Tool);
@@ -59,9 +57,7 @@ namespace Peldera.SourceResolver.RubyGems.CommandExecution
             var parsedBundlerVersionString = ToolVersionParser.ParseToolVersion(_logger, 
                 Tool, bundlerToolOutput, ParseBundlerVersionRegex);
                     
-            executionEnvironmentInfo.Add(Tool, parsedBundlerVersionString);
-
-            return executionEnvironmentInfo;
+            return executionEnvironmentInfo.WithAdditionalToolInfo(Tool, parsedBundlerVersionString);
         }
         
       

@@ -164,10 +164,10 @@ public sealed class PodfileLockParser : IPodfileLockParser
                 name: name,
                 version: version,
                 isDirect: isDirect,
-                isDev: false,
+                isDevelopment: false,
                 resolvingModuleType: ResolvingModuleType.CocoaPodsDependencyResolver,
-                isCached: false,
-                hasErrors: false);
+                isPluginDependency: false,
+                isTestDependency: false);
     }
     
     private static string ParseDirectPodLine(string line)

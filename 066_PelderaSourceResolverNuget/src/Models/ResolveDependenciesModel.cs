@@ -9,7 +9,7 @@ public sealed class ResolveDependenciesModel
     
     public DependencyResolverStatus DependencyResolverStatus { get; set; }
 
-    public ResolveDependenciesModel(Maybe<ProjectLockFile> projectLockFile, DependencyResolverStatus dependencyResolverStatus)
+    public ResolveDependenciesModel(Maybe<ProjectLockFile> projectLockFile, DependencyResolverStatus dependencyResolverStatus = DependencyResolverStatus.Success)
     {
         ProjectLockFile = projectLockFile;
         DependencyResolverStatus = dependencyResolverStatus;

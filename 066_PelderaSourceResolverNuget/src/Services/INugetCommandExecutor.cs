@@ -45,7 +45,7 @@ public interface INugetCommandExecutor : IExecutionEnvironmentInfoCommandExecuto
         string installCommand,
         ExecutionEnvironment executionEnvironment);
 
-    string GetInstallCommand(string fullFilePath, string lockFilePath, string configFilePath);
+    string GetInstallCommand(string fullFilePath, string lockFilePath, string configFilePath = null);
 
     Task<CommandResult> GetDotNetInfo(ExecutionEnvironment executionEnvironment);
 

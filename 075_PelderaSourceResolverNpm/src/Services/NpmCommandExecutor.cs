@@ -119,7 +119,7 @@ public class NpmCommandExecutor : INpmCommandExecutor, IExecutionEnvironmentInfo
                 processOutput.Error, processOutput.Output);
         }
 
-        return processOutput.Output.ToLower() == "true";
+        return processOutput.Output.Trim().ToLower() == "true";
     }
 
     public async Task GeneratePackageLockFile(string npmPath, string dirPath, string? configFilePath = null)

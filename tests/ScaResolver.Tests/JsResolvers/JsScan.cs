@@ -26,7 +26,7 @@ namespace ScaResolver.Tests.JsResolvers;
 internal sealed class JsScan : IDisposable
 {
     private static readonly IExtendedLogger Logger = new ExtendedLoggerFactory(
-        new CustomLoggerConfiguration { EnableStdout = true, LogEventLevel = "Debug", EnableMetrics = false }).Create(typeof(JsScan));
+        new CustomLoggerConfiguration { EnableStdout = false, LogEventLevel = "Fatal", EnableMetrics = false }).Create(typeof(JsScan));
 
     private readonly IContainer _container;
     private readonly System.Reflection.Assembly _resolverAssembly;

@@ -59,7 +59,7 @@ public sealed class RubyGemsLockFileConverter : IRubyGemsLockFileConverter
             false,
             isTestDependency);
 
-        if (parent != null && service.ContainEquivalentOfDependency(parent))
+        if (parent != null && service.ContainEquivalentOfDependency(dependency))
         {
             service.AddChildDependency(parent, dependency);
             return;

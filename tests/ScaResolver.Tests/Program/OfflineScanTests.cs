@@ -1,0 +1,89 @@
+using System.Text.Json;
+using Xunit;
+using static ScaResolver.Tests.Program.ScaResolverCli;
+
+namespace ScaResolver.Tests.Program;
+
+public sealed class OfflineScanTests
+{
+    [Fact]
+    public void Offline_writes_one_result_per_manifest_of_several_package_managers()
+    {
+        var folder = TempFolder("cli-offline-");
+        var project = Path.Combine(folder, "project");
+        WriteYarnProject(project, "web", "lodash", "4.17.15");
+        Write(project, "service/pyproject.toml", """
+            [tool.poetry]
+            name = "service"
+            version = "0.1.0"
+            description = ""
+            authors = []
+
+            [tool.poetry.dependencies]
+            python = "^3.8"
+            liba = "1.0"
+            """);
+        Write(project, "service/poetry.lock", """
+            [[package]]
+            name = "liba"
+            version = "1.0"
+            description = ""
+            category = "main"
+            optional = false
+            python-versions = "*"
+
+            [metadata]
+            lock-version = "1.1"
+            python-versions = "^3.8"
+            content-hash = "0"
+
+            [metadata.files]
+            liba = []
+
+            """);
+        var resultPath = Path.Combine(folder, "result.json");
+
+        var run = Run(["offline", "-s", project, "-n", "offline-test", "-r", resultPath]);
+
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.Contains($"Resolved packages information was saved in the {resultPath} file.", run.Output);
+        var results = ResolutionResults(resultPath);
+        Assert.Equal(results.Keys.Order(), results.Keys.Distinct().Order());
+        Assert.Contains("lodash", results["web/yarn.lock"]);
+        Assert.Contains("liba", results["service/pyproject.toml"]);
+    }
+
+    [Fact]
+    public void Offline_with_scan_containers_also_writes_the_containers_result()
+    {
+        var folder = TempFolder("cli-containers-");
+        var project = Path.Combine(folder, "project");
+        Write(project, "Dockerfile", "FROM alpine:3.19\nRUN true\n");
+        var images = Path.Combine(folder, "images");
+        Write(images, "alpine_3.19/etc/os-release", "ID=alpine\nVERSION_ID=3.19.1\n");
+        Write(images, "alpine_3.19/lib/apk/db/installed", "P:musl\nV:1.2.4-r2\nL:MIT\n\n");
+        var containersPath = Path.Combine(folder, "containers.json");
+        var environment = new Dictionary<string, string>
+        {
+            ["PATH"] = $"{Path.Combine(RepoRoot, "stubs", "syft")}:{Path.Combine(RepoRoot, "stubs", "docker")}:{Environment.GetEnvironmentVariable("PATH")}",
+            ["STUB_IMAGES_DIR"] = images
+        };
+
+        var run = Run(["offline", "-s", project, "-n", "containers-test", "-r", Path.Combine(folder, "result.json"),
+            "--scan-containers", "--containers-result-path", containersPath], environment);
+
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.Contains($"Resolved container packages information was saved in to {containersPath}.", run.Output);
+        var containers = File.ReadAllText(containersPath);
+        Assert.Contains("alpine", containers);
+        Assert.Contains("musl", containers);
+    }
+
+    /// <summary>The results file's resolution results: manifest path to the text of its dependencies.</summary>
+    internal static Dictionary<string, string> ResolutionResults(string resultPath)
+    {
+        using var json = JsonDocument.Parse(File.ReadAllText(resultPath));
+        return json.RootElement.GetProperty("DependencyResolutionResults").EnumerateArray()
+            .ToDictionary(r => r.GetProperty("PackageManagerFile").GetString()!, r => r.GetProperty("Dependencies").GetRawText());
+    }
+}
