@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Peldera.Logging.Abstractions.Interfaces;
 using MediatR;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
+using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
 using Peldera.SourceResolver.SwiftPm.DependencyResolution;
 
@@ -21,7 +22,7 @@ public sealed class SwiftPmExecutionEnvironmentInfoRequest : IRequest, IExecutio
 [ExcludeFromCodeCoverage]
 internal sealed class SwiftPmExecutionEnvironmentInfoRequestHandler : BaseExecutionEnvironmentInfoRequestHandler<SwiftPmExecutionEnvironmentInfoRequest>
 {
-    public SwiftPmExecutionEnvironmentInfoRequestHandler(IExtendedLogger logger, ISwiftPmCommandExecutor commandExecutor) : base(commandExecutor, logger)
+    public SwiftPmExecutionEnvironmentInfoRequestHandler(IExtendedLogger logger, ISwiftPmCommandExecutor commandExecutor, IExecutionEnvironmentCollector executionEnvironmentCollector) : base(commandExecutor, logger, executionEnvironmentCollector)
     {
     }
 }

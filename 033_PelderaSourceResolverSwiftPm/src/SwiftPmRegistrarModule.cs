@@ -4,7 +4,7 @@ using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 
 namespace Peldera.SourceResolver.SwiftPm;
 
-public sealed class SwiftPmRegistrarModule : Module
+public sealed class SwiftPmRegistrarModule : Autofac.Module
 {
     protected override void Load(ContainerBuilder builder)
     {

@@ -7,7 +7,7 @@ using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 
 namespace Peldera.SourceResolver.Cpan;
 
-public sealed class CpanRegistrarModule : Module
+public sealed class CpanRegistrarModule : Autofac.Module
 {
     protected override void Load(ContainerBuilder builder)
     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Abstractions;
 using System.Linq;
 using System.Threading.Tasks;
 using Peldera.Logging.Abstractions.Interfaces;
@@ -66,7 +67,7 @@ namespace Peldera.SourceResolver.Carthage.Services
             out string downloadedPath)
         {
             downloadedPath = Path.Combine(projectPath, CarthageCheckouts, package.FolderPath());
-            return _fileSystem.FileExists(downloadedPath);
+            return _fileSystem.Directory.Exists(downloadedPath);
         }
 
         private async Task<CarthageProjectFilesContent> GetTransitiveProjectFilesContent(string localPath)
@@ -82,14 +83,14 @@ namespace Peldera.SourceResolver.Carthage.Services
 
         private async Task<(string content, bool isPrivate)> GetRelevantCartfileContent(string localPath)
         {
-            if (!_fileSystem.DirectoryExists(localPath))
+            if (!_fileSystem.Directory.Exists(localPath))
                 return default;
 
             async Task<(string, bool)> Read(string localFilePath, bool isPrivate)
             {
                 try
                 {
-                    return await _fileSystem.ReadFileAsync(localFilePath)
+                    return await _fileSystem.File.ReadAllTextAsync(localFilePath)
                         .ContinueWith(content => (content.Result, isPrivate));
                 }
                 catch (IOException exception)
@@ -103,13 +104,13 @@ namespace Peldera.SourceResolver.Carthage.Services
             var cartfilePath = Path.Combine(localPath, Cartfile);
             var cartfilePrivatePath = Path.Combine(localPath, CartfilePrivate);
             
-            if (_fileSystem.FileExists(cartfileResolvedPath))
+            if (_fileSystem.File.Exists(cartfileResolvedPath))
                 return await Read(cartfileResolvedPath, false);
             
-            if (_fileSystem.FileExists(cartfilePath))
+            if (_fileSystem.File.Exists(cartfilePath))
                 return await Read(cartfilePath, false);
             
-            if (_fileSystem.FileExists(cartfilePrivatePath))
+            if (_fileSystem.File.Exists(cartfilePrivatePath))
                 return await Read(cartfilePrivatePath, true);
 
             return (string.Empty, false);

@@ -115,18 +115,14 @@ namespace Peldera.SourceResolver.SwiftPm.DependencyResolution
         }
 
 
-        public async Task<IDictionary<string, string>> GetExecutionEnvironmentInfo(ExecutionEnvironment executionEnvironment)
+        public async Task<ExecutionEnvironmentInfo> GetExecutionEnvironmentInfo(ExecutionEnvironment executionEnvironment)
         {
-            var executionEnvironmentInfo = new Dictionary<string, string>();
-
             var swiftPmOutput = await GetToolVersionOutput(executionEnvironment, PackageManager, SwiftPmVersionCommand);
-            if (swiftPmOutput != null)
-            {
-                var swiftPmVersion = ToolVersionParser.ParseToolVersion(_logger, PackageManager, swiftPmOutput, ParsePackageManagerVersionRegex);
-                executionEnvironmentInfo.Add(Info, swiftPmVersion);
-            }
+            var swiftPmVersion = swiftPmOutput != null
+                ? ToolVersionParser.ParseToolVersion(_logger, PackageManager, swiftPmOutput, ParsePackageManagerVersionRegex)
+                : null;
 
-            return executionEnvironmentInfo;
+            return ExecutionEnvironmentInfo.Empty.WithPackageManagerInfo(PackageManager, swiftPmVersion);
         }
 
         private async Task<bool> SwiftIsInstalled()

@@ -122,7 +122,7 @@ public sealed class SwiftPmReportParser : ISwiftPmReportParser
 
     private static ResolvedDependencyV2 CreateSwiftPm(Guid nodeId, string name, string version, bool isDevelopment, bool isDirect, string resolvedUrl = null)
     {
-        return new ResolvedDependencyV2(nodeId: nodeId, name: name, version: version, isDirect: isDirect, isDevelopment: isDevelopment, ResolvingModuleType.SwiftPm, isCyclic: false, false,
-            resolvedDependencyAdditionalData: new ResolvedDependencyAdditionalData { ResolvedUrl = resolvedUrl });
+        return new ResolvedDependencyV2(nodeId: nodeId, name: name, version: version, isDirect: isDirect, isDevelopment: isDevelopment, ResolvingModuleType.SwiftPm, isPluginDependency: false, false,
+            additionalData: new ResolvedDependencyAdditionalData { ResolvedUrl = resolvedUrl });
     }
 }

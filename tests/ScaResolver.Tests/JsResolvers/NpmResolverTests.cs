@@ -8,6 +8,9 @@ public sealed class NpmResolverTests : IDisposable
 {
     private readonly JsScan _scan = new(new NpmRegistrarModule());
 
+    // `npm audit signatures` asks a signature host that is out of reach here; without retries it fails at once.
+    public NpmResolverTests() => _scan.Arguments.EnvironmentVariables["npm_config_fetch_retries"] = "0";
+
     public void Dispose() => _scan.Dispose();
 
     [Fact]

@@ -91,7 +91,7 @@ internal sealed class NetPhpScan : IDisposable
     private sealed class KeepNoFiles : IStoreManifestFiles
     {
         public Task Store(string workingDirectory, IScanArguments scanArguments, IEnumerable<string> relativeFilePaths,
-            ScanFilePattern? additionalSupportedFilePatterns = null) => Task.CompletedTask;
+            ScanFilePattern additionalSupportedFilePatterns = null) => Task.CompletedTask;
     }
 }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Peldera.SourceResolver.CommandExecution;
+using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
 
 namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
 {
@@ -44,7 +45,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
                     command, new Dictionary<string, string>()
                     {
                         {"Path", envPath}
-                    }));
+                    }, ExecutionEnvironment.Default));
 
             if (result.ExitCode != 0)
             {

@@ -1,0 +1,8 @@
+namespace Peldera.SourceResolver.Carthage;
+
+/// <summary>
+/// Marks this assembly for the registrar's type scan.
+/// </summary>
+internal interface IAssemblyAnchor
+{
+}

@@ -1,0 +1,6 @@
+namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices;
+
+public interface ICarthageBinaryPackageService
+{
+    Task<string?> GetUrlForVersion(string binaryPackageListUrl, string version);
+}

@@ -1,0 +1,8 @@
+namespace Peldera.SourceResolver.Cpan;
+
+/// <summary>
+/// Marks this assembly for the registrar's assembly scan.
+/// </summary>
+internal interface IAssemblyAnchor
+{
+}
