@@ -77,7 +77,7 @@ public sealed class GoModulesDependencyResolver : IDependencyResolver
             }
             results = await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
                 () => TryFallBackFlow(baseDirectory, relativeFilePath), "DependencyResolver",
-                relativeFilePath, "GoModules", isFallbackFlow: true);
+                relativeFilePath, "GoModules", fallback: true);
         }
 
         return results.ToArray();

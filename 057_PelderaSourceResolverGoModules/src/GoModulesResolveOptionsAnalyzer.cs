@@ -36,7 +36,7 @@ public sealed class GoModulesResolveOptionsAnalyzer : IResolveOptionsAnalyzer
     public bool IsQuickAnalyzer => false;
     public async Task<DependencyResolutionConfiguration> GenerateResolveOptions(IEnumerable<string> relativeFilePaths, string baseDirectory)
     {
-        var metricDimensions = new Dictionary<string, string> { { "PackageManager", nameof(PackageManagerName.GoModules) } };
+        var metricDimensions = new Dictionary<string, string> { { "PackageManager", "GoModules" } };
         return await _executionTimeCollector.CollectExecutionTimeForPackageManagerAsync(() => GenerateResolveOptionsAnalyzer(relativeFilePaths, baseDirectory), "ResolveOptionsAnalyzerPM", metricDimensions);
     }
 

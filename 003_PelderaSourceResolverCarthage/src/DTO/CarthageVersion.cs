@@ -14,11 +14,11 @@ public sealed class CarthageVersion : IComparable<CarthageVersion>
     private readonly int[] _numbers;
     private readonly string _text;
 
-    private CarthageVersion(int[] numbers, string preRelease, string text)
+    public CarthageVersion(int[] numbers, string preRelease)
     {
         _numbers = numbers;
         PreRelease = preRelease;
-        _text = text;
+        _text = string.Join('.', numbers) + (preRelease.Length > 0 ? "-" + preRelease : "");
     }
 
     public int Major => _numbers[0];
@@ -37,9 +37,7 @@ public sealed class CarthageVersion : IComparable<CarthageVersion>
         if (!match.Success || !match.Groups["numbers"].Value.Split('.').All(n => int.TryParse(n, out _)))
             return false;
 
-        var numbers = match.Groups["numbers"].Value.Split('.').Select(int.Parse).ToArray();
-        var preRelease = match.Groups["pre"].Value;
-        parsed = new CarthageVersion(numbers, preRelease, match.Groups["numbers"].Value + (preRelease.Length > 0 ? "-" + preRelease : ""));
+        parsed = new CarthageVersion(match.Groups["numbers"].Value.Split('.').Select(int.Parse).ToArray(), match.Groups["pre"].Value);
         return true;
     }
 

@@ -63,7 +63,7 @@ public sealed class RubyGemsResolverTests : IDisposable
 
     private static void AssertChain(DependencyResolutionResult result)
     {
-        Assert.Equal("Gemfile", result.PackageManagerFile);
+        Assert.Equal(("Gemfile", DependencyResolverStatus.Success), (result.PackageManagerFile, result.DependencyResolverStatus));
         var byName = result.Dependencies.ToDictionary(d => d.Id.Name);
         Assert.Equal(["alpha", "beta", "gamma"], byName.Keys.Order());
         Assert.Equal(("1.0.0", true), (byName["alpha"].Id.Version, byName["alpha"].IsDirect));
@@ -71,9 +71,10 @@ public sealed class RubyGemsResolverTests : IDisposable
         Assert.Equal(("gamma", "0.3.0"), (Assert.Single(byName["beta"].Children).Name, byName["gamma"].Id.Version));
     }
 
-    /// <summary>Builds a gem into the test's local gem source.</summary>
+    /// <summary>Builds a gem into the test's local gem source (gems/gems, indexed by `gem generate_index`).</summary>
     private void Gem(string name, string version, string? dependency = null, string? requirement = null)
     {
+        Directory.CreateDirectory(Path.Combine(_scan.Root, "gems", "gems"));
         _scan.File($"gems/src/{name}/lib/{name}.rb", "");
         _scan.File($"gems/src/{name}/{name}.gemspec", $$"""
             Gem::Specification.new do |s|

@@ -32,6 +32,7 @@ public sealed class NpmResolverTests : IDisposable
         Assert.False(ms.IsDirect);
         Assert.True(result.Named("is-number").IsDevelopment);
         Assert.True(File.Exists(Path.Combine(_scan.Root, "app/package-lock.json")));
+        Assert.False(Directory.Exists(Path.Combine(_scan.Root, "app/node_modules")), "only the lock file is made");
     }
 
     [Fact]
