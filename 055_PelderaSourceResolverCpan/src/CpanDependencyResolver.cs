@@ -69,7 +69,7 @@ public sealed class CpanDependencyResolver : IDependencyResolver
         _dependencyResolutionService.ResetDependencyResolution();
         _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
         _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Cpan);
-        if (resolveOptions.DependencyType != DependencyType.ProductionDependency ||
+        if (resolveOptions.DependencyType != DependencyType.Cpan ||
             resolveOptions.DependencyResolver != "CpanDependencyResolver")
         {
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Skipped);

@@ -166,6 +166,6 @@ public sealed class GoModulesDependencyResolver : IDependencyResolver
     private void SetDefaultResolutionValues(string relativeFilePath)
     {
         _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-        _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Go);
+        _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.GoModules);
     }
 }

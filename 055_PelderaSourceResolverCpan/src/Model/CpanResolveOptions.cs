@@ -6,7 +6,7 @@ namespace Peldera.SourceResolver.Cpan.Model;
 public sealed class CpanResolveOptions : ResolveOptions
 {
     public CpanResolveOptions()
-        : base(DependencyType.CPAN, "CpanDependencyResolver", false)
+        : base(DependencyType.Cpan, "CpanDependencyResolver", false)
     {
     }
 }

@@ -37,7 +37,7 @@ public sealed class GoModulesCommandExecutor(
 
         return ExecutionEnvironmentInfo.Empty
             .WithPackageManagerInfo(PackageManager, null)
-            .WithPackageManagerInfo(Language, goVersion);
+            .WithLanguageInfo(Language, goVersion);
     }
 
     public async Task<bool> IsGoModulesInstalled()

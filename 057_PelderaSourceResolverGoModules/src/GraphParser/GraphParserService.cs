@@ -110,7 +110,7 @@ public sealed class GraphParserService : IGraphParserService
         string version = GetElementAtOrDefault(split, 1);
         
         return new ResolvedDependencyV2(Guid.NewGuid(), name , version, isDirect, false,
-            ResolvingModuleType.Go, false, false, null, null, null, false, false);
+            ResolvingModuleType.GoModules, false, false, null, null, null, false, false);
     }
 
     private static string GetElementAtOrDefault(IEnumerable<string> array, int index)

@@ -35,6 +35,7 @@ internal sealed class AppleRubyScan : IDisposable
     {
         Directory.CreateDirectory(Project);
         Directory.CreateDirectory(Path.Combine(Root, "home"));
+        Directory.CreateDirectory(Path.Combine(Root, "temp"));
         Arguments.EnvironmentVariables["PATH"] = Path.Combine(RepositoryRoot, "stubs", "pod") + ":" + Environment.GetEnvironmentVariable("PATH");
         Arguments.EnvironmentVariables["HOME"] = Path.Combine(Root, "home");
     }

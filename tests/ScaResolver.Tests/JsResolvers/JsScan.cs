@@ -10,7 +10,6 @@ using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
-using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.StoreManifestFiles;
 using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
@@ -61,7 +60,11 @@ internal sealed class JsScan : IDisposable
 
     public async Task<List<DependencyResolutionResult>> Resolve(params string[] relativePaths)
     {
-        StartScan();
+        _container.Resolve<IScanArgumentsProvider>().SetScanArguments(Arguments);
+        _container.Resolve<IUserContextProvider>().SetUserContext(new DefaultUserContext(
+            _container.Resolve<IScanArgumentsProvider>().GetScanArguments(),
+            _container.Resolve<Peldera.SourceResolver.Infrastructure.OperatingSystem.IOperatingSystemProvider>(),
+            new System.IO.Abstractions.FileSystem()));
         var results = new List<DependencyResolutionResult>();
         var analyzers = _container.Resolve<IEnumerable<IResolveOptionsAnalyzer>>()
             .Where(analyzer => analyzer.GetType().Assembly == _resolverAssembly);
@@ -70,28 +73,12 @@ internal sealed class JsScan : IDisposable
             var configuration = await analyzer.GenerateResolveOptions(relativePaths, Root);
             foreach (var (file, options) in configuration.FileResolveConfigurations)
             {
-                results.AddRange(await ResolveWith(file, options));
+                var resolver = _container.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
+                results.AddRange(await resolver.ResolveDependencies(Root, file, options));
             }
         }
 
         return results;
-    }
-
-    /// <summary>Runs the resolver that the options name on one file, without an analyzer.</summary>
-    public async Task<List<DependencyResolutionResult>> ResolveWith(string relativePath, ResolveOptions options)
-    {
-        StartScan();
-        var resolver = _container.ResolveNamed<IDependencyResolver>(options.DependencyResolver);
-        return (await resolver.ResolveDependencies(Root, relativePath, options)).ToList();
-    }
-
-    private void StartScan()
-    {
-        _container.Resolve<IScanArgumentsProvider>().SetScanArguments(Arguments);
-        _container.Resolve<IUserContextProvider>().SetUserContext(new DefaultUserContext(
-            _container.Resolve<IScanArgumentsProvider>().GetScanArguments(),
-            _container.Resolve<Peldera.SourceResolver.Infrastructure.OperatingSystem.IOperatingSystemProvider>(),
-            new System.IO.Abstractions.FileSystem()));
     }
 
     public void Dispose()

@@ -63,7 +63,7 @@ public sealed class PnpmResolverTests : IDisposable
             """);
         _scan.Write("app/package.json", """{"name":"app"}""");
 
-        var results = await _scan.ResolveWith("app/pnpm-lock.yaml", new PnpmResolveOptions("app/package.json"));
+        var results = await _scan.Resolve("app/pnpm-lock.yaml", "app/package.json");
 
         Assert.Equal(2, results.Count);
         var lockResult = results[0];
@@ -85,7 +85,7 @@ public sealed class PnpmResolverTests : IDisposable
     {
         _scan.Write("pnpm-lock.yaml", "lockfileVersion: '9.0'\nimporters: [not, a, map\n");
 
-        var result = Assert.Single(await _scan.ResolveWith("pnpm-lock.yaml", new PnpmResolveOptions()));
+        var result = Assert.Single(await _scan.Resolve("pnpm-lock.yaml"));
 
         Assert.Equal(DependencyResolverStatus.FailedToParseManifestFile, result.DependencyResolverStatus);
         Assert.Empty(result.Dependencies);
