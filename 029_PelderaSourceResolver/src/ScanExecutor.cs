@@ -2,11 +2,9 @@ using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Metrics;
 using Peldera.Logging.Metrics.Extensions;
 using Peldera.SourceResolver.DependenciesResolution;
+using Peldera.SourceResolver.FingerprintsParser;
 using Peldera.SourceResolver.FolderAnalysis;
 using Peldera.SourceResolver.Infrastructure;
-using Peldera.SourceResolver.Infrastructure.ErrorHandling;
-using Peldera.SourceResolver.Infrastructure.FeatureFlags;
-using Peldera.SourceResolver.Infrastructure.FileSystem;
 using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
@@ -14,9 +12,10 @@ using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
-using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
-using Peldera.SourceResolver.PackageManagersDomain.Models.ScaResolvers;
+using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+using Peldera.SourceResolver.PredictScanTime;
+using Peldera.SourceResolver.ScaResolverResults;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -26,31 +25,35 @@ using System.Threading.Tasks;
 
 namespace Peldera.SourceResolver
 {
-    public sealed class ScanExecutor : IScanExecutor
+    public abstract class ScanExecutor : IScanExecutor
     {
         private readonly IExtendedLogger _logger;
-        private readonly IFileSystem _fileSystem;
         private readonly IFolderAnalyzer _folderAnalyzer;
+        private readonly IScaResolverChecker _scaResolverChecker;
+        private readonly IPredictScanTimeService _predictScanTimeService;
         private readonly IProjectContextProvider _projectContextProvider;
         private readonly IResolutionResultsAggregator _resultsAggregator;
         private readonly IExecutionTimeCollector _executionTimeCollector;
-        private readonly ICustomFeatureFlagsEvaluator _featureFlagsEvaluator;
         private readonly IDependencyResolvingService _dependencyResolvingService;
         private readonly IResolutionConfigurationGenerator _configurationGenerator;
         private readonly IDependencyResolutionConfigurationManager _configurationManager;
+        private readonly IFingerprintsFileParser _fingerprintsFileParser;
 
-        public ScanExecutor(IFileSystem fileSystem, IExtendedLogger logger,
-            IFolderAnalyzer folderAnalyzer, IProjectContextProvider projectContextProvider,
+        protected ScanExecutor(IExtendedLogger logger,
+            IFolderAnalyzer folderAnalyzer, IScaResolverChecker scaResolverChecker,
+            IPredictScanTimeService predictScanTimeService, IProjectContextProvider projectContextProvider,
             IResolutionResultsAggregator resultsAggregator, IExecutionTimeCollector executionTimeCollector,
-            ICustomFeatureFlagsEvaluator featureFlagsEvaluator, IDependencyResolvingService dependencyResolvingService,
-            IResolutionConfigurationGenerator configurationGenerator, IDependencyResolutionConfigurationManager configurationManager)
+            IDependencyResolvingService dependencyResolvingService,
+            IResolutionConfigurationGenerator configurationGenerator, IDependencyResolutionConfigurationManager configurationManager,
+            IFingerprintsFileParser fingerprintsFileParser)
         {
             _logger = logger;
-            _fileSystem = fileSystem;
             _folderAnalyzer = folderAnalyzer;
+            _scaResolverChecker = scaResolverChecker;
+            _predictScanTimeService = predictScanTimeService;
             _resultsAggregator = resultsAggregator;
             _configurationManager = configurationManager;
-            _featureFlagsEvaluator = featureFlagsEvaluator;
+            _fingerprintsFileParser = fingerprintsFileParser;
             _executionTimeCollector = executionTimeCollector;
             _projectContextProvider = projectContextProvider;
             _configurationGenerator = configurationGenerator;
@@ -70,19 +73,11 @@ namespace Peldera.SourceResolver
                 ScanArguments = scanArguments
             });
 
-            var checkDormeViaResolver = await CheckIfItComesFromScaResolver(projectPath);
+            var checkDormeViaResolver = await _scaResolverChecker.CheckIfItComesFromScaResolver(projectPath);
 
             if(!string.IsNullOrWhiteSpace(checkDormeViaResolver))
             {
                var result = JsonConvert.DeserializeObject<SourceResolverResult>(checkDormeViaResolver);
-
-               if (result != null)
-               {
-                   result.DependencyResolutionResults = result.DependencyResolutionResults!
-                                                              .Select(DependencyResolutionSelector())
-                                                              .ToList()
-                                                              .AsReadOnly();
-               }
 
                 _logger.WriteMetric(new ExtendedMetric("UsingDeprecatedConfiguration")
                 {
@@ -112,7 +107,7 @@ namespace Peldera.SourceResolver
         private static readonly ScanFilePattern AdditionalScanExcludePattern = new ScanFilePattern(
             $"*{Path.DirectorySeparatorChar}node_modules{Path.DirectorySeparatorChar}*",
             $"*{Path.DirectorySeparatorChar}bower_components{Path.DirectorySeparatorChar}*",
-            $"*.dormevia.configurations*",
+            $"*.cxsca.configurations*",
             $"*{Path.DirectorySeparatorChar}.git{Path.DirectorySeparatorChar}*",
             $"*{Path.DirectorySeparatorChar}vendor{Path.DirectorySeparatorChar}*",
             $"*{Path.DirectorySeparatorChar}Carthage{Path.DirectorySeparatorChar}*"
@@ -124,68 +119,6 @@ namespace Peldera.SourceResolver
         }
 
 
-        private async Task<string> CheckIfItComesFromScaResolver(string projectPath)
-        {
-            var dormeviaTargetFiles = Directory.EnumerateFiles(projectPath, "*.*", SearchOption.AllDirectories)
-                .Where(f => ScaResolverConstants.ManifestFileNamePattern.IsMatchingAnyPattern(f)).ToList();
-
-
-            var checkDormeViaResolver = string.Empty;
-
-            // If there's more than one .dormevia-results.json we should try to deduce which one to use:
-            if (dormeviaTargetFiles.Count > 1)
-            {
-                _logger.Info("Multiple .dormevia-results.json found.");
-
-                // Assume the root path is the tenant/project root folder.
-                var rootManifestResult = Path.Combine(projectPath, ".dormevia-results.json");
-                                
-                if (_fileSystem.FileExists(rootManifestResult))
-                {                    
-                    checkDormeViaResolver = await _fileSystem.ReadFileAsync(rootManifestResult);
-                    _logger.Info("Taking .dormevia-results.json from root.");
-                }
-                else
-                {
-                    _logger.Warning("Could not infer which .dormevia-results.json to use, attempting manifest resolution.");
-                }
-            }
-            else if (dormeviaTargetFiles.Count == 1)
-            {
-                var resultPath = dormeviaTargetFiles.FirstOrDefault();
-
-                checkDormeViaResolver = await _fileSystem.ReadFileAsync(resultPath!);
-            }
-
-            return checkDormeViaResolver;
-        }
-
-        private Func<DependencyResolutionResult, DependencyResolutionResult> DependencyResolutionSelector()
-        {
-            return result =>
-            {
-                try
-                {
-                    if (result is DependencyResolutionResultV1 v1 && _featureFlagsEvaluator.IsNewDependencyTreeEnabled())
-                    {
-                        return (DependencyResolutionResultV2)v1;
-                    }
-                    else if (result is DependencyResolutionResultV2 v2 && !_featureFlagsEvaluator.IsNewDependencyTreeEnabled())
-                    {
-                        return (DependencyResolutionResultV1)v2;
-                    }
-
-                    return result;
-                }
-                catch (Exception ex)
-                {
-                    _logger.Error($"Error parsing object {result.GetType().Name}", ex);
-                }
-
-                return result;
-            };
-        }
-
         private async Task<IEnumerable<FileMetadata>> FolderAnalyzerStep(IScanArguments scanArguments)
         {
             FolderAnalyzerParameters analyzerParameters = new FolderAnalyzerParameters
@@ -195,37 +128,24 @@ namespace Peldera.SourceResolver
                 IncludePattern = _configurationManager.GetAllResolverRequiredFilesPattern()
             };
 
-            return await _folderAnalyzer.AnalyzeFolder(analyzerParameters);
+            return await _folderAnalyzer.CollectFileMetadata(analyzerParameters);
         }
 
         private async Task<List<PackageManagerResolutionResults>> ResolveProjectDependencies(IEnumerable<ManifestResolvingConfiguration> manifestConfigurations, IScanArguments scanArguments)
         {
             var groupByPackageManagerManifests = manifestConfigurations.GroupBy(p => p.ResolveOptions.DependencyType);
             
-            var containerActions = new List<Task<List<PackageManagerResolutionResults>>>();
             var packageManagerActions = new List<Task<List<PackageManagerResolutionResults>>>();
 
             foreach (var manifest in groupByPackageManagerManifests)
             {
-                if (manifest.Key == DependencyType.Container)
-                {
-                    containerActions.Add(ExecutePackageManager(manifest, scanArguments));
-                }
-                else
-                {
-                    packageManagerActions.Add(ExecutePackageManager(manifest, scanArguments));
-                }
+                packageManagerActions.Add(ExecutePackageManager(manifest, scanArguments));
             }
 
             await Task.WhenAll(packageManagerActions);
             var scanResults = GetTaskResults(packageManagerActions);
 
             _logger.Info("Finished package managers scan!");
-
-            await Task.WhenAll(containerActions);
-            scanResults.AddRange(GetTaskResults(containerActions));
-
-            _logger.Info("Finished container scan!");
 
             return scanResults;
         }
@@ -266,7 +186,7 @@ namespace Peldera.SourceResolver
                 _logger.Error("TryToResolveDependencies Failed to resolve dependencies on " + manifestConfiguration.ManifestFileRelativePath, ex);
                 var failedResult = GetFailedResult(manifestConfiguration, scanArguments);
                 
-               return new PackageManagerResolutionResults(failedResult.ToArray(), null, false);
+               return new PackageManagerResolutionResults(failedResult.ToArray(), false);
             }
         }
 
@@ -282,25 +202,12 @@ namespace Peldera.SourceResolver
 
         private static DependencyResolutionResult GetFailedResult(IManifestFileResolveParams manifestConfiguration, IScanArguments scanArguments)
         {
-            if (!scanArguments.ShouldUseNewTreeStructure)
-            {
-                var failedResult = new DependencyResolutionResultV1(null);
-                failedResult.PackageManagerFile = manifestConfiguration.ManifestFileRelativePath;
-                failedResult.DependencyResolverStatus = DependencyResolverStatus.ResolveError;
-                failedResult.ResolvingModuleType = ResolvingModuleType.Undefined;
+            var failedResult = new DependencyResolutionResult(null);
+            failedResult.PackageManagerFile = manifestConfiguration.ManifestFileRelativePath;
+            failedResult.DependencyResolverStatus = DependencyResolverStatus.ResolveError;
+            failedResult.ResolvingModuleType = ResolvingModuleType.Undefined;
 
-                return failedResult;
-            }
-            else
-            {
-                var failedResult = new DependencyResolutionResultV2(null, null);
-                failedResult.PackageManagerFile = manifestConfiguration.ManifestFileRelativePath;
-                failedResult.DependencyResolverStatus = DependencyResolverStatus.ResolveError;
-                failedResult.ResolvingModuleType = ResolvingModuleType.Undefined;
-
-                return failedResult;
-            }
-
+            return failedResult;
         }
 
     }

@@ -46,10 +46,10 @@ namespace Peldera.SourceResolver
             _projectContextProvider.ResetProjectContext();
         }
 
-        public async Task<(IUserContext, IProjectContext)> InitializeContexts(ScanArguments scanArguments, IPrivateDependencyInfo privateDependencyInfo, string projectPath)
+        public async Task<(IUserContext UserContext, IProjectContext ProjectContext)> InitializeContexts(ScanArguments scanArguments, IPrivateDependencyInfo privateDependencyInfo, string projectPath, string temporaryFilesPath)
         {
             var userContext = GetUserContext(scanArguments);
-            var projectContext = await GetProjectContext(projectPath, scanArguments, privateDependencyInfo);
+            var projectContext = await GetProjectContext(projectPath, temporaryFilesPath, scanArguments, privateDependencyInfo);
 
             await _permissionsManager.AssignExclusivePermissions(projectPath, userContext);
 
@@ -63,9 +63,9 @@ namespace Peldera.SourceResolver
             return _sourceResolverContextProvider.GetUserContext(scanArguments);
         }
 
-        private async Task<IProjectContext> GetProjectContext(string projectPath, ScanArguments scanArguments, IPrivateDependencyInfo privateDependencyInfo)
+        private async Task<IProjectContext> GetProjectContext(string projectPath, string temporaryFilesPath, ScanArguments scanArguments, IPrivateDependencyInfo privateDependencyInfo)
         {
-            return await _sourceResolverContextProvider.CreateProjectContext(projectPath, scanArguments, privateDependencyInfo);
+            return await _sourceResolverContextProvider.CreateProjectContext(projectPath, temporaryFilesPath, scanArguments, privateDependencyInfo);
         }
 
         private static void InitializeDiagnostics(IScanContext projectContext, IScanArguments scanArguments)

@@ -6,6 +6,7 @@ using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
+using Peldera.SourceResolver.TempFolderManagement;
 
 namespace Peldera.SourceResolver;
 
@@ -22,33 +23,42 @@ public sealed class SourceResolver : ISourceResolver
 
     public async Task<SourceResolverResult> ScanProjectAsync(string projectPath, ScanArguments scanArguments)
     {
-        return await ScanProjectAsync(projectPath, scanArguments, new PrivateDependencyInfo());
+        return await ScanProjectAsync(projectPath, scanArguments.InternalExecutionId, scanArguments, [], new PrivateDependencyInfo());
     }
 
-    public async Task<SourceResolverResult> ScanProjectAsync(string projectPath, ScanArguments scanArguments,
-        IPrivateDependencyInfo? privateDependencyInfo)
+    public async Task<SourceResolverResult> ScanProjectAsync(string projectPath, string internalExecutionId, ScanArguments scanArguments,
+        IReadOnlyCollection<string> additionalFiles, IPrivateDependencyInfo? privateDependencyInfo = null)
     {
         Ensure.NotNull(nameof(scanArguments), scanArguments);
         Ensure.NotNullOrWhitespace(nameof(projectPath), projectPath);
 
         _scanSettingsBuilder.SetupScanArguments(scanArguments);
 
-        (IUserContext userContext, IProjectContext projectContext) = await _scanSettingsBuilder.InitializeContexts(scanArguments, privateDependencyInfo, projectPath);
-
-        _scanSettingsBuilder.SetupScanContexts(projectContext, userContext);
+        var temporaryFilesPath = TempFolder.Create(internalExecutionId);
 
         try
         {
-            IExecutionTimeCollector executionTimeCollector = _context.Resolve<IExecutionTimeCollector>();
-            IScanExecutor scanExecutor = _context.Resolve<IScanExecutor>();
+            (IUserContext userContext, IProjectContext projectContext) = await _scanSettingsBuilder.InitializeContexts(scanArguments, privateDependencyInfo, projectPath, temporaryFilesPath);
 
-            return await executionTimeCollector.CollectExecutionTimeAsync(
-                () => scanExecutor.ScanProjectAsync(),
-                "ScanTime");
+            _scanSettingsBuilder.SetupScanContexts(projectContext, userContext);
+
+            try
+            {
+                IExecutionTimeCollector executionTimeCollector = _context.Resolve<IExecutionTimeCollector>();
+                IScanExecutor scanExecutor = _context.Resolve<IScanExecutor>();
+
+                return await executionTimeCollector.CollectExecutionTimeAsync(
+                    () => scanExecutor.ScanProjectAsync(),
+                    "ScanTime");
+            }
+            finally
+            {
+                _scanSettingsBuilder.CleanScanContexts();
+            }
         }
         finally
         {
-            _scanSettingsBuilder.CleanScanContexts();
+            TempFolder.Delete(temporaryFilesPath);
         }
     }
 }

@@ -9,7 +9,10 @@ internal sealed class FeatureFlagsEvaluatorStub : IContextFeatureFlagsEvaluator
 {
     private static readonly Dictionary<string, string> FeatureFlagsValues = new()
     {
-        [string.Empty] = "off"
+        [string.Empty] = "off",
+        // flags that gate a package manager the registrar registers
+        ["SCA_PNPM_SCAN_ENABLED"] = "on",
+        ["RubyGemsEnabled"] = "on"
     };
 
     public string EvaluateFlag(string featureFlagKey, FeatureFlagsEvaluationContext context)

@@ -46,4 +46,8 @@ internal sealed class ScaResolverConfiguration : ISourceResolverConfiguration
     public string CloudConnectionsGrpc => "http://invalid";
 
     public string LinkResolverGrpc => "http://invalid";
+
+    public string RepostoreGrpc => "http://invalid";
+
+    public string RegistriesConfigurationGrpc => "http://invalid";
 }

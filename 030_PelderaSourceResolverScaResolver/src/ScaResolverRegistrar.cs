@@ -7,7 +7,7 @@ using Peldera.SourceResolver.Infrastructure.PermissionsManagement;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain.ConfigurationManager;
 using Peldera.SourceResolver.PackageManagersDomain.StoreManifestFiles;
-using Peldera.SourceResolver.PackageManagersDomain.VersionRestoration;
+using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
 using Peldera.SourceResolver.ScaResolver.ManifestFiles;
 
 namespace Peldera.SourceResolver.ScaResolver;
@@ -40,6 +40,6 @@ public sealed class ScaResolverRegistrar : Module
 
         // Manifest Files
         builder.RegisterType<ManifestFilesContextProvider>().As<IManifestFilesContextProvider>().SingleInstance();
-        builder.RegisterType<ScaResolverStoreManifests>().As<IStoreManifestFiles>().InstancePerDependency();
+        builder.RegisterType<ScaResolverStoreManifests>().As<IStoreManifestFiles>().As<IStoreScanFiles>().InstancePerDependency();
     }
 }

@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
+using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
@@ -17,10 +18,10 @@ public interface IScanSettingsBuilder
     void CleanScanContexts();
     /// <summary>
     /// Builds the user and project contexts for the given project path from the client's scan
-    /// arguments.
+    /// arguments; the scan writes its temporary files below temporaryFilesPath.
     /// </summary>
     Task<(IUserContext UserContext, IProjectContext ProjectContext)> InitializeContexts(ScanArguments scanArguments,
-        string projectPath);
+        IPrivateDependencyInfo privateDependencyInfo, string projectPath, string temporaryFilesPath);
 }
 
 public interface ISourceResolver
@@ -29,6 +30,13 @@ public interface ISourceResolver
     /// Scans the project at the given path using the arguments supplied by the client.
     /// </summary>
     Task<SourceResolverResult> ScanProjectAsync(string projectPath, ScanArguments clientScanArguments);
+
+    /// <summary>
+    /// Scans the project at the given path; the scan's temporary files go to a folder named after
+    /// internalExecutionId, removed when the scan ends.
+    /// </summary>
+    Task<SourceResolverResult> ScanProjectAsync(string projectPath, string internalExecutionId, ScanArguments clientScanArguments,
+        IReadOnlyCollection<string> additionalFiles, IPrivateDependencyInfo? privateDependencyInfo = null);
 }
 
 public interface IScanExecutor

@@ -1,18 +1,8 @@
 using Autofac;
 using Peldera.AwsInfra;
 using Peldera.Infra;
-using Peldera.SourceResolver.Carthage;
-using Peldera.SourceResolver.Carthage.Cache;
-using Peldera.SourceResolver.CocoaPods;
-using Peldera.SourceResolver.CommandExecution;
-using Peldera.SourceResolver.CommandExecution.Decorators;
 using Peldera.SourceResolver.CommandExecution.Local;
-using Peldera.SourceResolver.Composer;
-using Peldera.SourceResolver.Docker;
-using Peldera.SourceResolver.Docker.AuthorizationToken.DockerHub;
-using Peldera.SourceResolver.Docker.Cache;
 using Peldera.SourceResolver.FolderAnalysis;
-using Peldera.SourceResolver.GoModules;
 using Peldera.SourceResolver.Gradle;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.S3Storage;
@@ -20,13 +10,12 @@ using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.Ivy;
 using Peldera.SourceResolver.Maven;
 using Peldera.SourceResolver.Npm;
-using Peldera.SourceResolver.Nuget;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.Pip;
+using Peldera.SourceResolver.Pnpm;
+using Peldera.SourceResolver.Poetry;
 using Peldera.SourceResolver.Sbt;
-using Peldera.SourceResolver.SwiftPm;
 using Peldera.SourceResolver.Yarn;
-using RubyGem;
 using System;
 using System.Threading;
 using Peldera.SourceResolver.Bower;
@@ -57,10 +46,6 @@ public sealed class SourceResolverRegistrar : Module
 
         builder.RegisterModule<S3StorageServiceRegistrar>();
 
-        builder.RegisterConfiguration<IWriteToS3Configuration>();
-        builder.RegisterConfiguration<IDockerHubConfiguration>();
-        builder.RegisterConfiguration<IDockerCacheConfiguration>();
-        builder.RegisterConfiguration<ICarthageCacheConfiguration>();
         builder.RegisterConfiguration<ISourceResolverConfiguration>();
     }
 
@@ -71,18 +56,12 @@ public sealed class SourceResolverRegistrar : Module
         builder.RegisterModule<SbtRegistrarModule>();
         builder.RegisterModule<IvyRegistrarModule>();
         builder.RegisterModule<YarnRegistrarModule>();
-        builder.RegisterModule<NugetRegistrarModule>();
         builder.RegisterModule<MavenRegistrarModule>();
         builder.RegisterModule<BowerRegistrarModule>();
-        builder.RegisterModule<DockerRegistrarModule>();
         builder.RegisterModule<GradleRegistrarModule>();
-        builder.RegisterModule<SwiftPmRegistrarModule>();
-        builder.RegisterModule<CarthageRegistrarModule>();
-        builder.RegisterModule<ComposerRegistrarModule>();
-        builder.RegisterModule<CocoaPodsRegistrarModule>();
-        builder.RegisterModule<GoModulesRegistrarModule>();
         builder.RegisterModule<PackageManagersDomainRegistrar>();
-        builder.RegisterModule<RubyGemsRegistrarModule>();
+        builder.RegisterModule<PoetryRegistrarModule>();
+        builder.RegisterModule<PnpmRegistrarModule>();
     }
 
     /// <summary>
@@ -102,23 +81,18 @@ public sealed class SourceResolverRegistrar : Module
         var minioStorageConfiguration = configurationProvider.LoadFromEnvironmentVariables<IMinioStorageConfiguration>();
         var awsConfig = configurationProvider.LoadFromEnvironmentVariables<IRemoteStorageServiceClientConfiguration>();
 
-        // A valid MinIO configuration takes precedence over AWS. Either one wraps every
-        // ICommandExecutor with the WriteToS3 decorator.
+        // A valid MinIO configuration takes precedence over AWS.
         if (IsMinioConfigValid(minioStorageConfiguration))
         {
             builder.Register(_ => minioStorageConfiguration).AsImplementedInterfaces().SingleInstance();
             builder.RegisterType<MinioPresignedUrlGenerator>().As<IPresignedUrlGenerator>();
             builder.RegisterType<MinioClient>().As<IStorageServiceClient>().InstancePerDependency();
-
-            builder.RegisterDecorator<WriteToS3, ICommandExecutor>();
         }
         else if (IsAwsConfigValid(awsConfig))
         {
             builder.RegisterInstance(awsConfig).AsImplementedInterfaces();
             builder.RegisterType<S3PreSignedUrlGenerator>().As<IPresignedUrlGenerator>();
             builder.RegisterType<S3Client>().As<IStorageServiceClient>().InstancePerDependency();
-
-            builder.RegisterDecorator<WriteToS3, ICommandExecutor>();
         }
         else
         {

@@ -41,13 +41,13 @@ public sealed class DependencyResolutionConfigurationManager : IDependencyResolu
         string baseDirectory, IScanArguments scanArguments)
     {
         var result = new DependencyResolutionConfiguration();
-        foreach (IResolveOptionsAnalyzer resolverConfigAnalyzer in _resolverConfigAnalyzers)
+        foreach (IResolveOptionsAnalyzer resolverConfigAnalyzer in _resolverConfigAnalyzers
+                     .Where(analyzer => analyzer.IsQuickAnalyzer == scanArguments.UseQuickAnalysis))
         {
             try
             {
                 DependencyResolutionConfiguration analyzerResolveOptions =
-                    await resolverConfigAnalyzer.GenerateResolveOptions(relativeFilePaths, baseDirectory,
-                        scanArguments);
+                    await resolverConfigAnalyzer.GenerateResolveOptions(relativeFilePaths, baseDirectory);
 
                 result = MergeDependencyResolutionConfiguration(result, analyzerResolveOptions);
             }

@@ -3,7 +3,6 @@ using Autofac;
 using Peldera.Infra;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.Logging.Apm.Extensions;
-using Peldera.SourceResolver.Docker;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.ProjectContextConfiguration;
@@ -12,7 +11,6 @@ using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.DependencyResolution;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
-using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 
@@ -41,52 +39,17 @@ public sealed class DependencyResolvingService : IDependencyResolvingService
             return new(GetUserExcludedResult(config).ToArray());
         }
         using var internalScope = _context.CreateNewNestedScope($"ResolveDependenciesForFile[{config.ManifestFileRelativePath}]");
-        if (IsContainerScan(config))
-        {
-            var containerScanResult = await ResolveContainersForConfig(config, _context.ProjectPath);
-            return new PackageManagerResolutionResults(null, containerScanResult);
-        }
-        var dependenciesResults = await ResolveDependenciesForFile(internalScope, config, _context.ProjectPath);
+        var dependenciesResults = await ResolveDependenciesForFile(config, _context.ProjectPath);
         return new PackageManagerResolutionResults(dependenciesResults);
     }
 
-    private static bool IsContainerScan(ManifestResolvingConfiguration config) => config.ResolveOptions.DependencyType == DependencyType.Container;
+    private IDependencyResolver? GetMatchingDependencyResolver(ManifestResolvingConfiguration config) => _componentContext.ResolveOptionalNamed<IDependencyResolver>(config.ResolveOptions.DependencyResolver);
 
-    private IDependencyResolver? GetMatchingDependencyResolver(ManifestResolvingConfiguration config) => _componentContext.ResolveNamed<IDependencyResolver>(config.ResolveOptions.DependencyResolver);
-
-    private IContainerResolver? GetMatchingContainerResolver(ManifestResolvingConfiguration config) => _componentContext.ResolveNamed<IContainerResolver>(config.ResolveOptions.DependencyResolver);
-
-    private async Task<ContainerResolutionResult> ResolveContainersForConfig(ManifestResolvingConfiguration config, string baseDirectory)
+    private async Task<IEnumerable<DependencyResolutionResult>> ResolveDependenciesForFile(ManifestResolvingConfiguration config, string baseDirectory)
     {
-        config.NotNull(nameof(config));
-        baseDirectory.NotNullOrWhitespace(nameof(baseDirectory));
-        baseDirectory.DirectoryExists();
-
-        try
-        {
-            if (config.ResolveOptions is DockerResolveOptions dockerResolveOptions)
-            {
-                _componentContext.Resolve<IDockerResolveOptionsProvider>().SetDockerResolveOptions(dockerResolveOptions);
-            }
-
-            var dependencyResolver = GetMatchingContainerResolver(config);
-            var containerResolutionResult = dependencyResolver == null
-                ? new ContainerResolutionResult() 
-                : await dependencyResolver.ResolveContainers(baseDirectory, config.ResolveOptions);
-            return containerResolutionResult;
-        }
-        catch (Exception e)
-        {
-            _logger.Warning($"ResolveContainersForConfig Failed for {nameof(IContainerResolver.ResolveContainers)} on {config.ManifestFileRelativePath}", e);
-            return new ContainerResolutionResult();
-        }
-    }
-
-    private async Task<IEnumerable<DependencyResolutionResult>> ResolveDependenciesForFile(IScanMetadataCollectionScope internalScope, ManifestResolvingConfiguration config, string baseDirectory)
-    {
-        config.NotNull(nameof(config));
-        baseDirectory.NotNullOrWhitespace(nameof(baseDirectory));
-        baseDirectory.DirectoryExists();
+        Ensure.NotNull(nameof(config), config);
+        Ensure.NotNullOrWhitespace(nameof(baseDirectory), baseDirectory);
+        Ensure.DirectoryExists(baseDirectory);
 
         try
         {
@@ -96,16 +59,7 @@ public sealed class DependencyResolvingService : IDependencyResolvingService
                 return GetPmNotAvailableResult(config).ToArray();
             }
 
-            IEnumerable<DependencyResolutionResult> results;
-            if (_context.ScanArguments.ShouldUseNewTreeStructure)
-            {
-                results = await dependencyResolver.ResolveDependenciesNewTree(internalScope, config.ResolveOptions, baseDirectory, config.ManifestFileRelativePath);
-            }
-            else
-            {
-                results = await dependencyResolver.ResolveDependencies(baseDirectory, config.ManifestFileRelativePath, config.ResolveOptions, internalScope);
-            }
-
+            var results = await dependencyResolver.ResolveDependencies(baseDirectory, config.ManifestFileRelativePath, config.ResolveOptions);
 
             return results;
         }
@@ -118,17 +72,7 @@ public sealed class DependencyResolvingService : IDependencyResolvingService
 
     private DependencyResolutionResult GetUserExcludedResult(ManifestResolvingConfiguration config)
     {
-        if (!_context.ScanArguments.ShouldUseNewTreeStructure)
-        {
-            return new DependencyResolutionResultV1()
-            {
-                PackageManagerFile = config.ManifestFileRelativePath,
-                DependencyResolverStatus = DependencyResolverStatus.ExcludedByUser,
-                ResolvingModuleType = AbsentResolverTypeToModuleType(config.ResolveOptions.DependencyType)
-            };
-        }
-
-        return new DependencyResolutionResultV2()
+        return new DependencyResolutionResult()
         {
             PackageManagerFile = config.ManifestFileRelativePath,
             DependencyResolverStatus = DependencyResolverStatus.ExcludedByUser,
@@ -138,16 +82,7 @@ public sealed class DependencyResolvingService : IDependencyResolvingService
 
     private DependencyResolutionResult GetPmNotAvailableResult(ManifestResolvingConfiguration config)
     {
-        if (!_context.ScanArguments.ShouldUseNewTreeStructure)
-        {
-            return new DependencyResolutionResultV1()
-            {
-                PackageManagerFile = config.ManifestFileRelativePath,
-                ResolvingModuleType = AbsentResolverTypeToModuleType(config.ResolveOptions.DependencyType),
-                DependencyResolverStatus = AbsentResolverTypeToStatus(config.ResolveOptions.DependencyType),
-            };
-        }
-        return new DependencyResolutionResultV2()
+        return new DependencyResolutionResult()
         {
             PackageManagerFile = config.ManifestFileRelativePath,
             ResolvingModuleType = AbsentResolverTypeToModuleType(config.ResolveOptions.DependencyType),
@@ -157,18 +92,7 @@ public sealed class DependencyResolvingService : IDependencyResolvingService
 
     private DependencyResolutionResult GetFailedResult(ManifestResolvingConfiguration config, Exception exception)
     {
-        if (!_context.ScanArguments.ShouldUseNewTreeStructure)
-        {
-            return new DependencyResolutionResultV1()
-            {
-                ResolvingModuleType = AbsentResolverTypeToModuleType(config.ResolveOptions.DependencyType),
-                DependencyResolverStatus = DependencyResolverStatus.Failed,
-                PackageManagerFile = config.ManifestFileRelativePath,
-                Message = exception.Message,
-            };
-        }
-
-        return new DependencyResolutionResultV2()
+        return new DependencyResolutionResult()
         {
             ResolvingModuleType = AbsentResolverTypeToModuleType(config.ResolveOptions.DependencyType),
             DependencyResolverStatus = DependencyResolverStatus.Failed,
@@ -196,25 +120,6 @@ public sealed class DependencyResolvingService : IDependencyResolvingService
         _ => DependencyResolverStatus.Failed
     };
 
-    private static ResolvingModuleType AbsentResolverTypeToModuleType(DependencyType type) => type switch
-    {
-        DependencyType.Npm => ResolvingModuleType.Npm,
-        DependencyType.Yarn => ResolvingModuleType.Npm,
-        DependencyType.Sbt => ResolvingModuleType.Sbt,
-        DependencyType.Gradle => ResolvingModuleType.Gradle,
-        DependencyType.Maven => ResolvingModuleType.Maven,
-        DependencyType.Carthage => ResolvingModuleType.Carthage,
-        DependencyType.Nuget => ResolvingModuleType.Nuget,
-        DependencyType.Bower => ResolvingModuleType.Bower,
-        DependencyType.Pip => ResolvingModuleType.Pip,
-        DependencyType.Container => ResolvingModuleType.Docker,
-        DependencyType.Composer => ResolvingModuleType.Composer,
-        DependencyType.CocoaPods => ResolvingModuleType.Cocoapods,
-        DependencyType.GoModules => ResolvingModuleType.GoModules,
-        DependencyType.Ivy => ResolvingModuleType.Ivy,
-        DependencyType.RubyGems => ResolvingModuleType.RubyGems,
-        DependencyType.Poetry => ResolvingModuleType.Poetry,
-        _ => ResolvingModuleType.Unknown,
-    };
+    private static ResolvingModuleType AbsentResolverTypeToModuleType(DependencyType type) => type.DependencyTypeToResolvingModuleType();
 
 }

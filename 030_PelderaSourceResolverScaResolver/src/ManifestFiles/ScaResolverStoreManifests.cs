@@ -4,11 +4,12 @@ using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain.StoreManifestFiles;
+using Peldera.SourceResolver.PackageManagersDomain.StoreScanFiles;
 using Task = System.Threading.Tasks.Task;
 
 namespace Peldera.SourceResolver.ScaResolver.ManifestFiles;
 
-internal sealed class ScaResolverStoreManifests : IStoreManifestFiles
+internal sealed class ScaResolverStoreManifests : IStoreManifestFiles, IStoreScanFiles
 {
     private readonly IManifestFilesContextProvider _manifestFilesContextProvider;
     private readonly IFileSystem _fileSystem;

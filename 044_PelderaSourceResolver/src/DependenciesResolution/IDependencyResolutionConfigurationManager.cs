@@ -18,7 +18,7 @@ public interface IDependencyResolutionConfigurationManager
     /// File paths are relative to the given base directory.
     /// </summary>
     Task<DependencyResolutionConfiguration> GenerateDependencyResolutionConfiguration(
-        IReadOnlyCollection<string> relativeFilePaths, ScanArguments scanArguments, string baseDirectory);
+        IReadOnlyCollection<string> relativeFilePaths, IScanArguments scanArguments, string baseDirectory);
 }
 
 

@@ -18,5 +18,5 @@ public interface IResolutionResultsAggregator
     /// Merges the analyzed files and per-package-manager results into one scan result.
     /// </summary>
     SourceResolverResult BuildSourceResolverResult(IEnumerable<FileMetadata> analyzedFiles,
-        IEnumerable<PackageManagerResolutionResults> results);
+        IEnumerable<PackageManagerResolutionResults> results, DateTime startTime);
 }

@@ -8,7 +8,6 @@ using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanMetadata;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.PackageManagersDomain.Models;
-using Peldera.SourceResolver.PackageManagersDomain.Models.ContainerScan;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
 using MoreLinq;
@@ -33,45 +32,44 @@ public sealed class ResolutionResultsAggregator : IResolutionResultsAggregator
     }
 
     public SourceResolverResult BuildSourceResolverResult(IEnumerable<FileMetadata> analyzedFiles,
-        IEnumerable<PackageManagerResolutionResults> results)
+        IEnumerable<PackageManagerResolutionResults> results, DateTime startTime)
     {
         // Wraps the whole aggregation in one logging span so its duration is recorded as a unit.
         return _logger.CaptureSpan("ResolutionResultsAggregator",
             () =>
             {
-                return ConstructSourceResolverResult(analyzedFiles, results);
+                return ConstructSourceResolverResult(analyzedFiles, results, startTime);
             });
     }
 
     private SourceResolverResult ConstructSourceResolverResult(IEnumerable<FileMetadata> analyzedFiles,
-        IEnumerable<PackageManagerResolutionResults> results)
+        IEnumerable<PackageManagerResolutionResults> results, DateTime startTime)
     {
         // Deconstructs the context into the scan path and the scan arguments used for filtering
         // below.
         var (scanPath, scanArguments) = _context;
-        var (dependencyResolutionResults, containerResolutionResults) = AggregateResults(results, scanArguments);
+        var dependencyResolutionResults = AggregateResults(results, scanArguments);
         
         var sourceResolverResult = new SourceResolverResult
         {
             ScanMetadata = new ScanMetadata
             {
+                StartTime = startTime,
+                EndTime = DateTime.UtcNow,
                 ScanPath = scanPath,
-                ScanArguments = scanArguments,
-                ScanDiagnostics = _context.GetRootDiagnosticsScope().GetCollectedMetadata()
+                ScanArguments = (ScanArguments)scanArguments
             },
             AnalyzedFiles = analyzedFiles.ToImmutableList(),
-            DependencyResolutionResults = dependencyResolutionResults,
-            ContainerResolutionResults = containerResolutionResults
+            DependencyResolutionResults = dependencyResolutionResults
         };
 
         // Sums dependencies across all manifests; an empty result list gives zero.
         var dependenciesCount = sourceResolverResult.DependencyResolutionResults.Select(a => a.GetDependenciesCount()).Sum();
-        var containerPackagesCount = sourceResolverResult.ContainerResolutionResults.CountContainerPackages();
         // The "dependenciesFound" diagnostic records the number of manifest results, not the
         // summed dependency count.
         _context.GetRootDiagnosticsScope().AddDiagnosticNumericValue("dependenciesFound", sourceResolverResult.DependencyResolutionResults.Count);
 
-        _logger.Info($"Scan finished. [dependencies={dependenciesCount} containerPackages={containerPackagesCount}, files analyzed={sourceResolverResult.AnalyzedFiles.Count}]", 
+        _logger.Info($"Scan finished. [dependencies={dependenciesCount}, files analyzed={sourceResolverResult.AnalyzedFiles.Count}]", 
             new
             {
                 ScanPath = scanPath,
@@ -83,22 +81,15 @@ public sealed class ResolutionResultsAggregator : IResolutionResultsAggregator
         return sourceResolverResult;
     }
 
-    private (IReadOnlyCollection<DependencyResolutionResult> dependencyResolutionResults,
-        ContainerResolutionResult
-            containerResolutionResults) AggregateResults(IEnumerable<PackageManagerResolutionResults> results,
+    private IReadOnlyCollection<DependencyResolutionResult> AggregateResults(IEnumerable<PackageManagerResolutionResults> results,
             IScanArguments scanArguments)
     {
         var dependencyAnalysisResults = new List<DependencyResolutionResult>();
-        var containerResolutionResults = new ContainerResolutionResult();
 
-        // Package managers that had nothing to do are skipped entirely, including any container
-        // result they carry.
+        // Package managers that had nothing to do are skipped entirely.
         foreach (var packageManagerResults in results.Where(a => !a.HadNothingToDo))
         {
-            var containerResults = packageManagerResults.ContainerResolutionResult;
-            
-            // A null dependency list is treated as empty, so only the container result is
-            // considered.
+            // A null dependency list is treated as empty.
             foreach (var dependencyResults in packageManagerResults.DependencyResolutionResult.EmptyIfNull())
             {
                 if (scanArguments.IgnoreDevDependencies)
@@ -131,15 +122,8 @@ public sealed class ResolutionResultsAggregator : IResolutionResultsAggregator
                 _logger.Info($"Resolved {dependencyResults.GetDependenciesCount()} dependencies for file {dependencyResults.PackageManagerFile}. [Status={dependencyResults.DependencyResolverStatus}]");
                 dependencyAnalysisResults.Add(dependencyResults);
             }
-
-            // Only one container result is kept: a later non-null one replaces an earlier one, and
-            // a default empty result remains if none is found.
-            if (containerResults != null)
-            {
-                containerResolutionResults = containerResults;
-            }
         }
 
-        return (dependencyAnalysisResults, containerResolutionResults);
+        return dependencyAnalysisResults;
     }
 }

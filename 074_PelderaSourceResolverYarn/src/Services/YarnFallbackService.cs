@@ -74,9 +74,8 @@ public sealed class YarnFallbackService : IYarnFallbackService
         CleanPackageDependencies(packageJsonFilePath, originalFileContent);
         foreach (var workspaceFile in workspacesFiles)
         {
-            var path = workspaceFile.RelativePath;
+            var fullPath = workspaceFile.FullPath;
             var fileContent = workspaceFile.OriginalContent;
-            var fullPath = _fileSystem.Path.Combine(_fileSystem.Path.GetDirectoryName(workingDirectory) ?? string.Empty, path);
             CleanPackageDependencies(fullPath, fileContent);
         }
     }

@@ -96,7 +96,7 @@ internal sealed class JsScan : IDisposable
     private sealed class KeepNoFiles : IStoreManifestFiles, IStoreScanFiles
     {
         public Task Store(string workingDirectory, IScanArguments scanArguments, IEnumerable<string> relativeFilePaths,
-            ScanFilePattern? additionalSupportedFilePatterns = null) => Task.CompletedTask;
+            ScanFilePattern additionalSupportedFilePatterns = null) => Task.CompletedTask;
     }
 }
 

@@ -56,6 +56,22 @@ public sealed class YarnResolverTests : IDisposable
     }
 
     [Fact]
+    public async Task Gives_each_workspace_its_own_result_from_the_root_lock()
+    {
+        _scan.Write("package.json", """{"name":"root","private":true,"workspaces":["packages/*"],"devDependencies":{"is-number":"7.0.0"}}""");
+        _scan.Write("packages/web/package.json", """{"name":"web","version":"1.0.0","dependencies":{"debug":"4.3.4"}}""");
+        _scan.Write("yarn.lock", YarnLock);
+
+        var results = await _scan.Resolve("package.json", "yarn.lock", "packages/web/package.json");
+
+        Assert.Equal(["packages/web/package.json", "yarn.lock"], results.Select(r => r.PackageManagerFile).Order());
+        var web = results.Single(r => r.PackageManagerFile == "packages/web/package.json");
+        Assert.True(web.Named("debug").IsDirect);
+        Assert.Equal(["ms"], web.Named("debug").ChildNames());
+        Assert.DoesNotContain(web.Dependencies, d => d.Id.Name == "is-number");
+    }
+
+    [Fact]
     public async Task Fails_a_yarn_lock_without_the_v1_header()
     {
         _scan.Write("package.json", PackageJson);
