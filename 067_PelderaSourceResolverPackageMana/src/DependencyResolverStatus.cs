@@ -44,8 +44,6 @@ public enum DependencyResolverStatus
     Unknown = Success,
     Pending = Success,
     Processing = Success,
-    CheckingFile = Success,
-    Starting = Success,
     InputError = SuccessNpmCipFile,
     AbortedDueTimeout = SuccessDisableTransitives,
 
@@ -100,6 +98,8 @@ public enum DependencyResolverStatus
     PackageManagerNotFound = PackageManagerNotInstalled,
     // the resolvers that set these when they start report them when the package manager is missing
     NotResolved = PackageManagerNotInstalled,
+    CheckingFile = PackageManagerNotInstalled,
+    Starting = PackageManagerNotInstalled,
     Incomplete = PackageManagerNotInstalled,
     FailedToCompilePackageManager = PackageManagerNotInstalled,
     ResolverNotInstalled = PackageManagerNotInstalled,

@@ -148,6 +148,21 @@ public sealed class SourceResolverTests : IDisposable
     }
 
     [Fact]
+    public async Task Leaves_lock_files_to_the_quick_analyzers_unless_the_scan_asks_for_quick_analysis()
+    {
+        _scan.Write("gradle.lockfile", "com.example:liba:1.0=compileClasspath\nempty=\n");
+
+        var fullScan = await _scan.Scan();
+        _scan.Arguments.UseQuickAnalysis = true;
+        var quickScan = await _scan.Scan();
+
+        Assert.Empty(fullScan.DependencyResolutionResults);
+        var quick = Assert.Single(quickScan.DependencyResolutionResults);
+        Assert.Equal("gradle.lockfile", quick.PackageManagerFile);
+        Assert.Equal(["liba"], Names(quick));
+    }
+
+    [Fact]
     public async Task Stops_with_a_temporary_folder_error_when_the_folder_cannot_be_made()
     {
         _scan.Write("web/pnpm-lock.yaml", PnpmLock);
