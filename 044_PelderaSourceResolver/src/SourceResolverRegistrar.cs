@@ -1,8 +1,14 @@
 using Autofac;
 using Peldera.AwsInfra;
 using Peldera.Infra;
+using Peldera.SourceResolver.Carthage;
+using Peldera.SourceResolver.Carthage.Cache;
+using Peldera.SourceResolver.CocoaPods;
 using Peldera.SourceResolver.CommandExecution.Local;
+using Peldera.SourceResolver.Composer;
+using Peldera.SourceResolver.Cpan;
 using Peldera.SourceResolver.FolderAnalysis;
+using Peldera.SourceResolver.GoModules;
 using Peldera.SourceResolver.Gradle;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Infrastructure.S3Storage;
@@ -10,11 +16,15 @@ using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.Ivy;
 using Peldera.SourceResolver.Maven;
 using Peldera.SourceResolver.Npm;
+using Peldera.SourceResolver.Nuget;
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.Pip;
 using Peldera.SourceResolver.Pnpm;
 using Peldera.SourceResolver.Poetry;
+using Peldera.SourceResolver.RubyGems;
 using Peldera.SourceResolver.Sbt;
+using Peldera.SourceResolver.SwiftPm;
+using Peldera.SourceResolver.Unity;
 using Peldera.SourceResolver.Yarn;
 using System;
 using System.Threading;
@@ -46,6 +56,7 @@ public sealed class SourceResolverRegistrar : Module
 
         builder.RegisterModule<S3StorageServiceRegistrar>();
 
+        builder.RegisterConfiguration<ICarthageCacheConfiguration>();
         builder.RegisterConfiguration<ISourceResolverConfiguration>();
     }
 
@@ -56,12 +67,21 @@ public sealed class SourceResolverRegistrar : Module
         builder.RegisterModule<SbtRegistrarModule>();
         builder.RegisterModule<IvyRegistrarModule>();
         builder.RegisterModule<YarnRegistrarModule>();
+        builder.RegisterModule<NugetRegistrarModule>();
         builder.RegisterModule<MavenRegistrarModule>();
         builder.RegisterModule<BowerRegistrarModule>();
         builder.RegisterModule<GradleRegistrarModule>();
+        builder.RegisterModule<SwiftPmRegistrarModule>();
+        builder.RegisterModule<CarthageRegistrarModule>();
+        builder.RegisterModule<ComposerRegistrarModule>();
+        builder.RegisterModule<CocoaPodsRegistrarModule>();
+        builder.RegisterModule<GoModulesRegistrarModule>();
         builder.RegisterModule<PackageManagersDomainRegistrar>();
+        builder.RegisterModule<RubyGemsRegistrarModule>();
         builder.RegisterModule<PoetryRegistrarModule>();
         builder.RegisterModule<PnpmRegistrarModule>();
+        builder.RegisterModule<UnityRegistrarModule>();
+        builder.RegisterModule<CpanRegistrarModule>();
     }
 
     /// <summary>

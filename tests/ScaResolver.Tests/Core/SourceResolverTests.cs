@@ -63,21 +63,34 @@ public sealed class SourceResolverTests : IDisposable
         _scan.Write("py/poetry.lock",
             "[[package]]\nname = \"liba\"\nversion = \"1.0\"\ndescription = \"\"\ncategory = \"main\"\noptional = false\npython-versions = \"*\"\n\n" +
             "[metadata]\nlock-version = \"1.1\"\npython-versions = \"^3.8\"\ncontent-hash = \"0\"\n\n[metadata.files]\nliba = []\n");
+        _scan.Write("ruby/Gemfile", "source 'https://rubygems.org'\ngem 'alpha', '1.0.0'\n");
+        _scan.Write("ruby/Gemfile.lock",
+            "GEM\n  remote: https://rubygems.org/\n  specs:\n    alpha (1.0.0)\n      beta\n    beta (2.1.0)\n\n" +
+            "PLATFORMS\n  ruby\n\nDEPENDENCIES\n  alpha (= 1.0.0)\n");
+        _scan.Write("swift/Package.resolved", """
+            { "pins" : [ { "identity" : "swift-log", "kind" : "remoteSourceControl", "location" : "https://github.com/apple/swift-log.git",
+                           "state" : { "revision" : "532d8b5", "version" : "1.5.3" } } ], "version" : 2 }
+            """);
+        _scan.Write("net/packages.config", """<packages><package id="Newtonsoft.Json" version="12.0.3" targetFramework="net472" /></packages>""");
         _scan.Write("README.md", "hello");
 
         var result = await _scan.Scan();
 
         var byFile = result.DependencyResolutionResults.ToDictionary(r => r.PackageManagerFile);
-        Assert.Equal(["py/poetry.lock", "py/pyproject.toml", "web/pnpm-lock.yaml"], byFile.Keys.Order());
-        Assert.Equal(DependencyResolverStatus.Success, byFile["web/pnpm-lock.yaml"].DependencyResolverStatus);
+        Assert.Equal(["net/packages.config", "py/poetry.lock", "py/pyproject.toml", "ruby/Gemfile", "swift/Package.resolved", "web/pnpm-lock.yaml"],
+            byFile.Keys.Order());
+        Assert.All(byFile.Keys.Where(file => file != "py/poetry.lock"),
+            file => Assert.Equal(DependencyResolverStatus.Success, byFile[file].DependencyResolverStatus));
+        Assert.Equal(["Newtonsoft.Json"], Names(byFile["net/packages.config"]));
+        Assert.Equal(["alpha", "beta"], Names(byFile["ruby/Gemfile"]));
+        Assert.Equal(["apple:swift-log"], Names(byFile["swift/Package.resolved"]));
         Assert.Equal(["debug", "ms"], Names(byFile["web/pnpm-lock.yaml"]));
-        Assert.Equal(DependencyResolverStatus.Success, byFile["py/pyproject.toml"].DependencyResolverStatus);
         Assert.Equal(["liba"], Names(byFile["py/pyproject.toml"]));
         Assert.Equal(DependencyResolverStatus.ShouldNotBeResolved, byFile["py/poetry.lock"].DependencyResolverStatus);
 
         var readme = Assert.Single(result.AnalyzedFiles, f => f.RelativePath == "README.md");
         Assert.Equal(Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes("hello"))), Assert.Single(readme.Fingerprints).Value);
-        Assert.Equal(4, result.AnalyzedFiles.Count);
+        Assert.Equal(8, result.AnalyzedFiles.Count);
         Assert.Equal(_scan.Root, result.ScanMetadata.ScanPath);
         Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(), _scan.Arguments.InternalExecutionId)), "the scan's temporary folder is removed");
     }
@@ -159,7 +172,7 @@ public sealed class SourceResolverTests : IDisposable
         Assert.Empty(fullScan.DependencyResolutionResults);
         var quick = Assert.Single(quickScan.DependencyResolutionResults);
         Assert.Equal("gradle.lockfile", quick.PackageManagerFile);
-        Assert.Equal(["liba"], Names(quick));
+        Assert.Equal(["com.example:liba"], Names(quick));
     }
 
     [Fact]

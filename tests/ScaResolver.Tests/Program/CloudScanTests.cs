@@ -5,11 +5,11 @@ using static ScaResolver.Tests.Program.ScaResolverCli;
 namespace ScaResolver.Tests.Program;
 
 /// <summary>stubs/ScaCloud started on a free loopback port, with one user (account demo, alice, secret).</summary>
-public sealed class ScaCloudServer : IDisposable
+public sealed class CloudStandIn : IDisposable
 {
     private readonly Process _process;
 
-    public ScaCloudServer()
+    public CloudStandIn()
     {
         var start = new ProcessStartInfo(BuiltExecutable("stubs/ScaCloud", "ScaCloud"))
         {
@@ -43,7 +43,7 @@ public sealed class ScaCloudServer : IDisposable
     }
 }
 
-public sealed class CloudScanTests(ScaCloudServer cloud) : IClassFixture<ScaCloudServer>
+public sealed class CloudScanTests(CloudStandIn cloud) : IClassFixture<CloudStandIn>
 {
     // Medium (jquery 3.4.1) and High (lodash 4.17.15) findings in the stand-in's advisories; its breaking policy is High.
     private static string Project(string package, string version)

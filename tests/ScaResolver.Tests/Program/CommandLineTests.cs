@@ -42,13 +42,14 @@ public sealed class CommandLineTests
         var folder = TempFolder("cli-yaml-");
         var logs = Path.Combine(folder, "my-logs");
         var yaml = Write(folder, "my config.yml", $"ProjectName: from-yaml\nLogsDirectory: {logs}\n");
-        var result = Path.Combine(folder, "out", "result.json");
+        var results = Path.Combine(folder, "results");
 
-        var run = Run(["offline", "-s", folder, $"--config-path={yaml}", $"--resolver-result-path={result}"]);
+        var run = Run(["offline", "-s", folder, $"--config-path={yaml}", $"--resolver-result-path={results}"]);
 
         Assert.True(run.ExitCode == 0, run.ToString());
         Assert.Contains($"Writing logs to {logs}", run.Output);
         Assert.NotEmpty(Directory.GetFiles(logs, "*", SearchOption.AllDirectories));
-        Assert.True(File.Exists(result), run.ToString());
+        // A results folder gets a file named after the project.
+        Assert.Matches(@"/from-yaml-sca-[0-9-]+\.json$", Assert.Single(Directory.GetFiles(results)));
     }
 }

@@ -48,9 +48,10 @@ public sealed class OfflineScanTests
         Assert.True(run.ExitCode == 0, run.ToString());
         Assert.Contains($"Resolved packages information was saved in the {resultPath} file.", run.Output);
         var results = ResolutionResults(resultPath);
-        Assert.Equal(results.Keys.Order(), results.Keys.Distinct().Order());
-        Assert.Contains("lodash", results["web/yarn.lock"]);
-        Assert.Contains("liba", results["service/pyproject.toml"]);
+        Assert.Equal(["service/poetry.lock", "service/pyproject.toml", "web/package.json", "web/yarn.lock"],
+            results.Select(r => r.File).Order());
+        Assert.Contains("\"lodash\"", results.Single(r => r.File == "web/yarn.lock").Dependencies);
+        Assert.Contains("\"liba\"", results.Single(r => r.File == "service/pyproject.toml").Dependencies);
     }
 
     [Fact]
@@ -79,11 +80,12 @@ public sealed class OfflineScanTests
         Assert.Contains("musl", containers);
     }
 
-    /// <summary>The results file's resolution results: manifest path to the text of its dependencies.</summary>
-    internal static Dictionary<string, string> ResolutionResults(string resultPath)
+    /// <summary>The results file's resolution results: each manifest's path and the JSON of its dependencies.</summary>
+    private static List<(string File, string Dependencies)> ResolutionResults(string resultPath)
     {
         using var json = JsonDocument.Parse(File.ReadAllText(resultPath));
         return json.RootElement.GetProperty("DependencyResolutionResults").EnumerateArray()
-            .ToDictionary(r => r.GetProperty("PackageManagerFile").GetString()!, r => r.GetProperty("Dependencies").GetRawText());
+            .Select(r => (r.GetProperty("PackageManagerFile").GetString()!, r.GetProperty("Dependencies").GetRawText()))
+            .ToList();
     }
 }

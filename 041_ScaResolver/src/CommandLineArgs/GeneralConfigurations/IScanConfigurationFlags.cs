@@ -53,7 +53,7 @@ namespace ScaResolver.CommandLineArgs.GeneralConfigurations
             ScaResolverConfiguration configurationsToBePopulated, IScaResolverConfiguration configurationFile)
         {
             configurationsToBePopulated.ScanPath = Path.GetFullPath(flags.ScanPath.ThrowIfNull("ScanPath"));
-            configurationsToBePopulated.ExcludePatterns = flags.ExcludePatterns.Or(configurationFile.ExcludePatterns);
+            configurationsToBePopulated.ExcludePatterns = flags.ExcludePatterns.Or(configurationFile.ExcludePatterns) ?? string.Empty;
             configurationsToBePopulated.OverrideDefaultExcludes = flags.OverrideDefaultExcludes.Or(configurationFile.OverrideDefaultExcludes, false);
             configurationsToBePopulated.IgnoreDevDependencies = flags.IgnoreDevDependencies.Or(configurationFile.IgnoreDevDependencies, false);
             configurationsToBePopulated.IgnoreTestDependencies = flags.IgnoreTestDependencies.Or(configurationFile.IgnoreTestDependencies, false);

@@ -163,16 +163,16 @@ public static class OfflineExecutionModeExtensions
         flags.HandleCommonConfigurationFlags(parameters, configurationFile);
         flags.HandlePackageManagersConfigurationFlags(parameters, configurationFile, new FileSystem());
 
-        parameters.ResolverResultPath = AdjustResultsPath(flags.ResolverResultPath.Or(configurationFile.ResolverResultPath), flags.ProjectName, "sca").ThrowIfNull(nameof(parameters.ResolverResultPath));
+        parameters.ResolverResultPath = AdjustResultsPath(flags.ResolverResultPath.Or(configurationFile.ResolverResultPath), parameters.ProjectName, "sca").ThrowIfNull(nameof(parameters.ResolverResultPath));
         if (parameters.EnableContainerScan)
         {
             parameters.ContainersResultPath = flags.ContainersResultPath == null && configurationFile.ContainersResultPath == null
-                ? AdjustContainersResultsPath(flags.ResolverResultPath.Or(configurationFile.ResolverResultPath), flags.ProjectName, "containers")
-                : AdjustResultsPath(flags.ContainersResultPath.Or(configurationFile.ContainersResultPath), flags.ProjectName, "containers");
+                ? AdjustContainersResultsPath(flags.ResolverResultPath.Or(configurationFile.ResolverResultPath), parameters.ProjectName, "containers")
+                : AdjustResultsPath(flags.ContainersResultPath.Or(configurationFile.ContainersResultPath), parameters.ProjectName, "containers");
         }
         if (!parameters.SastServer.IsNullOrEmpty())
         {
-            parameters.SastResultPath = AdjustResultsPath(flags.SastResultPath.Or(configurationFile.SastResultPath), flags.ProjectName, "sast").ThrowIfNull(nameof(parameters.SastResultPath));
+            parameters.SastResultPath = AdjustResultsPath(flags.SastResultPath.Or(configurationFile.SastResultPath), parameters.ProjectName, "sast").ThrowIfNull(nameof(parameters.SastResultPath));
         }
 
         return parameters;
