@@ -9,7 +9,7 @@ namespace ScaResolver
     {
         public static bool ShouldBreakBuild(IEnumerable<PolicyDto> policies)
         {
-            return policies.Any(p => p.IsViolated && p.Actions?.BreakBuild == true);
+            return policies?.Any(p => p.IsViolated && p.Actions?.BreakBuild == true) == true;
         }
     }
 }

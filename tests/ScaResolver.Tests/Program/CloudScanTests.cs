@@ -68,6 +68,20 @@ public sealed class CloudScanTests(CloudStandIn cloud) : IClassFixture<CloudStan
     }
 
     [Fact]
+    public void Online_with_disable_cloud_analysis_only_saves_the_evidence_file()
+    {
+        var project = Project("jquery", "3.4.1");
+        var evidence = Path.Combine(Path.GetDirectoryName(project)!, "evidence.json");
+
+        var run = Online(project, "-l", "--save-evidence-path", evidence);
+
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.Contains("Resolved packages were not analyzed in the cloud", run.Output);
+        Assert.DoesNotContain("Scan Summary", run.Output);
+        Assert.Contains("\"jquery\"", File.ReadAllText(evidence));
+    }
+
+    [Fact]
     public void Online_exits_6_when_a_finding_reaches_the_severity_threshold()
     {
         var run = Online(Project("jquery", "3.4.1"), "--severity-threshold", "Medium");
