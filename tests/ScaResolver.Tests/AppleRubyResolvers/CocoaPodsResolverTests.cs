@@ -1,18 +1,26 @@
 using Peldera.SourceResolver.CocoaPods;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.AppleRubyResolvers;
 
 public sealed class CocoaPodsResolverTests : IDisposable
 {
-    private readonly AppleRubyScan _scan = new();
+    private readonly ResolverScan _scan = new(new CocoaPodsRegistrarModule());
+
+    public CocoaPodsResolverTests()
+    {
+        // the commands and the fixture's tools keep their files in the scan folder; stubs/pod stands in for CocoaPods
+        _scan.Arguments.EnvironmentVariables["HOME"] = Directory.CreateDirectory(Path.Combine(_scan.Root, "home")).FullName;
+        _scan.UsePath(ResolverScan.RepositoryPath("stubs/pod"));
+    }
 
     [Fact]
     public async Task PodfileLockResolvesPodsWithTheirDependencies()
     {
-        _scan.File("project/Podfile", "target 'App' do\n  pod 'Alamofire', '~> 5.4'\n  pod 'Firebase/Analytics'\nend\n");
-        _scan.File("project/Podfile.lock", """
+        _scan.Write("Podfile", "target 'App' do\n  pod 'Alamofire', '~> 5.4'\n  pod 'Firebase/Analytics'\nend\n");
+        _scan.Write("Podfile.lock", """
             PODS:
               - Alamofire (5.4.0)
               - Firebase/Analytics (10.1.0):
@@ -32,7 +40,7 @@ public sealed class CocoaPodsResolverTests : IDisposable
             COCOAPODS: 1.15.2
             """);
 
-        var results = await _scan.Resolve(new CocoaPodsRegistrarModule(), "Podfile", "Podfile.lock");
+        var results = await _scan.Resolve("Podfile", "Podfile.lock");
 
         Assert.Equal(DependencyResolverStatus.Skipped, Assert.Single(results, r => r.PackageManagerFile == "Podfile.lock").DependencyResolverStatus);
         var result = Assert.Single(results, r => r.PackageManagerFile == "Podfile");
@@ -47,9 +55,9 @@ public sealed class CocoaPodsResolverTests : IDisposable
     [Fact]
     public async Task PodfileAloneResolvesThroughPodInstall()
     {
-        _scan.File("project/ios/Podfile", "platform :ios, '12.0'\ntarget 'App' do\n  pod 'Alamofire', '5.4.0'\nend\n");
+        _scan.Write("ios/Podfile", "platform :ios, '12.0'\ntarget 'App' do\n  pod 'Alamofire', '5.4.0'\nend\n");
 
-        var result = Assert.Single(await _scan.Resolve(new CocoaPodsRegistrarModule(), "ios/Podfile"));
+        var result = Assert.Single(await _scan.Resolve("ios/Podfile"));
 
         Assert.Equal(DependencyResolverStatus.Success, result.DependencyResolverStatus);
         var pod = Assert.Single(result.Dependencies);
@@ -60,10 +68,10 @@ public sealed class CocoaPodsResolverTests : IDisposable
     [Fact]
     public async Task PodfileLockEntryWithoutVersionIsARuntimeError()
     {
-        _scan.File("project/Podfile", "pod 'Alamofire'\n");
-        _scan.File("project/Podfile.lock", "PODS:\n  - Alamofire\n\nDEPENDENCIES:\n  - Alamofire\n\nSPEC REPOS:\n");
+        _scan.Write("Podfile", "pod 'Alamofire'\n");
+        _scan.Write("Podfile.lock", "PODS:\n  - Alamofire\n\nDEPENDENCIES:\n  - Alamofire\n\nSPEC REPOS:\n");
 
-        var result = Assert.Single(await _scan.Resolve(new CocoaPodsRegistrarModule(), "Podfile"));
+        var result = Assert.Single(await _scan.Resolve("Podfile"));
 
         Assert.Equal(DependencyResolverStatus.RuntimeError, result.DependencyResolverStatus);
         Assert.Empty(result.Dependencies);

@@ -1,6 +1,7 @@
 using Peldera.SourceResolver.Bower;
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JsResolvers;
@@ -11,7 +12,7 @@ namespace ScaResolver.Tests.JsResolvers;
 /// </summary>
 public sealed class BowerResolverTests : IDisposable
 {
-    private readonly JsScan _scan = new(new BowerRegistrarModule());
+    private readonly ResolverScan _scan = new(new BowerRegistrarModule());
 
     public BowerResolverTests() => _scan.Arguments.AdditionalScanArguments[DependencyType.Bower] = "--allow-root";
 
@@ -41,7 +42,7 @@ public sealed class BowerResolverTests : IDisposable
     [Fact]
     public async Task Fails_when_bower_cannot_find_a_package()
     {
-        _scan.Write("bower.json", $$$"""{"name":"app","dependencies":{"gone":"{{{Path.Combine(_scan.Root, "gone")}}}"}}""");
+        _scan.Write("bower.json", $$$"""{"name":"app","dependencies":{"gone":"{{{Path.Combine(_scan.Project, "gone")}}}"}}""");
 
         var result = Assert.Single(await _scan.Resolve("bower.json"));
 

@@ -1,12 +1,13 @@
 using Peldera.SourceResolver.Npm;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JsResolvers;
 
 public sealed class NpmResolverTests : IDisposable
 {
-    private readonly JsScan _scan = new(new NpmRegistrarModule());
+    private readonly ResolverScan _scan = new(new NpmRegistrarModule());
 
     // `npm audit signatures` asks a signature host that is out of reach here; without retries it fails at once.
     public NpmResolverTests() => _scan.Arguments.EnvironmentVariables["npm_config_fetch_retries"] = "0";
@@ -31,8 +32,8 @@ public sealed class NpmResolverTests : IDisposable
         Assert.Equal("2.1.2", ms.Id.Version);
         Assert.False(ms.IsDirect);
         Assert.True(result.Named("is-number").IsDevelopment);
-        Assert.True(File.Exists(Path.Combine(_scan.Root, "app/package-lock.json")));
-        Assert.False(Directory.Exists(Path.Combine(_scan.Root, "app/node_modules")), "only the lock file is made");
+        Assert.True(File.Exists(Path.Combine(_scan.Project, "app/package-lock.json")));
+        Assert.False(Directory.Exists(Path.Combine(_scan.Project, "app/node_modules")), "only the lock file is made");
     }
 
     [Fact]
@@ -50,7 +51,7 @@ public sealed class NpmResolverTests : IDisposable
             Assert.Equal(DependencyResolverStatus.ShouldNotBeResolved, result.DependencyResolverStatus);
             Assert.Empty(result.Dependencies);
         });
-        Assert.False(File.Exists(Path.Combine(_scan.Root, "yarn-app/package-lock.json")));
+        Assert.False(File.Exists(Path.Combine(_scan.Project, "yarn-app/package-lock.json")));
     }
 
     [Fact]

@@ -1,12 +1,13 @@
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.Pnpm;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JsResolvers;
 
 public sealed class PnpmResolverTests : IDisposable
 {
-    private readonly JsScan _scan = new(new PnpmRegistrarModule());
+    private readonly ResolverScan _scan = new(new PnpmRegistrarModule());
 
     public void Dispose() => _scan.Dispose();
 

@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.Yarn;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JsResolvers;
@@ -30,7 +31,7 @@ public sealed class YarnResolverTests : IDisposable
 
         """;
 
-    private readonly JsScan _scan = new(new YarnRegistrarModule());
+    private readonly ResolverScan _scan = new(new YarnRegistrarModule());
 
     public void Dispose() => _scan.Dispose();
 
@@ -51,8 +52,8 @@ public sealed class YarnResolverTests : IDisposable
         Assert.Equal(["ms"], debug.ChildNames());
         Assert.False(result.Named("ms").IsDirect);
         Assert.True(result.Named("is-number").IsDevelopment);
-        Assert.False(File.Exists(Path.Combine(_scan.Root, "app/node_modules")), "the lock alone is read; nothing is installed");
-        Assert.Equal("network-timeout 60000\n", File.ReadAllText(Path.Combine(_scan.Root, "app/.yarnrc")));
+        Assert.False(File.Exists(Path.Combine(_scan.Project, "app/node_modules")), "the lock alone is read; nothing is installed");
+        Assert.Equal("network-timeout 60000\n", File.ReadAllText(Path.Combine(_scan.Project, "app/.yarnrc")));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.Gradle;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JvmResolvers;
@@ -19,7 +20,7 @@ public sealed class GradleResolverTests
     [Fact]
     public async Task BuildGradleResolvesThroughGradleDependenciesAndIsRestored()
     {
-        using var scan = new JvmScan(new GradleRegistrarModule());
+        using var scan = new ResolverScan(new GradleRegistrarModule());
         var buildGradle = BuildGradle(scan.WriteMavenRepository());
         scan.Write("build.gradle", buildGradle);
 
@@ -30,13 +31,13 @@ public sealed class GradleResolverTests
         Assert.Contains(result.Dependencies, d => d.Id.Name == "com.example:liba" && d.Id.Version == "1.0" && d.IsDirect && !d.IsDevelopment);
         Assert.All(result.Dependencies.Where(d => d.Id.Name == "com.example:libb"), libb => Assert.False(libb.IsDirect));
         Assert.True(Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:testlib").IsDevelopment);
-        Assert.Equal(buildGradle, scan.Read("build.gradle"));
+        Assert.Equal(buildGradle, File.ReadAllText(Path.Combine(scan.Project, "build.gradle")));
     }
 
     [Fact]
     public async Task MissingArtifactMarksTheResultPartial()
     {
-        using var scan = new JvmScan(new GradleRegistrarModule());
+        using var scan = new ResolverScan(new GradleRegistrarModule());
         scan.Write("build.gradle", BuildGradle(scan.WriteMavenRepository(), "\n    compile 'com.example:missing:9.9'"));
 
         var result = Assert.Single(await scan.Resolve("build.gradle"));
@@ -49,7 +50,7 @@ public sealed class GradleResolverTests
     [Fact]
     public async Task WrapperThatFailsFallsBackToGradle()
     {
-        using var scan = new JvmScan(new GradleRegistrarModule());
+        using var scan = new ResolverScan(new GradleRegistrarModule());
         scan.Write("build.gradle", BuildGradle(scan.WriteMavenRepository()));
         scan.Write("gradlew", "#!/bin/sh\necho 'Could not download the distribution' >&2\nexit 1\n");
         scan.Write("gradle/wrapper/gradle-wrapper.jar", string.Empty);
@@ -64,7 +65,7 @@ public sealed class GradleResolverTests
     [Fact]
     public async Task LockFileResolvesWithoutToolInQuickAnalysis()
     {
-        using var scan = new JvmScan(new GradleRegistrarModule());
+        using var scan = new ResolverScan(new GradleRegistrarModule());
         scan.Arguments.UseQuickAnalysis = true;
         scan.Write("gradle/dependency-locks/compileClasspath.lockfile", """
             # This is a Gradle generated file for dependency locking.

@@ -1,6 +1,7 @@
 using Peldera.SourceResolver.Infrastructure;
 using Peldera.SourceResolver.Ivy;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JvmResolvers;
@@ -10,7 +11,7 @@ public sealed class IvyResolverTests
     [Fact]
     public async Task IvyXmlResolvesThroughAntReportAndLeavesBuildXmlUnchanged()
     {
-        using var scan = new JvmScan(new IvyRegistrarModule());
+        using var scan = new ResolverScan(new IvyRegistrarModule());
         scan.Arguments.AdditionalScanArguments[DependencyType.Ivy] = "-lib /usr/share/java/ivy.jar";
         var repository = scan.WriteMavenRepository();
         scan.Write("ivysettings.xml", $"""
@@ -43,6 +44,6 @@ public sealed class IvyResolverTests
         Assert.Equal(("1.0", true), (liba.Id.Version, liba.IsDirect));
         Assert.Equal(("2.0", false), (libb.Id.Version, libb.IsDirect));
         Assert.Equal(originalBuildXml, File.ReadAllText(buildXml));
-        Assert.False(Directory.Exists(Path.Combine(scan.Root, "ivyReports")));
+        Assert.False(Directory.Exists(Path.Combine(scan.Project, "ivyReports")));
     }
 }

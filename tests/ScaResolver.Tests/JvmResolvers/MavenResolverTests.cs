@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.Maven;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JvmResolvers;
@@ -10,7 +11,7 @@ public sealed class MavenResolverTests
     /// Project settings the analyzer finds in the legacy configuration folder: a local repository, and Debian's
     /// Maven repository (the dependency plugin) mirrored for every remote one, so mvn runs offline.
     /// </summary>
-    private static void WriteSettings(JvmScan scan, string repository) =>
+    private static void WriteSettings(ResolverScan scan, string repository) =>
         scan.Write(".cxsca.configurations/settings.xml",
             $"<settings><localRepository>{repository}</localRepository><mirrors><mirror><id>debian</id><mirrorOf>*</mirrorOf>" +
             "<url>file:///usr/share/maven-repo</url></mirror></mirrors></settings>");
@@ -18,7 +19,7 @@ public sealed class MavenResolverTests
     [Fact]
     public async Task PomResolvesThroughDependencyTreeWithTestScopeAsDev()
     {
-        using var scan = new JvmScan(new MavenRegistrarModule());
+        using var scan = new ResolverScan(new MavenRegistrarModule());
         WriteSettings(scan, scan.WriteMavenRepository());
         scan.Write("app/pom.xml", """
             <project><modelVersion>4.0.0</modelVersion><groupId>org.demo</groupId><artifactId>demo</artifactId><version>0.1</version>
@@ -39,13 +40,13 @@ public sealed class MavenResolverTests
         Assert.Equal(("2.0", false, false), (libb.Id.Version, libb.IsDirect, libb.IsDevelopment));
         Assert.Equal(("3.0", true, true), (testlib.Id.Version, testlib.IsDirect, testlib.IsDevelopment));
         Assert.Equal("libb", Assert.Single(liba.Children).Name.Split(':')[1]);
-        Assert.False(File.Exists(Path.Combine(scan.Root, "app", "dependency_tree.txt")));
+        Assert.False(File.Exists(Path.Combine(scan.Project, "app", "dependency_tree.txt")));
     }
 
     [Fact]
     public async Task PomThatDoesNotParseEndsInInvalidFile()
     {
-        using var scan = new JvmScan(new MavenRegistrarModule());
+        using var scan = new ResolverScan(new MavenRegistrarModule());
         WriteSettings(scan, Path.Combine(scan.Root, "repo"));
         scan.Write("pom.xml", "<project><modelVersion>4.0.0</broken>");
 

@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.Sbt;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.JvmResolvers;
@@ -9,9 +10,8 @@ public sealed class SbtResolverTests
     [Fact]
     public async Task BuildSbtResolvesThroughSbtWithTestOnlyDependenciesAsDev()
     {
-        using var scan = new JvmScan(new SbtRegistrarModule());
-        scan.Arguments.EnvironmentVariables["PATH"] =
-            JvmScan.RepositoryPath("stubs/sbt") + ":" + Environment.GetEnvironmentVariable("PATH");
+        using var scan = new ResolverScan(new SbtRegistrarModule());
+        scan.UsePath(ResolverScan.RepositoryPath("stubs/sbt"));
         scan.Write("build.sbt", """
             organization := "org.demo"
             name := "demo"
@@ -28,6 +28,6 @@ public sealed class SbtResolverTests
         var testlib = Assert.Single(result.Dependencies, d => d.Id.Name == "com.example:testlib");
         Assert.Equal(("1.0", true, false), (liba.Id.Version, liba.IsDirect, liba.IsDevelopment));
         Assert.Equal(("3.0", true, true), (testlib.Id.Version, testlib.IsDirect, testlib.IsDevelopment));
-        Assert.False(File.Exists(Path.Combine(scan.Root, "project", "plugins.sbt")));
+        Assert.False(File.Exists(Path.Combine(scan.Project, "project", "plugins.sbt")));
     }
 }

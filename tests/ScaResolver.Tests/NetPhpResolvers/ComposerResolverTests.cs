@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.Composer;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.NetPhpResolvers;
@@ -10,7 +11,7 @@ namespace ScaResolver.Tests.NetPhpResolvers;
 /// </summary>
 public sealed class ComposerResolverTests : IDisposable
 {
-    private readonly NetPhpScan _scan = new(new ComposerRegistrarModule());
+    private readonly ResolverScan _scan = new(new ComposerRegistrarModule());
 
     public void Dispose() => _scan.Dispose();
 
@@ -27,7 +28,7 @@ public sealed class ComposerResolverTests : IDisposable
             ],"dev":true,"dev-package-names":["acme/devtool"]}
             """);
         foreach (var package in new[] { "liba", "libb", "devtool" })
-            Directory.CreateDirectory(Path.Combine(_scan.Root, "app/vendor/acme", package));
+            Directory.CreateDirectory(Path.Combine(_scan.Project, "app/vendor/acme", package));
 
         var results = await _scan.Resolve("app/composer.json", "app/composer.lock");
 

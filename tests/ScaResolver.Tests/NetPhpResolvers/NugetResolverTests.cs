@@ -1,12 +1,13 @@
 using Peldera.SourceResolver.Nuget;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.NetPhpResolvers;
 
 public sealed class NugetResolverTests : IDisposable
 {
-    private readonly NetPhpScan _scan = new(new NugetRegistrarModule());
+    private readonly ResolverScan _scan = new(new NugetRegistrarModule());
 
     public void Dispose() => _scan.Dispose();
 
@@ -33,7 +34,7 @@ public sealed class NugetResolverTests : IDisposable
         var serilog = result.Named("Serilog");
         Assert.Equal(("4.0.0", false), (serilog.Id.Version, serilog.IsDirect));
         // the restore's temporary lock file is gone
-        Assert.DoesNotContain(Directory.GetFiles(Path.Combine(_scan.Root, "src/app")), f => !f.EndsWith(".csproj"));
+        Assert.DoesNotContain(Directory.GetFiles(Path.Combine(_scan.Project, "src/app")), f => !f.EndsWith(".csproj"));
     }
 
     [Fact]

@@ -1,12 +1,13 @@
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.Unity;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.NetPhpResolvers;
 
 public sealed class UnityResolverTests : IDisposable
 {
-    private readonly NetPhpScan _scan = new(new UnityRegistrarModule());
+    private readonly ResolverScan _scan = new(new UnityRegistrarModule());
 
     public void Dispose() => _scan.Dispose();
 

@@ -12,6 +12,7 @@ using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
 using Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 using Peldera.SourceResolver.Infrastructure.UserContextConfiguration;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 
 namespace ScaResolver.Tests.Pipeline;
 
@@ -62,10 +63,5 @@ internal sealed class PipelineContainer : IDisposable
     {
         Container.Dispose();
         Directory.Delete(Folder, true);
-    }
-
-    private sealed class FlagsOff : IContextFeatureFlagsEvaluator
-    {
-        public string EvaluateFlag(string key, Peldera.FeatureFlags.Context.FeatureFlagsEvaluationContext context) => "off";
     }
 }

@@ -118,7 +118,7 @@ public sealed class CloudScanTests(CloudStandIn cloud) : IClassFixture<CloudStan
     }
 
     [Fact]
-    public void Upload_sends_an_offline_result_and_a_wrong_password_exits_3()
+    public void Upload_sends_an_offline_result_a_wrong_password_exits_3_and_an_empty_result_file_exits_11()
     {
         var project = Project("jquery", "3.4.1");
         var result = Path.Combine(Path.GetDirectoryName(project)!, "result.json");
@@ -127,10 +127,13 @@ public sealed class CloudScanTests(CloudStandIn cloud) : IClassFixture<CloudStan
 
         var upload = Run(["upload", "-r", result, "-n", "upload-test", .. cloud.Connection()]);
         var refused = Run(["upload", "-r", result, "-n", "upload-test", .. cloud.Connection("wrong")]);
+        var empty = Run(["upload", "-r", Write(Path.GetDirectoryName(project)!, "empty.json", ""), "-n", "upload-test", .. cloud.Connection()]);
 
         Assert.True(upload.ExitCode == 0, upload.ToString());
         Assert.Contains("Medium severity vulnerabilities:\t1", upload.Output);
         Assert.True(refused.ExitCode == 3, refused.ToString());
         Assert.Contains("Error while trying to authenticate", refused.Output);
+        Assert.True(empty.ExitCode == 11, empty.ToString());
+        Assert.Contains("The resolver result provided is not in the correct format", empty.Output);
     }
 }

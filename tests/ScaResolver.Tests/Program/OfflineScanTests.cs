@@ -47,11 +47,31 @@ public sealed class OfflineScanTests
 
         Assert.True(run.ExitCode == 0, run.ToString());
         Assert.Contains($"Resolved packages information was saved in the {resultPath} file.", run.Output);
+        // Resolved manifests are not reported as resolution errors.
+        Assert.DoesNotContain("yarn.lock file has a resolution error", run.Output);
+        Assert.DoesNotContain("pyproject.toml file has a resolution error", run.Output);
         var results = ResolutionResults(resultPath);
         Assert.Equal(["service/poetry.lock", "service/pyproject.toml", "web/package.json", "web/yarn.lock"],
             results.Select(r => r.File).Order());
         Assert.Contains("\"lodash\"", results.Single(r => r.File == "web/yarn.lock").Dependencies);
         Assert.Contains("\"liba\"", results.Single(r => r.File == "service/pyproject.toml").Dependencies);
+    }
+
+    [Fact]
+    public void A_manifest_that_fails_exits_13_with_break_on_manifest_failure()
+    {
+        var project = TempFolder("cli-break-");
+        Write(project, "package.json", """{"name":"app","dependencies":{"jquery":"3.4.1"}}""");
+        Write(project, "yarn.lock", "not a yarn lock file\n");
+        string[] args = ["offline", "-s", project, "-n", "break-test", "-r", Path.Combine(project, "result.json")];
+
+        var tolerated = Run(args);
+        var broken = Run([.. args, "--break-on-manifest-failure"]);
+
+        Assert.True(tolerated.ExitCode == 0, tolerated.ToString());
+        Assert.Contains("The yarn.lock file has a resolution error", tolerated.Output);
+        Assert.True(broken.ExitCode == 13, broken.ToString());
+        Assert.Contains("Failed to resolve dependencies for some package manager.", broken.Output);
     }
 
     [Fact]

@@ -1,17 +1,27 @@
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.Poetry;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.PythonResolvers;
 
 public sealed class PoetryResolverTests : IDisposable
 {
-    private readonly PythonScan _scan = new();
+    private readonly ResolverScan _scan = new(new PoetryRegistrarModule());
+
+    public PoetryResolverTests()
+    {
+        // Debian's python3 has virtualenv; pip stays offline; Poetry keeps its files in the scan folder.
+        _scan.UsePath("/usr/bin");
+        _scan.Arguments.EnvironmentVariables["PIP_NO_INDEX"] = "1";
+        _scan.Arguments.EnvironmentVariables["POETRY_CACHE_DIR"] = Path.Combine(_scan.Root, "poetry");
+        _scan.Arguments.EnvironmentVariables["POETRY_VIRTUALENVS_PATH"] = Path.Combine(_scan.Root, "poetry", "venvs");
+    }
 
     [Fact]
     public async Task LockedProjectResolvesWithDevDependencies()
     {
-        _scan.File("pyproject.toml", """
+        _scan.Write("pyproject.toml", """
             [tool.poetry]
             name = "demo"
             version = "0.1.0"
@@ -25,14 +35,14 @@ public sealed class PoetryResolverTests : IDisposable
             [tool.poetry.dev-dependencies]
             libd = "2.0"
             """);
-        _scan.File("poetry.lock", string.Concat(
+        _scan.Write("poetry.lock", string.Concat(
             Package("liba", "1.0", "main"),
             Package("libd", "2.0", "dev", "\n[package.dependencies]\nlibe = \">=1.0\"\n"),
             Package("libe", "1.2", "dev"),
             "[metadata]\nlock-version = \"1.1\"\npython-versions = \"^3.8\"\ncontent-hash = \"0\"\n\n",
             "[metadata.files]\nliba = []\nlibd = []\nlibe = []\n"));
 
-        var results = await _scan.Resolve(new PoetryRegistrarModule(), "pyproject.toml", "poetry.lock");
+        var results = await _scan.Resolve("pyproject.toml", "poetry.lock");
 
         Assert.Equal(DependencyResolverStatus.Skip, Assert.Single(results, r => r.PackageManagerFile == "poetry.lock").DependencyResolverStatus);
         var result = Assert.Single(results, r => r.PackageManagerFile == "pyproject.toml");

@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.Cpan;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.SwiftGoPerlResolvers;

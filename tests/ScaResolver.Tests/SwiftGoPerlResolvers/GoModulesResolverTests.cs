@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using Peldera.SourceResolver.GoModules;
 using Peldera.SourceResolver.PackageManagersDomain;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.SwiftGoPerlResolvers;

@@ -1,5 +1,6 @@
 using Peldera.SourceResolver.PackageManagersDomain;
 using Peldera.SourceResolver.SwiftPm;
+using ScaResolver.Tests.Resolvers;
 using Xunit;
 
 namespace ScaResolver.Tests.SwiftGoPerlResolvers;
