@@ -16,8 +16,4 @@ public class ResolvedDockerImage
 }
 
 /// <summary>One FROM line: registry, image and tag, and the stage's alias (AS name) if any.</summary>
-public record ContainerStage(ContainerRegistry ContainerRegistry, string ContainerRegistryHost, string ImageName, string ImageTag, string Name)
-{
-    public string ImageId { get; set; }
-    public string Distribution { get; set; }
-}
+public record ContainerStage(ContainerRegistry ContainerRegistry, string ContainerRegistryHost, string ImageName, string ImageTag, string Name);

@@ -71,8 +71,6 @@ namespace Peldera.Logging.Metrics.Extensions
 
         public MetricBuilder WithMillisecondsValue(double milliseconds) => WithValue(milliseconds, MetricType.Timer);
 
-        public MetricBuilder WithBytesValue(long bytes) => WithValue(bytes, MetricType.Gauge);
-
         public void Send() => _logger.WriteMetric(_metric);
 
         private MetricBuilder WithValue(double value, MetricType type)

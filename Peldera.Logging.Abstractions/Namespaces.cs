@@ -3,9 +3,4 @@
  * in a referenced assembly only through a type, so each gets an empty internal marker.
  */
 namespace Peldera.Logging.Abstractions { internal static class NamespaceMarker { } }
-namespace Peldera.Logging.Abstractions.Models { internal static class NamespaceMarker { } }
-namespace Peldera.Logging.Abstractions.Extensions { internal static class NamespaceMarker { } }
-namespace Peldera.Logging.Apm.Loggers { internal static class NamespaceMarker { } }
-namespace Peldera.Logging.Apm.Metrics.Extensions { internal static class NamespaceMarker { } }
-namespace Peldera.Logging.Metrics.Configuration { internal static class NamespaceMarker { } }
 namespace Peldera.Logging.Metrics.Enums { internal static class NamespaceMarker { } }

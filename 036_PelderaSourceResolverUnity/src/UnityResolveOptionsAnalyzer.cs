@@ -106,18 +106,13 @@ public sealed class UnityResolveOptionsAnalyzer : IResolveOptionsAnalyzer
             Constants.LockFileName);
     }
 
-    private async ValueTask<List<string>> GetManifests(string baseDirectory, IEnumerable<string> relativeFilePaths)
+    private ValueTask<List<string>> GetManifests(string baseDirectory, IEnumerable<string> relativeFilePaths)
     {
-        var manifests = new List<string>();
-        foreach (var filename in relativeFilePaths.Where(filename => Constants.ManifestFileName.Equals(_fileSystem.Path.GetFileName(filename))))
-        {
-            if (await IsUnityManifest(baseDirectory, filename))
-            {
-                manifests.Add(filename);
-            }
-        }
-
-        return manifests;
+        return relativeFilePaths
+            .ToAsyncEnumerable()
+            .Where(filename => Constants.ManifestFileName.Equals(_fileSystem.Path.GetFileName(filename)))
+            .WhereAwait(f => IsUnityManifest(baseDirectory, f))
+            .ToListAsync();
     }
 
     private async ValueTask<bool> IsUnityManifest(string baseDirectory, string relativePath)

@@ -41,8 +41,6 @@ public class SyftPomProperties
 
 public class SyftLocation
 {
-    public string Path { get; set; }
-
     [JsonProperty("layerID")]
     public string LayerId { get; set; }
 }

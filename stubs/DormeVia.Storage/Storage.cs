@@ -1,6 +1,6 @@
 // Stand-in for DormeVia.Storage, the maker's client of its object storage service (not served, and the
-// service is out of reach here). IStorageClient is what the program calls; NullStorageClient is the plain
-// stand-in the CLI registers; AddStorage keeps uploads in a local folder.
+// service is out of reach here). Only what this build names: IStorageClient, which the registrars register,
+// NullStorageClient, and the two registration calls. Nothing in this build uploads, so the client has no members.
 using DormeVia.Storage.Abstractions;
 using DormeVia.Storage.Abstractions.Null;
 using Microsoft.Extensions.Configuration;
@@ -10,17 +10,14 @@ namespace DormeVia.Storage.Abstractions
 {
     public interface IStorageClient
     {
-        Task UploadStreamAsync(Stream content, string path, bool isPublic = false, CancellationToken cancellationToken = default);
     }
 }
 
 namespace DormeVia.Storage.Abstractions.Null
 {
-    /// <summary>Accepts every upload and stores nothing.</summary>
+    /// <summary>Stores nothing.</summary>
     public sealed class NullStorageClient : IStorageClient
     {
-        public Task UploadStreamAsync(Stream content, string path, bool isPublic = false, CancellationToken cancellationToken = default) =>
-            Task.CompletedTask;
     }
 }
 
@@ -31,20 +28,8 @@ namespace DormeVia.Storage.Registration
         public static IServiceCollection AddNullStorage(this IServiceCollection services) =>
             services.AddSingleton<IStorageClient, NullStorageClient>();
 
-        /// <summary>Uploads go below the folder named by the STORAGEPATH setting (default: the temp folder).</summary>
+        /// <summary>The storage service cannot be reached from here, so this registers the null client as well.</summary>
         public static IServiceCollection AddStorage(this IServiceCollection services, IConfiguration configuration) =>
-            services.AddSingleton<IStorageClient>(new LocalFolderStorageClient(
-                configuration["STORAGEPATH"] ?? Path.Combine(Path.GetTempPath(), "storage")));
-
-        private sealed class LocalFolderStorageClient(string root) : IStorageClient
-        {
-            public async Task UploadStreamAsync(Stream content, string path, bool isPublic = false, CancellationToken cancellationToken = default)
-            {
-                var target = Path.Combine(root, path.TrimStart('/'));
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                await using var file = File.Create(target);
-                await content.CopyToAsync(file, cancellationToken);
-            }
-        }
+            services.AddNullStorage();
     }
 }

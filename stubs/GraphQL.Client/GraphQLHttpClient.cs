@@ -1,6 +1,6 @@
 // Stand-in for the GraphQL.Client packages (GraphQL.Client, GraphQL.Client.Serializer.Newtonsoft), which the registry
 // doesn't serve. Only what ScaAppClient's BffServiceClient calls: a query is POSTed to the endpoint as
-// {"query": ..., "variables": ...} and the reply's "data" (and "errors") read back with Newtonsoft.Json.
+// {"query": ..., "variables": ...} and the reply's "data" read back with Newtonsoft.Json.
 
 using System.Text;
 using Newtonsoft.Json;
@@ -17,19 +17,10 @@ namespace GraphQL
         public object Variables { get; set; }
     }
 
-    public class GraphQLError
-    {
-        [JsonProperty("message")]
-        public string Message { get; set; }
-    }
-
     public class GraphQLResponse<T>
     {
         [JsonProperty("data")]
         public T Data { get; set; }
-
-        [JsonProperty("errors")]
-        public GraphQLError[] Errors { get; set; }
     }
 }
 

@@ -20,31 +20,14 @@ namespace Peldera.SastCorrelationInfra.Model
 
 namespace Peldera.SastCorrelationInfra.Interfaces
 {
+    /// <summary>The environment variables naming a SAST server's settings.</summary>
     public interface ISastEnvironmentVariableNames
     {
-        string SastServerUrlKeyName { get; }
-        string SastServerUserKeyName { get; }
-        string SastProjectIdKeyName { get; }
-        string SastProjectNameKeyName { get; }
-        string SastCredentialsTypeKeyName { get; }
-        string SastCredentialsValueKeyName { get; }
     }
 
+    /// <summary>The SAST client's settings.</summary>
     public interface ISastClientConfiguration
     {
-        string SastProxyHost { get; }
-        int StatusCheckIntervalInSeconds { get; }
-        string SastProxyApiVersion { get; }
-        int ScanTimeoutInMinutes { get; }
-        int ParallelScans { get; }
-        int Retries { get; }
-        int OldResultsThresholdMinutes { get; }
-        int EngineResultsSendTimeOut { get; }
-        int EngineResultsReceiveTimeOut { get; }
-        bool UseSastEngineDiscovery { get; }
-        string SastUnSupportedLanguagesString { get; }
-        ISastEnvironmentVariableNames SastEnvironmentVariableNames { get; }
-        int StartScanTimeoutSeconds { get; }
     }
 
     /// <summary>Gives the clients of the SAST servers.</summary>

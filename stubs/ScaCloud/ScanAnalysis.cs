@@ -50,7 +50,6 @@ public sealed class ScanAnalysis
     public List<Package> Packages { get; } = new();
     public List<(string Cve, Severity Severity)> ContainerVulnerabilities { get; } = new();
     public List<(string WarningCode, List<string> AffectedFiles)> Warnings { get; } = new();
-    public List<string> ManifestFiles { get; } = new();
 
     public IEnumerable<Advisory> Vulnerabilities => Packages.SelectMany(p => p.Vulnerabilities);
 
@@ -68,8 +67,6 @@ public sealed class ScanAnalysis
                 {
                     case ".cxsca-results.json": result = ReadJson(entry); break;
                     case ".cxsca-container-results.json": containers = ReadJson(entry); break;
-                    case ".cxsca-sast-results.json": break;
-                    default: analysis.ManifestFiles.Add(entry.FullName); break;
                 }
             }
         }

@@ -1,5 +1,4 @@
 using System.Collections;
-using Peldera.SourceResolver.Carthage.DTO.Enum;
 
 namespace Peldera.SourceResolver.Carthage.DTO;
 
@@ -8,15 +7,10 @@ public sealed class CarthageManifestFile : IEnumerable<CarthagePackage>
 {
     private readonly IReadOnlyList<CarthagePackage> _packages;
 
-    public CarthageManifestFile(string fileName, ManifestOrigin manifestOrigin, IReadOnlyList<CarthagePackage> packages)
+    public CarthageManifestFile(IReadOnlyList<CarthagePackage> packages)
     {
-        FileName = fileName;
-        ManifestOrigin = manifestOrigin;
         _packages = packages;
     }
-
-    public string FileName { get; }
-    public ManifestOrigin ManifestOrigin { get; }
 
     public IEnumerator<CarthagePackage> GetEnumerator() => _packages.GetEnumerator();
 

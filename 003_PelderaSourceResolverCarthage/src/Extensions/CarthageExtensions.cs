@@ -31,7 +31,7 @@ public static class CarthageExtensions
     /// <summary>One package per line of a Cartfile's content; blank lines and comments are skipped.</summary>
     public static CarthageManifestFile ToCarthagePackageManifestFile(this string content, PackageOrigin origin,
         ManifestOrigin manifestOrigin, string fileName) =>
-        new(fileName, manifestOrigin, content
+        new(content
             .Split('\n')
             .Select(line => line.Trim())
             .Where(line => line.Length > 0 && !line.StartsWith('#'))

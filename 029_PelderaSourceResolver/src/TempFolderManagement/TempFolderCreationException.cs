@@ -10,10 +10,7 @@ public sealed class TempFolderCreationException : Exception
     public TempFolderCreationException(string path, Exception innerException)
         : base($"Could not create the temporary folder {path}: {innerException.Message}", innerException)
     {
-        Path = path;
     }
-
-    public string Path { get; }
 
     public void LogError(IExtendedLogger logger)
     {

@@ -5,6 +5,5 @@ namespace Peldera.SourceResolver.Gradle.PreProcessors;
 /// </summary>
 public enum PreProcessorType
 {
-    CommentsPreProcessor,
-    DeprecatedMethodsPreProcessor
+    CommentsPreProcessor
 }

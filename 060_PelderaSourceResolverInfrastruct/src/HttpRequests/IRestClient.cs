@@ -7,7 +7,6 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
 {
     public interface IRestClient
     {
-        IRestResponse Execute(RestRequest request);
         Task<IRestResponse> ExecuteAsync(RestRequest request);
         Task<IRestResponse> ExecuteAsync(RestRequest request, string username, string password);
         void AddBasicAuthentication(RestRequest request, string username, string password);

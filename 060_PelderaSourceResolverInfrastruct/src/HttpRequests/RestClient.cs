@@ -17,11 +17,6 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
             _scanCancellationToken = cancellationTokenProvider.GetScanCancellationToken();
         }
 
-        public IRestResponse Execute(RestRequest request)
-        {
-            return _httpClient.Execute(request);
-        }
-
         public async Task<IRestResponse> ExecuteAsync(RestRequest request)
         {
             return await _httpClient.ExecuteAsync(request, _scanCancellationToken.ScanCombinedCancellationToken);

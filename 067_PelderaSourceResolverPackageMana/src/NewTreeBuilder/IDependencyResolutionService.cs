@@ -21,5 +21,4 @@ public interface IDependencyResolutionService
     void SetDependencyResolverStatus(DependencyResolverStatus dependencyResolverStatus);
     void SetMessage(string message);
     DependencyResolutionResult EndDependencyResolution(IEnumerable<ResolvedDependencyId> dependencies = null, IEnumerable<ResolvedDependencyId> devDependencies = null);
-    DependencyResolutionResult EndDependencyResolutionOldTree(IEnumerable<ResolvedDependencyId> dependencies = null, IEnumerable<ResolvedDependencyId> devDependencies = null);
 }

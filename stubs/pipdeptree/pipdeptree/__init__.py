@@ -75,7 +75,7 @@ def main(args=None):
     args = sys.argv[1:] if args is None else args
     excluded, dot = set(), False
     for i, arg in enumerate(args):
-        if arg in ("-e", "--exclude") and i + 1 < len(args):
+        if arg == "-e" and i + 1 < len(args):
             excluded = {key(name) for name in args[i + 1].split(",") if name}
         elif arg == "--graph-output" and i + 1 < len(args):
             dot = args[i + 1] == "dot"

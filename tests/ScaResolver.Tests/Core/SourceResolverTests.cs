@@ -183,7 +183,7 @@ public sealed class SourceResolverTests : IDisposable
 
         var exception = await Assert.ThrowsAsync<TempFolderCreationException>(_scan.Scan);
 
-        Assert.Equal(_scan.Arguments.InternalExecutionId, exception.Path);
+        Assert.Contains(_scan.Arguments.InternalExecutionId, exception.Message);
     }
 
     private static IEnumerable<string> Names(DependencyResolutionResult result) =>

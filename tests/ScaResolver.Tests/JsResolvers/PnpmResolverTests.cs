@@ -73,7 +73,7 @@ public sealed class PnpmResolverTests : IDisposable
         var debug = lockResult.Named("debug");
         Assert.True(debug.IsDirect);
         Assert.False(debug.IsDevelopment);
-        Assert.Equal(["is-number", "ms"], debug.ChildNames().Order());
+        Assert.Equal(["is-number", "ms"], debug.ChildNames());
         Assert.False(lockResult.Named("ms").IsDirect);
         Assert.True(lockResult.Named("is-odd").IsDevelopment);
         Assert.False(lockResult.Named("is-number").IsDevelopment);

@@ -52,7 +52,7 @@ public sealed class YarnResolverTests : IDisposable
         Assert.Equal(["ms"], debug.ChildNames());
         Assert.False(result.Named("ms").IsDirect);
         Assert.True(result.Named("is-number").IsDevelopment);
-        Assert.False(File.Exists(Path.Combine(_scan.Project, "app/node_modules")), "the lock alone is read; nothing is installed");
+        Assert.False(Directory.Exists(Path.Combine(_scan.Project, "app/node_modules")), "the lock alone is read; nothing is installed");
         Assert.Equal("network-timeout 60000\n", File.ReadAllText(Path.Combine(_scan.Project, "app/.yarnrc")));
     }
 

@@ -18,9 +18,9 @@ public sealed class DependencyResolutionServiceTests : IDisposable
         _service = _scan.Container.Resolve<IDependencyResolutionService>();
         _service.ResetDependencyResolution();
         _service.SetPackageManagerFile("web/package.json");
-        // names the resolvers use for Npm and for a successful resolution
+        // another name the resolvers use for Npm
         _service.SetResolvingModuleType(ResolvingModuleType.Regular);
-        _service.SetDependencyResolverStatus(DependencyResolverStatus.Succeed);
+        _service.SetDependencyResolverStatus(DependencyResolverStatus.Success);
     }
 
     public void Dispose() => _scan.Dispose();

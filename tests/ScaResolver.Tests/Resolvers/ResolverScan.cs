@@ -130,7 +130,7 @@ internal sealed class ResolverScan : IDisposable
     }
 }
 
-/// <summary>The program's own evaluator (ScaResolver) answers every flag "off"; so does this one.</summary>
+/// <summary>Answers every flag "off"; no flags are set for these scans (SetFeatureFlags), so the resolvers read the defaults.</summary>
 internal sealed class FlagsOff : IContextFeatureFlagsEvaluator
 {
     public string EvaluateFlag(string featureFlagKey, FeatureFlagsEvaluationContext context) => "off";
