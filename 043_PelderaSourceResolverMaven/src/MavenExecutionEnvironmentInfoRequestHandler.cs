@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.CommandExecution.ExecutionEnvironments;
+using Peldera.SourceResolver.Infrastructure.MetricsCollectors;
 using Peldera.SourceResolver.Maven.CommandExecutor;
 using Peldera.SourceResolver.PackageManagersDomain.ExecutionEnvironmentInfo;
 
@@ -12,7 +13,9 @@ internal sealed class MavenExecutionEnvironmentInfoRequestHandler :
 {
     public MavenExecutionEnvironmentInfoRequestHandler(
         IExtendedLogger logger,
-        IMavenCommandExecutor commandExecutor) : base(commandExecutor, logger)
+        IMavenCommandExecutor commandExecutor,
+        IExecutionEnvironmentCollector executionEnvironmentCollector)
+        : base(commandExecutor, logger, executionEnvironmentCollector)
     {
     }
 }
