@@ -125,7 +125,7 @@ namespace Peldera.SourceResolver.Docker.DockerHub
                 layerResponse = await GetLayer(imageName, layerDigest, token, uri, targetLayerSize, retries);
             }
 
-            if (layerResponse.StatusCode != HttpStatusCode.OK)
+            if (layerResponse.StatusCode != HttpStatusCode.OK || layerResponse.RawBytes.Length != targetLayerSize)
                 throw new WebException($"Could not retrieve layer: {layerDigest} for imageName {imageName}. Because: {layerResponse.Content}");
             return layerResponse;
         }
