@@ -75,7 +75,7 @@ public sealed class CarthageDependencyResolver : IDependencyResolver
     private static Task<string> GetContentFromOptionalManifestFile(string optionalPath)
     {
         return !string.IsNullOrWhiteSpace(optionalPath) && File.Exists(optionalPath)
-            ? new StreamReader(optionalPath).ReadToEndAsync()
+            ? File.ReadAllTextAsync(optionalPath)
             : string.Empty.ToTask();
     }
     
