@@ -14,6 +14,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
         private Task<string> LocalTemporaryFolder { get; }
         private const string GitCloneArgs = "git clone --depth=1 -- \"{0}\" \"{1}\"  ";
         private readonly ICommandExecutor _commandExecutor;
+        private string _temporaryRepositoryPath;
 
         public GitTemporaryRepository(ICommandExecutor commandExecutor, string remoteUrl)
         {
@@ -28,6 +29,7 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
 
             var tempPath = System.IO.Path.GetTempPath();
             var temporaryRepositoryPath = System.IO.Path.Combine(tempPath, guid + ".git");
+            _temporaryRepositoryPath = temporaryRepositoryPath;
 
             var command = string.Format(GitCloneArgs, RemoteUrl?.Replace("\"", string.Empty), temporaryRepositoryPath);
 
@@ -87,7 +89,18 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader.PackageServices
 
         public void Dispose()
         {
-            DeleteRecursivelyRepository(LocalTemporaryFolder.Result);
+            try
+            {
+                LocalTemporaryFolder.Wait();
+            }
+            catch (AggregateException)
+            {
+            }
+
+            if (_temporaryRepositoryPath != null)
+            {
+                DeleteRecursivelyRepository(_temporaryRepositoryPath);
+            }
         }
     }
 }
