@@ -33,7 +33,7 @@ public sealed class ComposerProxyBuilder: IComposerProxyBuilder
         var environmentArgument = $"{proxySufix}_proxy";
 
         var environmentValue = value.User != null && value.Password != null
-            ? $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}"
+            ? $"http://{Uri.EscapeDataString(value.User)}:{Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}"
             : $"http://{value.Host}:{value.Port}";
         
         return (environmentArgument, environmentValue.Trim());
