@@ -80,12 +80,12 @@ public sealed class NugetDependencyResolver : IDependencyResolver
         _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
         _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.NugetProject);
         _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.InProgress);
-        // Without the command line tool the result is ended at once with status InProgress, and
-        // the old-tree flag is not consulted.
+        // Without the command line tool the result is ended at once with status InProgress,
+        // honouring the old-tree flag.
         if (await _nugetService.IsUnableToResolveThroughCli())
         {
             _logger.Error("Nuget package manager is not installed");
-            return _dependencyResolutionService.EndDependencyResolution().ToArray();
+            return EndDependencyResolution(useNewTree);
         }
 
         try
@@ -227,11 +227,11 @@ public sealed class NugetDependencyResolver : IDependencyResolver
             ProjectLockFileDependency childDependency =
                 projectLockFileDependencies.FirstOrDefault(fileDependencies =>
                     fileDependencies.Key.EqualsIgnoreCase(name)).Value;
-            // A child missing from the framework's entries returns at once, so that entry is
-            // neither stored nor merged for this framework.
+            // A child missing from the framework's entries is skipped; the entry itself is still
+            // stored or merged for this framework.
             if (childDependency == null)
             {
-                return;
+                continue;
             }
 
             resolvedDependency.Children.Add(new ChildDependencyId(name, childDependency.Version));
