@@ -40,7 +40,7 @@ namespace Peldera.SourceResolver.Nuget
 					// Prefix match on the config's directory: a config at "a/nuget.config" also
 					// covers manifests under "a/b". A config at the root gives an empty directory
 					// and matches every manifest.
-					var manifests = GetManifests(relativeFilePaths).Where(s => s.StartsWith(nugetFileDirectory));
+					var manifests = GetManifests(relativeFilePaths).Where(s => nugetFileDirectory.Length == 0 || (s.StartsWith(nugetFileDirectory) && s.Length > nugetFileDirectory.Length && (s[nugetFileDirectory.Length] == '/' || s[nugetFileDirectory.Length] == '\\')));
 					var currentDir = Path.Combine(baseDirectory, absoluteNugetConfigPath);
 
 					foreach (var manifestPath in manifests)
