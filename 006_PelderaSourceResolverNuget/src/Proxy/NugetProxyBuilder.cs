@@ -37,7 +37,7 @@ namespace Peldera.SourceResolver.Nuget.Proxy
 			}
 			else
 			{
-				result.Add($"{proxyName}_proxy", $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}");
+				result.Add($"{proxyName}_proxy", $"http://{System.Uri.EscapeDataString(value.User)}:{System.Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}");
 			}
 			return result;
 		}
