@@ -61,7 +61,7 @@ namespace Peldera.SourceResolver.Nuget.Services
 			// A configured CLI path overrides the bare "nuget" command looked up on PATH.
 			if (!string.IsNullOrWhiteSpace(this._scanArguments.NugetCliPath))
 			{
-				return this._scanArguments.NugetCliPath;
+				return PathUtil.SanitizeFilePath(_operatingSystemProvider, this._scanArguments.NugetCliPath);
 			}
 			return NugetCheckCommand;
 		}
