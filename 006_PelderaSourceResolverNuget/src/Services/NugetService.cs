@@ -139,7 +139,7 @@ namespace Peldera.SourceResolver.Nuget.Services
 		{
 			// When the output says a feed's service index could not be loaded, the error becomes a
 			// private-feed error that names each such source.
-			var match = Regex.Match(processOutput.Output, PrivateArtifactoryErrorRegex);
+			var matches = Regex.Matches(processOutput.Output, PrivateArtifactoryErrorRegex);
 			if (message == null)
 			{
 				message = "Failed to create package lock file";
@@ -154,12 +154,12 @@ namespace Peldera.SourceResolver.Nuget.Services
 			{
 				message = "External build tools are required to resolve dependencies";
 			}
-			if (!match.Success)
+			if (matches.Count == 0)
 			{
 				scope.AddDiagnosticStringValue("processOutput_Failure", "Install failure");
 				return new InstallDependenciesFailureException(message, PackageManagersDomain.ResolvingModuleType.NuGet, restoreCommand, processOutput.Error, processOutput.Output);
 			}
-			var privateRepositoriesMessage = match.Groups[1].Captures.Select(x => "Can't access artifactory: " + x.Value + ".");
+			var privateRepositoriesMessage = matches.Cast<Match>().Select(x => "Can't access artifactory: " + x.Groups[1].Value + ".");
 			scope.AddDiagnosticStringValue("privateRepository_Failure", "Private repositories");
 			return new PrivateArtifactoryInaccessibleException($"{message} {Environment.NewLine} {string.Join(Environment.NewLine, privateRepositoriesMessage)}", PackageManagersDomain.ResolvingModuleType.NuGet, restoreCommand, processOutput.Error, processOutput.Output);
 		}
