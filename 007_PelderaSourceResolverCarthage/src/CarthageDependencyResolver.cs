@@ -105,14 +105,17 @@ namespace Peldera.SourceResolver.Carthage
         }
 
 
-        private static Task<string> GetContentFromOptionalManifestFile(string optionalPath)
+        private static async Task<string> GetContentFromOptionalManifestFile(string optionalPath)
         {
             if (!string.IsNullOrWhiteSpace(optionalPath) && File.Exists(optionalPath))
             {
-                return new  StreamReader(optionalPath).ReadToEndAsync();
+                using (var reader = new StreamReader(optionalPath))
+                {
+                    return await reader.ReadToEndAsync();
+                }
             }
 
-            return string.Empty.ToTask();
+            return string.Empty;
         }
 
         private async Task PopulateDependencyResolutionServiceTree(
