@@ -14,6 +14,8 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader
         public static CarthagePackage LoadPackage(PackageOrigin origin, string packageSpecLine)
         {
             var packageLineMatch = PackageLineMatcher.Match(packageSpecLine);
+            if (!packageLineMatch.Success)
+                return null;
 
             var count = packageLineMatch.Groups["constraint"].Value;
             var version = packageLineMatch.Groups["version"].Value;
