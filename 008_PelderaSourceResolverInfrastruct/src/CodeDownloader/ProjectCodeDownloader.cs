@@ -41,7 +41,7 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
         {
             try
             {
-                if (!projectFolderPath.IsNullOrWhitespace() && File.Exists(projectArchiveFilePath))
+                if (!projectArchiveFilePath.IsNullOrWhitespace() && File.Exists(projectArchiveFilePath))
                 {
                     File.Delete(projectArchiveFilePath);
                 }
@@ -55,9 +55,10 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
 
     private async Task<string> DownloadProjectArchive(Uri projectCodeUrl)
     {
+        string tempFile = string.Empty;
         try
         {
-            var tempFile = Path.GetTempFileName();
+            tempFile = Path.GetTempFileName();
             using HttpClient client = new HttpClient();
             var elapsed = ExtractElapsedTime(projectCodeUrl.ToString());
             _logger.Info($"Starting dependency resolution after {elapsed:g}", new
@@ -71,6 +72,17 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
         catch (Exception e)
         {
             _logger.Warning($"Failed to download the project from the supplied URL: {projectCodeUrl}", e);
+            try
+            {
+                if (!tempFile.IsNullOrEmpty() && File.Exists(tempFile))
+                {
+                    File.Delete(tempFile);
+                }
+            }
+            catch (Exception deleteException)
+            {
+                _logger.Warning($"Failed to delete the temporary project archive file from {tempFile}", deleteException);
+            }
             throw;
         }
     }
@@ -97,7 +109,6 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
     //ElapsedTime will calculate how much
     //time it took since the build was started
     //which will be the time in the URL.
-    //Dotnet will run around midday.
     private TimeSpan ExtractElapsedTime(string url)
     {
         try
@@ -113,19 +124,10 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
                 return TimeSpan.Zero;
             }
 
-            DateTime resultParsed = DateTime.ParseExact(match.Value, "yyyyMMdd-hhmmssfff", CultureInfo.InvariantCulture);
-            DateTime resultParsedMid = resultParsed + TimeSpan.FromHours(12);
+            DateTime resultParsed = DateTime.ParseExact(match.Value, "yyyyMMdd-HHmmssfff", CultureInfo.InvariantCulture);
             DateTime nowUtc = _currentTimeProvider.GetCurrentUtc();
             TimeSpan diff1 = (nowUtc - resultParsed).Duration();
-            TimeSpan diff2 = (nowUtc - resultParsedMid).Duration();
-            if (diff2 < TimeSpan.Zero || diff1 > TimeSpan.Zero && diff1 < diff2)
-            {
-                return diff1;
-            }
-            else
-            {
-                return diff2;
-            }
+            return diff1;
         }
         catch (Exception ex)
         { 
