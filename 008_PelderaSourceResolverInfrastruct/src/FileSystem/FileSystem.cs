@@ -77,7 +77,7 @@ public sealed class FileSystem : IFileSystem
         FileInfo finfo = new FileInfo(dstPath);
         finfo.Directory?.Create();
 
-        using (FileStream fstream = finfo.OpenWrite())
+        using (FileStream fstream = finfo.Create())
         {
             stream.CopyTo(fstream);
         }
@@ -167,6 +167,7 @@ public sealed class FileSystem : IFileSystem
         catch (Exception ex)
         {
             _logger.Warning($"Failed to decompress stream to {filePath} due to an error", ex);
+            throw;
         }
     }
 
