@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Peldera.Infra;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Newtonsoft.Json;
@@ -15,6 +16,7 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
         private readonly ConcurrentDictionary<string, object> _scanMetadataCollection;
         private readonly ConcurrentDictionary<string, IScanMetadataCollectionScope> _childScopes = new();
         private Stopwatch _timer = new Stopwatch();
+        private long _reportedMilliseconds;
 
         private ScanMetadataCollectionScope _parent;
 
@@ -79,8 +81,14 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
         {
             Ensure.NotNullOrWhitespace(nameof(name), name);
 
-            var scope = new ScanMetadataCollectionScope(scopeName: name, collectedValues: null, childScopes: null);
-            AttachChild(scope);
+            var scopeName = name;
+            ScanMetadataCollectionScope scope;
+            while (!_childScopes.TryAdd(scopeName, scope = new ScanMetadataCollectionScope(scopeName: scopeName, collectedValues: null, childScopes: null)))
+            {
+                scopeName = $"{scopeName}_{System.DateTime.Now.Millisecond}";
+            }
+
+            scope._parent = this;
 
             return scope;
         }
@@ -117,7 +125,8 @@ namespace Peldera.SourceResolver.Infrastructure.ScanMetadata
         public Dictionary<string, object> GetCollectedMetadata()
         {
             var scopeTime = _timer.ElapsedMilliseconds;
-            _scanMetadataCollection.AddOrUpdate("scopeMilliseconds", scopeTime, (string _, object existingValue) => (long)existingValue + scopeTime);
+            var addedTime = scopeTime - Interlocked.Exchange(ref _reportedMilliseconds, scopeTime);
+            _scanMetadataCollection.AddOrUpdate("scopeMilliseconds", scopeTime, (string _, object existingValue) => (long)existingValue + addedTime);
             return _scanMetadataCollection.ToDictionary(x => x.Key, x => x.Value);
         }
     }
