@@ -35,7 +35,7 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration {
         public string GetUserFilePath() {
             return _operatingSystemProvider.IsWindows()
                 ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile)
-                : "/home/" + Username;
+                : (Username == "root" ? "/root" : "/home/" + Username);
         }
 
         public string GetUserTempPath() { return Path.GetTempPath(); }
