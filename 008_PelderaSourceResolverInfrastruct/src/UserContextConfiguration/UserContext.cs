@@ -45,7 +45,12 @@ namespace Peldera.SourceResolver.Infrastructure.UserContextConfiguration
         {
             if (_operatingSystemProvider.IsWindows())
             {
-                return new CommandLine::AdaptedProcessInfo(processName, args, null);
+                return new CommandLine::AdaptedProcessInfo(
+                    processName,
+                    args,
+                    new Dictionary<string, string>()
+                        .OverrideWithValuesFrom(_scanArguments.EnvironmentVariables)
+                        .OverrideWithValuesFrom(environmentVariables));
             }
 
             if (args.StartsWith("-c"))
