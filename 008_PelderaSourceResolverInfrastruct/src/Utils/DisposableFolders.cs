@@ -20,12 +20,24 @@ namespace Peldera.SourceResolver.Infrastructure.Utils
             _folderCleaner = new Disposable(
                 () =>
                 {
+                    var errors = new List<Exception>();
                     foreach (var path in paths)
                     {
-                        if (Directory.Exists(path))
+                        try
                         {
-                            new DirectoryInfo(path).Delete(recursive: true);
+                            if (Directory.Exists(path))
+                            {
+                                new DirectoryInfo(path).Delete(recursive: true);
+                            }
                         }
+                        catch (Exception ex)
+                        {
+                            errors.Add(ex);
+                        }
+                    }
+                    if (errors.Count > 0)
+                    {
+                        throw new AggregateException(errors);
                     }
                 },
                 logger);
@@ -33,6 +45,6 @@ namespace Peldera.SourceResolver.Infrastructure.Utils
 
         public void Dispose() { _folderCleaner.Dispose(); }
 
-        public override string ToString() { return Paths.ToString(); }
+        public override string ToString() { return string.Join(", ", Paths); }
     }
 }
