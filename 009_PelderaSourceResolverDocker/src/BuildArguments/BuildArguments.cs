@@ -101,7 +101,7 @@ public sealed class BuildArguments : IBuildArguments
             var fileNameX = Path.GetFileName(x);
             var fileNameY = Path.GetFileName(y);
 
-            if (fileNameX == "Dockerfile" || fileNameY == "Dockerfile")
+            if (fileNameX != fileNameY && (fileNameX == "Dockerfile" || fileNameY == "Dockerfile"))
             {
                 return fileNameX == "Dockerfile" ? 1 : -1;
             }
@@ -122,7 +122,7 @@ public sealed class BuildArguments : IBuildArguments
                     return -1;
             }
 
-            var sorts = fileNameY == fileNameX ? (-string.Compare(directoryX, directoryY, StringComparison.Ordinal)) : -1;
+            var sorts = fileNameY == fileNameX ? (-string.Compare(directoryX, directoryY, StringComparison.Ordinal)) : string.Compare(fileNameX, fileNameY, StringComparison.Ordinal);
             
             return sorts;
         }
