@@ -26,9 +26,10 @@ public sealed class BuildArgumentsCollectorDockerfile : IBuildArgumentsCollector
         {
             return new Dictionary<string, string>();
         }
-        return _fileSystem.ReadAllLinesAsync(relativePath).Result
+        return _fileSystem.ReadAllLinesAsync(Path.Combine(basePath, relativePath)).Result
             .Select(line => _argInstructionMatcher.Match(line))
             .Where(match => match.Success)
-            .ToDictionary(match => match.Groups["key"].Value, match => match.Groups["value"].Value);
+            .GroupBy(match => match.Groups["key"].Value)
+            .ToDictionary(group => group.Key, group => group.Last().Groups["value"].Value);
     }
 }
