@@ -80,7 +80,7 @@ public sealed class ImageExtractor : IImageExtractor
     private static IEnumerable<ContainerStage> FilterResults(IEnumerable<ContainerStage> stages)
     {
         var resolvedStages = stages.Distinct()
-            .Where(r => string.IsNullOrEmpty(r.Name) || stages.All(x => r.ImageName != x.Name))
+            .Where(r => stages.All(x => string.IsNullOrEmpty(x.Name) || r.ImageName != x.Name))
             .Select(x => new ContainerStage(x.ContainerRegistry, x.ContainerRegistryHost, x.ImageName, x.ImageTag, x.Name));
 
         return resolvedStages;
