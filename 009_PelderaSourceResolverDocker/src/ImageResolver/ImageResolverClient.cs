@@ -107,16 +107,22 @@ public sealed class ImageResolverClient : IImageResolverClient
             _logHandler.CollectLogFiles(logsDirectory);
         }
 
-        if (imageResolverResult != null && imageResolverResult.ExitCode != 0)
+        try
         {
-            _logger.Warning($"ImageResolverCli dependency resolution step has failed with exit code {imageResolverResult.ExitCode}, output error: {imageResolverResult.Error}");
+            if (imageResolverResult != null && imageResolverResult.ExitCode != 0)
+            {
+                _logger.Warning($"ImageResolverCli dependency resolution step has failed with exit code {imageResolverResult.ExitCode}, output error: {imageResolverResult.Error}");
+                return containerResolutionResult;
+            }
+
+            containerResolutionResult = await ReadContainerResolutionResult(outputFilePath);
             return containerResolutionResult;
         }
-
-        containerResolutionResult = await ReadContainerResolutionResult(outputFilePath);
-        disposableOutputFilePath.Dispose();
-        disposableCacheFolderPath?.Dispose();
-        return containerResolutionResult;
+        finally
+        {
+            disposableOutputFilePath.Dispose();
+            disposableCacheFolderPath?.Dispose();
+        }
     }
 
     private async Task<ContainerResolutionResult> ReadContainerResolutionResult(string outputFilePath)
