@@ -46,7 +46,11 @@ public abstract class AbstractResolver : ILayerPackageResolver
         for (var i = 0; i < packageMatches.Count; i++)
         {
             var package = packageMatches[i].Groups[1].Value.Trim();
-            var version = versionMatches[i].Groups[1].Value.Trim();
+            var stanzaStart = packageMatches[i].Index;
+            var stanzaEnd = i + 1 < packageMatches.Count ? packageMatches[i + 1].Index : statusFileContent.Length;
+            var stanzaVersions = versionMatches.Cast<Match>().Where(m => m.Index > stanzaStart && m.Index < stanzaEnd).ToList();
+            var versionMatch = stanzaVersions.FirstOrDefault(m => statusFileContent[m.Index - 1] == '\n') ?? stanzaVersions.FirstOrDefault();
+            var version = versionMatch?.Groups[1].Value.Trim() ?? "";
             var systemPackageDto = new SystemPackageDto(package, version, Type);
 
             _logger.Debug($"Found package {systemPackageDto}");
