@@ -138,10 +138,10 @@ public sealed class BuildArgumentsCollector : IBuildArgumentsCollector
             var xFileName = Path.GetFileName(x);
             var yFileName = Path.GetFileName(y);
 
-            if(xFileName == "Dockerfile" || yFileName == "Dockerfile")
+            if(xFileName != yFileName && (xFileName == "Dockerfile" || yFileName == "Dockerfile"))
             {
-                // When both files are Dockerfiles this returns 1, never 0, so their folders are
-                // not compared.
+                // When both files are Dockerfiles this is skipped, so their folders are
+                // compared below.
                 return xFileName == "Dockerfile" ? 1 : -1;
             }
 
@@ -164,7 +164,7 @@ public sealed class BuildArgumentsCollector : IBuildArgumentsCollector
             // sorts before "a".
             return yFileName == xFileName
                 ? -string.Compare(xDirectory, yDirectory, StringComparison.Ordinal)
-                : -1;
+                : string.Compare(xFileName, yFileName, StringComparison.Ordinal);
         }
     }
 }
