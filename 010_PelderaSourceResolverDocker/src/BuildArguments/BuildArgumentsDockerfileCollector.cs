@@ -32,13 +32,13 @@ public sealed class BuildArgumentsDockerfileCollector
 
     private IDictionary<string, string> GetValueOfCollectedArguments(string basePath, string relativePath)
     {
-        // The check uses the combined full path, but the read below uses the relative path alone.
+        // The check and the read below both use the combined full path.
         if (!Constants.ContainerScanFilePattern.IsMatchingAnyPattern(Path.Combine(basePath, relativePath)))
         {
             return new Dictionary<string, string>();
         }
 
-        return _fileSystem.ReadAllLinesAsync(relativePath).Result
+        return _fileSystem.ReadAllLinesAsync(Path.Combine(basePath, relativePath)).Result
             .Select(line => _argInstructionMatcher.Match(line))
             .Where(match => match.Success)
             .GroupBy(match => match.Groups["key"].Value)
