@@ -46,14 +46,21 @@ public sealed class ResultBuilderStep : IResultBuilderStep
             containerStage.Distribution = GetDistribution(containerStage, distributionsPerStage);
             containerStage.LayerId = GetLastLayerId(containerStage, layersPerStage);
 
-            // The indexers here and below throw KeyNotFoundException when a stage has no layer
-            // entry or a layer has no package entry.
-            foreach (var layer in layersPerStage[containerStage.GetKey()])
+            // A stage with no layer entry is skipped, and a layer with no package entry gets
+            // no packages.
+            if (!layersPerStage.TryGetValue(containerStage.GetKey(), out var stageLayers))
+            {
+                continue;
+            }
+
+            foreach (var layer in stageLayers)
             {
                 // Layers shared by several stages are added only once.
                 if (!scanResult.Layers.ContainsKey(layer.LayerId))
                 {
-                    var packages = packagesPerLayer[layer.LayerId];
+                    var packages = packagesPerLayer.TryGetValue(layer.LayerId, out var layerPackages)
+                        ? layerPackages
+                        : Enumerable.Empty<SystemPackageDto>();
                     var scanLayer = new ContainerLayer(layer.ParentLayerId, SystemPackageDto.ToPackage(packages));
 
                     scanResult.Layers.TryAdd(layer.LayerId, scanLayer);
