@@ -22,18 +22,18 @@ internal sealed class MavenCommandGenerator : IMavenCommandGenerator
     public string BuildArgs(string configFilePath, string additionalArguments) =>
         string.Format(
             MavenDependencyTreeCommandFormat,
-            configFilePath == null ? string.Empty : "-s " + configFilePath,
+            configFilePath == null ? string.Empty : $"-s \"{configFilePath}\"",
             $"\"{Constants.MavenDependencyTreeOutputFile}\"",
             additionalArguments)
         .Trim();
 
     /// <summary>
-    /// Only the project path is sanitized; the repository and output paths are passed as given.
+    /// Only the project path is sanitized; the repository and output paths are passed as given, in quotes.
     /// </summary>
     public string BuildNativeApiArgs(string relativeFilePath, string localRepositoryFolder, string outputFilePath)
     {
         var sanitizeRelativeFilePath = PathUtil.SanitizeFilePath(_operatingSystemProvider, relativeFilePath);
         return
-            $"{MavenResolution.MavenResolverExecutablePath} -p {sanitizeRelativeFilePath} -l {localRepositoryFolder} -o {outputFilePath}";
+            $"{MavenResolution.MavenResolverExecutablePath} -p {sanitizeRelativeFilePath} -l \"{localRepositoryFolder}\" -o \"{outputFilePath}\"";
     }
 }
