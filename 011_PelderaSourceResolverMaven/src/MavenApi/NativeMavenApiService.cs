@@ -78,34 +78,39 @@ internal sealed class NativeMavenApiService : INativeMavenApiService
 
         var localRepositoryFolder = MavenResolution.GetLocalRepository(baseDirectory, _logger, _operatingSystemProvider);
         var outputFilePath = _userContext.GetTempFilePath();
-        // Deletes the temporary output file on disposal; it is only disposed after a successful
-        // read, so failures leave the file behind.
+        // Deletes the temporary output file on disposal; it is disposed whether or not the
+        // resolution succeeds.
         var disposableOutputFilePath = new Disposable(() =>
         {
             if (File.Exists(outputFilePath))
                 File.Delete(outputFilePath);
         }, _logger);
 
-        var args =
-            _mavenCommandGenerator.BuildNativeApiArgs(manifestFileRelativePath, localRepositoryFolder.ToString(), outputFilePath);
-        var commandResult = await _mavenCommandExecutor.InvokeCliService(baseDirectory, args);
-
-        // A non-zero exit is treated as a total failure and throws; no partial result is returned.
-        if (commandResult.ExitCode != 0)
+        try
         {
-            mavenScope.AddDiagnosticStringValue("processOutput_Failure", "Dependency installation failure");
-            _logger.Debug($"Maven dependency resolution step has failed with exit code {commandResult.ExitCode}");
-            throw new MavenApiException(
-                $"Could not resolve dependencies of project at {manifestFileRelativePath}: {commandResult.Error}");
+            var args =
+                _mavenCommandGenerator.BuildNativeApiArgs(manifestFileRelativePath, localRepositoryFolder.ToString(), outputFilePath);
+            var commandResult = await _mavenCommandExecutor.InvokeCliService(baseDirectory, args);
+
+            // A non-zero exit is treated as a total failure and throws; no partial result is returned.
+            if (commandResult.ExitCode != 0)
+            {
+                mavenScope.AddDiagnosticStringValue("processOutput_Failure", "Dependency installation failure");
+                _logger.Debug($"Maven dependency resolution step has failed with exit code {commandResult.ExitCode}");
+                throw new MavenApiException(
+                    $"Could not resolve dependencies of project at {manifestFileRelativePath}: {commandResult.Error}");
+            }
+
+            var dependenciesTree = ReadResolvedDependencies(outputFilePath);
+
+            ConvertResolvedDependencies(mavenScope,dependenciesTree, manifestFileRelativePath);
         }
-
-        var dependenciesTree = ReadResolvedDependencies(outputFilePath);
-
-        ConvertResolvedDependencies(mavenScope,dependenciesTree, manifestFileRelativePath);
-
-        // Disposed only on the success path; an exception above skips both disposals.
-        localRepositoryFolder.Dispose();
-        disposableOutputFilePath.Dispose();
+        finally
+        {
+            // Disposed on both the success and failure paths.
+            localRepositoryFolder.Dispose();
+            disposableOutputFilePath.Dispose();
+        }
 
         // The old or new tree shape is chosen by scan arguments; both read state filled in by
         // ConvertResolvedDependencies.
