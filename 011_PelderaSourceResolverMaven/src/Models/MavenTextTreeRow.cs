@@ -51,16 +51,17 @@ public sealed class MavenTextTreeRow : ITextTreeRow
     {
         var hierarchyLevel = GetHierarchyLevel(outputLine);
 
-        // Expects group:artifact:type:version:scope, so the type at index 2 is skipped; fewer than
-        // five parts throws IndexOutOfRangeException.
+        // Expects group:artifact:type:version:scope, or group:artifact:type:classifier:version:scope,
+        // so the type (and classifier) are skipped; fewer than five parts throws IndexOutOfRangeException.
         var packageMetadata = outputLine[hierarchyLevel..].Split(":");
+        var hasClassifier = packageMetadata.Length > 5;
 
         return new MavenTextTreeRow()
         {
             GroupId = packageMetadata[0],
             ArtifactId = packageMetadata[1],
-            Version = packageMetadata[3],
-            Scope = packageMetadata[4],
+            Version = packageMetadata[hasClassifier ? 4 : 3],
+            Scope = packageMetadata[hasClassifier ? 5 : 4],
             Hierarchy = hierarchyLevel
         };
     }
