@@ -226,7 +226,7 @@ public sealed class NugetDependencyResolver : IDependencyResolver
                 fileDependencies.Key.EqualsIgnoreCase(name)).Value;
             if (referenceLockFileDependency is null)
             {
-                return;
+                continue;
             }
 
             resolvedDependency.Children.Add(new ChildDependencyId(name, referenceLockFileDependency.Version));
