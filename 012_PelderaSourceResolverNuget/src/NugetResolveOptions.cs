@@ -21,7 +21,7 @@ public sealed class NugetResolveOptions : ResolveOptions
 
     public override bool Equals(object? obj)
     {
-        return obj is NugetResolveOptions other && NugetConfigFullPath.Value.Equals(other.NugetConfigFullPath.Value) &&
+        return obj is NugetResolveOptions other && Equals(NugetConfigFullPath, other.NugetConfigFullPath) &&
                DependencyType.Equals(other.DependencyType) && DependencyResolver.Equals(other.DependencyResolver);
     }
 
