@@ -55,7 +55,9 @@ public sealed class NugetResolveOptionsAnalyzer : IResolveOptionsAnalyzer
             {
                 // Find all manifests under the nuget.config directory
                 var nugetFileDirectory = Path.GetDirectoryName(nugetConfigDirectory) ?? string.Empty;
-                var manifests = GetManifests(relativeFilePaths).Where(s => s.StartsWith(nugetFileDirectory));
+                var manifests = GetManifests(relativeFilePaths).Where(s => nugetFileDirectory.Length == 0 ||
+                    (s.Length > nugetFileDirectory.Length && s.StartsWith(nugetFileDirectory) &&
+                     (s[nugetFileDirectory.Length] == Path.DirectorySeparatorChar || s[nugetFileDirectory.Length] == Path.AltDirectorySeparatorChar)));
                 var fullNugetPath = Path.Combine(baseDirectory, nugetConfigDirectory);
                 foreach (var manifest in manifests)
                 {
