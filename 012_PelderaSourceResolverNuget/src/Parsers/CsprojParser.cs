@@ -34,7 +34,8 @@ public sealed class CsprojParser : ICsprojParser
             return packages;
         }
 
-        var packageReferences = document.Element("Project")?.Elements("ItemGroup").Elements("PackageReference");
+        var ns = document.Root?.Name.Namespace ?? XNamespace.None;
+        var packageReferences = document.Element(ns + "Project")?.Elements(ns + "ItemGroup").Elements(ns + "PackageReference");
 
         if (packageReferences.IsNullOrEmpty())
         {
@@ -69,7 +70,7 @@ public sealed class CsprojParser : ICsprojParser
             return versionAttribute.Value;
         }
 
-        var versionElement = reference.Element("Version");
+        var versionElement = reference.Element(reference.Name.Namespace + "Version");
         return versionElement != null ? versionElement.Value : string.Empty;
     }
 }
