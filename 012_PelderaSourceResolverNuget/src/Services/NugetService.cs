@@ -60,7 +60,7 @@ public sealed class NugetService : INugetService
                 if (await ShouldResolveNuget(workingDirectory!, commandOutput))
                 {
                     _logger.Info("Resolving with dotnet didn't succeed, trying through Nuget CLI");
-                    installCommand = _nugetCommandExecutor.GetNugetInstallCommand(fullFilePath, lockFilePath);
+                    installCommand = _nugetCommandExecutor.GetNugetInstallCommand(fullFilePath, lockFilePath, null);
                     commandOutput = await ExecuteResolveCommand(workingDirectory!, installCommand, environmentVariables!);
                 }
 
@@ -68,7 +68,7 @@ public sealed class NugetService : INugetService
                 {
                     _logger.Info("Working with partial results logic: " + fullFilePath, new { ExitCode = commandOutput.ExitCode, Error = commandOutput.Error, Output = commandOutput.Output});
                     dependencyResolverStatus = DependencyResolverStatus.PARTIAL_RESOLUTION;
-                    installCommand = _nugetCommandExecutor.GetInstallCommand(fullFilePath, lockFilePath);
+                    installCommand = _nugetCommandExecutor.GetInstallCommand(fullFilePath, lockFilePath, null);
                     commandOutput = await RunFallbackCommand(workingDirectory!, nugetConfigPath!, installCommand);
                 }
 
@@ -124,7 +124,7 @@ public sealed class NugetService : INugetService
 
     private static Exception ParseDotnetRestoreCommandError(IScanMetadataCollectionScope scope, CommandResult processOutput, string restoreCommand, string? message = null)
     {
-        var invalidRestoreSource = Regex.Match(processOutput.Output, PrivateArtifactoryErrorRegex);
+        var invalidRestoreSources = Regex.Matches(processOutput.Output, PrivateArtifactoryErrorRegex);
         message ??= "Failed to create package lock file";
 
         if (string.IsNullOrEmpty(processOutput.Error) && string.IsNullOrEmpty(processOutput.Output) && processOutput.ExitCode == 0)
@@ -136,13 +136,13 @@ public sealed class NugetService : INugetService
             message = "External build tools are required to resolve dependencies";
         }
 
-        if (!invalidRestoreSource.Success)
+        if (invalidRestoreSources.Count == 0)
         {
             scope.AddDiagnosticStringValue("processOutput_Failure", "Install failure");
             return new InstallDependenciesFailureException(message, ResolvingModuleType.NUGET_SOURCE_RESOLVER, restoreCommand, processOutput.Error, processOutput.Output);
         }
 
-        var invalidRepositories = invalidRestoreSource.Groups[1].Captures.Select(x => $"Can't access artifactory: {x.Value}.");
+        var invalidRepositories = invalidRestoreSources.Select(x => $"Can't access artifactory: {x.Groups[1].Value}.");
         scope.AddDiagnosticStringValue("privateRepository_Failure", "Private repositories");
         return new PrivateArtifactoryInaccessibleException($"{message} {Environment.NewLine} {string.Join(Environment.NewLine, invalidRepositories)}", ResolvingModuleType.NUGET_SOURCE_RESOLVER, restoreCommand, processOutput.Error, processOutput.Output);
     }
