@@ -77,12 +77,15 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan {
             DependencyResolutionResultV1 dependencyResolutionResult,
             Dictionary<System.Guid, DependencyPath> paths
         ) {
-            var stack = new Stack<Dictionary<System.Guid, DependencyPath>>();
-            stack.Push(paths);
+            var stack = new Stack<(Dictionary<System.Guid, DependencyPath> nodes, HashSet<System.Guid> ancestors)>();
+            stack.Push((paths, new HashSet<System.Guid>()));
 
             while (stack.Any()) {
-                var current = stack.Pop();
+                var (current, ancestors) = stack.Pop();
                 foreach (var (key, value) in current) {
+                    if (ancestors.Contains(key)) {
+                        continue;
+                    }
                     var moduleDependency = dependencyResolutionResult.Dependencies.FirstOrDefault(a => a.Id.NodeId == key);
                     if (moduleDependency == null) {
                         continue;
@@ -92,7 +95,7 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan {
                         .ToDictionary(k => k.NodeId, d => d.path);
                     if (childrenPaths.Any()) {
                         value.Children.AddRange(childrenPaths);
-                        stack.Push(childrenPaths);
+                        stack.Push((childrenPaths, new HashSet<System.Guid>(ancestors) { key }));
                     }
                 }
             }            
