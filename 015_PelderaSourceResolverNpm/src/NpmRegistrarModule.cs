@@ -9,7 +9,7 @@ namespace Peldera.SourceResolver.Npm
     /// Registers every type in the assembly by its interfaces, then the two INpmService variants
     /// under keys so callers can pick one, and the resolver by name.
     /// </summary>
-    public sealed class NpmRegistrarModule : Module
+    public sealed class NpmRegistrarModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {
