@@ -98,15 +98,18 @@ namespace Peldera.SourceResolver.Npm
                     // ignored files.
                     if ((useLerna && lernaHoist) || isYarnWorkspacesProject)
                     {
-                        // The directory test is a plain prefix match, so "app" also catches
+                        // The directory test matches whole path segments, so "app" does not catch
                         // siblings such as "app2/package.json".
                         var toRemove = packageJsons
                             .Where(x => !x.EqualsIgnoreCase(currentPackageJson))
                             .Where(x =>
-                                (Path.GetDirectoryName(x) ?? string.Empty).StartsWith(
-                                    Path.GetDirectoryName(currentPackageJson) ?? string.Empty
-                                )
-                            )
+                            {
+                                string rootDirectory = Path.GetDirectoryName(currentPackageJson) ?? string.Empty;
+                                string directory = Path.GetDirectoryName(x) ?? string.Empty;
+                                return rootDirectory.Length == 0 ||
+                                    directory.Equals(rootDirectory) ||
+                                    directory.StartsWith(rootDirectory + Path.DirectorySeparatorChar);
+                            })
                             .ToList();
                         config.IgnoreFiles.AddRange(toRemove);
                         foreach (string ignoreFilePath in toRemove)
