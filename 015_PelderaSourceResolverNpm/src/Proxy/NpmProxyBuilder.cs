@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.PackageManagersDomain.Services;
@@ -52,6 +53,6 @@ public sealed class NpmProxyBuilder : INpmProxyBuilder, IProxyBuilder<(string, s
             return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
         }
 
-        return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+        return string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
     }
 }
