@@ -49,7 +49,7 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
             {
                 // The archive is removed whether or not extraction succeeded; deletion errors are
                 // logged so they do not mask the original exception.
-                if (!projectFolderPath.IsNullOrWhitespace() && File.Exists(projectArchiveFilePath))
+                if (!projectArchiveFilePath.IsNullOrWhitespace() && File.Exists(projectArchiveFilePath))
                 {
                     File.Delete(projectArchiveFilePath);
                 }
@@ -63,10 +63,12 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
 
     private async Task<string> DownloadProjectArchive(Uri projectCodeUrl)
     {
+        var tempFile = string.Empty;
+
         try
         {
-            // Each attempt gets its own temp file, and only the last path is tracked for deletion.
-            var tempFile = Path.GetTempFileName();
+            // Each attempt gets its own temp file; a failed attempt removes its own, and only the last path is tracked for deletion.
+            tempFile = Path.GetTempFileName();
 
             using var client = new HttpClient();
             var elapsedTime = ExtractElapsedTime(projectCodeUrl.ToString());
@@ -80,6 +82,10 @@ public sealed class ProjectCodeDownloader : IProjectCodeDownloader
         catch (Exception e)
         {
             _logger.Error($"Failed to download the project from the supplied URL: {projectCodeUrl}", e);
+            if (!tempFile.IsNullOrWhitespace() && File.Exists(tempFile))
+            {
+                File.Delete(tempFile);
+            }
             throw;
         }
     }
