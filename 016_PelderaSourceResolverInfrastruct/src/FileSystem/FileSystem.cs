@@ -97,15 +97,14 @@ public sealed class FileSystem : IFileSystem
     }
 
     /// <summary>
-    /// OpenWrite does not truncate, so a shorter stream leaves trailing bytes of an older, longer
-    /// file in place.
+    /// An existing destination file is truncated, so its previous content is fully replaced.
     /// </summary>
     public void CopyTo(Stream stream, string dstPath)
     {
         var fileInfo = new FileInfo(dstPath);
         fileInfo.Directory?.Create();
         
-        using var destStream = fileInfo.OpenWrite();
+        using var destStream = fileInfo.Create();
         stream.CopyTo(destStream);
     }
 
@@ -194,7 +193,7 @@ public sealed class FileSystem : IFileSystem
     }
 
     /// <summary>
-    /// Failures are logged and swallowed, so a partial or empty output file may remain;
+    /// Failures are logged and rethrown; a partial or empty output file may remain;
     /// isStreamOwner closes the input stream.
     /// </summary>
     public async Task DecompressStream(Stream stream, string filePath)
@@ -209,6 +208,7 @@ public sealed class FileSystem : IFileSystem
         catch (Exception e)
         {
             _logger.Error($"Failed to decompress stream to {filePath} due to an error", e);
+            throw;
         }
     }
 
