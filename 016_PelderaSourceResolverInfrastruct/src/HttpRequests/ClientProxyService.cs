@@ -35,7 +35,7 @@ public sealed class ClientProxyService : IClientProxyService
         try
         {
             var proxy = GetProxyVariables();
-            var result = new WebProxy(new Uri($"{(proxy.Host.StartsWith("http") ? proxy.Host : $"http://{proxy.Host}")}:{proxy.Port}"));
+            var result = new WebProxy(new Uri($"{(proxy.Host.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || proxy.Host.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? proxy.Host : $"http://{proxy.Host}")}:{proxy.Port}"));
             // Credentials are attached only when both user and password are present.
             if (!string.IsNullOrEmpty(proxy.User) && !string.IsNullOrEmpty(proxy.Password))
             {
