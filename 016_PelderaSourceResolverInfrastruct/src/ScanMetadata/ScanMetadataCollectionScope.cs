@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Peldera.Infra;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Newtonsoft.Json;
@@ -24,6 +25,7 @@ public sealed class ScanMetadataCollectionScope : IScanMetadataCollectionScope
     private readonly ConcurrentDictionary<string, object> _scanMetadataCollection;
     private Stopwatch _timer = new();
     private ScanMetadataCollectionScope _parent;
+    private long _lastScopeTime;
 
     public ScanMetadataCollectionScope() : this(MainScopeName, null, null)
     {
@@ -90,8 +92,15 @@ public sealed class ScanMetadataCollectionScope : IScanMetadataCollectionScope
     public IScanMetadataCollectionScope StartNewScope(string name)
     {
         Ensure.NotNullOrWhitespace(nameof(name), name);
-        var scope = new ScanMetadataCollectionScope(name, null, null);
-        AttachChild(scope);
+        var scopeName = name;
+        var scope = new ScanMetadataCollectionScope(scopeName, null, null);
+        while (!_childScopes.TryAdd(scopeName, scope))
+        {
+            scopeName = $"{scopeName}_{DateTime.Now.Millisecond}";
+            scope = new ScanMetadataCollectionScope(scopeName, null, null);
+        }
+
+        scope._parent = this;
         return scope;
     }
 
@@ -134,11 +143,11 @@ public sealed class ScanMetadataCollectionScope : IScanMetadataCollectionScope
     public Dictionary<string, object> GetCollectedMetadata()
     {
         var scopeTime = _timer.ElapsedMilliseconds;
-        // Elapsed time is added to any stored value on each read, so repeated reads make
-        // "scopeMilliseconds" grow faster than real time. Example: reads at 100 ms and then 150 ms
-        // store 250.
+        var previousScopeTime = Interlocked.Exchange(ref _lastScopeTime, scopeTime);
+        // Only the time elapsed since the previous read is added to any stored value. Example:
+        // reads at 100 ms and then 150 ms store 150.
         _scanMetadataCollection.AddOrUpdate("scopeMilliseconds", scopeTime,
-            (_, existingValue) => (long)existingValue + scopeTime);
+            (_, existingValue) => (long)existingValue + (scopeTime - previousScopeTime));
         return _scanMetadataCollection.ToDictionary(x => x.Key, x => x.Value);
     }
 }
