@@ -38,7 +38,7 @@ public sealed class DefaultUserContext : IUserContext, ICommandExecutionIntercep
     {
         return _operatingSystemProvider.IsWindows()
             ? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
-            : $"/home/{Username}";
+            : $"/{Username}";
     }
 
     public string GetUserTempPath()
