@@ -129,9 +129,14 @@ namespace Peldera.SourceResolver.RubyGems
                     _logger.Warning($"failed generating the lock file for the manifest {relativeFilePath}", null, result.Output);
                 }
 
-                _lockFileProcessor.ProcessLockFile(_dependencyResolutionService, manifestLockFilePath, false);
-
-                if (_fileSystem.FileExists(manifestLockFilePath)) _fileSystem.DeleteFile(manifestLockFilePath);
+                try
+                {
+                    _lockFileProcessor.ProcessLockFile(_dependencyResolutionService, manifestLockFilePath, false);
+                }
+                finally
+                {
+                    if (_fileSystem.FileExists(manifestLockFilePath)) _fileSystem.DeleteFile(manifestLockFilePath);
+                }
             }
             catch (Exception ex)
             {
