@@ -110,7 +110,7 @@ namespace ImageResolver.BusinessLogic.BuildArguments
                 var fileNameX = Path.GetFileName(x);
                 var fileNameY = Path.GetFileName(y);
 
-                if (fileNameX == "Dockerfile" || fileNameY == "Dockerfile")
+                if ((fileNameX == "Dockerfile") != (fileNameY == "Dockerfile"))
                 {
                     return fileNameX == "Dockerfile" ? 1 : -1;
                 }
@@ -135,7 +135,7 @@ namespace ImageResolver.BusinessLogic.BuildArguments
                     return -1 * string.Compare(directoryX, directoryY, StringComparison.Ordinal);
                 }
 
-                return -1;
+                return string.Compare(fileNameX, fileNameY, StringComparison.Ordinal);
             }
         }
     }
