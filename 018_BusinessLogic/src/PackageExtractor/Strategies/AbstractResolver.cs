@@ -43,10 +43,19 @@ public abstract class AbstractResolver : ILayerPackageResolver
         var packages = new List<SystemPackageDto>();
         MatchCollection matches = PackageRegex.Matches(statusFileContent);
         MatchCollection matches2 = VersionRegex.Matches(statusFileContent);
+        int v = 0;
         for (int i = 0; i < matches.Count; i++)
         {
             var packageName = matches[i].Groups[1].Value.Trim();
-            var packageVersion = matches2[i].Groups[1].Value.Trim();
+            var entryStart = matches[i].Index;
+            var entryEnd = i + 1 < matches.Count ? matches[i + 1].Index : statusFileContent.Length;
+            while (v < matches2.Count && matches2[v].Index < entryStart)
+            {
+                v++;
+            }
+            var packageVersion = v < matches2.Count && matches2[v].Index < entryEnd
+                ? matches2[v].Groups[1].Value.Trim()
+                : string.Empty;
             var packageDetails = new SystemPackageDto(packageName, packageVersion, Type);
             _logger.Debug($"Found package {packageDetails}");
             packages.Add(packageDetails);
