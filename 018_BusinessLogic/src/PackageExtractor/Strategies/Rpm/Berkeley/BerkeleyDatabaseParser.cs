@@ -30,7 +30,7 @@ public class BerkeleyDatabaseParser : IBerkeleyDatabaseParser
             var pagesCount = dbData.ReadUInt32Le(32);
 
             List<byte[]> extractedValues = [];
-            for (var i = 1; i < pagesCount; i++)
+            for (var i = 1; i <= pagesCount; i++)
             {
                 var pageStartOffset = i * pageSizeBytes;
                 var pageEndOffset = pageStartOffset + pageSizeBytes;
