@@ -142,7 +142,9 @@ namespace ImageResolver.BusinessLogic.PackageExtractor.Strategies.Rpm.RpmPackage
 
         private static string ExtractString(byte[] data)
         {
-            int length = data.Length - 1; // Exclude the null terminator
+            int length = Array.IndexOf(data, (byte)0); // Stop at the null terminator
+            if (length < 0)
+                length = data.Length - 1;
             return System.Text.Encoding.UTF8.GetString(data.GetData(0, length));
         }
 
