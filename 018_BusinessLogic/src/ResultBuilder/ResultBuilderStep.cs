@@ -32,10 +32,12 @@ namespace ImageResolver.BusinessLogic.ResultBuilder
                 containerStage.Distribution = GetDistribution(containerStage, distributionsPerStage);
                 containerStage.LayerId = GetLastLayerId(containerStage, layersPerStage);
                 
-                foreach (var layerNode in layersPerStage[containerStage.GetKey()])
+                if (!layersPerStage.TryGetValue(containerStage.GetKey(), out var stageLayers)) continue;
+
+                foreach (var layerNode in stageLayers)
                 {
                     if (containerResolutionResult.Layers.ContainsKey(layerNode.LayerId)) continue;
-                    var packages = packagesPerLayer[layerNode.LayerId];
+                    var packages = packagesPerLayer.TryGetValue(layerNode.LayerId, out var layerPackages) ? layerPackages : Enumerable.Empty<SystemPackageDto>();
                     var containerLayer = new ContainerLayer(layerNode.ParentLayerId, SystemPackageDto.ToPackage(packages));
                     containerResolutionResult.Layers.TryAdd(layerNode.LayerId, containerLayer);
                 }
