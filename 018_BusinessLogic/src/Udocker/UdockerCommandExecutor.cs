@@ -53,7 +53,7 @@ public class UdockerCommandExecutor : IUdockerCommandExecutor
         ProcessOutput result = _commandLineService.ExecuteProcess(workingDirectory,
             "udocker",
             $"create --name={QuoteArgument(containerName)} {QuoteArgument(image)}",
-            retrieveOutput ? ProcessCapture.Both() : default,
+            ProcessCapture.Both(),
             _environmentVariables, timeout: 10);
         
         if (result.ExitCode != 0)
