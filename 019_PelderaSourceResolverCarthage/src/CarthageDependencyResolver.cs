@@ -79,10 +79,11 @@ namespace Peldera.SourceResolver.Carthage
 			ResolveOptions resolveOptions)
 		{
 			// A file flagged as not to be resolved is only tagged with success-without-resolving,
-			// and no tree is built for it. Note that the reset call is skipped on this branch.
+			// and no tree is built for it. The service is still reset first on this branch.
 			if (resolveOptions is not CarthageResolveOptions carthageResolveOptions
 				|| carthageResolveOptions.FileShouldNotBeResolved)
 			{
+				_dependencyResolutionService.ResetDependencyResolution();
 				_dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
 				_dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Carthage);
 				_dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.SuccessWithoutResolvingDependencies);
@@ -96,7 +97,7 @@ namespace Peldera.SourceResolver.Carthage
 
 			// The result is materialised so the returned sequence does not depend on later changes
 			// to the service.
-			return EndDependencyResolution().ToArray();
+			return new[] { EndDependencyResolution() };
 		}
 
 		private static void CheckIfValid(ResolveOptions resolveOptions, string relativeFilePath)
