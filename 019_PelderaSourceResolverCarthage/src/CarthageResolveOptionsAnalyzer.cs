@@ -41,7 +41,7 @@ namespace Peldera.SourceResolver.Carthage
 					
 					// Removing the base directory prefix gives a relative key. For example, with
 					// base "/repo" and path "/repo/ios/Cartfile", the key is "ios/Cartfile".
-					var relativeManifestFile = manifestFileFullPath.Replace(baseDirectory, string.Empty).TrimStart(Path.DirectorySeparatorChar);
+					var relativeManifestFile = RemoveBaseDirectory(manifestFileFullPath, baseDirectory);
 
 					var hasResolvedManifestFile = !string.IsNullOrWhiteSpace(resolvedManifestFileFullPath);
 					
@@ -49,7 +49,7 @@ namespace Peldera.SourceResolver.Carthage
 
 					if (hasResolvedManifestFile)
 					{
-						var relativeResolvedManifest = resolvedManifestFileFullPath!.Replace(baseDirectory, string.Empty).TrimStart(Path.DirectorySeparatorChar);
+						var relativeResolvedManifest = RemoveBaseDirectory(resolvedManifestFileFullPath!, baseDirectory);
 						dependencyResolutionConfiguration.FileResolveConfigurations.Add(relativeResolvedManifest, new CarthageResolveOptions(relativeResolvedManifest, false));
 					}
 
@@ -59,7 +59,7 @@ namespace Peldera.SourceResolver.Carthage
 					
 					// When no private file exists, the path is empty, so the relative key is also
 					// empty and the entry is skipped.
-					var relativePrivateManifestFile = privateManifestFileFullPath.Replace(baseDirectory, string.Empty).TrimStart(Path.DirectorySeparatorChar);
+					var relativePrivateManifestFile = RemoveBaseDirectory(privateManifestFileFullPath, baseDirectory);
 					if (!string.IsNullOrWhiteSpace(relativePrivateManifestFile))
 						dependencyResolutionConfiguration.FileResolveConfigurations.Add(relativePrivateManifestFile, new CarthageResolveOptions(relativePrivateManifestFile, isPrivate: true));
 				}
@@ -75,6 +75,12 @@ namespace Peldera.SourceResolver.Carthage
 		{
 			// The name match ignores case, so "cartfile" is accepted as well as "Cartfile".
 			return relativeFilePaths.Where(filePath => Path.GetFileName(filePath).EqualsIgnoreCase("Cartfile"));
+		}
+
+		private static string RemoveBaseDirectory(string path, string baseDirectory)
+		{
+			var relative = path.StartsWith(baseDirectory, StringComparison.Ordinal) ? path.Substring(baseDirectory.Length) : path;
+			return relative.TrimStart(Path.DirectorySeparatorChar);
 		}
 
 		private string GetPrivateManifestFile(string manifestFileFullPath)
