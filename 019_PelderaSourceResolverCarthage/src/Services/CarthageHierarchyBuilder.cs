@@ -34,6 +34,7 @@ public sealed class CarthageHierarchyBuilder : ICarthageHierarchyBuilder
     /// </summary>
     private IDependencyResolutionService _dependencyResolutionService = null!;
     private readonly IDictionary<string, ResolvedDependencyV2> _resolvedDeps;
+    private readonly HashSet<string> _packagesInProgress = new();
     private readonly IFileSystem _fileSystem;
     private readonly IExtendedLogger _logger;
 
@@ -120,10 +121,8 @@ public sealed class CarthageHierarchyBuilder : ICarthageHierarchyBuilder
         {
             try
             {
-                // ContinueWith reads Result, so a failed read surfaces wrapped in an
-                // AggregateException, which the IOException handler below does not catch.
-                return await _fileSystem.ReadFileAsync(localFilePath)
-                    .ContinueWith(content => (content.Result, isPrivate));
+                // Awaiting the read directly lets an IOException reach the handler below.
+                return (await _fileSystem.ReadFileAsync(localFilePath), isPrivate);
             }
             catch (IOException exception)
             {
@@ -190,6 +189,8 @@ public sealed class CarthageHierarchyBuilder : ICarthageHierarchyBuilder
         // No parent means the package was listed in the root Cartfile.
         var isDirect = parent == null;
         var isDevelopment = package.Origin == PackageOrigin.Private;
+        var packageKey = GetPackageGenericIdentifier(package);
+        var enteredWalk = false;
 
         try
         {
@@ -218,8 +219,8 @@ public sealed class CarthageHierarchyBuilder : ICarthageHierarchyBuilder
             }
             else
             {
-                // Stored before the children are walked. A cycle therefore reaches the stored node
-                // and still recurses, since nothing here stops re-entry.
+                // Stored before the children are walked. A cycle therefore reaches the stored node;
+                // re-entry into a package still being walked is stopped below.
                 AddResolvedDependency(package, resolvedDependency!);
             }
 
@@ -238,6 +239,13 @@ public sealed class CarthageHierarchyBuilder : ICarthageHierarchyBuilder
                     _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
                 }
             }
+
+            if (!_packagesInProgress.Add(packageKey))
+            {
+                return;
+            }
+
+            enteredWalk = true;
 
             var packageDependencies =
                 await GetManifestDependencies(package, projectPath);
@@ -272,6 +280,13 @@ public sealed class CarthageHierarchyBuilder : ICarthageHierarchyBuilder
         {
             var normalizedMessage = GetNormalizedMessage(ex);
             _logger.Info($"Failed to resolve the dependency for the package '{package.Url}'", normalizedMessage);
+        }
+        finally
+        {
+            if (enteredWalk)
+            {
+                _packagesInProgress.Remove(packageKey);
+            }
         }
     }
 
