@@ -42,6 +42,7 @@ public sealed class ContainerCommandExecutor(
         }
 
         var fileFullPath = _fileSystem.Path.Combine(_fileSystem.Path.GetTempPath(), _fileSystem.Path.GetTempFileName());
+        _fileSystem.File.Delete(fileFullPath);
 
         request.Command = request.Command + " >> " + fileFullPath;
 
@@ -50,10 +51,12 @@ public sealed class ContainerCommandExecutor(
         // ReSharper disable once InvertIf because code is more readable this way
         if (result.ExitCode != 0)
         {
+            await ExecuteCommand(new CommandRequest(string.Empty, "rm -f " + fileFullPath, request.ExecutionEnvironment));
             return result;
         }
 
         var readOutputFileResult = await ExecuteCommand(new CommandRequest(string.Empty, "cat " + fileFullPath, request.ExecutionEnvironment));
+        await ExecuteCommand(new CommandRequest(string.Empty, "rm -f " + fileFullPath, request.ExecutionEnvironment));
 
         return readOutputFileResult.ExitCode == 0
             ? new CommandResult(readOutputFileResult.Output, readOutputFileResult.Error, readOutputFileResult.ExitCode)
