@@ -57,6 +57,18 @@ public sealed class SwiftPmFallbackSystem : ISwiftPmFallbackSystem
                 ? _dependencyResolutionService.EndDependencyResolution()
                 : _dependencyResolutionService.EndDependencyResolutionOldTree();
         }
+        catch (PrerequisiteException e)
+        {
+            _logger.Warning(e.Message, e);
+            _dependencyResolutionService.ResetDependencyResolution();
+            _dependencyResolutionService.SetMessage(e.Message);
+            _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
+            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.SwiftPm);
+            _dependencyResolutionService.SetDependencyResolverStatus(e.Status);
+            return _projectContext.ScanArguments.ShouldUseNewTreeStructure
+                ? _dependencyResolutionService.EndDependencyResolution()
+                : _dependencyResolutionService.EndDependencyResolutionOldTree();
+        }
         catch (Exception e)
         {
             _logger.Warning(e.Message, e);
