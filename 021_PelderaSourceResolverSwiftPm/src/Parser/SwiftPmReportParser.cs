@@ -15,9 +15,9 @@ namespace Peldera.SourceResolver.SwiftPm.Parser;
 public sealed class SwiftPmReportParser : ISwiftPmReportParser
 {
     private readonly IExtendedLogger _logger;
-    private readonly Regex _githubRegex = new Regex("(?<=https://github.com/)(.*?)(?=.git|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private readonly Regex _githubRegex = new Regex("(?<=https://github.com/)(.*?)(?=\\.git|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
     private readonly Regex _regexCleanLockFile = new Regex(@"(?<=""pins"":\s*\[)[^]]+(?=\])", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-    private readonly Regex _regexCleanCommandResult = new Regex("(?=(Fetching|Fetched|Cloning|Resolving|Computing|Computed|Working|Creating|\\[.+\\])).*", RegexOptions.Multiline | RegexOptions.Compiled);
+    private readonly Regex _regexCleanCommandResult = new Regex("^(?=(Fetching|Fetched|Cloning|Resolving|Computing|Computed|Working|Creating|\\[.+\\])).*", RegexOptions.Multiline | RegexOptions.Compiled);
     private readonly JsonSerializerOptions _jsonSerializerOptions = new()
     {
         PropertyNameCaseInsensitive = true,
@@ -49,6 +49,7 @@ public sealed class SwiftPmReportParser : ISwiftPmReportParser
         catch (JsonException jsonException)
         {
             _logger.Warning("Could not deserialize swift report correctly. Attempting fallback", jsonException);
+            throw new BuildDependenciesHierarchyException(jsonException.Message, ResolvingModuleType.SwiftPm);
         }
         catch (Exception ex)
         {
