@@ -52,6 +52,6 @@ public sealed class SwiftPmProxyBuilder : ISwiftPmProxyBuilder
             return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
         }
 
-        return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+        return string.Format(ProxyWithAuth, System.Uri.EscapeDataString(proxyData.User), System.Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
     }
 }
