@@ -67,7 +67,7 @@ public sealed class SbtDependencyResolver : IDependencyResolver
 			() => Resolve(baseDirectory, relativeFilePath, scope));
 	}
 
-	private Task<IEnumerable<DependencyResolutionResult>> Resolve(string baseDirectory,
+	private async Task<IEnumerable<DependencyResolutionResult>> Resolve(string baseDirectory,
 		string relativeFilePath,
 		IScanMetadataCollectionScope scope)
 	{
@@ -77,7 +77,7 @@ public sealed class SbtDependencyResolver : IDependencyResolver
 		using var _ = scope.StartNewScope(nameof(SbtDependencyResolver));
 
 		var fullFilePath = Path.Combine(baseDirectory, relativeFilePath);
-		return TryResolveDependencies(relativeFilePath, fullFilePath);
+		return await TryResolveDependencies(relativeFilePath, fullFilePath);
 	}
 
 	private async Task<IEnumerable<DependencyResolutionResult>> TryResolveDependencies(string relativeFilePath,
@@ -87,15 +87,19 @@ public sealed class SbtDependencyResolver : IDependencyResolver
 		// leak into this one.
 		_dependencyResolutionService.ResetDependencyResolution();
 		_dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-		// The module type is reported as Gradle, and the exceptions below are tagged the same way.
-		_dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Gradle);
+		_dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Sbt);
 		_dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Starting);
 
 		var projectDir = new FileInfo(fullFilePath).DirectoryName;
 		var isSbtInstalled = await _sbtCommandExecutor.IsInstalled(projectDir);
 
-		// Without sbt nothing is attempted; the result holds only the Starting status set above.
-		if (!isSbtInstalled) return EndDependencyResolution();
+		// Without sbt nothing is attempted; the result reports an internal error with a message.
+		if (!isSbtInstalled)
+		{
+			_dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.InternalError);
+			_dependencyResolutionService.SetMessage("SbtDependencyResolver failed - sbt is not installed");
+			return EndDependencyResolution();
+		}
 
 		try
 		{
