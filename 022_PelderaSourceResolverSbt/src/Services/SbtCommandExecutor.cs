@@ -88,7 +88,7 @@ public sealed class SbtCommandExecutor : ISbtCommandExecutor
         // Output with no repository error is reported as a generic install failure.
         if (!match.HasValue)
         {
-            return new InstallDependenciesFailureException(syncGradleErrorMessage, ResolvingModuleType.Gradle, command,
+            return new InstallDependenciesFailureException(syncGradleErrorMessage, ResolvingModuleType.Sbt, command,
                 processOutput.Error, processOutput.Output);
         }
 
@@ -98,7 +98,7 @@ public sealed class SbtCommandExecutor : ISbtCommandExecutor
 
         return new PrivateArtifactoryInaccessibleException(
             $"{syncGradleErrorMessage} {Environment.NewLine} {string.Join(Environment.NewLine, captures)}",
-            ResolvingModuleType.Gradle, command,
+            ResolvingModuleType.Sbt, command,
             processOutput.Error, processOutput.Output);
     }
 
