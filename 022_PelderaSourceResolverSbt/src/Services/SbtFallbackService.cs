@@ -81,8 +81,8 @@ public sealed class SbtFallbackService : ISbtFallbackService
         trueIvyData = trueIvyData.Replace("@revision", revision);
         trueIvyData = trueIvyData.Replace("@organization", organisation);
 
-        // The organisation folder is returned, not the revision folder, so removal covers
-        // everything created under it.
+        // The revision folder is returned, not the organisation folder, so removal covers
+        // only what is created here.
         var memberFolder = CreateDependencyFolder(organisation);
         var revisionFolder = Path.Combine(memberFolder, module, revision);
         // Module text comes from command output, so each derived path must stay under its parent;
@@ -97,7 +97,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
         WriteDependencyXmlFile(revisionFolder, trueIvyData);
         WriteDependencyJarFile(revisionFolder, module);
 
-        return memberFolder;
+        return revisionFolder;
     }
 
     private string CreateDependencyFolder(string organization)
