@@ -93,7 +93,7 @@ namespace Peldera.SourceResolver.Yarn.Services
                 var filePathInCurrentDirectory = _operatingSystemProvider.IsWindows() ?
                     file.Path.Replace("/", "\\") :
                     file.Path.Replace("\\", "/");
-                workspacesFiles.Add(Path.Combine(currentDirectory, filePathInCurrentDirectory), fileContent);
+                workspacesFiles[Path.Combine(currentDirectory, filePathInCurrentDirectory)] = fileContent;
             }
         }
 
