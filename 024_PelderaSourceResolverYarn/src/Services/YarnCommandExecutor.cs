@@ -149,9 +149,11 @@ namespace Peldera.SourceResolver.Yarn.Services
                 var failedToInstallWorkspace = new List<MissingPackage>();
                 var jsonManifest = ParsePackageJsonFile(fileContent);
 
-                // The workspace is named after its folder, e.g. "/repo/packages/web/package.json"
-                // gives "web".
-                var workspace = Path.GetFileName(Path.GetDirectoryName(path));
+                // The workspace is named by the package name in its manifest; the folder name, e.g.
+                // "/repo/packages/web/package.json" gives "web", is used only when no name is declared.
+                var workspace = string.IsNullOrEmpty(jsonManifest.Name)
+                    ? Path.GetFileName(Path.GetDirectoryName(path))
+                    : jsonManifest.Name;
 
                 var failed = await InstallWorkspaceDependencies(
                     workingDirectory,
