@@ -69,7 +69,7 @@ public sealed class YarnFallbackService : IYarnFallbackService
         }
         finally
         {
-            RestoreFiles(packageJsonFilePath, originalFileContent, workspacesFiles);
+            RestoreFiles(packageJsonFilePath, originalFileContent, ResolveWorkspacePaths(workingDirectory, workspacesFiles));
         }
 
         return failedToInstall;
@@ -87,6 +87,17 @@ public sealed class YarnFallbackService : IYarnFallbackService
         }
     }
 
+    private static IDictionary<string, string> ResolveWorkspacePaths(string workingDirectory, IDictionary<string, string> workspacesFiles)
+    {
+        var resolved = new Dictionary<string, string>();
+        foreach (var (filePath, fileContent) in workspacesFiles)
+        {
+            resolved[Path.Combine(Path.GetDirectoryName(workingDirectory) ?? string.Empty, filePath)] = fileContent;
+        }
+
+        return resolved;
+    }
+
     /// <summary>
     /// Empty or null content is skipped, so a file that read as empty keeps its cleaned version.
     /// </summary>
@@ -101,7 +112,7 @@ public sealed class YarnFallbackService : IYarnFallbackService
         {
             if (!string.IsNullOrEmpty(fileContent))
             {
-                // Writes to filePath as given, not to the path built in CleanDependencies.
+                // Writes to filePath as given; the caller passes the paths resolved as in CleanDependencies.
                 _fileSystem.WriteFile(filePath, fileContent);
             }
         }
