@@ -109,7 +109,9 @@ public sealed class YarnDependencyResolver : IDependencyResolver
             _logger.Error("Yarn package manager is not installed", null);
             // Without Yarn nothing can be installed or read, so an empty result is returned before
             // any .yarnrc is touched.
-            return _dependencyResolutionService.EndDependencyResolution(null, null).ToArray();
+            return _scanArguments.ShouldUseNewTreeStructure
+                ? _dependencyResolutionService.EndDependencyResolution(null, null).ToArray()
+                : _dependencyResolutionService.EndDependencyResolutionOldTree(null, null).ToArray();
         }
         if (!_scanArguments.Proxies.IsNullOrEmpty())
         {
