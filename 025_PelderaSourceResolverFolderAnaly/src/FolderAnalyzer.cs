@@ -78,7 +78,9 @@ public sealed class FolderAnalyzer : IFolderAnalyzer
 
         _logger.StartMessage(nameof(FolderAnalyzer), nameof(CollectFilesList), null, new { projectPath });
 
-        await _compressedFileExtractor.ExtractArchives(projectPath);
+        var extractedFolders = await _compressedFileExtractor.ExtractArchives(projectPath);
+        var disposableFolders = new DisposableFolders(extractedFolders, _logger, _fileSystem);
+        projectContext.AddOrUpdateContextValue("DELETE_EXTRACTED_FOLDERS", () => disposableFolders, _ => disposableFolders);
 
         var filesToAnalyze = _fileSystem.Directory
             .GetFiles(projectPath, "*.*", SearchOption.AllDirectories)
