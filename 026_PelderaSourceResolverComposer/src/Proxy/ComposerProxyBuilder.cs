@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.PackageManagersDomain.Services;
@@ -28,7 +29,7 @@ public sealed class ComposerProxyBuilder : IComposerProxyBuilder
         };
 
         var url = value.User != null && value.Password != null
-            ? $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}"
+            ? $"http://{Uri.EscapeDataString(value.User)}:{Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}"
             : $"http://" + value.Host + ":" + value.Port;
 
         return ($"{proxy}_proxy", url.Trim());
