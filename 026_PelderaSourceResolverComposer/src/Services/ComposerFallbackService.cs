@@ -63,7 +63,7 @@ public sealed class ComposerFallbackService : ComposerBaseService
             }
             else if (!IsAnyDependenciesInstalled(dirPath))
             {
-                throw ParseInstallCommandError(processOutput, ArgsToResolveAndUpdateDependencies);
+                throw ParseInstallCommandError(processOutput, ArgsToInstallDependenciesUsingConfig);
             }
         }
     }
