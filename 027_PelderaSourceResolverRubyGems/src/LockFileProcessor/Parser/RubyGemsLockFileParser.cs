@@ -224,7 +224,7 @@ namespace Peldera.SourceResolver.RubyGems.LockFileProcessor.Parser
             var matchGroups1NestedGroup = match.Groups[5]?.Value;
             if (!string.IsNullOrEmpty(versionString))
             {
-                versionString = string.Join('.', versionString.Split(',').Select(s => s.Trim()));
+                versionString = string.Join(", ", versionString.Split(',').Select(s => s.Trim()));
             }
             var dep = new GemDependency(name, new GemVersion(versionString));
 
@@ -240,15 +240,15 @@ namespace Peldera.SourceResolver.RubyGems.LockFileProcessor.Parser
             //Explicit version specification.
             var versionSpecificationRegex = new Regex(@"^\s*=(.+)\s*$");
 
-            switch (versionString.Length)
+            switch (versionString.Split(',').Length)
             {
                 case 1:
                 {
-                    var versionSpecMatch = versionSpecificationRegex.Match(versionString.First().ToString());
-                    if (versionSpecMatch is { Success: true } && dep.Source.Name != null)
+                    var versionSpecMatch = versionSpecificationRegex.Match(versionString);
+                    if (versionSpecMatch is { Success: true } && dep.Source?.Name != null)
                     {
                         dep.Source.Name = name;
-                        dep.Source.Version = new GemVersion(versionSpecMatch.Groups[1].Value);
+                        dep.Source.Version = new GemVersion(versionSpecMatch.Groups[1].Value.Trim());
                     }
 
                     break;
