@@ -32,7 +32,7 @@ internal sealed class RubyExecutionEnvironmentAnalyzer : IExecutionEnvironmentAn
             var fullManifestPath = _fileSystem.Path.Combine(baseDirectory, manifestFile);
             var lockFilePath = GetLockFilePath(fullManifestPath);
 
-            if (fullManifestPath != lockFilePath)
+            if (lockFilePath == null)
             {
                 _logger.ExecutionEnvironmentAdded(ExecutionEnvironment.RubyGems);
 
