@@ -126,17 +126,24 @@ public sealed class RubyGemsDependencyResolver : IDependencyResolver
             {
                 _logger.Warning("Failed generating the lock file for the manifest " + relativeFilePath, null,
                     lockFileCreationResult.Output);
+                return FailResolution(DependencyResolverStatus.FailedToProcessLockFile,
+                    "Failed generating the lock file for the manifest " + relativeFilePath, relativeFilePath);
             }
 
             var manifestLockFilePath = _fileSystem.Path
                 .Combine(Path.GetDirectoryName(fullManifestPath) ??
                          string.Empty, manifestLockFile);
-            await _lockFileProcessor.ProcessLockFile
-                (_dependencyResolutionService, manifestLockFilePath, false);
-
-            if (_fileSystem.File.Exists(manifestLockFilePath))
+            try
             {
-                _fileSystem.DeleteFile(manifestLockFilePath, _logger);
+                await _lockFileProcessor.ProcessLockFile
+                    (_dependencyResolutionService, manifestLockFilePath, false);
+            }
+            finally
+            {
+                if (_fileSystem.File.Exists(manifestLockFilePath))
+                {
+                    _fileSystem.DeleteFile(manifestLockFilePath, _logger);
+                }
             }
         }
         catch (Exception ex)
