@@ -78,7 +78,7 @@ public sealed class UnityDependencyResolver : IDependencyResolver
 
         if (unityResolveOptions is { HasLockFile: true, LockFile: not null })
         {
-            return ProcessLockFileContent(baseDirectory, relativeFilePath, unityResolveOptions, dependencies);
+            return await ProcessLockFileContent(baseDirectory, relativeFilePath, unityResolveOptions, dependencies);
         }
 
         await ProcessManifest(baseDirectory, relativeFilePath, dependencies);
@@ -101,12 +101,12 @@ public sealed class UnityDependencyResolver : IDependencyResolver
         }
     }
 
-    private IEnumerable<DependencyResolutionResult> ProcessLockFileContent(string baseDirectory,
+    private async Task<IEnumerable<DependencyResolutionResult>> ProcessLockFileContent(string baseDirectory,
         string relativeFilePath, UnityResolveOptions unityResolveOptions,
         IDictionary<string, ResolvedDependencyV2> dependencies)
     {
         // Lock file resolution
-        foreach (var (name, entry) in _client.ResolveLock(baseDirectory, unityResolveOptions.LockFile!).Result)
+        foreach (var (name, entry) in await _client.ResolveLock(baseDirectory, unityResolveOptions.LockFile!))
         {
             var parentDependency = new ResolvedDependencyV2(Guid.NewGuid(), name, entry.Version, true, false,
                 ResolvingModuleType.Unity, false, false);
