@@ -72,12 +72,12 @@ public sealed class UnityResolveOptionsAnalyzer : IResolveOptionsAnalyzer
 
                 var unityLockFilePath = GetLockFilePath(manifestFile);
 
-                if (!unityLockFilePath.IsNullOrEmpty())
+                var hasLockFile = _fileSystem.FileExists(unityLockFilePath);
+
+                if (hasLockFile)
                 {
                     unityOptionsCollection.Add(Path.GetRelativePath(baseDirectory, unityLockFilePath!));
                 }
-
-                var hasLockFile = _fileSystem.FileExists(unityLockFilePath);
 
                 var transitiveManifestFiles = hasLockFile
                     ? new List<string>()
