@@ -44,6 +44,7 @@ namespace Peldera.SourceResolver
         public void CleanScanContexts()
         {
             _projectContextProvider.ResetProjectContext();
+            _userContextProvider.SetUserContext(null);
         }
 
         public async Task<(IUserContext UserContext, IProjectContext ProjectContext)> InitializeContexts(ScanArguments scanArguments, IPrivateDependencyInfo privateDependencyInfo, string projectPath, string temporaryFilesPath)
