@@ -104,43 +104,48 @@ namespace Peldera.SourceResolver.Npm
             var configFile = Path.Combine(manifestFileLocation, ".npmrc");
             var configFileOriginalContent = await _fileSystem.ReadFileAsync(configFile);
 
-            // if partial result fallback feature is on we need to clean env vars due to an npm issue that fails
-            // when trying to do npm ci or build package-lock with invalid env vars
-            if (_scanArguments.ShouldResolvePartialResults && _fileSystem.FileExists(configFile))
+            try
             {
-                await CleanEnvVarsIfNonExisting(manifestFileLocation, configFile);
-            }
+                // if partial result fallback feature is on we need to clean env vars due to an npm issue that fails
+                // when trying to do npm ci or build package-lock with invalid env vars
+                if (_scanArguments.ShouldResolvePartialResults && _fileSystem.FileExists(configFile))
+                {
+                    await CleanEnvVarsIfNonExisting(manifestFileLocation, configFile);
+                }
 
-            if (!_scanArguments.Proxies.IsNullOrEmpty())
-            {
-                await BuildProxies(configFile);
-            }
+                if (!_scanArguments.Proxies.IsNullOrEmpty())
+                {
+                    await BuildProxies(configFile);
+                }
 
-            await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
-                () => TryResolveDependenciesNewTree(_npmService, baseDirectory, relativeFilePath, resolveOptions),
-                "DependencyResolver",
-                relativeFilePath,
-                ResolvingModuleType.Npm.ToString(),
-                false);
-
-            var shouldRunFallback = _dependencyResolutionService.GetDependencyResolverStatus() is
-                DependencyResolverStatus.General_Exception or DependencyResolverStatus.Npm_PrerequisiteExceptionV7;
-
-            if (_scanArguments.ShouldResolvePartialResults && shouldRunFallback)
-            {
                 await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
-                    () => TryFallback(resolveOptions, baseDirectory, relativeFilePath),
+                    () => TryResolveDependenciesNewTree(_npmService, baseDirectory, relativeFilePath, resolveOptions),
                     "DependencyResolver",
                     relativeFilePath,
                     ResolvingModuleType.Npm.ToString(),
-                    true);
-            }
+                    false);
 
-            // return the config file to its original
-            if (_fileSystem.FileExists(configFile) &&
-                (_scanArguments.ShouldResolvePartialResults || !_scanArguments.Proxies.IsNullOrEmpty()))
+                var shouldRunFallback = _dependencyResolutionService.GetDependencyResolverStatus() is
+                    DependencyResolverStatus.General_Exception or DependencyResolverStatus.Npm_PrerequisiteExceptionV7;
+
+                if (_scanArguments.ShouldResolvePartialResults && shouldRunFallback)
+                {
+                    await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
+                        () => TryFallback(resolveOptions, baseDirectory, relativeFilePath),
+                        "DependencyResolver",
+                        relativeFilePath,
+                        ResolvingModuleType.Npm.ToString(),
+                        true);
+                }
+            }
+            finally
             {
-                _fileSystem.RestoreContent(configFile, configFileOriginalContent);
+                // return the config file to its original
+                if (_fileSystem.FileExists(configFile) &&
+                    (_scanArguments.ShouldResolvePartialResults || !_scanArguments.Proxies.IsNullOrEmpty()))
+                {
+                    _fileSystem.RestoreContent(configFile, configFileOriginalContent);
+                }
             }
 
             return EndDependencyResolution();
