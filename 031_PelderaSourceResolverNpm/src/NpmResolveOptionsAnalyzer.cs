@@ -81,7 +81,7 @@ namespace Peldera.SourceResolver.Npm
                         || (withSetupWorkspaces && ExistsYarnLockInDirectory(Path.Combine(baseDirectory, Path.GetDirectoryName(currentPackageJson) ?? string.Empty))))
                     {
                         var subdirectoryPackageJsons = packageJsons.Where(x => !x.EqualsIgnoreCase(currentPackageJson))
-                            .Where(x => (Path.GetDirectoryName(x) ?? String.Empty).StartsWith(Path.GetDirectoryName(currentPackageJson) ?? string.Empty))
+                            .Where(x => IsSameOrSubdirectory(Path.GetDirectoryName(x) ?? String.Empty, Path.GetDirectoryName(currentPackageJson) ?? string.Empty))
                             .ToList();
 
                         dependencyResolutionConfiguration.IgnoreFiles.AddRange(subdirectoryPackageJsons);
@@ -135,6 +135,19 @@ namespace Peldera.SourceResolver.Npm
                 throw new InvalidFileException($"File {packageJsonPath} is not a valid Json",
                     ResolvingModuleType.Npm, String.Empty, $"File {packageJsonPath} could not be deserialized as a dynamic json", ex.ToString());
             }
+        }
+
+        private static bool IsSameOrSubdirectory(string directory, string parentDirectory)
+        {
+            var parent = parentDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (parent.Length == 0)
+            {
+                return true;
+            }
+
+            return directory.Equals(parent)
+                   || directory.StartsWith(parent + Path.DirectorySeparatorChar)
+                   || directory.StartsWith(parent + Path.AltDirectorySeparatorChar);
         }
 
         private bool ExistsYarnLockInDirectory(string pathDirectory)
