@@ -146,7 +146,7 @@ namespace ScaAppClient
 
         /// <summary>
         /// Polls at the configured delay for at most ScanReportMaxRetries attempts. It stops early
-        /// on New or Done. If the retries run out, the last status seen is returned.
+        /// on Done. If the retries run out, the last status seen is returned.
         /// </summary>
         private async Task<ScanStatusCode> SampleRequestStateUntilFinishedAsync(Guid scanId)
         {
@@ -154,7 +154,7 @@ namespace ScaAppClient
 
             ScanStatusCode status = await getScanStatus.RunPeriodicUntilAsync(
                 TimeSpan.FromSeconds(_scaAppConfiguration.ScanReportWaitForFinishDelayInSeconds),
-                conditionFunction: status => status == ScanStatusCode.New || status == ScanStatusCode.Done,
+                conditionFunction: status => status == ScanStatusCode.Done,
                 count: _scaAppConfiguration.ScanReportMaxRetries);
 
             return status;
