@@ -224,6 +224,11 @@ namespace ScaAppClient.ServiceClients.AccessControl
 
                 var restRequest = CreateExternalLoginRequest(selectedProvider.Id);
                 var restResponse = await _restClient.ExecuteAsync(restRequest);
+                if (!restResponse.IsSuccessful)
+                {
+                    throw new AuthenticationFailedException(restResponse.StatusCode);
+                }
+
                 // The browser is sent to the URI that the external login response ended on, after
                 // any redirects.
                 OpenBrowser(restResponse.ResponseUri.ToString());
@@ -292,10 +297,11 @@ namespace ScaAppClient.ServiceClients.AccessControl
         {
             // Blocks the calling thread until the callback delivers a token; nothing here limits
             // how long it waits.
+            HttpListener server = null;
             try
             {
                 // Create the server to receive the callback after the user logs in
-                var server = new HttpListener();
+                server = new HttpListener();
                 // The prefix must end with "/" for HttpListener to accept it.
                 server.Prefixes.Add(LocalServer);
                 server.Start();
@@ -329,6 +335,10 @@ namespace ScaAppClient.ServiceClients.AccessControl
             {
                 _logger.Error("An error occurred while processing the authentication request in the browser.", ex);
                 throw new AuthenticationFailedException(ex);
+            }
+            finally
+            {
+                server?.Close();
             }
         }
 
