@@ -161,8 +161,8 @@ namespace ScaAppClient.ServiceClients.ScanService
         private static Dictionary<string, byte[]> CreateZipContent(SourceResolverResult sourceResolverResult, string sastResult) =>
             new()
             {
-                { ".dormevia-results.json", Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(sourceResolverResult)) },
-                { ".dormevia-sast-results.json", Encoding.ASCII.GetBytes(sastResult) }
+                { ".dormevia-results.json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(sourceResolverResult)) },
+                { ".dormevia-sast-results.json", sastResult == null ? null : Encoding.ASCII.GetBytes(sastResult) }
             };
     }
 }
