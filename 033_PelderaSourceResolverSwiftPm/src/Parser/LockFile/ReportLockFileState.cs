@@ -12,6 +12,6 @@ namespace Peldera.SourceResolver.SwiftPm.Parser.LockFile
         public string? Revision { get; set; }
 
         [JsonPropertyName("version")]
-        public string? Version { get; set; } = "undefined";
+        public string? Version { get; set; }
     }
 }
