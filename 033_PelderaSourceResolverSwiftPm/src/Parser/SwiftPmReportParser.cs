@@ -17,7 +17,7 @@ public sealed class SwiftPmReportParser : ISwiftPmReportParser
 {
     private readonly IExtendedLogger _logger;
     private readonly Regex _repositoryRegex = new(@"(?:https?|git)[:@][\/]*(?:[^\/:]+)[:\/](?<dependency>.*?)(?=\.git|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private readonly Regex _regexCleanCommandResult = new("(?=(Fetching|Fetched|Cloning|Resolving|Computing|Computed|Working|Creating|\\[.+\\])).*", RegexOptions.Multiline | RegexOptions.Compiled);
+    private readonly Regex _regexCleanCommandResult = new("^(?=(Fetching|Fetched|Cloning|Resolving|Computing|Computed|Working|Creating|\\[.+\\])).*", RegexOptions.Multiline | RegexOptions.Compiled);
     private readonly JsonSerializerOptions _jsonSerializerOptions = new() { PropertyNameCaseInsensitive = true };
 
     public SwiftPmReportParser(IExtendedLogger logger)
@@ -46,6 +46,7 @@ public sealed class SwiftPmReportParser : ISwiftPmReportParser
         catch (JsonException ex)
         {
             _logger.Warning("Could not deserialize swift report correctly. Attempting fallback", ex);
+            throw new BuildDependenciesHierarchyException(ex.Message, ResolvingModuleType.SwiftPm);
         }
         catch (Exception e)
         {
