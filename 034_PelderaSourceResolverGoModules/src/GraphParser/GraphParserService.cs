@@ -55,7 +55,7 @@ namespace Peldera.SourceResolver.GoModules.GraphParser
                 }
 
                 var isDirect = !splitedLine[0].Contains('@');
-                var parentDependencyKey = GetElementAtOrDefault(splitedLine, 0);
+                var parentDependencyKey = CleanChildKey(GetElementAtOrDefault(splitedLine, 0));
                 var childDependencyKey = GetElementAtOrDefault(splitedLine, 1);
                 childDependencyKey = CleanChildKey(childDependencyKey);
 
