@@ -75,7 +75,9 @@ namespace Peldera.SourceResolver.Bower
             if (preRequisitesResult == null || preRequisitesResult.DependencyResolverStatus == DependencyResolverStatus.PackageManagerNotInstalled)
             {
                 _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.PackageManagerNotInstalled);
-                return _dependencyResolutionService.EndDependencyResolution(null, null).ToArray();
+                return _scanArguments.ShouldUseNewTreeStructure
+                    ? _dependencyResolutionService.EndDependencyResolution(null, null).ToArray()
+                    : _dependencyResolutionService.EndDependencyResolutionOldTree(null, null).ToArray();
             }
 
             Ensure.That("resolveOptions is not BowerResolveOptions", resolveOptions is BowerResolveOptions);
