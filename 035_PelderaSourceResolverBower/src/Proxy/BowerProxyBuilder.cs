@@ -36,7 +36,7 @@ namespace Peldera.SourceResolver.Bower.Proxy
             {
                 return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
             }
-            return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            return string.Format(ProxyWithAuth, System.Uri.EscapeDataString(proxyData.User), System.Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
         }
     }
 }
