@@ -62,7 +62,7 @@ namespace Peldera.SourceResolver.Bower.Services
 
         public Task<CommandResult> IsResolverInstalled(string resolver)
         {
-            var resolveCommand = string.Format(BowerIsDependencyInstalledCommand, resolver);
+            var resolveCommand = string.Format(BowerIsDependencyInstalledCommand, QuoteArgument(resolver));
             return _commandExecutor.ExecuteCommandAndReadOutputFile(new CommandRequest(resolveCommand));
         }
 
