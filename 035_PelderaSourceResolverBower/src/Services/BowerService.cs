@@ -94,7 +94,7 @@ namespace Peldera.SourceResolver.Bower.Services
             catch (Exception e)
             {
                 _logger.Warning($"Failed to resolve dependencies from file {manifestFile} due to an error", e);
-                return new List<BowerTextTreeRow>();
+                throw;
             }
         }
 
@@ -180,6 +180,7 @@ namespace Peldera.SourceResolver.Bower.Services
             catch (Exception e)
             {
                 _logger.Warning($"Failed to retrieve dependencies from file {manifestFile} due to an error", e);
+                _isPartialResults = true;
             }
             finally
             {
