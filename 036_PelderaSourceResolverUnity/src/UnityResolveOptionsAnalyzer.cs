@@ -62,7 +62,7 @@ public sealed class UnityResolveOptionsAnalyzer : IResolveOptionsAnalyzer
                 
                 var lockFilePath = GetLockFilePath(manifestFilePath);
 
-                if (!lockFilePath.IsNullOrEmpty())
+                if (_fileSystem.File.Exists(lockFilePath))
                 {
                     files.Add(_fileSystem.Path.GetRelativePath(baseDirectory, lockFilePath));
                 }
