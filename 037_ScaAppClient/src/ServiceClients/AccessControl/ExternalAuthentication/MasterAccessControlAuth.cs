@@ -71,7 +71,7 @@ public class MasterAccessControlAuth : IExternalAuth
         var cookies = new Dictionary<string, string>();
         foreach (var cookie in authenticationCookies.Split(";"))
         {
-            var keyAndValue = cookie.Split("=");
+            var keyAndValue = cookie.Split("=", 2);
             if (keyAndValue.Length != 2)
             {
                 _logger.Warning($"Could not parse cookie: {cookie}");
