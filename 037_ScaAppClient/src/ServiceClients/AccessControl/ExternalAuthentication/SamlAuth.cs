@@ -90,6 +90,8 @@ public class SamlAuth : IExternalAuth
         request.AddParameter("redirectUrl", redirectUrl, "application/x-www-form-urlencoded", ParameterType.GetOrPost);
         request.AddParameter("providerid", authProvider.Id, "application/x-www-form-urlencoded", ParameterType.GetOrPost);
         var response = await _restClient.ExecuteAsync(request);
+        if (!response.IsSuccessful)
+            throw new AuthenticationFailedException(response.StatusCode);
 
         return response.ResponseUri!.ToString();
     }
@@ -100,7 +102,7 @@ public class SamlAuth : IExternalAuth
         try
         {
             // Open Browser
-            var listener = new HttpListener();
+            using var listener = new HttpListener();
             listener.Prefixes.Add(LocalServer);
             listener.Start();
             
@@ -143,7 +145,10 @@ public class SamlAuth : IExternalAuth
                 && _state != null
                 && string.Equals(GetState(location.ToString()), _state, StringComparison.Ordinal))
             {
-                return _accessControlTokenParser.ParseToken(location.ToString());
+                var token = _accessControlTokenParser.ParseToken(location.ToString());
+                writer.Close();
+                context.Response.Close();
+                return token;
             }
         } 
         else
