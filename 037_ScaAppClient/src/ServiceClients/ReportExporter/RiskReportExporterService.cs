@@ -51,6 +51,7 @@ namespace ScaAppClient.ServiceClients.ReportExporter
 
                     case ReportType.Risk:
                     case ReportType.PolicyEvaluation:
+                    case ReportType.CycloneDx:
                         await ExportReports(scanId, reportType, reportExtensions, reportContents, reportDirPath);
                         break;
 
