@@ -58,6 +58,7 @@ public sealed class ReportDownloader : IReportDownloader
             if (!response.IsSuccessStatusCode)
             {
                 _logger.Warning("Could not get report file.", null, new { reportDownloadUrl });
+                response.Dispose();
                 return Maybe<Stream>.None;
             }
 
