@@ -11,9 +11,9 @@ internal static class TagsParser
     {
         var dictionary = new Dictionary<string, string?>();
         
-        foreach (var tag in tags)
+        foreach (var tag in tags ?? Array.Empty<string>())
         {
-            var key = tag.Split(':');
+            var key = tag.Split(new[] { ':' }, 2);
             var value = key[0];
             string tagValue = null;
             if (key.Length > 1)
@@ -21,7 +21,7 @@ internal static class TagsParser
                 tagValue = key[1];
             }
             
-            dictionary.Add(value, tagValue);
+            dictionary[value] = tagValue;
         }
 
         return dictionary;
