@@ -1,8 +1,9 @@
 /*
  * Holds one Serilog LoggerConfiguration, attaches any supplied enrichers at construction, and
- * builds loggers from it; AddEnricher adds to that same configuration before building, so later
+ * builds loggers from it; AddEnricher records enrichers that are applied to each logger built, so later
  * loggers include every enricher added so far.
  */
+using System.Collections.Generic;
 using Serilog;
 using Serilog.Configuration;
 using Serilog.Core;
@@ -13,6 +14,8 @@ namespace Peldera.Logging
     public class DefaultLoggerFactory
     {
         private LoggerConfiguration _configuration;
+        private ILogger _logger;
+        private readonly List<ILogEventEnricher> _addedEnrichers = new List<ILogEventEnricher>();
 
         public DefaultLoggerFactory(LoggerConfiguration configuration, ILogEventEnricher[] enrichers = null)
         {
@@ -24,13 +27,15 @@ namespace Peldera.Logging
 
         public ILogger AddEnricher(ILogEventEnricher enricher)
         {
-            _configuration.Enrich.With(enricher);
+            _addedEnrichers.Add(enricher);
             return Create();
         }
 
         public ILogger Create()
         {
-            return _configuration.CreateLogger();
+            if (_logger == null)
+                _logger = _configuration.CreateLogger();
+            return _logger.ForContext(_addedEnrichers.ToArray());
         }
     }
 }
