@@ -58,7 +58,7 @@ namespace Peldera.Logging.Logger
         /// Location and level must be non-blank; properties not assigned here keep their
         /// initializer values.
         /// </summary>
-        public CustomLoggerConfiguration(string logLocation, bool enableStdout, bool enableSeq, string logLevel)
+        public CustomLoggerConfiguration(string logLocation, bool enableStdout, bool enableSeq, string logLevel) : this()
         {
             Ensure.NotNullOrWhitespace(nameof(logLocation), logLocation);
             Ensure.NotNullOrWhitespace(nameof(logLevel), logLevel);
