@@ -112,6 +112,9 @@ namespace Peldera.Logging.Logger
                 case LogLevel.Warning:
                     Warning(message, exception);
                     break;
+                case LogLevel.Critical:
+                    Fatal(message, exception);
+                    break;
                 default:
                     Debug(message);
                     break;
