@@ -4,7 +4,8 @@
  * the level, adds the Version, log-context and size-limit enrichers, then attaches the console,
  * Seq and rolling-file sinks that are switched on. InitInstance appends the caller's enrichers and
  * builds the logger. Create adds class, namespace and session properties to that shared logger,
- * and AddEnricher rebuilds the whole pipeline.
+ * and AddEnricher rebuilds the whole pipeline, or enriches the ready one when built from a ready
+ * Serilog configuration.
  */
 using System;
 using Peldera.Logging.Abstractions;
@@ -33,6 +34,10 @@ namespace Peldera.Logging.Logger
         /// Kept so that every rebuild re-applies all enrichers added so far.
         /// </summary>
         private List<ILogEventEnricher> _eventEnrichers;
+
+        private readonly bool _builtFromSerilogConfiguration;
+
+        private static TextWriter _innerLogWriter;
         #endregion
 
         #region Const values
@@ -65,6 +70,7 @@ namespace Peldera.Logging.Logger
         {
             _eventEnrichers = eventEnrichers ?? new List<ILogEventEnricher>();
             _loggerConfiguration = new CustomLoggerConfiguration();
+            _builtFromSerilogConfiguration = true;
 
             InitInstance(configuration);
         }
@@ -163,7 +169,10 @@ namespace Peldera.Logging.Logger
         public void AddEnricher(ILogEventEnricher enricher)
         {
             _eventEnrichers.Add(enricher);
-            InitializeLogger();
+            if (_builtFromSerilogConfiguration)
+                _logger = _logger.ForContext(enricher);
+            else
+                InitializeLogger();
         }
 
         #endregion
@@ -190,8 +199,11 @@ namespace Peldera.Logging.Logger
 
             string filePath = Path.GetFullPath(config.LogFileLocation);
             Infra.DirectoryUtils.CreateIfNotExists(filePath);
+            SelfLog.Disable();
+            _innerLogWriter?.Dispose();
             var innerStream = File.CreateText(Path.Combine(filePath, "serilog_inner_log.log"));
-            SelfLog.Enable(TextWriter.Synchronized(innerStream));
+            _innerLogWriter = TextWriter.Synchronized(innerStream);
+            SelfLog.Enable(_innerLogWriter);
         }
 
         #endregion
