@@ -87,7 +87,7 @@ public abstract class ExecutionEnvironment : Enumeration
 
     public string GetCpuRequest()
     {
-        return string.IsNullOrEmpty(CpuRequest) ? "200Mi" : CpuRequest.Trim();
+        return string.IsNullOrEmpty(CpuRequest) ? "200m" : CpuRequest.Trim();
     }
     
     public (string name, string tag) GetImage()
