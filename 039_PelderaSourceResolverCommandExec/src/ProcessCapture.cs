@@ -31,7 +31,7 @@ namespace Peldera.SourceResolver.CommandExecution
         public static ProcessCapture Error() => new(true, false);
         public static ProcessCapture Both() => new(true, true);
         public static ProcessCapture None() => new(false, false);
-        public override string ToString() => _stringRepresentation ?? "NoCapture";
+        public override string ToString() => string.IsNullOrEmpty(_stringRepresentation) ? "NoCapture" : _stringRepresentation;
 
         private readonly string _stringRepresentation;
     }
