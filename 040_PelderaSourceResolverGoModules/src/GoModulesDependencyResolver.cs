@@ -111,7 +111,7 @@ public sealed class GoModulesDependencyResolver : IDependencyResolver
         // output from a failed run is never parsed.
         if (graphGenerationResult is null or { ExitCode: not 0 })
         {
-            return GetFailedResult(relativeFilePath, graphGenerationResult.ErrorMessage).ToArray();
+            return GetFailedResult(relativeFilePath, graphGenerationResult?.ErrorMessage).ToArray();
         }
 
         // The service holds state across steps, so the result must be ended only after parsing has
