@@ -55,7 +55,7 @@ public sealed class GraphParserService: IGraphParserService
             // Determine if it's a root "null" dependency or not
             var isDirect = !lineDependencies[0].Contains("@");
 
-            var dependencyKey = GetElementAtOrDefault(lineDependencies, 0);
+            var dependencyKey = CleanChildKey(GetElementAtOrDefault(lineDependencies, 0));
             var childDependencyKey = GetElementAtOrDefault(lineDependencies, 1);
             childDependencyKey = CleanChildKey(childDependencyKey);
 
