@@ -89,6 +89,7 @@ namespace ScaResolver.Configuration
             }
             catch (Exception)
             {
+                IsConfigurationValid = false;
                 return null;
             }
         }
