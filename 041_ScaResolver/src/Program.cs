@@ -604,6 +604,16 @@ namespace ScaResolver
                         if (shouldHide)
                             return (sb.Append("************* "), false);
 
+                        var trimmedArg = arg.Trim();
+                        var hasJoinedPassword = passwordOptionAttributes.Any(x =>
+                            (!string.IsNullOrEmpty(x.LongName) &&
+                             trimmedArg.StartsWith("--" + x.LongName + "=", StringComparison.OrdinalIgnoreCase)) ||
+                            (!string.IsNullOrEmpty(x.ShortName) && !trimmedArg.StartsWith("--") &&
+                             trimmedArg.Length > x.ShortName.Length + 1 &&
+                             trimmedArg.StartsWith("-" + x.ShortName, StringComparison.Ordinal)));
+                        if (hasJoinedPassword)
+                            return (sb.Append("************* "), false);
+
                         var shouldHideNextArg =
                             passwordOptionAttributes.Any(x => x.ShortName.EqualsIgnoreCase(arg.Trim().TrimStart('-')) ||
                                                               x.LongName.EqualsIgnoreCase(arg.Trim().TrimStart('-')));
