@@ -42,7 +42,14 @@ namespace ScaResolver.ScanExecutor.Sast
                 _logger.Error("Unable to scan SAST scan", exception);
                 if (!scaProjectId.Equals(default(Guid)))
                 {
-                    await ToggleExploitablePath(scaProjectId, false);
+                    try
+                    {
+                        await ToggleExploitablePath(scaProjectId, false);
+                    }
+                    catch (Exception toggleException)
+                    {
+                        _logger.Error("Unable to update exploitable path setting", toggleException);
+                    }
                 }
                 return string.Empty;
             }
