@@ -220,6 +220,15 @@ public static class OfflineExecutionModeExtensions
 
     private static bool IsDirectory(string path)
     {
+        if (File.Exists(path))
+        {
+            return false;
+        }
+        if (!Directory.Exists(path) && Path.HasExtension(path))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path) ?? string.Empty);
+            return false;
+        }
         Directory.CreateDirectory(path);
         return (File.GetAttributes(path) & FileAttributes.Directory) == FileAttributes.Directory;
     }
