@@ -231,7 +231,7 @@ public static class OnlineExecutionModeExtensions
             return path;
         }
 
-        if (fileName.IsNullOrWhitespace() || Directory.Exists(Path.GetDirectoryName(path)))
+        if (fileName.IsNullOrWhitespace() || Directory.Exists(path))
         {
             string newFileName = $"{filePrefix}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
             return Path.Combine(path, newFileName);
