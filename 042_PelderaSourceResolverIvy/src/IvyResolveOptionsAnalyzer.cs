@@ -189,7 +189,7 @@ public sealed class IvyResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         catch (Exception exception)
         {
             _logger.Warning("Could not parse " + buildFileRelativePath + " file", exception);
-            throw;
+            return (null, null);
         }
 
         // no relation found
@@ -198,8 +198,8 @@ public sealed class IvyResolveOptionsAnalyzer : IResolveOptionsAnalyzer
 
     private static string ResolveDirFromBuildFile(string buildFileParentDir, string dirAtt)
     {
-        var buildFileDirs = buildFileParentDir.Split(Path.DirectorySeparatorChar).ToList();
-        var dirAttSegments = dirAtt.Split(Path.DirectorySeparatorChar).ToList();
+        var buildFileDirs = buildFileParentDir.Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries).ToList();
+        var dirAttSegments = dirAtt.Split(new[] { '/', Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
         foreach (var dirAttSegment in dirAttSegments)
         {
