@@ -15,7 +15,7 @@ namespace Peldera.SourceResolver.Maven.CommandExecutor
         private readonly IExtendedLogger _logger;
         private readonly ICommandExecutor _commandExecutor;
 
-        private static readonly Regex ParseJavaVersionRegex = new("\\sJava\\sversion\\:(?<version>.*)\\,", RegexOptions.Compiled);
+        private static readonly Regex ParseJavaVersionRegex = new("\\sJava\\sversion\\:(?<version>.*?)\\,", RegexOptions.Compiled);
         private static readonly Regex ParsePackageManagerVersionRegex = new("Apache\\sMaven\\s(?<version>.*?)\\s", RegexOptions.Compiled);
         private const string CheckMavenInstallCommand = "mvn --version";
         private const string CheckMavenResolverInstallCommand = "maven-resolver version";
