@@ -25,7 +25,7 @@ namespace Peldera.SourceResolver.Maven.CommandGenerator
 
         public string BuildArgs(string configFilePath, string additionalArguments)
         {
-            string settingsFilePath = configFilePath == null ? string.Empty : $"-s {configFilePath}";
+            string settingsFilePath = configFilePath == null ? string.Empty : $"-s \"{configFilePath}\"";
             var command = string.Format(_configuration.IsCloud ? MavenDependencyTreeCommandFormatCloud : MavenDependencyTreeCommandFormatOnPrem,
                 settingsFilePath,
                 $"\"{Constants.MavenDependencyTreeOutputFile}\"",
@@ -37,7 +37,7 @@ namespace Peldera.SourceResolver.Maven.CommandGenerator
             string outputFilePath, bool ignorePrivateRepos)
         {
             var sanitizedRelativeFilePath = PathUtil.SanitizeFilePath(_operatingSystemProvider, relativeFilePath);
-            var command = $"maven-resolver dependencies p={sanitizedRelativeFilePath} l={localRepositoryFolder} o={outputFilePath}";
+            var command = $"maven-resolver dependencies p={sanitizedRelativeFilePath} l=\"{localRepositoryFolder}\" o=\"{outputFilePath}\"";
             if (ignorePrivateRepos)
             {
                 command += " use-default-repo";
@@ -50,7 +50,7 @@ namespace Peldera.SourceResolver.Maven.CommandGenerator
             string outputFilePath)
         {
             var sanitizedRelativeFilePath = PathUtil.SanitizeFilePath(_operatingSystemProvider, relativeFilePath);
-            return $"maven-resolver repositories p={sanitizedRelativeFilePath} l={localRepositoryFolder} o={outputFilePath}";
+            return $"maven-resolver repositories p={sanitizedRelativeFilePath} l=\"{localRepositoryFolder}\" o=\"{outputFilePath}\"";
         }
     }
 }
