@@ -73,6 +73,10 @@ internal sealed class NativeMavenApiService : INativeMavenApiService
                 AggregateResolvedDependencies(dependencyResolutionService, tree.HierarchicalDependencies, resolvingModuleType) ? DependencyResolverStatus.ResolvedPartialResults : DependencyResolverStatus.Success;
             dependencyResolutionService.SetDependencyResolverStatus(partialResultStatus);
         }
+        catch (MavenApiException)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             throw new MavenApiException("Failed to resolve maven dependencies due to an unexpected error", ex);
