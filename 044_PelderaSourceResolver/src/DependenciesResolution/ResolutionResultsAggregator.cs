@@ -65,9 +65,8 @@ public sealed class ResolutionResultsAggregator : IResolutionResultsAggregator
 
         // Sums dependencies across all manifests; an empty result list gives zero.
         var dependenciesCount = sourceResolverResult.DependencyResolutionResults.Select(a => a.GetDependenciesCount()).Sum();
-        // The "dependenciesFound" diagnostic records the number of manifest results, not the
-        // summed dependency count.
-        _context.GetRootDiagnosticsScope().AddDiagnosticNumericValue("dependenciesFound", sourceResolverResult.DependencyResolutionResults.Count);
+        // The "dependenciesFound" diagnostic records the summed dependency count.
+        _context.GetRootDiagnosticsScope().AddDiagnosticNumericValue("dependenciesFound", dependenciesCount);
 
         _logger.Info($"Scan finished. [dependencies={dependenciesCount}, files analyzed={sourceResolverResult.AnalyzedFiles.Count}]", 
             new
