@@ -61,6 +61,6 @@ public sealed class CocoaPodsProxyBuilder : ICocoaPodsProxyBuilder
             return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
         }
 
-        return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+        return string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
     }
 }
