@@ -149,7 +149,7 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
 
     private static string IsLocal(string line, string directoryName)
     {
-        if (!EndsWithZip(line))
+        if (!EndsWithZip(line) || line.Contains("://"))
         {
             return line;
         }
