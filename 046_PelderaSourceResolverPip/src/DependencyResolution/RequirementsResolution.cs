@@ -161,7 +161,7 @@ namespace Peldera.SourceResolver.Pip.DependencyResolution
         {
             var packageNames = (await _fileSystem.ReadAllLinesAsync(requirementsFilePath))
                 .Where(line => !string.IsNullOrWhiteSpace(line))
-                .Select(line => line.Split("==")[0].Trim())
+                .Select(line => line.Split(new[] { '=', '<', '>', '!', '~', ';' })[0].Trim())
                 .ToList();
             return packageNames;
         }
