@@ -196,8 +196,15 @@ internal sealed class PipResolveOptionsAnalyzer : IResolveOptionsAnalyzer
 
             if (fileReference.Length > 1 && PipRecursiveFileOption.Equals(fileReference[0]))
             {
-                var relativeReferencedFilePath =
-                    GetParentDirectoryNameInConfig(relativeFilePath) + "/" + fileReference[1];
+                var parentDirectory = GetParentDirectoryNameInConfig(relativeFilePath);
+                var relativeReferencedFilePath = parentDirectory == RootConfigProjectPath
+                    ? fileReference[1]
+                    : parentDirectory + "/" + fileReference[1];
+
+                if (referencedFiles.Contains(relativeReferencedFilePath))
+                {
+                    continue;
+                }
 
                 referencedFiles.Add(relativeReferencedFilePath);
                 referencedFiles = await CheckForReferencedFiles(relativeReferencedFilePath, baseDirectory, referencedFiles);
