@@ -53,6 +53,6 @@ internal sealed class PipProxyBuilder : IPipProxyBuilder, IProxyBuilder<IDiction
             return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
         }
 
-        return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+        return string.Format(ProxyWithAuth, System.Uri.EscapeDataString(proxyData.User), System.Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
     }
 }
