@@ -51,8 +51,9 @@ public sealed class PipTextTreeRow : ITextTreeRow
         return new PipTextTreeRow
         {
             Name = packageInfo[0],
-            Version = packageInfo[1],
-            Hierarchy = 0
+            Version = packageInfo.Length > 1 ? packageInfo[1] : null,
+            Hierarchy = 0,
+            ShouldBeIgnored = packageInfo.Length < 2
         };
     }
 
