@@ -124,6 +124,11 @@ internal sealed class PipResolveOptionsAnalyzer : IResolveOptionsAnalyzer
             if (words.Length > 1 && words[0].Equals(PipRecursiveFileOption))
             {
                 var path = GetParentDirectoryNameInConfig(relativeFilePath) + ProjectPathConfigSeparator + words[1];
+                if (collection.Contains(path))
+                {
+                    continue;
+                }
+
                 collection.Add(path);
                 collection = CheckForReferencedFiles(path, baseDirectory, collection);
             }
