@@ -41,6 +41,6 @@ internal sealed class PipProxyBuilder : IPipProxyBuilder
         if (string.IsNullOrEmpty(proxyData.User) || string.IsNullOrEmpty(proxyData.Password))
             return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
 
-        return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+        return string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
     }
 }
