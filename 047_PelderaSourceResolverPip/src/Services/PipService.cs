@@ -128,8 +128,10 @@ internal sealed class PipService : IPipService
     {
         var lines = await _fileSystem.ReadAllLinesAsync(requirementsFilePath);
         var packageNames = lines
-            .Where(line => !string.IsNullOrWhiteSpace(line))
-            .Select(line => line.Split("==")[0].Trim())
+            .Select(line => line.Split('#')[0].Trim())
+            .Where(line => line.Length > 0 && !line.StartsWith("-"))
+            .Select(line => new string(line.TakeWhile(c => char.IsLetterOrDigit(c) || c == '.' || c == '_' || c == '-').ToArray()))
+            .Where(name => name.Length > 0)
             .ToList();
         return packageNames;
     }
