@@ -70,7 +70,7 @@ namespace Peldera.SourceResolver.Poetry.Services
                 }
                 if (parsingDevSection)
                 {
-                    if (line.Contains('['))
+                    if (line.TrimStart().StartsWith('['))
                     {
                         break;
                     }
