@@ -68,13 +68,17 @@ internal sealed class MavenDependencyResolver(
         {
             var pathSettingsFile = Path.GetRelativePath(workingDirectory, options.ConfigFileFullPath);
 
-            return await _logger.CaptureSpanAsync(
+            var fallbackUsed = false;
+            var mavenResult = await _logger.CaptureSpanAsync(
                 "MavenCommandResolver",
                 () => _mavenService.TryResolveDependencies(mavenScope, options, workingDirectory, relativeFilePath, pathSettingsFile),
                 action: async action =>
                 {
                     result = await RunMavenNativeApi(baseDirectory, relativeFilePath, result, mavenScope, options);
+                    fallbackUsed = true;
                 });
+
+            return fallbackUsed ? result : mavenResult;
         }
 
         return await _logger.CaptureSpanAsync(
