@@ -201,7 +201,7 @@ public sealed class IvyResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         catch (Exception e)
         {
             _logger.Warning($"Could not parse {buildFileRelativePath} file", e);
-            throw;
+            return (default, default);
         }
 
         return (default, default);
@@ -212,7 +212,7 @@ public sealed class IvyResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         var buildFileParentDirItems = buildFileParentDir
             .Split(_fileSystem.Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries)
             .ToList();
-        var buildFileToParentDirItems = to.Split(_fileSystem.Path.DirectorySeparatorChar).ToList();
+        var buildFileToParentDirItems = to.Split(new[] { '/', _fileSystem.Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries).ToList();
         foreach (var itemToMove in buildFileToParentDirItems)
         {
             if (itemToMove.Equals(".."))
