@@ -47,7 +47,7 @@ public sealed class BowerCommandExecutor : IBowerCommandExecutor
 
     public async Task<CommandResult> IsResolverInstalled(string resolver)
     {
-        var command = string.Format(BowerIsDependencyInstalledCommand, resolver);
+        var command = string.Format(BowerIsDependencyInstalledCommand, "'" + resolver?.Replace("'", "'\\''") + "'");
             
         _logger.PackageManagerExecutingCommand(packageManager: PackageManager, command: command);
 
