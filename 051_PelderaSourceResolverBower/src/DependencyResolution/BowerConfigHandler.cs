@@ -74,7 +74,7 @@ namespace Peldera.SourceResolver.Bower.DependencyResolution
             }
         }
 
-        public async void RestoreOriginalState(string workingDirectory, string configFilePath)
+        public void RestoreOriginalState(string workingDirectory, string configFilePath)
         {
             if (_originalFileContent.IsNullOrEmpty())
             {
@@ -85,11 +85,11 @@ namespace Peldera.SourceResolver.Bower.DependencyResolution
 
             if (_scanArguments.ShouldResolvePartialResults)
             {
-                await _fileSystem.RestoreContentAsync(configFilePath, _originalFileContent, _logger, _scanCancellationToken.ScanCombinedCancellationToken);
+                _fileSystem.RestoreContentAsync(configFilePath, _originalFileContent, _logger, _scanCancellationToken.ScanCombinedCancellationToken).GetAwaiter().GetResult();
             }
             else if (_hasProxies)
             {
-                await _fileSystem.RestoreContentAsync(configFilePath, _originalFileContent, _logger, _scanCancellationToken.ScanCombinedCancellationToken);
+                _fileSystem.RestoreContentAsync(configFilePath, _originalFileContent, _logger, _scanCancellationToken.ScanCombinedCancellationToken).GetAwaiter().GetResult();
             }
         }
 
