@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Peldera.SourceResolver.Infrastructure.HttpRequests;
 using Peldera.SourceResolver.PackageManagersDomain.Services;
@@ -32,5 +33,5 @@ public sealed class BowerProxyBuilder : IBowerProxyBuilder, IProxyBuilder<(strin
     private string BuildProxyUrl(Infrastructure.HttpRequests.Proxy proxyData) =>
         string.IsNullOrEmpty(proxyData.User) || string.IsNullOrEmpty(proxyData.Password) 
             ? string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port) 
-            : string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            : string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
 }
