@@ -87,7 +87,7 @@ public sealed class BowerService : IBowerService
         {
             _logger.PackageManagerFailed(ResolvingModuleType.Bower.ToString(), nameof(BowerService), nameof(ResolveDependencyTree),
                 $"Unexpected error while resolving {manifestFile}", e);
-            return new List<BowerTextTreeRow>();
+            throw;
         }
     }
 
@@ -168,6 +168,7 @@ public sealed class BowerService : IBowerService
         {
             _logger.PackageManagerFailed(ResolvingModuleType.Bower.ToString(), nameof(BowerService), nameof(ResolvePartialResults),
                 $"Unexpected error while resolving {manifestFile}", e);
+            _isPartialResults = true;
         }
         finally
         {
