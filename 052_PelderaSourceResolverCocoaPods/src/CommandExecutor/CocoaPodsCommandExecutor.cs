@@ -81,7 +81,7 @@ public sealed class CocoaPodsCommandExecutor : ICocoaPodsCommandExecutor
             throw new InstallDependenciesFailureException(
                 "Failed to generate Podfile.lock",
                 ResolvingModuleType.PodsFile,
-                InstallCommand,
+                command,
                 response.Error,
                 response.Output
             );
