@@ -75,7 +75,7 @@ public abstract class ExecutionEnvironment : Infrastructure.Enumeration
 
     public string GetCpuRequest()
     {
-        return string.IsNullOrEmpty(CpuRequest) ? "200Mi" : CpuRequest.Trim();
+        return string.IsNullOrEmpty(CpuRequest) ? "200m" : CpuRequest.Trim();
     }
 
     public (string imageName, string imageTag) GetImage()
