@@ -57,6 +57,6 @@ public readonly struct ProcessCapture
 
     public override string ToString()
     {
-        return _stringRepresentation ?? "NoCapture";
+        return string.IsNullOrEmpty(_stringRepresentation) ? "NoCapture" : _stringRepresentation;
     }
 }
