@@ -62,15 +62,18 @@ public sealed class ContainerCommandExecutor : ICommandExecutor
         }
 
         var fileFullPath = _fileSystem.Path.Combine(_fileSystem.Path.GetTempPath(), _fileSystem.Path.GetTempFileName());
+        _fileSystem.File.Delete(fileFullPath);
         request.Command = $"{request.Command} >> {fileFullPath}";
-        var commandResult = await ExecuteCommand(request);
+        var commandResult = await ExecuteCommand(request, commandExecutionTimeout);
         if (commandResult.ExitCode is not 0)
         {
+            await ExecuteCommand(new CommandRequest(string.Empty, $"rm -f {fileFullPath}", request.ExecutionEnvironment));
             return commandResult;
         }
 
         var readOutputFileResult =
             await ExecuteCommand(new CommandRequest(string.Empty, $"cat {fileFullPath}", request.ExecutionEnvironment));
+        await ExecuteCommand(new CommandRequest(string.Empty, $"rm -f {fileFullPath}", request.ExecutionEnvironment));
 
         return readOutputFileResult.ExitCode is 0
             ? new CommandResult(readOutputFileResult.Output, readOutputFileResult.Error,
