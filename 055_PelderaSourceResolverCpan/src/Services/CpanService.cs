@@ -46,6 +46,10 @@ public sealed class CpanService : ICpanService
             if (_fileSystem.File.Exists(snapshotFile))
             {
                 var treeOutput = await _cpanCommandExecutor.ExecuteCpanCommand(workingDirectory, _cartonPath, "tree");
+                if (treeOutput.ExitCode != 0)
+                {
+                    throw new InvalidOperationException(treeOutput.Error);
+                }
                 PopulateDependencyResolutionService(dependencyResolutionService, manifestFileName, treeOutput.Output);
                 _logger.Debug("Dependencies resolved without running install.");
                 return;
@@ -56,7 +60,14 @@ public sealed class CpanService : ICpanService
             _logger.Info("Failed to resolve dependencies without running install.", exception);
         }
 
-        await InstallDependencies(workingDirectory);
+        var installOutput = await InstallDependencies(workingDirectory);
+        if (installOutput.ExitCode != 0)
+        {
+            dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
+            dependencyResolutionService
+                .SetMessage($"Failed to install dependencies for CPAN.");
+            throw ParseInstallCommandError(installOutput, "install");
+        }
         _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.ProductionDependency, out var addArgs);
         var installCommand = $"tree {addArgs}".Trim();
         var processOutput = await _cpanCommandExecutor.ExecuteCpanCommand(workingDirectory, _cartonPath, installCommand);
@@ -70,7 +81,7 @@ public sealed class CpanService : ICpanService
 
         try
         {
-            PopulateDependencyResolutionService(dependencyResolutionService, fullFilePath, processOutput.Output);
+            PopulateDependencyResolutionService(dependencyResolutionService, manifestFileName, processOutput.Output);
         }
         catch (Exception exception)
         {
