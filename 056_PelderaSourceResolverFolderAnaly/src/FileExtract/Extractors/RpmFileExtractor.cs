@@ -35,7 +35,7 @@ public sealed class RpmFileExtractor : BaseFileExtractor
         byte[] buffer = ArrayPool<byte>.Shared.Rent(65536);
         try
         {
-            await foreach (var entry in rpmFileReader.GetFileEntriesAsync(rpmFileStream, filters: new[] { ".*" }))
+            await foreach (var entry in rpmFileReader.GetFileEntriesAsync(rpmFileStream, filters: new[] { filter ?? ".*" }))
             {
                 entryCount++;
 
@@ -52,7 +52,7 @@ public sealed class RpmFileExtractor : BaseFileExtractor
                 }
 
                 // Ensure the directory structure exists inside the destination base folder
-                Directory.CreateDirectory(Path.GetDirectoryName(filePath) ?? string.Empty);
+                _fileSystem.Directory.CreateDirectory(_fileSystem.Path.GetDirectoryName(filePath) ?? string.Empty);
 
                 await using var output = _fileSystem.File.Create(filePath);
 
