@@ -118,5 +118,5 @@ public sealed class GoModulesCommandExecutor(
             return null;
         }
 
-    private static readonly Regex ParsePackageManagerVersionRegex = new(@"go\sversion\sgo(?<version>.*)\s", RegexOptions.Compiled);
+    private static readonly Regex ParsePackageManagerVersionRegex = new(@"go\sversion\sgo(?<version>\S+)\s", RegexOptions.Compiled);
 }
