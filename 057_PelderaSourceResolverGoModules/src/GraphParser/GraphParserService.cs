@@ -49,7 +49,7 @@ public sealed class GraphParserService : IGraphParserService
 
             bool dependencyIsDirect = !elements[0].Contains('@');
 
-            string parentKey = GetElementAtOrDefault(elements, 0);
+            string parentKey = CleanChildKey(GetElementAtOrDefault(elements, 0));
             string childKey = GetElementAtOrDefault(elements, 1);
             childKey = CleanChildKey(childKey);
             
