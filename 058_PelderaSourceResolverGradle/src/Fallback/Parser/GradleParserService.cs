@@ -83,7 +83,10 @@ public sealed class GradleParserService : IGradleParserService
 						hasNewLine = false;
 					}
 
-					current = current.GetParent() ?? root;
+					if (hasFoundOpenNode)
+						hasFoundOpenNode = false;
+					else
+						current = current.GetParent() ?? root;
 					continue;
 				default:
 					var defaultNodeName = FormatString(buffer);
