@@ -130,7 +130,7 @@ public sealed class MavenTemplate : AbstractTemplate
         }
 
         index++;
-        string exclusionLine = dependencies[index];
+        string exclusionLine = index < dependencies.Count ? dependencies[index] : "}";
 
         while (exclusionLine.Trim() != "}")
         {
@@ -158,7 +158,7 @@ public sealed class MavenTemplate : AbstractTemplate
                 _logger.Warning($"Failed to parse exclusion: {exclusionLine}");
             }
 
-            exclusionLine = dependencies[++index];
+            exclusionLine = ++index < dependencies.Count ? dependencies[index] : "}";
         }
 
         return exclusions;
