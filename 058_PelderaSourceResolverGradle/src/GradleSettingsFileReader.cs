@@ -1,4 +1,5 @@
 using System.IO.Abstractions;
+using System.Text.RegularExpressions;
 using Autofac.Features.Indexed;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Gradle.PreProcessors;
@@ -40,9 +41,9 @@ public sealed class GradleSettingsFileReader: IGradleSettingsFileReader
     public string GetModuleCustomBuildFileName(IEnumerable<string> settingsFileContent, string moduleName)
     {
         var customBuildFileNameInformation = settingsFileContent
-            .Where(line => line.Contains(moduleName) && line.Contains(".buildFileName"))
+            .Where(line => Regex.IsMatch(line, "[\"']:*" + Regex.Escape(moduleName) + "[\"']") && line.Contains(".buildFileName"))
             .Select(line => line.Split("=").LastOrDefault())
             .FirstOrDefault();
-        return customBuildFileNameInformation?.Replace('\'', ' ')?.Trim() ?? string.Empty;
+        return customBuildFileNameInformation?.Replace('\'', ' ')?.Replace('"', ' ')?.Trim() ?? string.Empty;
     }
 }
