@@ -282,7 +282,7 @@ namespace Peldera.SourceResolver.Gradle.Models
             }
 
             //cross project dependencies
-            if (dependencySplitBySpace.Length == 2 && dependencySplitBySpace[0].EndsWith("project"))
+            if (dependencySplitBySpace.Length == 2 && dependencySplitBySpace[0].TrimEnd().EndsWith("project"))
             {
                 artifactId = dependencySplitBySpace[1];
             }
