@@ -96,7 +96,7 @@ public sealed class ManualProjectBuilder : BaseProjectBuilder
                     foreach (var moduleName in moduleNames)
                     {
                         var matcher = Regex.Match(
-                            findProjectLines.FirstOrDefault(line => line.Contains(moduleName)) ?? string.Empty,
+                            findProjectLines.FirstOrDefault(line => Regex.IsMatch(line, $@"['""/]:*{Regex.Escape(moduleName)}['""/]")) ?? string.Empty,
                             RegexModuleAliasExtractor, RegexOptions.IgnoreCase);
                         _logger.Debug($"[{moduleName}] matched ModuleAlias: {matcher.Success}");
                         if (matcher.Success)
