@@ -120,7 +120,7 @@ public sealed class GradleCommandExecutor : IGradleCommandExecutor, IExecutionEn
     {
         command = command.Trim();
         _logger.Debug("Running command: " + command);
-        var result = await _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command, _envVars, _executionEnvironment)); 
+        var result = await _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, command, _envVars, executionEnvironment));
 
         if (result.ExitCode !=  0)
         {
