@@ -74,7 +74,7 @@ public sealed class GradleService : IGradleService
             return string.Empty;
         }
 
-        var manifestRegex = new Regex(@"^buildFile:\s+(?<buildFile>.*?)\s+",
+        var manifestRegex = new Regex(@"^buildFile:\s+(?<buildFile>.*?)\s*$",
             RegexOptions.Multiline | RegexOptions.Compiled);
         var manifestMatch = manifestRegex.Match(result.Output);
         return !manifestMatch.Success
@@ -104,7 +104,8 @@ public sealed class GradleService : IGradleService
         var command = GenerateCommand(gradleExecutionModule, "projects", gradleArguments, proxyParameters,
             gradleAdditionalParameters);
 
-        var result = await _gradleCommandExecutor.ExecuteCommand(workingDirectory, command, executionEnvironment);
+        var result = await _gradleCommandExecutor.ExecuteCommand(workingDirectory, command,
+            executionEnvironment ?? ExecutionEnvironment.GradleJdk11);
         if (result.ExitCode != 0)
             throw new Exceptions.FetchGradleProjectsException();
 
