@@ -76,7 +76,7 @@ namespace Peldera.SourceResolver.Infrastructure.CodeDownloader
 
             try
             {
-                var remoteZipFile = await DownloadRemoteZipFileAndRetryOnFailure(scanArguments, binaries: false, replaceWorkerProjectDownloadEnabled, filesGroupUploadEnabled);
+                await using var remoteZipFile = await DownloadRemoteZipFileAndRetryOnFailure(scanArguments, binaries: false, replaceWorkerProjectDownloadEnabled, replaceWorkerProjectDownloadEnabled || filesGroupUploadEnabled);
 
                 await StoreRemoteZipFileInDisk(remoteZipFile, zipFilePath);
                 
@@ -92,7 +92,7 @@ namespace Peldera.SourceResolver.Infrastructure.CodeDownloader
             if(filesGroupUploadEnabled){
                 try
                 {
-                    var remoteZipFile = await DownloadRemoteZipFileAndRetryOnFailure(scanArguments, binaries: true, replaceWorkerProjectDownloadEnabled, useRepostoreEndpoint: true);
+                    await using var remoteZipFile = await DownloadRemoteZipFileAndRetryOnFailure(scanArguments, binaries: true, replaceWorkerProjectDownloadEnabled, useRepostoreEndpoint: true);
 
                     await StoreRemoteZipFileInDisk(remoteZipFile, zipFilePath);
                     
@@ -190,13 +190,14 @@ namespace Peldera.SourceResolver.Infrastructure.CodeDownloader
 
         private async Task<Stream> DownloadRemoteZipFile(IScanArguments scanArguments, bool binaries, bool replaceWorkerProjectDownloadEnabled, bool useRepostoreEndpoint)
         {
+            HttpResponseMessage response = null;
             try
             {
                 using var httpClient = new HttpClient();
 
                 var projectDownloadUrl = useRepostoreEndpoint ? await GetRepostoreSources(scanArguments.TenantId, scanArguments.ScanId, binaries) : scanArguments.ProjectDownloadUrl.ToString();
 
-                var response = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, projectDownloadUrl), HttpCompletionOption.ResponseHeadersRead, _scanCancellationToken.ScanCombinedCancellationToken);
+                response = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, projectDownloadUrl), HttpCompletionOption.ResponseHeadersRead, _scanCancellationToken.ScanCombinedCancellationToken);
 
                 response.EnsureSuccessStatusCode();
 
@@ -206,7 +207,7 @@ namespace Peldera.SourceResolver.Infrastructure.CodeDownloader
                 
                 if (useRepostoreEndpoint && binaries)
                 {
-                    var isEmptyStream = contentStream.Position == contentStream.Length;
+                    var isEmptyStream = response.Content.Headers.ContentLength == 0;
                     if (isEmptyStream)
                     {
                         var exceptionMessage = "Failed to download project binaries zip - empty content";
@@ -219,6 +220,7 @@ namespace Peldera.SourceResolver.Infrastructure.CodeDownloader
             catch (Exception ex)
             {
                 _logger.Error("Failed to get remote zip file.", ex);
+                response?.Dispose();
                 throw;
             }
         }
