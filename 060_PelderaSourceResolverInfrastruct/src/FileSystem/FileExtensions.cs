@@ -88,6 +88,7 @@ namespace Peldera.SourceResolver.Infrastructure.FileSystem
             catch (Exception e)
             {
                 logger.Warning($"Failed to decompress stream to {filePath} due to an error", e);
+                throw;
             }
         }
 
