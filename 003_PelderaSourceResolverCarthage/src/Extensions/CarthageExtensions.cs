@@ -36,6 +36,7 @@ public static class CarthageExtensions
             .Select(line => line.Trim())
             .Where(line => line.Length > 0 && !line.StartsWith('#'))
             .Select(line => PackageFactory.LoadPackage(origin, line))
+            .Where(package => package != null)
             .ToList());
 
     /// <summary>The folder name Carthage checks a package out to: the last part of its URL, without ".git".</summary>
