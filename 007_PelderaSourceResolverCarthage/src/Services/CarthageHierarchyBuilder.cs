@@ -33,6 +33,7 @@ namespace Peldera.SourceResolver.Carthage.Services
         private static string CartfilePrivate => "Cartfile.private";
 
         private readonly IDictionary<string, ResolvedDependencyV2> _resolvedDeps = new ConcurrentDictionary<string, ResolvedDependencyV2>();
+        private readonly HashSet<string> _packagesInProgress = new HashSet<string>();
 
         public CarthageHierarchyBuilder(ICarthagePackageDownloaderService packageDownloader,
             ICarthageBinaryPackageService carthageBinaryPackageService,
@@ -90,8 +91,7 @@ namespace Peldera.SourceResolver.Carthage.Services
             {
                 try
                 {
-                    return await _fileSystem.File.ReadAllTextAsync(localFilePath)
-                        .ContinueWith(content => (content.Result, isPrivate));
+                    return (await _fileSystem.File.ReadAllTextAsync(localFilePath), isPrivate);
                 }
                 catch (IOException exception)
                 {
@@ -162,6 +162,8 @@ namespace Peldera.SourceResolver.Carthage.Services
         {
             bool isDirect = parent == default;
             bool isDevelopment = package.Origin == Carthage.Enum.PackageOrigin.Private;
+            var packageKey = GetPackageGenericIdentifier(package);
+            var enteredWalk = false;
 
             try
             {
@@ -211,6 +213,13 @@ namespace Peldera.SourceResolver.Carthage.Services
                         break;
                 }
 
+                if (!_packagesInProgress.Add(packageKey))
+                {
+                    return;
+                }
+
+                enteredWalk = true;
+
                 var manifestDependencies = await GetManifestDependencies(package, projectPath);
 
                 foreach (var manifestDependency in manifestDependencies.SelectMany(a => a))
@@ -238,6 +247,13 @@ namespace Peldera.SourceResolver.Carthage.Services
             {
                 string message = GetNormalizedMessage(exception);
                 _logger.Info($"Failed to resolve the dependency for the package '{package.Url}'", message);
+            }
+            finally
+            {
+                if (enteredWalk)
+                {
+                    _packagesInProgress.Remove(packageKey);
+                }
             }
         }
 
