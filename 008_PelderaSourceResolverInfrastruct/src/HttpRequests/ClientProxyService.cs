@@ -32,7 +32,7 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
             try
             {
                 var proxy = GetProxyVariables();
-                var proxyUriString = $"{(proxy.Host.StartsWith("http") ? proxy.Host : $"http://{proxy.Host}")}:{proxy.Port}";
+                var proxyUriString = $"{(proxy.Host.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || proxy.Host.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? proxy.Host : $"http://{proxy.Host}")}:{proxy.Port}";
                 var clientProxy = new WebProxy(new Uri(proxyUriString));
 
                 if (!string.IsNullOrEmpty(proxy.User) && !string.IsNullOrEmpty(proxy.Password))
