@@ -38,14 +38,21 @@ public sealed class ResultBuilderStep : IResultBuilderStep
         {
             containerStage.Distribution = GetDistribution(containerStage, distributionsPerStage);
             containerStage.LayerId = GetLastLayerId(containerStage, layersPerStage);
-            foreach (var layerNode in layersPerStage[containerStage.GetKey()])
+            if (!layersPerStage.TryGetValue(containerStage.GetKey(), out var stageLayers))
+            {
+                continue;
+            }
+
+            foreach (var layerNode in stageLayers)
             {
                 if (containerResolutionResult.Layers.ContainsKey(layerNode.LayerId))
                 {
                     continue;
                 }
                     
-                var systemPackageDtos = packagesPerLayer[layerNode.LayerId];
+                var systemPackageDtos = packagesPerLayer.TryGetValue(layerNode.LayerId, out var layerPackages)
+                    ? layerPackages
+                    : Enumerable.Empty<SystemPackageDto>();
                 
                 var containerLayer = new ContainerLayer(layerNode.ParentLayerId, SystemPackageDto.ToPackage(systemPackageDtos));
                 
