@@ -37,9 +37,10 @@ public sealed class UserContext : IUserContext, ICommandExecutionInterceptor, IU
     {
         if (_operatingSystemProvider.IsWindows())
         {
-            // A null environment is passed on Windows, so neither the scan or caller variables nor
-            // the user variables are applied.
-            return new AdaptedProcessInfo(processName, args, null);
+            // On Windows only the scan and caller variables are applied, not the user variables.
+            return new AdaptedProcessInfo(processName, args,
+                new Dictionary<string, string>().OverrideWithValuesFrom(_scanArguments.EnvironmentVariables)
+                    .OverrideWithValuesFrom(environmentVariables));
         }
 
         // Drops a leading "-c" because the command is wrapped again below as "bash -c {args}".
