@@ -6,8 +6,8 @@ using Peldera.Logging.Abstractions.Interfaces;
 namespace Peldera.SourceResolver.Infrastructure.Utils;
 
 /// <summary>
-/// Deletes every listed folder that exists, once. The first failed delete ends the loop, so later
-/// paths are left in place; Disposable logs the error.
+/// Deletes every listed folder that exists, once. A failed delete does not stop the others; the
+/// errors are thrown together at the end and Disposable logs them.
 /// </summary>
 public sealed class DisposableFolders : IDisposable
 {
@@ -18,12 +18,25 @@ public sealed class DisposableFolders : IDisposable
         Paths = paths;
         _folderCleaner = new Disposable(() =>
         {
+            var errors = new List<Exception>();
             foreach (var path in paths)
             {
-                if (Directory.Exists(path))
+                try
                 {
-                    new DirectoryInfo(path).Delete(true);
+                    if (Directory.Exists(path))
+                    {
+                        new DirectoryInfo(path).Delete(true);
+                    }
                 }
+                catch (Exception e)
+                {
+                    errors.Add(e);
+                }
+            }
+
+            if (errors.Count > 0)
+            {
+                throw new AggregateException(errors);
             }
         }, logger);
     }
@@ -37,7 +50,6 @@ public sealed class DisposableFolders : IDisposable
 
     public override string ToString()
     {
-        // Prints the collection's type name, not the paths.
-        return Paths.ToString();
+        return string.Join(", ", Paths);
     }
 }
