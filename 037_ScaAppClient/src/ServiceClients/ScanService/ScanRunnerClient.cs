@@ -35,7 +35,7 @@ public sealed class ScanRunnerClient : IScanRunnerClient
         var response = await restClient.Post<ScanResponse>(_baseUrl, "/scans", new ScanCreationRequest
         {   
             Project = new ScanProject {Id = projectId.ToString()},
-            Tags = tags.ToDictionary(s => s, s => s)
+            Tags = tags.Distinct().ToDictionary(s => s, s => s)
         });
 
         return response.Id;
