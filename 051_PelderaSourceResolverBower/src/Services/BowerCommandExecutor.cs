@@ -83,7 +83,7 @@ public class BowerCommandExecutor : IBowerCommandExecutor
 
     public async Task<CommandResult> IsResolverInstalled(string resolver)
     {
-        var command = string.Format(BowerIsDependencyInstalledCommand, resolver);
+        var command = string.Format(BowerIsDependencyInstalledCommand, "'" + resolver?.Replace("'", "'\\''") + "'");
 		_logger.PackageManagerExecutingCommand(ResolvingModuleType.Bower.ToString(), command);
 		var cmdResult = await _commandExecutor.ExecuteCommandAndReadOutputFile(new CommandRequest(command));
         if (cmdResult.ExitCode != 0)
