@@ -25,7 +25,7 @@ namespace Peldera.SourceResolver.Infrastructure.HttpRequests
             try
             {
                 var proxy = GetProxyVariables();
-                var webProxy = new WebProxy(new Uri($"{(proxy.Host.StartsWith("http") ? proxy.Host : $"http://{proxy.Host}")}:{proxy.Port}"));
+                var webProxy = new WebProxy(new Uri($"{(proxy.Host.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || proxy.Host.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? proxy.Host : $"http://{proxy.Host}")}:{proxy.Port}"));
 
                 if (!string.IsNullOrEmpty(proxy.User) && !string.IsNullOrEmpty(proxy.Password))
                 {
