@@ -334,7 +334,7 @@ public sealed class S3StorageService : IS3StorageService
         }
 
         var uri = new Uri(fileUrl);
-        return uri.GetComponents(UriComponents.Path, UriFormat.UriEscaped);
+        return uri.GetComponents(UriComponents.Path, UriFormat.Unescaped);
     }
 
     private async Task UploadAsync(
