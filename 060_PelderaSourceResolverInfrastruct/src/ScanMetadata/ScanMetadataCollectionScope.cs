@@ -16,6 +16,7 @@ public sealed class ScanMetadataCollectionScope : IScanMetadataCollectionScope
     private ScanMetadataCollectionScope? _parent;
 
     private System.Diagnostics.Stopwatch? _timer = new System.Diagnostics.Stopwatch();
+    private long _lastScopeTime;
 
     public ScanMetadataCollectionScope() : this(MainScopeName, null, null)
     {
@@ -79,8 +80,15 @@ public sealed class ScanMetadataCollectionScope : IScanMetadataCollectionScope
     {
         Ensure.NotNullOrWhitespace(nameof(name), name);
 
-        var res = new ScanMetadataCollectionScope(name, null, null);
-        AttachChild(res);
+        var scopeName = name;
+        var res = new ScanMetadataCollectionScope(scopeName, null, null);
+        while (!_childScopes.TryAdd(scopeName, res))
+        {
+            scopeName = $"{scopeName}_{DateTime.Now.Millisecond}";
+            res = new ScanMetadataCollectionScope(scopeName, null, null);
+        }
+
+        res._parent = this;
         return res;
     }
 
@@ -109,7 +117,8 @@ public sealed class ScanMetadataCollectionScope : IScanMetadataCollectionScope
     public Dictionary<string, object> GetCollectedMetadata()
     {
         var scopeTime = _timer!.ElapsedMilliseconds;
-        _scanMetadataCollection.AddOrUpdate("scopeMilliseconds", scopeTime, (_, existingValue) => ((long) existingValue + scopeTime));
+        var previousScopeTime = Interlocked.Exchange(ref _lastScopeTime, scopeTime);
+        _scanMetadataCollection.AddOrUpdate("scopeMilliseconds", scopeTime, (_, existingValue) => ((long) existingValue + scopeTime - previousScopeTime));
 
         return _scanMetadataCollection.ToDictionary(x => x.Key, x => x.Value);
     }
