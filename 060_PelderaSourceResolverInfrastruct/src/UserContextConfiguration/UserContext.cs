@@ -32,7 +32,7 @@ public sealed class UserContext : IUserContext, ICommandExecutionInterceptor, IU
     {
         if (_operatingSystemProvider.IsWindows())
         {
-            return new AdaptedProcessInfo(processName, args, null);
+            return new AdaptedProcessInfo(processName, args, new Dictionary<string, string>().OverrideWithValuesFrom(_scanArguments.EnvironmentVariables).OverrideWithValuesFrom(environmentVariables));
         }
 
         if (args.StartsWith("-c"))
