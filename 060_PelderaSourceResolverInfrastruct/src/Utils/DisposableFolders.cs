@@ -16,12 +16,25 @@ public sealed class DisposableFolders : IDisposable
         Paths = paths;
         _folderCleaner = new Disposable(() =>
         {
+            var errors = new List<Exception>();
             foreach (var path in paths)
             {
-                if (fileSystem.Directory.Exists(path))
+                try
                 {
-                    new DirectoryInfo(path).Delete(true);
+                    if (fileSystem.Directory.Exists(path))
+                    {
+                        new DirectoryInfo(path).Delete(true);
+                    }
                 }
+                catch (Exception e)
+                {
+                    errors.Add(e);
+                }
+            }
+
+            if (errors.Count > 0)
+            {
+                throw new AggregateException(errors);
             }
         }, logger);
     }
@@ -33,5 +46,5 @@ public sealed class DisposableFolders : IDisposable
         _folderCleaner.Dispose();
     }
 
-    public override string ToString() => Paths.ToString();
+    public override string ToString() => string.Join(", ", Paths);
 }
