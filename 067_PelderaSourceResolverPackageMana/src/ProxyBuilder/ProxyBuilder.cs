@@ -57,7 +57,7 @@ public sealed class ProxyBuilder : IProxyBuilder
     {
         return string.IsNullOrEmpty(proxyData.User) || string.IsNullOrEmpty(proxyData.Password) ?
             string.Format(UrlProxy, proxyData.Host, proxyData.Port) :
-            string.Format(UrlProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            string.Format(UrlProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
     }
 
     private static string BuildProxyJvmFlags(Proxy proxyData)
