@@ -199,7 +199,7 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
     }
 
     private string IsLocal(string line, string directoryName)
-        => EndsWithZip(line)
+        => EndsWithZip(line) && !line.Contains("://")
                ? _fileSystem.Path.GetRelativePath(
                    directoryName,
                    _fileSystem.Path.Combine(directoryName, line)
