@@ -58,7 +58,8 @@ public sealed class PipTreeRow : ITextTreeRow
 
         return new PipTreeRow
                {
-                   Name = packageData[0], Version = packageData[1], Hierarchy = 0
+                   Name = packageData[0], Version = packageData.Length > 1 ? packageData[1] : null, Hierarchy = 0,
+                   ShouldBeIgnored = packageData.Length < 2
                };
     }
 
