@@ -242,6 +242,11 @@ namespace Peldera.SourceResolver.Pip
                     continue;
                 }
 
+                if (referencedFiles.Contains(referencedRelativeFilePath))
+                {
+                    continue;
+                }
+
                 referencedFiles.Add(referencedRelativeFilePath);
                 referencedFiles = await CheckForReferencedFiles(referencedRelativeFilePath, baseDirectory, referencedFiles);
             }
