@@ -84,7 +84,7 @@ public sealed class PoetryDependencyTreeGeneratorService : IPoetryDependencyTree
             }
             else if (isDevDependencySection)
             {
-                if (line.Contains('['))
+                if (line.TrimStart().StartsWith('['))
                 {
                     break;
                 }
