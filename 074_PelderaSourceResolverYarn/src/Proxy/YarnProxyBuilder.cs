@@ -33,6 +33,6 @@ public sealed class YarnProxyBuilder : IYarnProxyBuilder
     {
         return string.IsNullOrEmpty(proxyData.User) || string.IsNullOrEmpty(proxyData.Password)
             ? string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port)
-            : string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            : string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
     }
 }
