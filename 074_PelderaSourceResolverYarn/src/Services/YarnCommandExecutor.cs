@@ -123,7 +123,7 @@ public sealed class YarnCommandExecutor : IYarnCommandExecutor, IExecutionEnviro
 
             var failedToInstallWorkspace = new List<MissingPackage>();
             var jsonManifest = ParsePackageJsonFile(content);
-            var workspace = _fileSystem.Path.GetFileName(_fileSystem.Path.GetDirectoryName(path));
+            var workspace = string.IsNullOrEmpty(jsonManifest.Name) ? _fileSystem.Path.GetFileName(_fileSystem.Path.GetDirectoryName(path)) : jsonManifest.Name;
             var failedMainInstall = await InstallWorkspaceDependencies(workingDirectory, workspace, jsonManifest.Dependencies, useDefaultRegistry);
             failedToInstallWorkspace.AddRange(failedMainInstall);
 
