@@ -87,33 +87,39 @@ public sealed class NpmDependencyResolver : IDependencyResolver
         var configFile = _fileSystem.Path.Combine(packageDir, ".npmrc");
         var configFileOriginalContent =
             await _fileSystem.ReadFileAsync(configFile, _logger, _cancellationToken.ScanCombinedCancellationToken);
-        if (_scanArguments.ShouldResolvePartialResults && _fileSystem.File.Exists(configFile))
+        try
         {
-            await CleanEnvVarsIfNonExisting(configFile);
-            await CleanScopedRegistriesIfUnreachable(configFile);
-        }
-        if (!_scanArguments.Proxies.IsNullOrEmpty())
-        {
-            await BuildProxies(configFile);
-        }
-        await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
-            () => TryResolveDependencies(_npmService, baseDirectory, relativeFilePath, npmResolveOptions),
-            "DependencyResolver",
-            relativeFilePath,
-            "Npm");
-        if (_scanArguments.ShouldResolvePartialResults && _dependencyResolutionService.GetDependencyResolverStatus() is not
-            (>= DependencyResolverStatus.Success and <= DependencyResolverStatus.SuccessWithErrors))
-        {
+            if (_scanArguments.ShouldResolvePartialResults && _fileSystem.File.Exists(configFile))
+            {
+                await CleanEnvVarsIfNonExisting(configFile);
+                await CleanScopedRegistriesIfUnreachable(configFile);
+            }
+            if (!_scanArguments.Proxies.IsNullOrEmpty())
+            {
+                await BuildProxies(configFile);
+            }
             await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
-                () => TryFallback(npmResolveOptions, baseDirectory, relativeFilePath),
+                () => TryResolveDependencies(_npmService, baseDirectory, relativeFilePath, npmResolveOptions),
                 "DependencyResolver",
                 relativeFilePath,
-                "Npm",
-                true);
+                "Npm");
+            if (_scanArguments.ShouldResolvePartialResults && _dependencyResolutionService.GetDependencyResolverStatus() is not
+                (>= DependencyResolverStatus.Success and <= DependencyResolverStatus.SuccessWithErrors))
+            {
+                await _executionTimeCollector.CollectExecutionTimeForManifestFileByFlowAsync(
+                    () => TryFallback(npmResolveOptions, baseDirectory, relativeFilePath),
+                    "DependencyResolver",
+                    relativeFilePath,
+                    "Npm",
+                    true);
+            }
         }
-        if (_fileSystem.File.Exists(configFile) && (_scanArguments.ShouldResolvePartialResults || !_scanArguments.Proxies.IsNullOrEmpty()))
+        finally
         {
-            await _fileSystem.RestoreContentAsync(configFile, configFileOriginalContent, _logger, _cancellationToken.ScanCombinedCancellationToken);
+            if (_fileSystem.File.Exists(configFile) && (_scanArguments.ShouldResolvePartialResults || !_scanArguments.Proxies.IsNullOrEmpty()))
+            {
+                await _fileSystem.RestoreContentAsync(configFile, configFileOriginalContent, _logger, _cancellationToken.ScanCombinedCancellationToken);
+            }
         }
         return _dependencyResolutionService.EndDependencyResolution().ToArray();
     }
