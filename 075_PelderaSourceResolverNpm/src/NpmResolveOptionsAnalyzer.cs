@@ -121,8 +121,8 @@ public sealed class NpmResolveOptionsAnalyzer(INpmCommandExecutor npmCommandExec
                 {
                     var filesToIgnore = packageJsons
                         .Where(s => !s.EqualsIgnoreCase(currentPackageJson))
-                        .Where(s => (_fileSystem.Path.GetDirectoryName(s) ?? string.Empty)
-                            .StartsWith(_fileSystem.Path.GetDirectoryName(currentPackageJson) ?? string.Empty)).ToList();
+                        .Where(s => IsSameOrSubdirectory(_fileSystem.Path.GetDirectoryName(s) ?? string.Empty,
+                            _fileSystem.Path.GetDirectoryName(currentPackageJson) ?? string.Empty)).ToList();
 
                     dependencyResolutionConfiguration.IgnoreFiles.AddRange(filesToIgnore);
                     foreach (var fileToIgnore in filesToIgnore) packageJsons.Remove(fileToIgnore);
@@ -216,6 +216,12 @@ public sealed class NpmResolveOptionsAnalyzer(INpmCommandExecutor npmCommandExec
         return _fileSystem.DoesFileExistInSameFolder(fullFilePath, PackagesConstants.PackageLockJson) ||
                _fileSystem.DoesFileExistInSameFolder(fullFilePath, PackagesConstants.NpmShrinkwrapJson) ||
                !_fileSystem.DoesFileExistInSameFolder(fullFilePath, PackagesConstants.YarnLock);
+    }
+
+    private bool IsSameOrSubdirectory(string directory, string parentDirectory)
+    {
+        return parentDirectory.Length == 0 || directory == parentDirectory ||
+               directory.StartsWith(parentDirectory + _fileSystem.Path.DirectorySeparatorChar);
     }
 
     private bool ExistsYarnLockInDirectory(string pathDirectory)
