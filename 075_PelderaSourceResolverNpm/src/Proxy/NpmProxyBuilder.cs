@@ -38,7 +38,7 @@ public sealed class NpmProxyBuilder : INpmProxyBuilder
         }
         else
         {
-            return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host, proxyData.Port);
+            return string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host, proxyData.Port);
         }
     }
 }
