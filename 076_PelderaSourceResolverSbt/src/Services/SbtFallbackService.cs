@@ -85,7 +85,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
         await WriteDependencyXmlFile(depInnerFolders, ivyTemplateWithValues);
         await WriteDependencyJarFile(depInnerFolders, module);
 
-        return depFolder;
+        return depInnerFolders;
     }
 
     private string CreateDependencyFolder(string organization)
