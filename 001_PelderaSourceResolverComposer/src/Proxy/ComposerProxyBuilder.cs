@@ -30,7 +30,7 @@ namespace Peldera.SourceResolver.Composer.Proxy
             };
 
             var proxy = value.User != null && value.Password != null
-                ? $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}"
+                ? $"http://{System.Uri.EscapeDataString(value.User)}:{System.Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}"
                 : $"http://{value.Host}:{value.Port}";
 
             return (schema + "_proxy", proxy.Trim());
