@@ -23,7 +23,7 @@ public sealed class NugetResolveOptions : ResolveOptions
         if (obj is NugetResolveOptions options)
         {
             // Equality compares the config path value, dependency type and resolver name.
-            return NugetConfigFullPath.Value.Equals(options.NugetConfigFullPath.Value) &&
+            return Equals(NugetConfigFullPath, options.NugetConfigFullPath) &&
                    DependencyType.Equals(options.DependencyType) &&
                    DependencyResolver.Equals(options.DependencyResolver);
         }
