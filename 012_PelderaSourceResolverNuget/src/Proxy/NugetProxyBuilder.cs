@@ -35,7 +35,7 @@ public sealed class NugetProxyBuilder : INugetProxyBuilder, IProxyBuilder<IDicti
             return nugetProxy;
         }
 
-        nugetProxy.Add($"{proxyUri}_proxy", $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}");
+        nugetProxy.Add($"{proxyUri}_proxy", $"http://{System.Uri.EscapeDataString(value.User)}:{System.Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}");
 
         return nugetProxy;
     }
