@@ -48,7 +48,7 @@ public sealed class NugetCommandExecutor : INugetCommandExecutor
         return await _commandExecutor.ExecuteCommand(new CommandRequest(workingDirectory, installCommand, environmentVariables));
     }
 
-    private string GetNugetExecutable() => !string.IsNullOrWhiteSpace(_scanArguments.NugetCliPath) ? _scanArguments.NugetCliPath : NugetCheckCommand;
+    private string GetNugetExecutable() => !string.IsNullOrWhiteSpace(_scanArguments.NugetCliPath) ? PathUtil.SanitizeFilePath(_operatingSystemProvider, _scanArguments.NugetCliPath) : NugetCheckCommand;
 
     private string GenerateNugetRestoreCommand(string fullFilePath, string lockFilePath, string? nugetConfigPath = null)
     {
