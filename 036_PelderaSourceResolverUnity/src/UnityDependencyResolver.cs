@@ -63,7 +63,7 @@ public sealed class UnityDependencyResolver : IDependencyResolver
 
         if (unityResolveOptions is { HasLockFile: true, LockFile: not null })
         {
-            return ProcessLockFileContent(baseDirectory, relativeFilePath, unityResolveOptions, dependencies);
+            return await ProcessLockFileContent(baseDirectory, relativeFilePath, unityResolveOptions, dependencies);
         }
         
         await ProcessManifest(baseDirectory, relativeFilePath, dependencies);
@@ -86,13 +86,13 @@ public sealed class UnityDependencyResolver : IDependencyResolver
         }
     }
 
-    private IEnumerable<DependencyResolutionResult> ProcessLockFileContent(
+    private async Task<IEnumerable<DependencyResolutionResult>> ProcessLockFileContent(
         string baseDirectory, 
         string relativeFilePath,
         UnityResolveOptions unityResolveOptions, 
         IDictionary<string, ResolvedDependencyV2> dependencies)
     {
-        var lockDependencies = _client.ResolveLock(baseDirectory, unityResolveOptions.LockFile!).Result;
+        var lockDependencies = await _client.ResolveLock(baseDirectory, unityResolveOptions.LockFile!);
 
         foreach ((var name, var lockDependency) in lockDependencies)
         {
