@@ -305,7 +305,7 @@ public sealed class NugetDependencyResolver(
 		{
 			if (!lockFileDependencies.TryGetValue(childName, out var childDependencyInLockFile))
 			{
-				return children;
+				continue;
 			}
 
 			var overriddenVersion = GetFinalVersion(standardTargetFramework, frameworkDependencies, versionsReplaced, ref numberOfOverrides, childName, childDependencyInLockFile.Version);
@@ -332,7 +332,7 @@ public sealed class NugetDependencyResolver(
 			var childDependencyInLockFile = lockFileDependencies.FirstOrDefault(x => x.Key.StartsWith(childName + "/", StringComparison.OrdinalIgnoreCase)).Value;
 			if (childDependencyInLockFile == null)
 			{
-				return children;
+				continue;
 			}
 
 			var overriddenVersion = GetFinalVersion(standardTargetFramework, frameworkDependencies, versionsReplaced, ref numberOfOverrides, childName, childDependencyInLockFile.PackageVersion);
