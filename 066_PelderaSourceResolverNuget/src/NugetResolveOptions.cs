@@ -23,7 +23,7 @@ public sealed class NugetResolveOptions : ResolveOptions
     {
         if (obj is NugetResolveOptions options)
         {
-            if (NugetConfigFullPath.Value.Equals(options.NugetConfigFullPath.Value))
+            if (Equals(NugetConfigFullPath, options.NugetConfigFullPath))
             {
                 if (DependencyType.Equals(options.DependencyType))
                 {
@@ -36,6 +36,6 @@ public sealed class NugetResolveOptions : ResolveOptions
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(NugetConfigFullPath.Value, DependencyResolver, DependencyType);
+        return HashCode.Combine(NugetConfigFullPath, DependencyResolver, DependencyType);
     }
 }
