@@ -66,7 +66,9 @@ public sealed class NugetResolveOptionsAnalyzer : IResolveOptionsAnalyzer
             {
                 var nugetFileDirectory = _fileSystem.Path.GetDirectoryName(nugetConfigRelativePath) ?? string.Empty;
                 var csprojFilesWithNugetConfigUnderDir = manifestFiles
-                    .Where(s => s.StartsWith(nugetFileDirectory, StringComparison.InvariantCultureIgnoreCase));
+                    .Where(s => nugetFileDirectory.Length == 0 || (s.Length > nugetFileDirectory.Length &&
+                        s.StartsWith(nugetFileDirectory, StringComparison.InvariantCultureIgnoreCase) &&
+                        (s[nugetFileDirectory.Length] == '/' || s[nugetFileDirectory.Length] == '\\')));
 
                 var nugetConfigFullPath = _fileSystem.Path.Combine(baseDirectory, nugetConfigRelativePath);
                 foreach (var csprojFile in csprojFilesWithNugetConfigUnderDir)
