@@ -37,7 +37,8 @@ public sealed class CsprojParser : ICsprojParser
             return packages;
         }
         
-        var packageReferences = doc.Element("Project")?.Elements("ItemGroup").Elements("PackageReference");
+        var ns = doc.Root?.Name.Namespace ?? XNamespace.None;
+        var packageReferences = doc.Element(ns + "Project")?.Elements(ns + "ItemGroup").Elements(ns + "PackageReference");
         if (packageReferences.IsNullOrEmpty())
         {
             _logger.Info("No package references found.");
@@ -66,7 +67,7 @@ public sealed class CsprojParser : ICsprojParser
         if (versionAttribute != null)
             return versionAttribute.Value;
                         
-        var versionElement = reference.Element("Version");
+        var versionElement = reference.Element(reference.Name.Namespace + "Version");
         if (versionElement != null)
             return versionElement.Value;
                         
