@@ -36,7 +36,7 @@ namespace Peldera.SourceResolver.Nuget.Proxy
             }
             else
             {
-                dict.Add($"{prefix}_proxy", $"http://{value.User}:{value.Password}@{value.Host}:{value.Port}");
+                dict.Add($"{prefix}_proxy", $"http://{System.Uri.EscapeDataString(value.User)}:{System.Uri.EscapeDataString(value.Password)}@{value.Host}:{value.Port}");
             }
 
             return dict;
