@@ -81,7 +81,7 @@ public sealed class NugetCommandExecutor : INugetCommandExecutor, IExecutionEnvi
     {
         if (!string.IsNullOrWhiteSpace(_scanArguments.NugetCliPath))
         {
-            return _scanArguments.NugetCliPath;
+            return PathUtil.SanitizeFilePath(_operatingSystemProvider, _scanArguments.NugetCliPath);
         }
 
         return NugetCheckCommand;
