@@ -181,7 +181,7 @@ public sealed class NugetService : INugetService
         string restoreCommand,
         string message)
     {
-        var matchError = _privateArtifactoryErrorRegex.Match(processOutput.Output);
+        var matchErrors = _privateArtifactoryErrorRegex.Matches(processOutput.Output);
 
         if (string.IsNullOrEmpty(processOutput.Error) &&
             string.IsNullOrEmpty(processOutput.Output) &&
@@ -194,7 +194,7 @@ public sealed class NugetService : INugetService
             message = "External build tools are required to resolve dependencies";
         }
 
-        if (!matchError.Success)
+        if (matchErrors.Count == 0)
         {
             return new InstallDependenciesFailureException(
                 message,
@@ -204,7 +204,7 @@ public sealed class NugetService : INugetService
                 processOutput.Output);
         }
             
-        var protectedArtifactoryErrors = matchError.Groups[1].Captures.Select(x => $"Can't access artifactory: {x.Value}.");
+        var protectedArtifactoryErrors = matchErrors.Select(x => $"Can't access artifactory: {x.Groups[1].Value}.");
             
         return new PrivateArtifactoryInaccessibleException(
             $"{message} {Environment.NewLine} {string.Join(Environment.NewLine, protectedArtifactoryErrors)}",
