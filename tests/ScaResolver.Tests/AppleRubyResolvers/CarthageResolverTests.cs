@@ -52,6 +52,19 @@ public sealed class CarthageResolverTests : IDisposable
         AssertTwoLevels(Assert.Single(results, r => r.PackageManagerFile == "Cartfile.resolved"), "liba", "1.0", "libb", "2.0");
     }
 
+    [Fact]
+    public async Task PackagesThatDependOnEachOtherAreWalkedOnce()
+    {
+        Repository("liba", ("1.0", $"git \"{Url("libb")}\" \"2.0\"\n"));
+        Repository("libb", ("2.0", $"git \"{Url("liba")}\" \"1.0\"\n"));
+        _scan.Write("Cartfile", $"git \"{Url("liba")}\" \"1.0\"\n");
+
+        var result = Assert.Single(await _scan.Resolve("Cartfile").WaitAsync(TimeSpan.FromMinutes(2)));
+
+        Assert.Equal(DependencyResolverStatus.Success, result.DependencyResolverStatus);
+        Assert.Equal([Url("liba"), Url("libb")], result.Dependencies.Select(d => d.Id.Name).Order());
+    }
+
     private string Url(string repository) => $"file://{_scan.Root}/repos/{repository}";
 
     /// <summary>A git repository under repos/ with one tagged commit per release, each holding the given Cartfile.resolved.</summary>

@@ -107,6 +107,18 @@ public sealed class ContainerScanTests : IDisposable
         Assert.Null(Environment.GetEnvironmentVariable("CXSCA_TEST_REPO_UNUSED"));
     }
 
+    [Fact]
+    public void TheNearerDockerfilesArgumentWins()
+    {
+        Write("Dockerfile", "ARG TAG=3.18\nFROM busybox:1.36\n");
+        Write("svc/Dockerfile", "ARG TAG=3.19\nFROM alpine:${TAG}\n");
+
+        using var container = BuildContainer(withStubs: false, out var resolver);
+        var images = resolver.ExtractImages(_project, InputFiles(container.Resolve<IFilesExtractor>()), new List<string>());
+
+        Assert.Equal("alpine:3.19", Assert.Single(images, i => i.Path == "svc/Dockerfile").Image);
+    }
+
     private async Task<ImagesSourceCodeResolverResponse> Scan(bool withStubs, IEnumerable<string>? images)
     {
         using var container = BuildContainer(withStubs, out var resolver);

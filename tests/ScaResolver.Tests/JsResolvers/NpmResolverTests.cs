@@ -55,6 +55,20 @@ public sealed class NpmResolverTests : IDisposable
     }
 
     [Fact]
+    public async Task A_yarn_workspace_root_leaves_a_sibling_folder_whose_name_begins_the_same_to_npm()
+    {
+        _scan.Write("app/package.json", """{"name":"app","workspaces":["packages/*"]}""");
+        _scan.Write("app/yarn.lock", "# yarn lockfile v1\n");
+        _scan.Write("app2/package.json", """{"name":"app2","version":"1.0.0","dependencies":{"ms":"2.1.2"}}""");
+
+        var results = await _scan.Resolve("app/package.json", "app2/package.json");
+
+        var app2 = Assert.Single(results, r => r.PackageManagerFile == "app2/package.json");
+        Assert.Equal(DependencyResolverStatus.Success, app2.DependencyResolverStatus);
+        Assert.True(app2.Named("ms").IsDirect);
+    }
+
+    [Fact]
     public async Task Reports_the_failure_when_npm_cannot_install_a_dependency()
     {
         _scan.Write("package.json", """{"name":"app","dependencies":{"no-such-package-peldera-test-0":"1.0.0"}}""");

@@ -25,6 +25,20 @@ public sealed class CommandLineTests
     }
 
     [Fact]
+    public void A_password_given_as_option_equals_value_is_masked_in_the_debug_log()
+    {
+        var folder = TempFolder("cli-password-");
+        var result = Write(folder, "result.json", "{");
+        const string nowhere = "http://127.0.0.1:9";
+
+        var run = Run(["upload", "-r", result, "-n", "proj", "-a", "demo", "-u", "alice", "--password=plain-secret-7",
+            "--authentication-server-url", nowhere, "--server-url", nowhere, "--log-level", "Debug", "--logs-directory", folder]);
+
+        Assert.Contains("Command-line arguments: [upload", run.Output);
+        Assert.DoesNotContain("plain-secret-7", run.Output);
+    }
+
+    [Fact]
     public void An_ini_configuration_file_exits_10()
     {
         var folder = TempFolder("cli-ini-");

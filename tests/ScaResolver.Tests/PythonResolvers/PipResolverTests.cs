@@ -93,6 +93,19 @@ public sealed class PipResolverTests : IDisposable
         Assert.Equal(("liba", "1.0", true), (dependency.Id.Name, dependency.Id.Version, dependency.IsDirect));
     }
 
+    [Fact]
+    public async Task RequirementsFilesThatReferToEachOtherAreEachReadOnce()
+    {
+        _scan.Arguments.UseQuickAnalysis = true;
+        _scan.Write("requirements.txt", "liba==1.0\n-r other.txt\n");
+        _scan.Write("other.txt", "libb==2.0\n-r requirements.txt\n");
+
+        var results = await _scan.Resolve("requirements.txt", "other.txt").WaitAsync(TimeSpan.FromMinutes(1));
+
+        Assert.Equal(["other.txt:libb", "requirements.txt:liba"],
+            results.SelectMany(r => r.Dependencies.Select(d => $"{r.PackageManagerFile}:{d.Id.Name}")).Order());
+    }
+
     private static void AssertTree(IEnumerable<ResolvedDependencyV1> dependencies, bool libcIsDirect)
     {
         var byName = dependencies.ToDictionary(d => d.Id.Name);
