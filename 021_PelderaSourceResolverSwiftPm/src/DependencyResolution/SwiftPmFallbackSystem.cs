@@ -60,14 +60,7 @@ public sealed class SwiftPmFallbackSystem : ISwiftPmFallbackSystem
         catch (PrerequisiteException e)
         {
             _logger.Warning(e.Message, e);
-            _dependencyResolutionService.ResetDependencyResolution();
-            _dependencyResolutionService.SetMessage(e.Message);
-            _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.SwiftPm);
-            _dependencyResolutionService.SetDependencyResolverStatus(e.Status);
-            return _projectContext.ScanArguments.ShouldUseNewTreeStructure
-                ? _dependencyResolutionService.EndDependencyResolution()
-                : _dependencyResolutionService.EndDependencyResolutionOldTree();
+            return GetFailedResult(relativeFilePath, e.Message, e.Status);
         }
         catch (Exception e)
         {
@@ -103,13 +96,14 @@ public sealed class SwiftPmFallbackSystem : ISwiftPmFallbackSystem
         }
     }
 
-    private DependencyResolutionResult GetFailedResult(string manifestFileRelativePath, string errorMessage)
+    private DependencyResolutionResult GetFailedResult(string manifestFileRelativePath, string errorMessage,
+        DependencyResolverStatus status = DependencyResolverStatus.DependencyCouldNotBeResolved)
     {
         _dependencyResolutionService.ResetDependencyResolution();
         _dependencyResolutionService.SetMessage(errorMessage);
         _dependencyResolutionService.SetPackageManagerFile(manifestFileRelativePath);
         _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.SwiftPm);
-        _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.DependencyCouldNotBeResolved);
+        _dependencyResolutionService.SetDependencyResolverStatus(status);
 
 
         return _projectContext.ScanArguments.ShouldUseNewTreeStructure
