@@ -1,10 +1,15 @@
+using System.Runtime.CompilerServices;
+
 namespace Peldera.SourceResolver.Infrastructure.ScanConfiguration;
 
 public sealed record CancellationTokenContext(CancellationToken TimeoutCancellationToken,
     CancellationToken ExternalCancellationToken)
 {
+    private static readonly ConditionalWeakTable<CancellationTokenContext, CancellationTokenSource> LinkedSources = new();
+
     public CancellationToken ScanCombinedCancellationToken =>
-        CancellationTokenSource.CreateLinkedTokenSource(TimeoutCancellationToken, ExternalCancellationToken).Token;
+        LinkedSources.GetValue(this, context => CancellationTokenSource.CreateLinkedTokenSource(
+            context.TimeoutCancellationToken, context.ExternalCancellationToken)).Token;
 
     public CancellationToken CombinedCancellationToken => ScanCombinedCancellationToken;
 
