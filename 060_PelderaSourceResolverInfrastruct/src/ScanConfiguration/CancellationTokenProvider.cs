@@ -12,10 +12,12 @@ public sealed class CancellationTokenProvider : ICancellationTokenProvider
     public CancellationTokenContext SetScanCancellationToken(int scanTimeoutInSeconds,
         CancellationToken externalCancellationToken = default)
     {
-        var cancellationTokenContext = scanTimeoutInSeconds == 0
+        var cancellationTokenContext = scanTimeoutInSeconds == 0 && !externalCancellationToken.CanBeCanceled
             ? CancellationTokenContext.Empty()
             : CancellationTokenContext.Create(
-                new CancellationTokenSource(scanTimeoutInSeconds * 1000).Token,
+                scanTimeoutInSeconds == 0
+                    ? CancellationToken.None
+                    : new CancellationTokenSource(scanTimeoutInSeconds * 1000).Token,
                 externalCancellationToken);
 
         _cancellationToken.Value = cancellationTokenContext;
