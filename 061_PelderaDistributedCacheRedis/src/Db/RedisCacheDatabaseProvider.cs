@@ -21,7 +21,8 @@ public class RedisCacheDatabaseProvider : IRedisCacheDatabaseProvider, IDisposab
     /// <inheritdoc/>
     public IConnectionMultiplexer ConnectionMultiplexer => _connectionMultiplexerHolder!.Value;
 
-    private static Lazy<IConnectionMultiplexer>? _connectionMultiplexerHolder;
+    private Lazy<IConnectionMultiplexer>? _connectionMultiplexerHolder;
+    private bool _ownsConnectionMultiplexer;
     private readonly IExtendedLogger _logger;
     private static readonly object CertificateCreationLocker = new object();
     private static X509Certificate2? _sslCertificate;
@@ -173,6 +174,7 @@ public class RedisCacheDatabaseProvider : IRedisCacheDatabaseProvider, IDisposab
         try
         {
             _connectionMultiplexerHolder = connectionMultiplexerProvider.Connect(options);
+            _ownsConnectionMultiplexer = true;
 
             ConnectionMultiplexer.ConnectionFailed += ConnectionFailedHandle;
             ConnectionMultiplexer.ErrorMessage += ErrorMessagePrint;
@@ -193,7 +195,10 @@ public class RedisCacheDatabaseProvider : IRedisCacheDatabaseProvider, IDisposab
     /// <inheritdoc/>
     public void Dispose()
     {
-        ConnectionMultiplexer.Dispose();
+        if (_ownsConnectionMultiplexer)
+        {
+            ConnectionMultiplexer.Dispose();
+        }
     }
 
     private static X509Certificate2 GetCertificate(IRedisCacheConfiguration redisConfiguration)
