@@ -75,8 +75,8 @@ public class MicrosoftDistributedCache : IDistributedCache
         ArgumentException.ThrowIfNullOrEmpty(key);
         token.ThrowIfCancellationRequested();
 
-        // Refresh by getting the value with default expiration
-        await _cacheProvider.GetValue<byte[]>(key, _defaultExpiration);
+        // Refresh by getting the value, keeping the entry's own expiration
+        await _cacheProvider.GetValue<byte[]>(key);
     }
 
     /// <inheritdoc />
