@@ -42,6 +42,7 @@ namespace Peldera.Infra
                 return Maybe<string>.None;
             }
 
+            using (certificate.Value)
             using (RSA rsaPublicKey = certificate.Value.GetRSAPublicKey())
             {
                 byte[] dataToEncrypt = Encoding.UTF8.GetBytes(input);
@@ -60,6 +61,7 @@ namespace Peldera.Infra
                 return Maybe<string>.None;
             }
 
+            using (certificate.Value)
             using (RSA rsaPublicKey = certificate.Value.GetRSAPrivateKey())
             {
                 byte[] inputBytes = Convert.FromBase64String(input);
