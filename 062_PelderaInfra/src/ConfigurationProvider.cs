@@ -154,7 +154,7 @@ namespace Peldera.Infra
             {
                 // Compared with a fresh default instance, so an int of 0 or a TimeSpan of zero
                 // counts as missing.
-                isDefaultValue = propertyValue.Equals(Activator.CreateInstance(property.PropertyType));
+                isDefaultValue = propertyValue is null || propertyValue.Equals(Activator.CreateInstance(property.PropertyType));
             }
             else if (property.PropertyType == typeof(string))
             {
