@@ -10,7 +10,7 @@ namespace Peldera.Infra
     {
         public static readonly DateTime UnixMinTime = new(1970, 1, 1);
 
-        public static long ToUnixTime(this DateTime value) => (long)(value - UnixMinTime).TotalSeconds;
+        public static long ToUnixTime(this DateTime value) => (long)((value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value) - UnixMinTime).TotalSeconds;
         public static DateTime FromUnixTimeSeconds(this long unixTime) => DateTimeOffset.FromUnixTimeSeconds(unixTime).UtcDateTime;
         public static DateTime FromUnixTimeMilliseconds(this long unixTime) => DateTimeOffset.FromUnixTimeMilliseconds(unixTime).UtcDateTime;
     }
