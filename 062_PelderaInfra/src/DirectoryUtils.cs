@@ -39,7 +39,11 @@ namespace Peldera.Infra
             string normalizedFilePath = NormalizePath(filePath);
 
             int indexOfDirectory = normalizedFilePath.IndexOf(normalizedDirectoryPath, StringComparison.OrdinalIgnoreCase);
-            Ensure.That("rootDirectory must be at the start of filePath", indexOfDirectory == 0);
+            bool atBoundary = normalizedDirectoryPath.Length == 0
+                || normalizedDirectoryPath.EndsWith("/")
+                || normalizedFilePath.Length == normalizedDirectoryPath.Length
+                || normalizedFilePath[normalizedDirectoryPath.Length] == '/';
+            Ensure.That("rootDirectory must be at the start of filePath", indexOfDirectory == 0 && atBoundary);
 
             return normalizedFilePath.Substring(normalizedDirectoryPath.Length).TrimStart('/');
         }
