@@ -36,7 +36,7 @@ namespace Peldera.Infra
             // 5 has no named member.
             if (!Enum.TryParse(name, out TEnum enumValue))
                 throw new ArgumentException(
-                    $"Value is not defined in target [{nameof(TEnum)}={typeof(TEnum)}],  [{nameof(enumValue)}={enumValue}]");
+                    $"Value is not defined in target [{nameof(TEnum)}={typeof(TEnum)}],  [{nameof(name)}={name}]");
             return enumValue;
         }
 
