@@ -22,9 +22,10 @@ namespace Peldera.Infra
                         zipEntryStream.Flush();
                     }
                 }
-
-                return stream;
             }
+
+            stream.Position = 0;
+            return stream;
         }
     }
 }
