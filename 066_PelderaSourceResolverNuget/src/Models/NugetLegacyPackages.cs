@@ -23,10 +23,10 @@ public class NugetLegacyPackage : IXmlSerializable
 
      public void WriteXml(XmlWriter writer)
      {
-         writer.WriteAttributeString("name", Name);
+         writer.WriteAttributeString("id", Name);
          writer.WriteAttributeString("version", Version);
          writer.WriteAttributeString("targetFramework", TargetFramework);
-         writer.WriteAttributeString("isDevelopment", IsDevelopment.ToString());
+         writer.WriteAttributeString("developmentDependency", IsDevelopment.ToString());
      }
 
      public void ReadXml(XmlReader reader)
