@@ -117,7 +117,25 @@ public sealed class DependencyNodeManager : IDependencyNodeManager
 
             var newHashCode = dependencyNode.ResolvedDependency.GetHashCodeIgnoringNodeId();
             _dependencyNodes.Remove(oldHashCode);
-            _dependencyNodes.TryAdd(newHashCode, dependencyNode);
+            if (!_dependencyNodes.TryAdd(newHashCode, dependencyNode))
+            {
+                MergeIntoExistingNode(dependencyNode, _dependencyNodes[newHashCode]);
+            }
+        }
+    }
+
+    private void MergeIntoExistingNode(DependencyNode node, DependencyNode existingNode)
+    {
+        var oldNodeId = node.ResolvedDependency.Id.NodeId;
+        var existingNodeId = existingNode.ResolvedDependency.Id.NodeId;
+        existingNode.Children.UnionWith(node.Children.Where(id => id != existingNodeId));
+
+        foreach (var parentNode in _dependencyNodes.Values)
+        {
+            if (parentNode.Children.Remove(oldNodeId) && parentNode != existingNode)
+            {
+                parentNode.Children.Add(existingNodeId);
+            }
         }
     }
 }
