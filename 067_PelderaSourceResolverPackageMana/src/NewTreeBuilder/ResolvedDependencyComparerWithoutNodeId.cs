@@ -63,9 +63,9 @@ namespace Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder
             hash.Add(item.ResolvingModuleType);
             hash.Add(item.AdditionalData);
 
-            // Target frameworks are hashed in enumeration order, so equal sets stored in different
-            // order may hash differently.
-            foreach (var targetFramework in item.TargetFrameworks.EmptyIfNull())
+            // Target frameworks are sorted before hashing so equal sets stored in different
+            // order hash the same.
+            foreach (var targetFramework in item.TargetFrameworks.EmptyIfNull().OrderBy(t => t, System.StringComparer.Ordinal))
             {
                 hash.Add(targetFramework);
             }
