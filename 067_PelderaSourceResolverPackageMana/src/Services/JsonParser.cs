@@ -28,7 +28,14 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Services
         /// </summary>
         public bool IsJsonObject(string jsonString)
         {
-            return JToken.Parse(jsonString) is JObject;
+            try
+            {
+                return JToken.Parse(jsonString) is JObject;
+            }
+            catch (JsonReaderException)
+            {
+                return false;
+            }
         }
     }
 }
