@@ -82,6 +82,10 @@ public sealed class StoreManifestFiles : IStoreManifestFiles
                 {
                     _logger.Error($"Could not find manifest file {manifestFileRelativePath}", ex);
                 }
+                catch (OperationCanceledException) when (_cancellationToken.ScanCombinedCancellationToken.IsCancellationRequested)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     _logger.Error($"Failed to upload manifest file: {manifestFileRelativePath}", ex);
