@@ -135,11 +135,11 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
 
     public async Task<CommandResult> ExecuteScriptCommand(IDictionary<string, string> proxyEnvVars, Dictionary<string, string> dependencyList, string additionalParameters, string workingFolder, string venvPath, CancellationToken cancellationToken)
     {
-        var reader = new StreamReader(_embeddedResourceProvider.GetResourceStream<IAssemblyAnchor>("Templates.InstallOneByOne.sh"));
+        using var reader = new StreamReader(_embeddedResourceProvider.GetResourceStream<IAssemblyAnchor>("Templates.InstallOneByOne.sh"));
         var scriptContent = await reader.ReadToEndAsync(cancellationToken);
 
         var scriptFile = _fileSystem.Path.Combine(workingFolder, _fileSystem.Path.GetRandomFileName());
-        var disposableScriptFile = new Disposable(DeleteFile(scriptFile), _logger);
+        using var disposableScriptFile = new Disposable(DeleteFile(scriptFile), _logger);
 
         var packageArrayContent = new StringBuilder();
         var count = 0;
