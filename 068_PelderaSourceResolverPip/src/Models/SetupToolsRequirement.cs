@@ -16,7 +16,7 @@ internal sealed class SetupToolsRequirement(string packageName, bool isOptional)
     }
 
     public override int GetHashCode()
-        => HashCode.Combine(PackageName.ToLower(), IsOptional);
+        => HashCode.Combine(StringComparer.InvariantCultureIgnoreCase.GetHashCode(PackageName), IsOptional);
 
     private bool Equals(SetupToolsRequirement? other)
     {
