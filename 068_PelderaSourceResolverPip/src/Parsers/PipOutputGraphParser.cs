@@ -86,7 +86,7 @@ public sealed class PipOutputGraphParser(IExtendedLogger logger) : IPipOutputGra
         foreach (Match nodesMatch in Regex.Matches(input, MatchNodesRegex))
         {
             string packageName = nodesMatch.Groups["name"].Value.Trim();
-            nodes.Add(packageName.ToLower(), (packageName, nodesMatch.Groups["version"].Value.Trim().ToLower()));
+            nodes.Add(nodesMatch.Groups["package"].Value.Trim().ToLower(), (packageName, nodesMatch.Groups["version"].Value.Trim().ToLower()));
         }
 
         return nodes;
