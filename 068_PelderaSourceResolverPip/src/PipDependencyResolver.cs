@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Peldera.Logging.Abstractions.Interfaces;
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
@@ -87,7 +88,7 @@ namespace Peldera.SourceResolver.Pip
 
                 var requirementsPackagesNames = GetPackageNames(requirementFilePath).ToHashSet();
 
-                _dependencyResolutionService.MarkDependenciesAsDirect(resolvedDependency => requirementsPackagesNames.Contains(resolvedDependency.Id.Name));
+                _dependencyResolutionService.MarkDependenciesAsDirect(resolvedDependency => requirementsPackagesNames.Contains(NormalizePackageName(resolvedDependency.Id.Name)));
             }
             catch (PackageManagerException exception)
             {
@@ -145,9 +146,16 @@ namespace Peldera.SourceResolver.Pip
         {
             var lines = File.ReadAllLines(requirementsFilePath);
             return lines
+                .Select(line => line.Split('#')[0].Split(';')[0].Trim())
+                .Select(line => Regex.Split(line, @"[<>=!~\[\s@(,]")[0])
                 .Where(line => !string.IsNullOrWhiteSpace(line))
-                .Select(line => line.Split("==")[0].Trim())
+                .Select(NormalizePackageName)
                 .ToList();
+        }
+
+        private static string NormalizePackageName(string name)
+        {
+            return Regex.Replace(name ?? string.Empty, @"[-_.]+", "-").ToLowerInvariant();
         }
     }
 }
