@@ -61,7 +61,7 @@ public sealed class PnpmLockFileV9Parser : IParsingStrategy
 				version = !packageInfo.Version.IsNullOrEmpty() ? packageInfo.Version : snapshotVersion;
 			}
 			// A version declared in any importer's devDependencies makes the package a direct dev
-			// package; a version declared in any importer's dependencies makes it direct.
+			// package; a version declared in any importer's dependencies makes it a direct prod package.
 			bool isDev = false;
 			bool isDirect = false;
 			// An importer version matches the snapshot when it equals the snapshot version once its
@@ -74,6 +74,7 @@ public sealed class PnpmLockFileV9Parser : IParsingStrategy
 			}
 			if (importerProd.TryGetValue(name, out var prodList) && prodList.Any(MatchesSnapshot))
 			{
+				isDev = false;
 				isDirect = true;
 			}
 
