@@ -42,6 +42,12 @@ namespace ScaResolver.CommandLineArgs.Extensions
 
         private static bool IsDirectory(string path)
         {
+            if (File.Exists(path) || (!Directory.Exists(path) && Path.HasExtension(path)))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path) ?? string.Empty);
+                return false;
+            }
+
             Directory.CreateDirectory(path);
             return (File.GetAttributes(path) & FileAttributes.Directory) == FileAttributes.Directory;
         }
