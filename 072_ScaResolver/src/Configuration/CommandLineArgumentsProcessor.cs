@@ -1,6 +1,6 @@
 /*
  * Rewrites raw arguments into the form the option parser expects. In options, underscores become
- * hyphens and key=value pairs are split into two entries. A password option whose value begins
+ * hyphens and a key=value pair stays one entry with its value as typed. A password option whose value begins
  * with a hyphen is joined to that value, so the value is not read as another option; positional
  * arguments are kept as they are.
  */
@@ -28,15 +28,14 @@ public class CommandLineArgumentsProcessor : ICommandLineArgumentsProcessor
 
             if (arg.StartsWith("-"))
             {
-                // Splits at the first '=' only, so "--log_level=a=b" gives "--log-level" and "
-                // a=b"; underscores in the value are kept.
+                // Splits at the first '=' only, so "--log_level=a=b" gives "--log-level=a=b";
+                // underscores in the value are kept.
                 string[] parts = arg.Split('=', 2, StringSplitOptions.None);
                 if (parts.Length == 2)
                 {
                     string key = parts[0].Replace("_", "-");
-                    string value = " " + parts[1];
-                    processedArgs.Add(key);
-                    processedArgs.Add(value);
+                    // One entry, so the parser takes the value as typed, even when it starts with '-'.
+                    processedArgs.Add(key.StartsWith("--") ? $"{key}={parts[1]}" : key + parts[1]);
                 }
                 else
                 {
