@@ -49,7 +49,7 @@ public static class
         var isDirectory = IsDirectory(path);
         if (!isDirectory) return path;
 
-        var fileName = $"{projectName ?? "project-name"}-{type}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
+        var fileName = $"{string.Join("_", (projectName ?? "project-name").Split(Path.GetInvalidFileNameChars()))}-{type}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
         return Path.Combine(path, fileName);
     }
 
