@@ -35,7 +35,7 @@ public static class OnlineExecutionModeExtensions
             return path;
         }
 
-        if (Path.GetFileName(path).IsNullOrWhitespace() || Directory.Exists(Path.GetDirectoryName(path)))
+        if (Path.GetFileName(path).IsNullOrWhitespace() || Directory.Exists(path))
         {
             var fileName = $"evidence-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
             return Path.Combine(path, fileName);
