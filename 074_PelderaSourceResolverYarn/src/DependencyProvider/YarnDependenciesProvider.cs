@@ -139,7 +139,7 @@ public sealed class YarnDependenciesProvider : IYarnDependenciesProvider
         foreach (var packageKey in devKeys)
         {
             var (name, package) = dependencies.FirstOrDefault(d => d.Key.Split(", ").Contains(packageKey));
-            if (string.IsNullOrWhiteSpace(name) || package.IsProd || package.IsDevelopment)
+            if (string.IsNullOrWhiteSpace(name) || package.IsProd || (package.IsDevelopment && !isDirect))
             {
                 continue;
             }
