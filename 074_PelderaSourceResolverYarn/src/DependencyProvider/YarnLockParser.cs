@@ -52,6 +52,7 @@ public sealed class YarnLockParser : IYarnLockParser
             {
                 ParsePackageString(preparedPackageRows, result);
                 preparedPackageRows.Clear();
+                preparedPackageRows.Add(packageRow);
                 continue;
             }
 
