@@ -65,7 +65,7 @@ public sealed class WorkspacesCollector : IWorkspacesCollector
             if (matchedFile.Path == "package.json")
             {
                 _logger.Warning("The workspace is referencing the same manifest file.");
-                return;
+                continue;
             }
 
             var fullPath = _fileSystem.Path.Combine(workingDirectory, matchedFile.Path);
