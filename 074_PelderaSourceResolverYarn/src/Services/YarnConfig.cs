@@ -138,7 +138,7 @@ public sealed class YarnConfig : IYarnConfig
 
         var readFileAsync = await _fileSystem.ReadFileAsync(config, _logger, _cancellationToken.ScanCombinedCancellationToken);
         var content = readFileAsync.Split(new[] { "\r\n", "\n", Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
-            .Where(line => !line.Contains("proxy "))
+            .Where(line => !line.Contains("proxy ") && !Regex.IsMatch(line, "^\\s*(https-)?proxy:"))
             .Concat(proxiesToAdd)
             .ToArray();
         await _fileSystem.WriteFileAsync(config, string.Join(Environment.NewLine, content), _cancellationToken.ScanCombinedCancellationToken);
