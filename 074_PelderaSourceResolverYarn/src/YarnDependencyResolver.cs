@@ -95,6 +95,8 @@ public sealed class YarnDependencyResolver : IDependencyResolver
         if (!await _yarnCommandExecutor.IsInstalled())
         {
             _logger.Error("Yarn package manager is not installed");
+            await _fileSystem.RestoreContentAsync(yarnrcFile, configFileOriginalContent, _logger, _cancellationToken.ScanCombinedCancellationToken);
+            await _fileSystem.RestoreContentAsync(yarnRcYmlFile, ymlConfigOriginalContent, _logger, _cancellationToken.ScanCombinedCancellationToken);
             return _dependencyResolutionService.EndDependencyResolution().ToArray();
         }
 
