@@ -187,7 +187,7 @@ public sealed class NpmDependencyResolver : IDependencyResolver
             if (!_scanArguments.ShouldResolvePartialResults)
             {
                 // Support npm audit only if version >=8.15.0, older versions fails on bad exit code which we can't identified between exception/bad dependenceis and our custom exception
-                if (npmVersion.Major > 8 || (npmVersion.Major == 8 && npmVersion.Minor >= 15))
+                if (npmVersion?.Major > 8 || (npmVersion?.Major == 8 && npmVersion.Minor >= 15))
                 {
                     isSignaturesVerified = await service.IsSignaturesVerified(_npmCommandExecutor, workingDirectory);
                 }

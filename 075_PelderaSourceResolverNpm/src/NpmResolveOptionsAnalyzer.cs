@@ -108,7 +108,7 @@ public sealed class NpmResolveOptionsAnalyzer(INpmCommandExecutor npmCommandExec
                 }
 
                 var useLerna = relativeFilePaths.Any(s => potentialLernaConfigPath.EqualsIgnoreCase(s)) &&
-                               !(npmVersion.Major > 6);
+                               !(npmVersion?.Major > 6);
                 var lernaHoist = useLerna && _scanArguments.ShouldUseHoistFlagWhenUseLerna;
                 var hasWorkspaces = ExistsWorkspaces(_fileSystem.Path.Combine(baseDirectory, currentPackageJson));
                 dependencyResolutionConfiguration.FileResolveConfigurations.Add(currentPackageJson,

@@ -101,6 +101,11 @@ public class NpmCommandExecutor : INpmCommandExecutor, IExecutionEnvironmentInfo
         var command = $"{npmPath} {FlagGetVersion}";
 
         var npmVersion = await GetToolVersionOutput(_npmCommandProvider.ExecutionEnvironment, PackageManager, command);
+        if (npmVersion is null)
+        {
+            return null!;
+        }
+
         var parsedVersion = ParseToolVersion(npmPath, npmVersion);
 
         return new Models.PackageVersion(parsedVersion.Major, parsedVersion.Minor);
