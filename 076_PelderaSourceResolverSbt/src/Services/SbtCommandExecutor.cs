@@ -88,7 +88,7 @@ namespace Peldera.SourceResolver.Sbt.Services
                     processOutput.Output);
             }
 
-            IEnumerable<string> artifactoryErrorMessages = maybeRegexMatch.Value.Groups[1].Captures.Select(x => $"Can't access artifactory: {x.Value.Trim()}.");
+            IEnumerable<string> artifactoryErrorMessages = _regexPatterns.SelectMany(p => Regex.Matches(processOutput.Output, p).Cast<Match>()).Select(x => $"Can't access artifactory: {x.Groups[1].Value.Trim()}.");
 
             return new PrivateArtifactoryInaccessibleException($"{"Failed to compile sbt"} {Environment.NewLine} {string.Join(Environment.NewLine, artifactoryErrorMessages)}",
                 ResolvingModuleType.Sbt,
