@@ -200,6 +200,11 @@ public sealed class SbtService : ISbtService
             fileContent = $"-Dsbt.ivy=true{Environment.NewLine}-Dsbt.coursier=false";
         }
 
+        if (!proxiesParameters.IsNullOrEmpty())
+        {
+            fileContent = $"{fileContent}\n{proxiesParameters.Replace(" ", "\n")}";
+        }
+
         await _fileSystem.WriteFileAsync(fileName, fileContent, _cancellationToken.ScanCombinedCancellationToken);
     }
 
