@@ -123,7 +123,7 @@ public sealed class S3StorageService : IS3StorageService
         {
             _logger.Debug($"An error occurred while getting the [{nameof(relativePath)}={relativePath}]", e);
             
-            return false;
+            throw new S3StorageServiceException(S3StorageServiceError.AmazonS3Error, "An error occurred while performing the ExistAsync.", e);
         }
         catch (AmazonS3Exception exception) when (exception.StatusCode == HttpStatusCode.NotFound)
         {
