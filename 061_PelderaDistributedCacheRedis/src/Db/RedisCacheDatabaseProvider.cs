@@ -25,8 +25,8 @@ public class RedisCacheDatabaseProvider : IRedisCacheDatabaseProvider, IDisposab
     private bool _ownsConnectionMultiplexer;
     private readonly IExtendedLogger _logger;
     private static readonly object CertificateCreationLocker = new object();
-    private static X509Certificate2? _sslCertificate;
-    private static X509Certificate2? _sslLocalCertificate;
+    private X509Certificate2? _sslCertificate;
+    private X509Certificate2? _sslLocalCertificate;
 
     /// <summary>
     /// It creates an instance of <see cref="RedisCacheDatabaseProvider"/>.
@@ -201,7 +201,7 @@ public class RedisCacheDatabaseProvider : IRedisCacheDatabaseProvider, IDisposab
         }
     }
 
-    private static X509Certificate2 GetCertificate(IRedisCacheConfiguration redisConfiguration)
+    private X509Certificate2 GetCertificate(IRedisCacheConfiguration redisConfiguration)
     {
         if (_sslCertificate == null)
         {
@@ -214,7 +214,7 @@ public class RedisCacheDatabaseProvider : IRedisCacheDatabaseProvider, IDisposab
         return _sslCertificate;
     }
 
-    private static X509Certificate2? GetLocalCertificate(IRedisCacheConfiguration redisConfiguration)
+    private X509Certificate2? GetLocalCertificate(IRedisCacheConfiguration redisConfiguration)
     {
         if (_sslLocalCertificate == null)
         {
