@@ -261,7 +261,7 @@ public sealed class NugetDependencyResolver(
 
 			foreach (var (packageNameAndVersion, lockFileDependency) in dependencies)
 			{
-				var overriddenVersion = GetFinalVersion(standardTargetFramework, frameworkDependencies, versionsReplaced, ref numberOfOverrides, packageNameAndVersion, lockFileDependency.PackageVersion);
+				var overriddenVersion = GetFinalVersion(standardTargetFramework, frameworkDependencies, versionsReplaced, ref numberOfOverrides, lockFileDependency.PackageName, lockFileDependency.PackageVersion);
 
 				var packageNameWithFinalVersion = lockFileDependency.PackageName + ":" + overriddenVersion;
 
