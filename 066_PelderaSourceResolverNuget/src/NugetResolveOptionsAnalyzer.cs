@@ -112,7 +112,7 @@ public sealed class NugetResolveOptionsAnalyzer : IResolveOptionsAnalyzer
                 new ResolveOptions(DependencyType.Nuget, string.Empty, true));
         }
         
-        await _storeManifestFiles.Store(baseDirectory, _scanArguments, manifestFiles.Concat(nugetConfigFilesRelativePaths).Concat(legacyManifestFiles).Concat(propsFiles), null);
+        await _storeManifestFiles.Store(baseDirectory, _scanArguments, GetManifests(relativeFilePaths).Concat(nugetConfigFilesRelativePaths).Concat(legacyManifestFiles).Concat(propsFiles), null);
 
         return resolveOptions;
     }
