@@ -19,12 +19,12 @@ public sealed class ProxyBuilder : IProxyBuilder
 
     public string GetHttpsProxy(IDictionary<ProxyType, Proxy> proxies, bool jvm = false)
     {
-        return proxies.IsNullOrEmpty() ? string.Empty : GetProxy(proxies[ProxyType.Https], jvm);
+        return proxies.IsNullOrEmpty() || !proxies.TryGetValue(ProxyType.Https, out var proxy) ? string.Empty : GetProxy(proxy, jvm);
     }
 
     public string GetHttpProxy(IDictionary<ProxyType, Proxy> proxies, bool jvm = false)
     {
-        return proxies.IsNullOrEmpty() ? string.Empty : GetProxy(proxies[ProxyType.Http], jvm);
+        return proxies.IsNullOrEmpty() || !proxies.TryGetValue(ProxyType.Http, out var proxy) ? string.Empty : GetProxy(proxy, jvm);
     }
 
     private static string GetProxy(Proxy proxyData, bool jvm = false)
