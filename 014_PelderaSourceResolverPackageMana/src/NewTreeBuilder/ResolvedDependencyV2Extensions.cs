@@ -18,7 +18,7 @@ public static class ResolvedDependencyV2Extensions
         hashCode.Add(item.ResolvingModuleType);
         hashCode.Add(item.AdditionalData);
 
-        foreach (var targetFramework in item.TargetFrameworks.EmptyIfNull())
+        foreach (var targetFramework in item.TargetFrameworks.EmptyIfNull().OrderBy(t => t, StringComparer.Ordinal))
         {
             hashCode.Add(targetFramework);
         }
