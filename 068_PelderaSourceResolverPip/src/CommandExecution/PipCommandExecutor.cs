@@ -149,8 +149,8 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
             var (package, module) = (key, value);
             var installCommand = string.Format(InstallCommand, module, package);
             var installCommandWithActivation = (CombineCommandWithActivation(venvPath, installCommand) + " " + additionalParameters).TrimEnd();
-            packageArrayContent.Append("packages[").Append(count).Append(":0]=").AppendLine(package.Replace("\\", ""));
-            packageArrayContent.Append("packages[").Append(count).Append(":1]=").AppendLine($"\"{installCommandWithActivation}\"");
+            packageArrayContent.Append("packages[").Append(count).Append(":0]=").AppendLine(QuoteForScript(package.Replace("\\", "")));
+            packageArrayContent.Append("packages[").Append(count).Append(":1]=").AppendLine(QuoteForScript(installCommandWithActivation));
             count++;
         }
 
@@ -306,6 +306,8 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
     {
         return !_operatingSystemProvider.IsWindows() ? $". {venvPath}/bin/activate && {_commandsProvider.GetExecutable()} {command}" : $"{venvPath}\\Scripts\\activate && {_commandsProvider.GetExecutable()} {command}";
     }
+
+    private static string QuoteForScript(string value) => "'" + value.Replace("'", "'\\''") + "'";
 
     private Action DeleteFile(string file) => () =>
     {

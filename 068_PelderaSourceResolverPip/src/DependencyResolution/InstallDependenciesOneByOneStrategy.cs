@@ -192,11 +192,15 @@ internal sealed class InstallDependenciesOneByOneStrategy : IInstallPipDependenc
     {
         if (!line.StartsWith("-e"))
         {
-            return @$"\""{IsLocal(line, directoryName)}\""";
+            return $"\"{EscapeForDoubleQuotes(IsLocal(line, directoryName))}\"";
         }
 
-        return @$"\""{line}\""";
+        return $"\"{EscapeForDoubleQuotes(line)}\"";
     }
+
+    // Keeps pip's ${NAME} environment variables; any other shell syntax in the line stays literal.
+    private static string EscapeForDoubleQuotes(string value)
+        => Regex.Replace(value, @"[\\""`]|\$(?!\{\w+\})", @"\$&");
 
     private string IsLocal(string line, string directoryName)
         => EndsWithZip(line) && !line.Contains("://")
