@@ -6,7 +6,7 @@ namespace Peldera.SourceResolver.PackageManagersDomain;
 public static class PathUtil
 {
     private static readonly Regex PathSpecialCharacters =
-        new Regex(@"[()\[\]{}!$&()=`^,;"" ]", RegexOptions.Compiled);
+        new Regex(@"[()\[\]{}!$&()=`^,;"" '|<>*?#~]", RegexOptions.Compiled);
 
     private static readonly Regex PathDelimiters =
         new Regex(@"[\\/]", RegexOptions.Compiled);

@@ -159,7 +159,7 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
 
         await _fileSystem.File.WriteAllTextAsync(scriptFile, scriptContent, cancellationToken);
 
-        var runScriptCommand = "bash " + scriptFile;
+        var runScriptCommand = "bash " + PathUtil.SanitizeFilePath(_operatingSystemProvider, scriptFile);
         _logger.Info($"Executing `{runScriptCommand}` in {nameof(workingFolder)}={workingFolder}");
 
         var commandRequest = new CommandRequest(workingFolder, runScriptCommand, proxyEnvVars, _commandsProvider.ExecutionEnvironment);
