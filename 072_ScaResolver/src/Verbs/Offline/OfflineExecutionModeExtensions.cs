@@ -55,6 +55,12 @@ public static class
 
     private static bool IsDirectory(string path)
     {
+        if (File.Exists(path) || (!Directory.Exists(path) && Path.HasExtension(path)))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path) ?? string.Empty);
+            return false;
+        }
+
         Directory.CreateDirectory(path);
         return (File.GetAttributes(path) & FileAttributes.Directory) == FileAttributes.Directory;
     }
