@@ -36,7 +36,7 @@ namespace ScaResolver.CommandLineArgs.Extensions
                 return path;
             }
 
-            var fileName = $"{projectName ?? "project-name"}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
+            var fileName = $"{(projectName ?? "project-name").SanitizeFileName()}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
             return Path.Combine(path, fileName);
         }
 
