@@ -196,7 +196,7 @@ public static class OfflineExecutionModeExtensions
             return path;
         }
         
-        string fileName = $"{projectName ?? "project-name"}-{type}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
+        string fileName = $"{(projectName ?? "project-name").SanitizeFileName()}-{type}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
         return Path.Combine(path, fileName);
     }
 
@@ -209,7 +209,7 @@ public static class OfflineExecutionModeExtensions
         path = Path.GetFullPath(path);
         string directoryPath = Path.GetDirectoryName(path);
 
-        string fileName = $"{projectName ?? "project-name"}-{type}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
+        string fileName = $"{(projectName ?? "project-name").SanitizeFileName()}-{type}-{DateTime.Now:yyyyMMdd-HHmmssfff}.json";
         if (path.EndsWith(".json") || !IsDirectory(path))
         {
             return Path.Combine(directoryPath, fileName);
