@@ -42,9 +42,11 @@ public sealed class SbtFallbackService : ISbtFallbackService
         var failedModules = GetFailedModules(commandOutput);
         var ivyTemplate = await ReadIvyDependencyTemplate();
 
-        return await failedModules
+        var depFolders = await failedModules
             .Select(failedModule => CreateDependencyFolder(failedModule, ivyTemplate))
             .WhenAllAsync();
+
+        return depFolders.Where(depFolder => !string.IsNullOrEmpty(depFolder)).ToList();
     }
 
     public void RemoveFallbackFiles(IEnumerable<string> depFolders)
@@ -75,6 +77,11 @@ public sealed class SbtFallbackService : ISbtFallbackService
         var revision = match.Groups["revision"].Value;
         var organization = match.Groups["organisation"].Value;
 
+        if (!IsPlainSegment(organization) || !IsPlainSegment(module) || !IsPlainSegment(revision))
+        {
+            return string.Empty;
+        }
+
         var ivyTemplateWithValues = ivyTemplate.Replace("@module", module);
         ivyTemplateWithValues = ivyTemplateWithValues.Replace("@revision", revision);
         ivyTemplateWithValues = ivyTemplateWithValues.Replace("@organization", organization);
@@ -86,6 +93,12 @@ public sealed class SbtFallbackService : ISbtFallbackService
         await WriteDependencyJarFile(depInnerFolders, module);
 
         return depInnerFolders;
+    }
+
+    private bool IsPlainSegment(string value)
+    {
+        return !string.IsNullOrEmpty(value) && value != "." && value != ".."
+            && _fileSystem.Path.GetFileName(value) == value;
     }
 
     private string CreateDependencyFolder(string organization)
