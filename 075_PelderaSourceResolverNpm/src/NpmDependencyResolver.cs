@@ -206,7 +206,7 @@ public sealed class NpmDependencyResolver : IDependencyResolver
                     isSignaturesVerified);
             }
             CreateRelationshipBetweenResolvedDependencies(allDependencies);
-            _dependencyResolutionService.SetDependencyResolverStatus(nodeTree.Dependencies.Count > allDependencies.Count
+            _dependencyResolutionService.SetDependencyResolverStatus(nodeTree.Dependencies.EmptyIfNull().Any(p => p.Value.Missing)
                 ? DependencyResolverStatus.SuccessWithErrors
                 : DependencyResolverStatus.Success);
         }
