@@ -91,4 +91,47 @@ public sealed class PnpmResolverTests : IDisposable
         Assert.Equal(DependencyResolverStatus.FailedToParseManifestFile, result.DependencyResolverStatus);
         Assert.Empty(result.Dependencies);
     }
+
+    [Fact]
+    public async Task A_package_that_one_importer_needs_in_production_and_another_in_dev_is_production()
+    {
+        _scan.Write("app/pnpm-lock.yaml", """
+            lockfileVersion: '9.0'
+
+            importers:
+
+              .:
+                dependencies:
+                  debug:
+                    specifier: 4.3.4
+                    version: 4.3.4
+
+              packages/tool:
+                devDependencies:
+                  debug:
+                    specifier: 4.3.4
+                    version: 4.3.4
+
+            packages:
+
+              debug@4.3.4:
+                resolution: {integrity: sha512-debug}
+
+              ms@2.1.2:
+                resolution: {integrity: sha512-ms}
+
+            snapshots:
+
+              debug@4.3.4:
+                dependencies:
+                  ms: 2.1.2
+
+              ms@2.1.2: {}
+            """);
+
+        var lockResult = (await _scan.Resolve("app/pnpm-lock.yaml"))[0];
+
+        Assert.False(lockResult.Named("debug").IsDevelopment);
+        Assert.False(lockResult.Named("ms").IsDevelopment);
+    }
 }

@@ -60,6 +60,23 @@ public sealed class DependencyResolutionServiceTests : IDisposable
     }
 
     [Fact]
+    public void Marking_an_indirect_node_direct_beside_an_equal_direct_node_keeps_the_parents_edge()
+    {
+        var app = Dependency("app", isDirect: true);
+        var lib = Dependency("lib", isDirect: false);
+        _service.AddDependency(app);
+        _service.AddChildDependency(app, lib);
+        _service.AddChildDependency(lib, Dependency("leaf", isDirect: false));
+        _service.AddDependency(Dependency("lib", isDirect: true));
+
+        _service.MarkDependenciesAsDirect(d => d.Id.Name == "lib");
+
+        var dependencies = _service.EndDependencyResolution().Dependencies;
+        Assert.Equal(["lib"], dependencies.Single(d => d.Id.Name == "app").Children.Select(c => c.Name));
+        Assert.Equal(["leaf"], dependencies.Single(d => d.Id.Name == "lib").Children.Select(c => c.Name));
+    }
+
+    [Fact]
     public void A_dev_dependency_marked_non_dev_is_reported_as_production()
     {
         _service.AddDependency(Dependency("shared", isDirect: true, isDev: true));

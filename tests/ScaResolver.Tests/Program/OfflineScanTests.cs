@@ -100,6 +100,35 @@ public sealed class OfflineScanTests
         Assert.Contains("musl", containers);
     }
 
+    [Fact]
+    public void A_result_path_without_the_json_extension_is_written_as_that_file()
+    {
+        var folder = TempFolder("cli-txt-result-");
+        var project = Path.Combine(folder, "project");
+        WriteYarnProject(project, "web", "lodash", "4.17.15");
+        var resultPath = Path.Combine(folder, "result.txt");
+
+        var run = Run(["offline", "-s", project, "-n", "txt-test", "-r", resultPath]);
+
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.True(File.Exists(resultPath), run.ToString());
+        Assert.Contains("\"lodash\"", File.ReadAllText(resultPath));
+    }
+
+    [Fact]
+    public void A_project_name_with_a_slash_names_a_file_in_the_given_results_folder()
+    {
+        var folder = TempFolder("cli-slash-name-");
+        var project = Path.Combine(folder, "project");
+        WriteYarnProject(project, "web", "lodash", "4.17.15");
+        var results = Path.Combine(folder, "results");
+
+        var run = Run(["offline", "-s", project, "-n", "team/app", "-r", results]);
+
+        Assert.True(run.ExitCode == 0, run.ToString());
+        Assert.Matches(@"/teamapp-sca-[0-9-]+\.json$", Assert.Single(Directory.GetFiles(results)));
+    }
+
     /// <summary>The results file's resolution results: each manifest's path and the JSON of its dependencies.</summary>
     private static List<(string File, string Dependencies)> ResolutionResults(string resultPath)
     {
