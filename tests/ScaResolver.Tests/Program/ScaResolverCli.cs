@@ -18,7 +18,7 @@ internal static class ScaResolverCli
 
     public static CliRun Run(IEnumerable<string> args, IDictionary<string, string> environment = null)
     {
-        var start = new ProcessStartInfo(BuiltExecutable("041_ScaResolver", "ScaResolver"))
+        var start = new ProcessStartInfo(BuiltExecutable("ScaResolver", "ScaResolver"))
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
