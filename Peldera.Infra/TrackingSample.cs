@@ -16,11 +16,11 @@ namespace Peldera.Infra
 
         public int TimeFromStartMillisecond => (int)TimeFromStart.TotalMilliseconds;
 
-        public TrackingSample(string sampleName, TimeSpan sampleSampleInterval, DateTime startTime)
+        public TrackingSample(string sampleName, TimeSpan sampleInterval, DateTime startTime)
         {
             SampleTaken = DateTime.UtcNow;
             Name = sampleName;
-            SampleInterval = sampleSampleInterval;
+            SampleInterval = sampleInterval;
             TimeFromStart = SampleTaken - startTime;
         }
     }
