@@ -36,11 +36,9 @@ namespace Peldera.SourceResolver.Infrastructure.S3Storage
                     return new AmazonS3Client(awsAccessKeyId, awsSecretAccessKey, s3Config);
                 }
 
-                IAmazonS3 client =  _localProfileProvider.ShouldUseLocalProfile ?
+                return _localProfileProvider.ShouldUseLocalProfile ?
                     new AmazonS3Client(_localProfileProvider.Credentials, _localProfileProvider.Region) :
                     new AmazonS3Client();
-                
-                return client;
             }
             catch (S3StorageServiceException)
             {
