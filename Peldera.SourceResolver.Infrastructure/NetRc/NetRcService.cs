@@ -93,7 +93,7 @@ public sealed class NetRcService : INetRcService
             numberOfPossibleAttempts++;
         }
         
-        var policy = Policy
+        return Policy
             .HandleResult<IRestResponse>(r => r.StatusCode == HttpStatusCode.Unauthorized)
             .Or<Exception>()
             .WaitAndRetryAsync(numberOfPossibleAttempts, _ => TimeSpan.FromSeconds(1), (_, _) =>
@@ -101,8 +101,6 @@ public sealed class NetRcService : INetRcService
                 _logger.Debug($"Unauthorized - Retrying {_authAttempts} attempt");
                 ConfigureAuthenticationHeader(httpClient, request);
             });
-
-        return policy;
     }
 
     private void ConfigureAuthenticationHeader(IRestClient httpClient, RestRequest request)
