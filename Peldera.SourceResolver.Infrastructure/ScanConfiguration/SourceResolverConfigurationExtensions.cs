@@ -9,8 +9,6 @@ public static class SourceResolverConfigurationExtensions
             .Select(ext => $"*{ext}")
             .ToArray();
 
-        var fingerprintFilePattern = new ScanFilePattern(extensions);
-
-        return fingerprintFilePattern;
+        return new ScanFilePattern(extensions);
     }
 }
