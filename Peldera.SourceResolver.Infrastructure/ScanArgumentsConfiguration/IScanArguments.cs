@@ -9,7 +9,6 @@ public interface IScanArguments
     /// <summary>
     /// This value MUST STAY the same, as Peldera.LocSca uses If to make sure only new top level scans get priority 
     /// PelderaSca expects this value to be the ScanId
-    /// MU48001
     /// </summary>
     [JsonIgnore]
     public string InternalExecutionId { get; set; }
