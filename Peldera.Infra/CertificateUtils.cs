@@ -62,10 +62,10 @@ namespace Peldera.Infra
             }
 
             using (certificate.Value)
-            using (RSA rsaPublicKey = certificate.Value.GetRSAPrivateKey())
+            using (RSA rsaPrivateKey = certificate.Value.GetRSAPrivateKey())
             {
                 byte[] inputBytes = Convert.FromBase64String(input);
-                byte[] dataToDecrypt = rsaPublicKey.Decrypt(inputBytes, RSAEncryptionPadding.OaepSHA1);
+                byte[] dataToDecrypt = rsaPrivateKey.Decrypt(inputBytes, RSAEncryptionPadding.OaepSHA1);
                 return Maybe<string>.Set(Encoding.UTF8.GetString(dataToDecrypt));
             }
         }
