@@ -65,8 +65,8 @@ namespace Peldera.Infra
             using (RSA rsaPrivateKey = certificate.Value.GetRSAPrivateKey())
             {
                 byte[] inputBytes = Convert.FromBase64String(input);
-                byte[] dataToDecrypt = rsaPrivateKey.Decrypt(inputBytes, RSAEncryptionPadding.OaepSHA1);
-                return Maybe<string>.Set(Encoding.UTF8.GetString(dataToDecrypt));
+                byte[] decryptedData = rsaPrivateKey.Decrypt(inputBytes, RSAEncryptionPadding.OaepSHA1);
+                return Maybe<string>.Set(Encoding.UTF8.GetString(decryptedData));
             }
         }
     }
