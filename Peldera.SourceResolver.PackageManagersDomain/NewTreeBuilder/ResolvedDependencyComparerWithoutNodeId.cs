@@ -34,7 +34,7 @@ namespace Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder
             first.TargetFrameworks ??= new HashSet<string>();
             second.TargetFrameworks ??= new HashSet<string>();
             
-            var areEqual = first.IsDirect == second.IsDirect
+            return first.IsDirect == second.IsDirect
                     && first.Id.Name.Equals(second.Id.Name)
                     && first.Id.Version.Equals(second.Id.Version)
                     && first.IsDevelopment == second.IsDevelopment
@@ -44,8 +44,6 @@ namespace Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder
                     && first.AdditionalData.Equals(second.AdditionalData)
                     && !firstDiff.Any() && !secondDiff.Any()
                     && first.TargetFrameworks.SetEquals(second.TargetFrameworks);
-
-            return areEqual;
         }
 
         public int GetHashCode(ResolvedDependencyV2 item)
