@@ -49,8 +49,7 @@ public static class DependencyResolutionResultExtensions
     {
         if (source.Dependencies.Any() is false)
         {
-            IEnumerable<DependencyDto> dependencyDtos = new List<DependencyDto>();
-            return dependencyDtos;
+            return new List<DependencyDto>();
         }
 
         return source.Dependencies
