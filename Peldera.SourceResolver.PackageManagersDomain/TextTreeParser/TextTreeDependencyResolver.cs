@@ -66,8 +66,7 @@ public static class TextTreeDependencyResolver<TIn> where TIn : ITextTreeRow
     {
         if (!childrenForHierarchy.TryGetValue(hierarchyKey, out var peekedchildren))
         {
-            var peekedChildren = new HashSet<ResolvedDependencyV2>();
-            return peekedChildren;
+            return new HashSet<ResolvedDependencyV2>();
         }
 
         return peekedchildren;
