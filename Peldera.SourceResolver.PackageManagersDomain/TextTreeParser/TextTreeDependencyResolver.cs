@@ -64,12 +64,12 @@ public static class TextTreeDependencyResolver<TIn> where TIn : ITextTreeRow
 
     private static ISet<ResolvedDependencyV2> GetChildren(int hierarchyKey, IDictionary<int, ISet<ResolvedDependencyV2>> childrenForHierarchy)
     {
-        if (!childrenForHierarchy.TryGetValue(hierarchyKey, out var peekedchildren))
+        if (!childrenForHierarchy.TryGetValue(hierarchyKey, out var children))
         {
             return new HashSet<ResolvedDependencyV2>();
         }
 
-        return peekedchildren;
+        return children;
     }
 
     private static void AddChildren(Stack<int> savedHierarchies, ResolvedDependencyV2 currentResolvedDependency, IDependencyResolutionService dependencyResolutionService, IDictionary<int, ISet<ResolvedDependencyV2>> childrenForHierarchy)
