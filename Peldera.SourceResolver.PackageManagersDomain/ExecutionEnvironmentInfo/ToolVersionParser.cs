@@ -11,7 +11,7 @@ public static class ToolVersionParser
     public static string ParseToolVersion(IExtendedLogger logger, string tool, string input,
         Regex? pattern = null)
     {
-        var i = input;
+        var version = input;
         Match? m = null;
         if (pattern is not null)
         {
@@ -26,9 +26,9 @@ public static class ToolVersionParser
         {
             if (m is not null)
             {
-                i = m.Groups["version"].Value.Trim();
+                version = m.Groups["version"].Value.Trim();
             }
-            return SemanticVersion.Parse(i).ToString();
+            return SemanticVersion.Parse(version).ToString();
         }
         catch (Exception ex)
         {
