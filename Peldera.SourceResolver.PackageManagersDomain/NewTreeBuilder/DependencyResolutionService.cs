@@ -332,8 +332,8 @@ public sealed class DependencyResolutionService : IDependencyResolutionService
         {
             foreach (DependencyNode dependencyNode in dependencyNodes)
             {
-                ResolvedDependencyId depProdNode = devDependencies.FirstOrDefault(resolvedDependencyId => SameNameAndVersion(dependencyNode, resolvedDependencyId));
-                if (depProdNode != null)
+                ResolvedDependencyId devDependencyId = devDependencies.FirstOrDefault(resolvedDependencyId => SameNameAndVersion(dependencyNode, resolvedDependencyId));
+                if (devDependencyId != null)
                 {
                     dependencyNode.ResolvedDependency.IsDevelopment = true;
                     dependenciesToReturn.Add(dependencyNode);
