@@ -43,15 +43,15 @@ public sealed class DependencyPathObjectConverter : CustomCreationConverter<Depe
 
     public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) {
         writer.WriteStartObject();
-        var children = value.GetType().GetProperties();
-        foreach (var child in children) {
-            if (child.Name == (nameof(DependencyPath.Children))) {
+        var properties = value.GetType().GetProperties();
+        foreach (var property in properties) {
+            if (property.Name == (nameof(DependencyPath.Children))) {
                 continue;
             }
 
-            writer.WritePropertyName(child.Name);
-            var key = child.GetValue(value);
-            serializer.Serialize(writer, key);
+            writer.WritePropertyName(property.Name);
+            var propertyValue = property.GetValue(value);
+            serializer.Serialize(writer, propertyValue);
 
         }
         
