@@ -99,6 +99,6 @@ public sealed class CompressedFileExtractorService : ICompressedFileExtractor
 
     private static IEnumerable<string> ArchivesToExtract(IEnumerable<string> archivesExtensions, IReadOnlyList<string> filesInPath)
     {
-        return archivesExtensions.SelectMany(archiveExtensions => filesInPath.Where(s => s.EndsWith($".{archiveExtensions}", StringComparison.InvariantCultureIgnoreCase)));
+        return archivesExtensions.SelectMany(archiveExtension => filesInPath.Where(s => s.EndsWith($".{archiveExtension}", StringComparison.InvariantCultureIgnoreCase)));
     }
 }
