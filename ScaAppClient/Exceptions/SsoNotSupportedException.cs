@@ -1,4 +1,4 @@
-#region Algemene toolss
+#region Usings
 
 #endregion
 

@@ -1,4 +1,4 @@
-#region Algemene tools
+#region Usings
 
 using Newtonsoft.Json;
 
