@@ -13,15 +13,15 @@ internal static class TagsParser
         
         foreach (var tag in tags ?? Array.Empty<string>())
         {
-            var key = tag.Split(new[] { ':' }, 2);
-            var value = key[0];
+            var parts = tag.Split(new[] { ':' }, 2);
+            var tagKey = parts[0];
             string tagValue = null;
-            if (key.Length > 1)
+            if (parts.Length > 1)
             {
-                tagValue = key[1];
+                tagValue = parts[1];
             }
             
-            dictionary[value] = tagValue;
+            dictionary[tagKey] = tagValue;
         }
 
         return dictionary;
