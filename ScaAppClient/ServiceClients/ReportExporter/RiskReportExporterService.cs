@@ -80,11 +80,11 @@ namespace ScaAppClient.ServiceClients.ReportExporter
                     FileFormat = GetFileFormat(reportType, reportExtension),
                     ExportParameters = GetExportParameters(reportContents)
                 };
-                var (exportId, checksum) = await _exportServiceClient.ExportReportAsync(exportRequest);
+                var (downloadUrlCloud, downloadUrlApi) = await _exportServiceClient.ExportReportAsync(exportRequest);
                 var reportFileName = _riskReportFileSystemHelper.ResolveReportName(scanId, reportType, reportExtension);
                 var reportFilePath = System.IO.Path.Combine(reportDirPath, reportFileName);
                 
-                await _reportDownloader.DownloadReport(exportId, reportFilePath, checksum);
+                await _reportDownloader.DownloadReport(downloadUrlCloud, reportFilePath, downloadUrlApi);
                 _logger.Info($"Risk report exported to: {reportFilePath}");
             }
             catch (ExportReportException createException)
