@@ -128,8 +128,8 @@ public class SamlAuth : IExternalAuth
     private static string SamlHtml()
     {
         var assembly = Assembly.GetExecutingAssembly();
-        using var steam = assembly.GetManifestResourceStream("ScaAppClient.ServiceClients.AccessControl.Resources.Comeback.html")!;
-        using var reader = new StreamReader(steam);
+        using var stream = assembly.GetManifestResourceStream("ScaAppClient.ServiceClients.AccessControl.Resources.Comeback.html")!;
+        using var reader = new StreamReader(stream);
         return reader.ReadToEnd();
     }
 
