@@ -182,9 +182,7 @@ public sealed class AccessControlClient : IAccessControlClient
             if (authStrategy == null)
                 throw new SsoNotSupportedException(_accessControlCredentials.SsoProviderName!, authProvider.ProviderType);
 
-            var token = await authStrategy.GetAccessToken(authProvider);
-
-            _accessControlToken = token;
+            _accessControlToken = await authStrategy.GetAccessToken(authProvider);
         }
         catch (AuthenticationFailedException)
         {

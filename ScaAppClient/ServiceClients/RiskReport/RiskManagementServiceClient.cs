@@ -16,10 +16,8 @@ public sealed class RiskManagementServiceClient : IRiskManagementServiceClient
     {
         var restClient = await _restClientService.CreateRestClient();
 
-        var response = await restClient.WithoutErrorLogs()
+        return await restClient.WithoutErrorLogs()
             .Get<List<RiskReportWarningDto>>(_baseUrl, $"riskReports/{riskReportId}/warnings"); 
-
-        return response;
     }
 
     public async Task<ScanStatusCode> GetScanStatusAsync(Guid scanId)

@@ -120,10 +120,9 @@ public class MasterAccessControlAuth : IExternalAuth
             await e.Request.ContinueAsync();
         };
         await page.WaitForSelectorAsync($"#app", waitForOptions);
-        var url = page.Url;
         return new AuthenticationInfo()
         {
-            UrlWithToken = url,
+            UrlWithToken = page.Url,
             RefreshTokenUrl = tokenRefreshUrl,
             Cookies = cookies,
         };

@@ -67,8 +67,7 @@ public class SamlAuth : IExternalAuth
     {
         var url = await CreateExternalLogin(authProvider);
 
-        var accessToken = OpenBrowser(url);
-        return accessToken;
+        return OpenBrowser(url);
     }
 
     #endregion
