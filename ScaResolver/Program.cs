@@ -202,7 +202,7 @@ namespace ScaResolver
 
         private static async Task RunOnlineLogic(IComponentContext container, ScaResolverConfiguration opts)
         {
-            var acContetials = CreateAccessControlCredentials(opts);
+            var accessControlCredentials = CreateAccessControlCredentials(opts);
             var scanExecutor = container.Resolve<CloudScanExecutor>();
 
             _logger.Info($"Starting scan from: {opts.ScanPath}");
@@ -211,7 +211,7 @@ namespace ScaResolver
                 opts.ProjectName,
                 opts.ScanPath,
                 scanArguments: GenerateScanArguments(opts),
-                accessControlCredentials: acContetials,
+                accessControlCredentials: accessControlCredentials,
                 scaAppUrl: opts.ScaAppUrl,
                 saveEvidencePath: opts.SaveEvidencePath,
                 disableCloudAnalysis: opts.DisableEvidenceCloudAnalysis,
@@ -288,7 +288,7 @@ namespace ScaResolver
 
         private static async Task RunUploadLogic(IComponentContext container, ScaResolverConfiguration opts)
         {
-            var acContetials = CreateAccessControlCredentials(opts);
+            var accessControlCredentials = CreateAccessControlCredentials(opts);
             var scanExecutor = container.Resolve<CloudScanExecutor>();
 
             _logger.Info($"Starting scan from: {opts.ResolverResultPath}");
@@ -304,7 +304,7 @@ namespace ScaResolver
                     SastProjectId = opts.SastProjectId, SastProjectName = opts.SastProjectName,
                     SastResultPath = opts.SastResultPath
                 },
-                acContetials,
+                accessControlCredentials,
                 version: _scaResolverVersionInfo.Version,
                 scanTags: opts.ScanTags,
                 breakOnManifestFailure: opts.BreakOnManifestFailure,
