@@ -113,8 +113,8 @@ namespace ScaResolver.Configuration
 
         private void HandleHelpAndVersionOutput(IEnumerable<Error> errors, ParserResult<object> parserResult)
         {
-            var enumerable = errors.ToList();
-            if (enumerable.IsVersion())
+            var errorList = errors.ToList();
+            if (errorList.IsVersion())
             {
                 HandleVersion();
                 return;
@@ -130,7 +130,7 @@ namespace ScaResolver.Configuration
                 return HelpText.DefaultParsingErrorsHandler(parserResult, ht);
             }, e => e);
 
-            if (!enumerable.IsHelp() && !enumerable.IsVersion())
+            if (!errorList.IsHelp() && !errorList.IsVersion())
             {
                 throw new ArgumentException(helpText);
             }
