@@ -80,11 +80,11 @@ namespace ScaResolver.Configuration
             }
             catch (YamlException ex)
             {
-                var text2 = text?.Length >= ex.End.Index
+                var invalidText = text?.Length >= ex.End.Index
                     ? text.Substring((int)ex.Start.Index, (int)(ex.End.Index - ex.Start.Index))
                     : "";
 
-                var innerExceptionMessage = $"Failed parsing '{text2}'@{ex.Start.Line}:{ex.Start.Column}";
+                var innerExceptionMessage = $"Failed parsing '{invalidText}'@{ex.Start.Line}:{ex.Start.Column}";
                 throw new YamlException(innerExceptionMessage, ex);
             }
             catch (Exception)
