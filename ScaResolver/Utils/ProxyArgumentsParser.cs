@@ -28,7 +28,7 @@ public static class ProxyArgumentsParser
                 var username = match.Groups[UsernameKey].Value;
                 var password = match.Groups[PasswordKey].Value;
 
-                (var proxyType, var pr) = type.ToLower() switch
+                (var proxyType, var proxy) = type.ToLower() switch
                 {
                     "http" => (ProxyType.Http, new Proxy { Host = host, Port = port }),
                     "https" => (ProxyType.Https, new Proxy { Host = host, Port = port }),
@@ -37,14 +37,14 @@ public static class ProxyArgumentsParser
 
                 if (!username.IsNullOrEmpty() && !password.IsNullOrEmpty())
                 {
-                    pr.User = username;
-                    pr.Password = password.EnvironmentVariableOrValue();
+                    proxy.User = username;
+                    proxy.Password = password.EnvironmentVariableOrValue();
                 }
 
                 if (dict.ContainsKey(proxyType))
                     throw new ArgumentException("Proxy type already exists. Please make sure there is only one proxy for each type (HTTP and/or HTTPS).");
 
-                dict[proxyType] = pr;
+                dict[proxyType] = proxy;
             }
             else
             {
