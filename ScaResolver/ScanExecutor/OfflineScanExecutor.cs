@@ -183,7 +183,7 @@ namespace ScaResolver.ScanExecutor
             List<string> invalidResolverStatusManifestFiles = [];
             foreach (var dependencyResolutionResult in result.DependencyResolutionResults)
             {
-                if (ValidResolverStatus(dependencyResolutionResult.DependencyResolverStatus))
+                if (InvalidResolverStatus(dependencyResolutionResult.DependencyResolverStatus))
                 {
                     logger.Warning($"The {dependencyResolutionResult.PackageManagerFile} file has a resolution error [{dependencyResolutionResult.DependencyResolverStatus}]");
                     invalidResolverStatusManifestFiles.Add(dependencyResolutionResult.PackageManagerFile);
@@ -192,7 +192,7 @@ namespace ScaResolver.ScanExecutor
             return !invalidResolverStatusManifestFiles.IsNullOrEmpty();
         }
 
-        private static bool ValidResolverStatus(DependencyResolverStatus dependencyResolverStatus)
+        private static bool InvalidResolverStatus(DependencyResolverStatus dependencyResolverStatus)
         {
             return dependencyResolverStatus switch
             {
