@@ -358,7 +358,7 @@ namespace ScaResolver
 
         private static ScanArguments GenerateScanArguments(ScaResolverConfiguration opts)
         {
-            var scanArguments =
+            return
                 new ScanArguments
                 {
                     ShouldResolveDependenciesLocally = true,
@@ -392,7 +392,6 @@ namespace ScaResolver
                     AdditionalManifestPatterns = opts.AdditionalManifestPatterns,
                     ParameterSanitization = opts.DisableParameterSanitization == false
                 };
-            return scanArguments;
         }
 
         private static void PrintRiskReportWarnings(IReadOnlyCollection<RiskReportWarningDto> riskReportWarnings)

@@ -250,9 +250,7 @@ public sealed class CloudScanExecutor
     }
     private static string BuildRiskReportLink(string scaAppUrl, string projectId, string riskReportId)
     {
-        var url = $"{scaAppUrl.TrimEnd('/')}/#/projects/{projectId}/reports/{riskReportId}/packages/all";
-
-        return url;
+        return $"{scaAppUrl.TrimEnd('/')}/#/projects/{projectId}/reports/{riskReportId}/packages/all";
     }
 
     private async Task SaveEvidenceResults(SourceResolverResult sourceResolverResult, string saveEvidencePath)
