@@ -12,17 +12,17 @@ public static class Reports
     /// <summary>The report file for a fileFormat, or null when the stand-in can't write that format.</summary>
     public static byte[] Create(string fileFormat, Scan scan, string projectName, bool packages, bool vulnerabilities, bool licenses)
     {
-        var a = scan.Analysis;
-        var packageRows = a.Packages.Select(p => new Dictionary<string, object>
+        var analysis = scan.Analysis;
+        var packageRows = analysis.Packages.Select(p => new Dictionary<string, object>
         {
             ["Name"] = p.Name, ["Version"] = p.Version, ["IsDirect"] = p.IsDirect, ["ManifestFile"] = p.ManifestFile,
             ["Licenses"] = p.License ?? "", ["VulnerabilityCount"] = p.Vulnerabilities.Count
         }).ToList();
-        var vulnerabilityRows = a.Vulnerabilities.Select(v => new Dictionary<string, object>
+        var vulnerabilityRows = analysis.Vulnerabilities.Select(v => new Dictionary<string, object>
         {
             ["Id"] = v.Id, ["PackageName"] = v.Package, ["PackageVersion"] = v.Version, ["Severity"] = v.Severity.ToString()
         }).ToList();
-        var licenseRows = a.Packages.Where(p => p.License != null).Select(p => new Dictionary<string, object>
+        var licenseRows = analysis.Packages.Where(p => p.License != null).Select(p => new Dictionary<string, object>
         {
             ["Name"] = p.License, ["PackageName"] = p.Name, ["PackageVersion"] = p.Version, ["RiskLevel"] = p.LegalRisk?.ToString() ?? "None"
         }).ToList();
@@ -38,7 +38,7 @@ public static class Reports
                 var report = new Dictionary<string, object>
                 {
                     ["ScanId"] = scan.Id, ["ProjectId"] = scan.ProjectId, ["ProjectName"] = projectName,
-                    ["CreatedOn"] = scan.CreatedOn, ["RiskReportSummary"] = a.Summary()
+                    ["CreatedOn"] = scan.CreatedOn, ["RiskReportSummary"] = analysis.Summary()
                 };
                 foreach (var (name, rows) in sections) report[name] = rows;
                 return JsonSerializer.SerializeToUtf8Bytes(report, new JsonSerializerOptions { WriteIndented = true });
