@@ -34,7 +34,7 @@ internal class PipQuickResolveOptionsAnalyzer : PipResolveOptionsAnalyzerBase
         return Enumerable.Empty<string>().ToTask();
     }
 
-    protected override PipResolveOptions ConfigurationFactory(bool shouldBeIgnored, string f,
+    protected override PipResolveOptions ConfigurationFactory(bool shouldBeIgnored, string dependencyResolver,
         IEnumerable<PythonVersion> configuredPythonVersions)
     {
         return new PipResolveOptions(nameof(PipQuickRequirementsDependencyResolver), shouldBeIgnored)
