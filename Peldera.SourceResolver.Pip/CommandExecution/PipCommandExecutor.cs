@@ -74,13 +74,13 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
             ? ToolVersionParser.ParseToolVersion(_logger, Language, output, ParsePythonVersionRegex)
             : string.Empty;
 
-        var featureFlags = _featureFlags.LanguageVersionsEnable ? "3.13" : "3.11";
+        var languageVersionDefault = _featureFlags.LanguageVersionsEnable ? "3.13" : "3.11";
         var pythonLanguageVersion = _scanArguments.ProjectSettings.LanguageVersions.PythonLanguageVersion;
-        var languageToUse = _featureFlags.LanguageVersionsEnable && !string.IsNullOrEmpty(pythonLanguageVersion) ? pythonLanguageVersion : featureFlags;
+        var languageToUse = _featureFlags.LanguageVersionsEnable && !string.IsNullOrEmpty(pythonLanguageVersion) ? pythonLanguageVersion : languageVersionDefault;
 
         return ExecutionEnvironmentInfo.Empty
             .WithPackageManagerInfo(PackageManager, pipVersion)
-            .WithLanguageInfo(Language, languageVersion, featureFlags, pythonLanguageVersion, languageToUse);
+            .WithLanguageInfo(Language, languageVersion, languageVersionDefault, pythonLanguageVersion, languageToUse);
     }
 
     public async Task<bool> IsInstalled()
