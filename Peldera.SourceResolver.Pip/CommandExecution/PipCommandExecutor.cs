@@ -74,7 +74,7 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
             ? ToolVersionParser.ParseToolVersion(_logger, Language, output, ParsePythonVersionRegex)
             : string.Empty;
 
-        var languageVersionDefault = _featureFlags.LanguageVersionsEnable ? "3.13" : "3.11";
+        var languageVersionDefault = _featureFlags.LanguageVersionsEnable ? Constants.DefaultLanguageVersionFeatureFlagOn : Constants.DefaultLanguageVersionFeatureFlagOff;
         var pythonLanguageVersion = _scanArguments.ProjectSettings.LanguageVersions.PythonLanguageVersion;
         var languageToUse = _featureFlags.LanguageVersionsEnable && !string.IsNullOrEmpty(pythonLanguageVersion) ? pythonLanguageVersion : languageVersionDefault;
 
