@@ -69,14 +69,14 @@ public sealed class CpanService : ICpanService
             throw ParseInstallCommandError(installOutput, "install");
         }
         _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.ProductionDependency, out var addArgs);
-        var installCommand = $"tree {addArgs}".Trim();
-        var processOutput = await _cpanCommandExecutor.ExecuteCpanCommand(workingDirectory, _cartonPath, installCommand);
+        var treeCommand = $"tree {addArgs}".Trim();
+        var processOutput = await _cpanCommandExecutor.ExecuteCpanCommand(workingDirectory, _cartonPath, treeCommand);
         if (processOutput.ExitCode != 0)
         {
             dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Failed);
             dependencyResolutionService
                 .SetMessage($"Failed to install dependencies for CPAN.");
-            throw ParseInstallCommandError(processOutput, installCommand);
+            throw ParseInstallCommandError(processOutput, treeCommand);
         }
 
         try
