@@ -66,12 +66,12 @@ public sealed class PipTreeRow : ITextTreeRow
     private static PipTreeRow GetChildDependency(string outputLine, int hierarchy) {
         var packageData = outputLine[(hierarchy + PipDependencyTreeDependencyOutputPrefix.Length)..].Split(" ");
 
-        var parent = packageData[0];
-        var parentVersion = packageData[^1];
+        var packageName = packageData[0];
+        var packageVersion = packageData[^1];
 
         return new PipTreeRow
                {
-                   Name = parent.Trim(), Version = parentVersion.TrimEnd(']'), Hierarchy = hierarchy
+                   Name = packageName.Trim(), Version = packageVersion.TrimEnd(']'), Hierarchy = hierarchy
                };
     }
 }
