@@ -36,15 +36,15 @@ public sealed class PipOutputGraphParser(IExtendedLogger logger) : IPipOutputGra
                 packageVersion,
                 directDependencies.Contains(key) || !allChildren.Contains(key)
             );
-            var isPotentialPrivate = potentialPrivate.FirstOrDefault(
+            var potentialPrivatePackage = potentialPrivate.FirstOrDefault(
                 dep => dep.Name == key
             );
 
-            if (isPotentialPrivate is not null)
+            if (potentialPrivatePackage is not null)
             {
                 resolvedDependency.PotentialPrivate = true;
 
-                resolvedDependency.Id.Version = isPotentialPrivate.Version;
+                resolvedDependency.Id.Version = potentialPrivatePackage.Version;
             }
 
             if (resolvedDependencies.TryAdd(key, resolvedDependency))
