@@ -30,17 +30,15 @@ public sealed class CpanTreeRow : ITextTreeRow
 
     public static IReadOnlyCollection<CpanTreeRow> Parse(string rawOutput)
     {
-        var rows = rawOutput.Split(["\r\n", "\n", Environment.NewLine], StringSplitOptions.RemoveEmptyEntries)
+        return rawOutput.Split(["\r\n", "\n", Environment.NewLine], StringSplitOptions.RemoveEmptyEntries)
             .Select(ParseLine)
             .ToList();
-        return rows;
     }
 
     private static CpanTreeRow ParseLine(string outputLine)
     {
         var hierarchyLevel = GetHierarchyLevel(outputLine);
-        var dependency = GetDependency(outputLine, hierarchyLevel);
-        return dependency;
+        return GetDependency(outputLine, hierarchyLevel);
     }
 
     private static int GetHierarchyLevel(string outputLine) =>
