@@ -19,7 +19,7 @@ public sealed class CpanTreeRow : ITextTreeRow
     public ResolvedDependencyV2 ToResolvedDependencyV2(bool isDirect) =>
         new(
             Guid.NewGuid(),
-            (Name),
+            Name,
             Version,
             isDirect,
             IsDevelopment,
