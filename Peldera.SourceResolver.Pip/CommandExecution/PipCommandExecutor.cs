@@ -88,9 +88,8 @@ internal sealed class PipCommandExecutor : IPipCommandExecutor, IExecutionEnviro
         var getPipInfoCommand = _commandsProvider.GetInstallationVerificationCommand();
 
         var output = await GetToolVersionOutput(_commandsProvider.ExecutionEnvironment, PackageManager, getPipInfoCommand);
-        var isInstalled = output is not null;
 
-        return isInstalled;
+        return output is not null;
     }
 
     public async Task CreateVirtualEnv(string envName, string workingDirectory)
