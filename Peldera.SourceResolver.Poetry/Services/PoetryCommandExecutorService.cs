@@ -130,20 +130,16 @@ public sealed class PoetryCommandExecutorService : IPoetryCommandExecutorService
     {
         var showCommand = $"{PoetryPath} {CommandGetDependencies}";
         var commandRequest = new CommandRequest(workingDirectory, showCommand, executionEnvironment);
-        var showCommandResult = await _commandExecutor.ExecuteCommand(
+        return await _commandExecutor.ExecuteCommand(
             commandRequest, new CommandExecutionTimeout(CommandExecutionTimeoutType.Two));
-
-        return showCommandResult;
     }
 
     public async Task<CommandResult> GenerateDependencyTree(string workingDirectory, ExecutionEnvironment executionEnvironment)
     {
         var showCommand = $"{PoetryPath} {CommandGetDependencies} {FlagTree}";
         var commandRequest = new CommandRequest(workingDirectory, showCommand, executionEnvironment);
-        var showCommandResult = await _commandExecutor.ExecuteCommand(
+        return await _commandExecutor.ExecuteCommand(
             commandRequest, new CommandExecutionTimeout(CommandExecutionTimeoutType.Two));
-
-        return showCommandResult;
     }
 
     private async Task<string?> GetToolVersionOutput(
