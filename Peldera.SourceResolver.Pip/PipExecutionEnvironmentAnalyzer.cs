@@ -156,14 +156,13 @@ internal sealed class PipExecutionEnvironmentAnalyzer : IExecutionEnvironmentAna
         {
             if (_featureFlags.LanguageVersionsEnable)
             {
-                var executionEnvironment = _scanArguments.ProjectSettings.LanguageVersions.PythonLanguageVersion switch
+                return _scanArguments.ProjectSettings.LanguageVersions.PythonLanguageVersion switch
                 {
                     "2.7" => ExecutionEnvironment.PipPython27,
                     "3.11" => ExecutionEnvironment.PipPython311,
                     "3.12" => ExecutionEnvironment.PipPython312,
                     _ => ExecutionEnvironment.PipPython313
                 };
-                return executionEnvironment;
             }
 
             var projectParentRelativeDirectory = GetParentDirectoryNameInConfig(path);
