@@ -46,8 +46,7 @@ namespace Peldera.SourceResolver.SwiftPm.DependencyResolution
             try
             {
                 var workingDirectory = _fileSystem.Path.Combine(_projectContext.ProjectPath, _fileSystem.Path.GetDirectoryName(relativeFilePath) ?? "");
-                var lockFileName = $"{Constants.ResolvedManifestFileName}";
-                var lockFilePath = _fileSystem.Path.Combine(workingDirectory, lockFileName);
+                var lockFilePath = _fileSystem.Path.Combine(workingDirectory, Constants.ResolvedManifestFileName);
                 CheckLockFile(lockFilePath);
 
                 var lockFileContent = await _fileSystem.ReadFileAsync(lockFilePath, _logger, _cancellationToken.CombinedCancellationToken);
