@@ -103,11 +103,11 @@ namespace Peldera.SourceResolver.Bower
 
         private string? GetConfigFileFromSameDirectory(string manifestFileDir)
         {
-            var configFilePathk = _fileSystem.Path.Combine(manifestFileDir, ".bowerrc");
-            if (!_fileSystem.File.Exists(configFilePathk))
+            var configFilePath = _fileSystem.Path.Combine(manifestFileDir, ".bowerrc");
+            if (!_fileSystem.File.Exists(configFilePath))
                 return string.Empty;
-            _logger.Debug($"Found bower config: {configFilePathk}");
-            return configFilePathk;
+            _logger.Debug($"Found bower config: {configFilePath}");
+            return configFilePath;
         }
 
         private string? GetConfigFileUpwardsDirectoryTree(string? manifestFileDir, string baseDirectory)
