@@ -166,12 +166,12 @@ public sealed class BowerDependencyHandler : IBowerDependencyHandler
         packageInfo.IsDevelopment = dependency.IsDevelopment;
         
         var simpleKey   = BuildSimpleKey(packageInfo.GetName(), packageInfo.GetVersion(), packageInfo.IsDevelopment);
-        var sameVersion = packageInfos.TryAdd(simpleKey, packageInfo);
+        var isNewPackage = packageInfos.TryAdd(simpleKey, packageInfo);
 
         var consultedKey = BuildConsultedKey(dependency.Command, packageInfo. IsDevelopment);
         consultedKeys.TryAdd(consultedKey, simpleKey);
             
-        if (!sameVersion)
+        if (!isNewPackage)
             return;
        
         AddUnconsultedDependenciesToTheStack(packageInfo.GetDependencies().EmptyIfNull(), packageInfo.IsDevelopment);
