@@ -242,15 +242,15 @@ public sealed class BowerDependencyHandler : IBowerDependencyHandler
 
     private string BuildCommandString(string name, string version)
     {
-        var osUsesDoubleStrings  = _operatingSystemProvider.IsWindows();
+        var osUsesDoubleQuotes   = _operatingSystemProvider.IsWindows();
         var hasGitLikeStructure  = version.Contains('/') || version.Contains('#');
         var separator            = hasGitLikeStructure ? "=" : "#";
-        return $"{QuoteArgument(name.Trim(), osUsesDoubleStrings)}{separator}{QuoteArgument(version.Trim(), osUsesDoubleStrings)}";
+        return $"{QuoteArgument(name.Trim(), osUsesDoubleQuotes)}{separator}{QuoteArgument(version.Trim(), osUsesDoubleQuotes)}";
     }
 
-    private static string QuoteArgument(string value, bool osUsesDoubleStrings)
+    private static string QuoteArgument(string value, bool osUsesDoubleQuotes)
     {
-        return osUsesDoubleStrings
+        return osUsesDoubleQuotes
             ? "\"" + value.Replace("\"", "\"\"") + "\""
             : "'" + value.Replace("'", "'\\''") + "'";
     }
