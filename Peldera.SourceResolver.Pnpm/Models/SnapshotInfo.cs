@@ -7,6 +7,6 @@ public class SnapshotInfo {
 	public Dictionary<string, string> Dependencies { get; init; } = new();
 
 	[YamlMember(Alias = "optionalDependencies")]
-	public Dictionary<string, string> DevDependencies { get; init; } = new();
+	public Dictionary<string, string> OptionalDependencies { get; init; } = new();
 
 }

@@ -113,9 +113,9 @@ public sealed class PnpmLockFileV9Parser : IParsingStrategy
 			{
 				AddChildRelationships(lockFile.Packages, node, lockFileVersion, snapshot.Value.Dependencies, snapshotNodes, dependencyResolutionService);
 			}
-			if (!snapshot.Value.DevDependencies.IsNullOrEmpty())
+			if (!snapshot.Value.OptionalDependencies.IsNullOrEmpty())
 			{
-				AddChildRelationships(lockFile.Packages, node, lockFileVersion, snapshot.Value.DevDependencies, snapshotNodes, dependencyResolutionService);
+				AddChildRelationships(lockFile.Packages, node, lockFileVersion, snapshot.Value.OptionalDependencies, snapshotNodes, dependencyResolutionService);
 			}
 		}
 
@@ -156,7 +156,7 @@ public sealed class PnpmLockFileV9Parser : IParsingStrategy
 			// is reclassified as non-development. The walk continues through these edges so the
 			// whole subtree is reclassified rather than just its immediate children.
 			foreach (var (depName, depRef) in snapshot.Dependencies.EmptyIfNull()
-				.Concat(snapshot.DevDependencies))
+				.Concat(snapshot.OptionalDependencies))
 			{
 				var childVersion = _parserUtils.TrimPeerDeps(lockfileVersion, depRef);
 				if (packages.TryGetValue($"{depName}@{childVersion}", out var packageInfo))
