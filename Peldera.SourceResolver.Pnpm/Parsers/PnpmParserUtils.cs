@@ -38,9 +38,7 @@ public sealed class PnpmParserUtils : IPnpmParserUtils
 			name = scope + "/" + name;
 		}
 
-		var verseparsedVersion = TrimPeerDeps(lockfileVersion, dPath);
-
-		return (name, verseparsedVersion);
+		return (name, TrimPeerDeps(lockfileVersion, dPath));
 	}
 
 	public string TrimPeerDeps(float lockfileVersion, string dPath)
