@@ -46,8 +46,7 @@ public sealed class PnpmParserUtils : IPnpmParserUtils
 		// v6: peers are separated with _
 		// v9: removed the leading slash from keys and switched to using `(` to distinguish peers
 		string peerChar = lockfileVersion < 6 ? "_" : "(";
-		string trimmedPath = dPath.Split(peerChar)[0];
-		return trimmedPath;
+		return dPath.Split(peerChar)[0];
 	}
 
 	private string TrimRegistry(string pnpmKey, float lockfileVersion)
