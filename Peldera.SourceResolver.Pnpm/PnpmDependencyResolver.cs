@@ -95,7 +95,6 @@ public sealed class PnpmDependencyResolver(
             .WithTypeConverter(new ImporterInfoConverter())
             .Build();
 
-        PnpmLockFile result = yamlDeserializer.Deserialize<PnpmLockFile>(input);
-        return result;
+        return yamlDeserializer.Deserialize<PnpmLockFile>(input);
     }
 }
