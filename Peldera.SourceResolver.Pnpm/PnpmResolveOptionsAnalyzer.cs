@@ -62,25 +62,25 @@ public sealed class PnpmResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         IScanArguments scanArguments)
     {
         // Generate filters
-        ScanFilePattern excludedFilePattern = new();
-        excludedFilePattern.AppendPatterns(Constants.PnpmLockfileScanPattern);
+        ScanFilePattern scanFilePattern = new();
+        scanFilePattern.AppendPatterns(Constants.PnpmLockfileScanPattern);
 
-        string lowerCases = "Pnpm".ToLower();
-        if (scanArguments.AdditionalManifestPatterns.TryGetValue(lowerCases, out ICollection<string>? additionalPatterns))
+        string lowerCaseName = "Pnpm".ToLower();
+        if (scanArguments.AdditionalManifestPatterns.TryGetValue(lowerCaseName, out ICollection<string>? additionalPatterns))
         {
-            excludedFilePattern.AppendPatterns(new ScanFilePattern(string.Join(",", additionalPatterns)));
+            scanFilePattern.AppendPatterns(new ScanFilePattern(string.Join(",", additionalPatterns)));
         }
 
         var analyzerResult = new DependencyResolutionConfiguration();
 
-        var resolvedFiles = relativeFilePaths.Where(p => excludedFilePattern.IsMatchingAnyPattern(p));
+        var resolvedFiles = relativeFilePaths.Where(p => scanFilePattern.IsMatchingAnyPattern(p));
 
-        HashSet<string> filesToExclude = relativeFilePaths.ToHashSet();
+        HashSet<string> relativeFilePathSet = relativeFilePaths.ToHashSet();
 
         foreach (string file in resolvedFiles)
         {
             string packageJsonPath = _fileSystem.Path.Combine(_fileSystem.Path.GetDirectoryName(file) ?? string.Empty, "package.json");
-            bool shouldAnalyze = filesToExclude.Contains(packageJsonPath);
+            bool shouldAnalyze = relativeFilePathSet.Contains(packageJsonPath);
 
             analyzerResult.FileResolveConfigurations.TryAdd(file, new PnpmResolveOptions(shouldAnalyze ? packageJsonPath : null));
         }
