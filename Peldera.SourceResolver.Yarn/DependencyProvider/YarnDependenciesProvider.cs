@@ -162,13 +162,10 @@ public sealed class YarnDependenciesProvider : IYarnDependenciesProvider
     {
         foreach (var (dependencyName, dependency) in lockDependencies)
         {
-            var yarnDependencyValue = dependency;
-            var yarnDependencyKey = dependencyName;
-
             AddDependency(lockDependencies,
                 dependencyResolutionService,
-                yarnDependencyValue,
-                yarnDependencyKey
+                dependency,
+                dependencyName
             );
         }
     }
