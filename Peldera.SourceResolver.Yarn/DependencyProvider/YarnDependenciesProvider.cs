@@ -176,8 +176,6 @@ public sealed class YarnDependenciesProvider : IYarnDependenciesProvider
         string yarnDependencyKey
     )
     {
-        var childDependency = yarnDependencyValue;
-
         if (!TryGetNameFromKey(yarnDependencyKey, out var name))
         {
             return;
@@ -192,7 +190,7 @@ public sealed class YarnDependenciesProvider : IYarnDependenciesProvider
 
         var dependency = new ResolvedDependencyV2
         (
-            childDependency.NodeId,
+            yarnDependencyValue.NodeId,
             name,
             yarnDependencyValue.Version,
             yarnDependencyValue.IsDirect,
