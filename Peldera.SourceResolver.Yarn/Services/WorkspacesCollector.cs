@@ -82,10 +82,10 @@ public sealed class WorkspacesCollector : IWorkspacesCollector
                 continue;
             }
 
-            var os = _operatingSystemProvider.IsWindows() ? matchedFile.Path.Replace("/", "\\") : matchedFile.Path.Replace("\\", "/");
+            var osSpecificPath = _operatingSystemProvider.IsWindows() ? matchedFile.Path.Replace("/", "\\") : matchedFile.Path.Replace("\\", "/");
             var workspaceFile = new WorkspaceFile
             {
-                RelativePath = _fileSystem.Path.Combine(currentDirectory, os),
+                RelativePath = _fileSystem.Path.Combine(currentDirectory, osSpecificPath),
                 FullPath = _fileSystem.Path.Combine(workingDirectory, matchedFile.Path),
                 OriginalContent = content
             };
