@@ -136,8 +136,8 @@ public sealed class YarnConfig : IYarnConfig
             return;
         }
 
-        var readFileAsync = await _fileSystem.ReadFileAsync(config, _logger, _cancellationToken.ScanCombinedCancellationToken);
-        var content = readFileAsync.Split(new[] { "\r\n", "\n", Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+        var fileContent = await _fileSystem.ReadFileAsync(config, _logger, _cancellationToken.ScanCombinedCancellationToken);
+        var content = fileContent.Split(new[] { "\r\n", "\n", Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
             .Where(line => !line.Contains("proxy ") && !Regex.IsMatch(line, "^\\s*(https-)?proxy:"))
             .Concat(proxiesToAdd)
             .ToArray();
