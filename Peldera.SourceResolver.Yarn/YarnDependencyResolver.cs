@@ -275,10 +275,10 @@ public sealed class YarnDependencyResolver : IDependencyResolver
         IReadOnlySet<WorkspaceFile> workspaces,
         string workingDirectory)
     {
-        var boundedYarnFilePath = _fileSystem.Path.Combine(workingDirectory, "package.json");
+        var packageJsonFilePath = _fileSystem.Path.Combine(workingDirectory, "package.json");
 
         var failedToInstall = await _yarnFallbackService.ApplyFallbackSystem(
-            workingDirectory, boundedYarnFilePath, workspaces, false);
+            workingDirectory, packageJsonFilePath, workspaces, false);
 
         dependencyResolutionService.SetDependencyResolverStatus(
             DependencyResolverStatus.PartialData);
