@@ -331,13 +331,13 @@ public class NpmCommandExecutor : INpmCommandExecutor, IExecutionEnvironmentInfo
     {
         _logger.PackageManagerExecutingCommand(packageManager, command, tool);
 
-        var lernaVersion = await _commandExecutor.ExecuteCommand(
+        var commandResult = await _commandExecutor.ExecuteCommand(
             new CommandRequest(string.Empty, command, executionEnvironment), 
             new CommandExecutionTimeout(CommandExecutionTimeoutType.General));
 
-        if (lernaVersion.Success)
+        if (commandResult.Success)
         {
-            return lernaVersion.Output;
+            return commandResult.Output;
         }
 
         _logger.PackageManagerExecutingCommandFailed(packageManager, command, tool);
