@@ -33,9 +33,8 @@ internal sealed class NpmExecutionEnvironmentAnalyzer(IFileSystem fileSystem, IE
                 _fileSystem.Path.GetDirectoryName(currentResolvedFile) ?? string.Empty);
             if (ExistsUnityManifestOnParentFolder(pathDirectory))
             {
-                var json = currentResolvedFile;
                 var filesToIgnore = filePaths.Where(s =>
-                    GetGrandParent(s).StartsWith(GetGrandParent(json))).ToList();
+                    GetGrandParent(s).StartsWith(GetGrandParent(currentResolvedFile))).ToList();
 
                 foreach (var fileToIgnore in filesToIgnore)
                     filePaths.Remove(fileToIgnore);
