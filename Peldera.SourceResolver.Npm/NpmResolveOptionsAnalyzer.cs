@@ -40,7 +40,7 @@ public sealed class NpmResolveOptionsAnalyzer(INpmCommandExecutor npmCommandExec
     private readonly IExecutionTimeCollector _executionTimeCollector = executionTimeCollector;
     private readonly IStoreManifestFiles _storeManifestFiles = storeManifestFiles;
 
-    private const string WorkspacesNotSupportedErrorRegex = "This command does not support workspaces";
+    private const string WorkspacesNotSupportedError = "This command does not support workspaces";
 
     public bool IsQuickAnalyzer => false;
 
@@ -178,7 +178,7 @@ public sealed class NpmResolveOptionsAnalyzer(INpmCommandExecutor npmCommandExec
         catch (PrerequisiteException e)
         {
             this._logger.Warning(e.Message, null);
-            if (e.Error.Contains(WorkspacesNotSupportedErrorRegex))
+            if (e.Error.Contains(WorkspacesNotSupportedError))
             {
                 this._logger.Debug(e.Message + " - This command does not support workspaces");
             }
