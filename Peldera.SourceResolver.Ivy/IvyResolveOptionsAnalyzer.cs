@@ -92,11 +92,11 @@ public sealed class IvyResolveOptionsAnalyzer : IResolveOptionsAnalyzer
 
                 _logger.Debug($"build.xml file: {buildFileRelativePath} resolves " +
                               $"ivy.xml file: {ivyFileRelativePath}");
-                var buildFileKey = RemoveBaseDirectory(baseDirectory, dependencyResolverConfigurationFileParentDirRelativePath);
-                var ivyFileRelativeParentDirectory = RemoveBaseDirectory(baseDirectory, buildFileRelativePath);
+                var ivyFileRelativeParentDirectory = RemoveBaseDirectory(baseDirectory, dependencyResolverConfigurationFileParentDirRelativePath);
+                var buildFileKey = RemoveBaseDirectory(baseDirectory, buildFileRelativePath);
                 var ivyFileKey = RemoveBaseDirectory(baseDirectory, ivyFileRelativePath);
 
-                var ivyResolveOptions = new IvyResolveOptions(ivyFileRelativeParentDirectory, buildFileKey);
+                var ivyResolveOptions = new IvyResolveOptions(buildFileKey, ivyFileRelativeParentDirectory);
                 dependencyResolutionConfiguration.FileResolveConfigurations.Add(ivyFileKey, ivyResolveOptions);
             }
             catch (Exception e)
