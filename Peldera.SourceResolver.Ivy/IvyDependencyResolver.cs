@@ -122,7 +122,7 @@ namespace Peldera.SourceResolver.Ivy
 
         internal string GetIvyReportFilesDirectory(string baseDirectory, IvyResolveOptions options)
         {
-            if (IvyFlagsFilled())
+            if (IvyFlagsMissing())
             {
                 return GetIvyReportFilesDirectory(baseDirectory, options, IvyReportFilesDir);
             }
@@ -145,7 +145,7 @@ namespace Peldera.SourceResolver.Ivy
         private async Task GenerateReportFiles(string baseDirectory, string relativeFilePath, string buildFileRelativePath,
             string ivyReportFilesDir)
         {
-            if (IvyFlagsFilled())
+            if (IvyFlagsMissing())
             {
                 await _ivyFileUtils.PrepareBuildFile(baseDirectory, buildFileRelativePath, relativeFilePath)
                     .ConfigureAwait(false);
@@ -160,7 +160,7 @@ namespace Peldera.SourceResolver.Ivy
             }
         }
 
-        private bool IvyFlagsFilled() =>
+        private bool IvyFlagsMissing() =>
             string.IsNullOrWhiteSpace(_scanArguments?.IvyReportFilesDir) ||
             string.IsNullOrWhiteSpace(_scanArguments?.IvyReportTarget);
 
