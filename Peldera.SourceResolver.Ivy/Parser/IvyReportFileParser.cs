@@ -132,21 +132,21 @@ public sealed class IvyReportFileParser(IExtendedLogger logger, IFileSystem file
     {
         var parentKey = GetModuleKey(dependency.Organisation!, dependency.Name!, dependency.CallerRevision!);
         var nodeId = GetNodeId(resolvedDependencies, parentKey);
-        if (resolvedDependencies.TryGetValue(parentKey, out var parentLock))
+        if (resolvedDependencies.TryGetValue(parentKey, out var parentResolvedDependency))
         {
-            parentLock.Children.Add(child);
+            parentResolvedDependency.Children.Add(child);
         }
         else
         {
-            parentLock = CreateResolvedDependency(
+            parentResolvedDependency = CreateResolvedDependency(
                 nodeId,
                 dependency.Organisation!,
                 dependency.Name!,
                 dependency.CallerRevision!,
                 false);
-            resolvedDependencies.TryAdd(parentKey, parentLock);
+            resolvedDependencies.TryAdd(parentKey, parentResolvedDependency);
             children.TryAdd(parentKey, new List<string>());
-            parentLock.Children.Add(child);
+            parentResolvedDependency.Children.Add(child);
         }
 
         return parentKey;
