@@ -104,7 +104,7 @@ internal sealed class GradleExecutionEnvironmentAnalyzer : IExecutionEnvironment
                 if (_util.WrapperExists(directory))
                 {
                     int version = _util.EvaluateGradleVersionInUse(directory);
-                    if (version <= 0 || version < 5)
+                    if (version <= 0 || version < Constants.MinGradleVersionForJavaAbove8)
                     {
                         AddExecutionEnvironment(executionEnvironments, ExecutionEnvironment.GradleJdk8);
 
