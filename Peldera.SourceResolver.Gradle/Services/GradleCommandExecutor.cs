@@ -78,7 +78,7 @@ public sealed class GradleCommandExecutor : IGradleCommandExecutor, IExecutionEn
         var gradleVersion = gradleToolVersionCommandOutput is not null ? ToolVersionParser.ParseToolVersion(_logger, "Gradle", gradleToolVersionCommandOutput, ParsePackageManagerVersionRegex) : string.Empty;
         var javaVersion = gradleToolVersionCommandOutput is not null ? ToolVersionParser.ParseToolVersion(_logger, "Java", gradleToolVersionCommandOutput, ParseJavaVersionRegex) : string.Empty;
 
-        var defaultJavaLanguageVersion = _featureFlags.LanguageVersionsEnable ? "21" : "11";
+        var defaultJavaLanguageVersion = _featureFlags.LanguageVersionsEnable ? Constants.DefaultLanguageVersionFeatureFlagOn : Constants.DefaultLanguageVersionFeatureFlagOff;
         var requestedJavaVersion = _scanArguments.ProjectSettings.LanguageVersions.JavaLanguageVersion;
         var effectiveJavaVersion = _featureFlags.LanguageVersionsEnable && !string.IsNullOrEmpty(requestedJavaVersion)
             ? requestedJavaVersion
