@@ -95,8 +95,7 @@ public sealed class GradleDependencyResolver : IDependencyResolver
         if (!installationStatus.GradleInstalled && !installationStatus.GradleWrapperInstalled)
         {
             _logger.Error("Gradle package manager is not installed", null);
-            var gradleErrorResult = _dependencyResolutionService.EndDependencyResolution().ToArray();
-            return gradleErrorResult;
+            return _dependencyResolutionService.EndDependencyResolution().ToArray();
         }
 
         // There are scenarios where the gradle wrapper executable can be present in the project but the wrapper is not properly set up (no network connectivity). In this case, we would want to fallback on the gradle executable.
@@ -219,9 +218,7 @@ public sealed class GradleDependencyResolver : IDependencyResolver
                 ManifestFileRelativePath = module.ManifestFile
             });
         }
-        var tempResults = PopulateDependencyResolutionService(constructorGradleResults);
-        
-        return tempResults;
+        return PopulateDependencyResolutionService(constructorGradleResults);
     }
     
     private async Task<IEnumerable<DependencyResolutionResult>> TryToFallback(string projectDirectory, string workingDirectory,
