@@ -100,18 +100,16 @@ public sealed class GradleResolveOptionsAnalyzer : IResolveOptionsAnalyzer
         }
         while (buildGradleFilesRelativePaths.Any())
         {
-            var mainGradleFile = buildGradleFilesRelativePaths.OrderByDescending(f => SettingsFileExist(f, relativeFilePaths)).ThenBy(s => s.Length)
+            var mainGradle = buildGradleFilesRelativePaths.OrderByDescending(f => SettingsFileExist(f, relativeFilePaths)).ThenBy(s => s.Length)
                 .FirstOrDefault() ?? string.Empty;
-            string mainGradle = mainGradleFile;
             GradleResolveOptions? resolveOptions = null;
 
             try
             {
                 _logger.Debug($"Found main gradle: {mainGradle}");
-                var gradlePackageSourceResolveConfiguration =
+                resolveOptions =
                     await GetGradleResolveConfigurationForSingleFile(relativeFilePaths, mainGradle, baseDirectory,
                     targetExecutionEnvironment);
-                resolveOptions = gradlePackageSourceResolveConfiguration;
 
                 var modules = resolveOptions.Modules
                     .Select(m => m.ManifestFile).Concat(resolveOptions.NotIncludedModules.Select(m => m.ManifestFile));
