@@ -112,8 +112,7 @@ public sealed class GradleCommandExecutor : IGradleCommandExecutor, IExecutionEn
 
     private static int GetVersionNumberFromEnvironment(ExecutionEnvironment executionEnvironment)
     {
-        var useGradleEnv = executionEnvironment;
-        return useGradleEnv == ExecutionEnvironment.GradleJdk8 ? 8 : useGradleEnv == ExecutionEnvironment.GradleJdk11 ? 11 : useGradleEnv == ExecutionEnvironment.GradleJdk17 ? 17 : 21;
+        return executionEnvironment == ExecutionEnvironment.GradleJdk8 ? 8 : executionEnvironment == ExecutionEnvironment.GradleJdk11 ? 11 : executionEnvironment == ExecutionEnvironment.GradleJdk17 ? 17 : 21;
     }
 
     public async Task<DependencyServiceResolutionResult<IGradleTextTreeRow>> RunGradleDependenciesCommand(string workingDirectory, string command, ExecutionEnvironment executionEnvironment)
@@ -128,12 +127,11 @@ public sealed class GradleCommandExecutor : IGradleCommandExecutor, IExecutionEn
         }
         try
         {
-            var gradleResult = _gradleTextTreeRow.Parse(result.Output, 
+            return _gradleTextTreeRow.Parse(result.Output, 
                 _scanArguments.GradleExcludedScopes,
                 _scanArguments.GradleIncludedScopes,
                 _scanArguments.GradleDevDependenciesScopes,
                 _scanArguments.GradlePluginDependenciesScopes);
-            return gradleResult;
         }
         catch (PrivateArtifactoryInaccessibleException e)
         {
