@@ -88,10 +88,10 @@ public sealed class GradleDependencyResolver : IDependencyResolver
         _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Gradle);
         _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.Incomplete);
         
-        var resGradleOptions = (GradleResolveOptions) resolveOptions;
+        var gradleResolveOptions = (GradleResolveOptions) resolveOptions;
         var installationStatus = await
-            _gradleService.IsInstalled(workingDirectory, resGradleOptions.UseGradleWrapper, 
-                resGradleOptions.ExecutionEnvironment);
+            _gradleService.IsInstalled(workingDirectory, gradleResolveOptions.UseGradleWrapper, 
+                gradleResolveOptions.ExecutionEnvironment);
         if (!installationStatus.GradleInstalled && !installationStatus.GradleWrapperInstalled)
         {
             _logger.Error("Gradle package manager is not installed", null);
@@ -99,17 +99,17 @@ public sealed class GradleDependencyResolver : IDependencyResolver
         }
 
         // There are scenarios where the gradle wrapper executable can be present in the project but the wrapper is not properly set up (no network connectivity). In this case, we would want to fallback on the gradle executable.
-        resGradleOptions.UseGradleWrapper = installationStatus.GradleWrapperInstalled;
+        gradleResolveOptions.UseGradleWrapper = installationStatus.GradleWrapperInstalled;
 
         try
         {
-            if (originalContentOfFiles.TryGetValue(buildFilePath, out var newContent))
+            if (originalContentOfFiles.TryGetValue(buildFilePath, out var buildFileContent))
             {
-                await ChangeTasksToUseDoLast(path: buildFilePath, fileContent: newContent!);
+                await ChangeTasksToUseDoLast(path: buildFilePath, fileContent: buildFileContent!);
             }
 
             return await GenerateDependencyTree(baseDirectory, workingDirectory, relativeFilePath,
-                resGradleOptions, originalContentOfFiles);
+                gradleResolveOptions, originalContentOfFiles);
         }
         catch (PackageManagerException pmException)
         {
@@ -190,14 +190,14 @@ public sealed class GradleDependencyResolver : IDependencyResolver
     private async Task<IEnumerable<DependencyResolutionResult>> TryNormalFlow(
         string workingDirectory, GradleResolveOptions resolveOptions)
     {
-        var constructorGradleResults = new List<DependencyServiceResolutionResult<IGradleTextTreeRow>>();
-        var (constructorTree, isPartialResult) =
+        var gradleResults = new List<DependencyServiceResolutionResult<IGradleTextTreeRow>>();
+        var (mainTree, isPartialResult) =
             await _gradleService.ResolveDependencies(workingDirectory, resolveOptions.ExecutionEnvironment,
                 resolveOptions.UseGradleWrapper);
 
-        constructorGradleResults.Add(new DependencyServiceResolutionResult<IGradleTextTreeRow>
+        gradleResults.Add(new DependencyServiceResolutionResult<IGradleTextTreeRow>
         {
-            Dependencies = constructorTree,
+            Dependencies = mainTree,
             IsPartialResult = isPartialResult,
             ManifestFileRelativePath = resolveOptions.MainGradle
         });
@@ -211,14 +211,14 @@ public sealed class GradleDependencyResolver : IDependencyResolver
             {
                 _logger.Info($"Resolved 0 dependencies for module {module.Name}");
             }
-            constructorGradleResults.Add(new DependencyServiceResolutionResult<IGradleTextTreeRow>
+            gradleResults.Add(new DependencyServiceResolutionResult<IGradleTextTreeRow>
             {
                 Dependencies = tree,
                 IsPartialResult = isPartialResultModule,
                 ManifestFileRelativePath = module.ManifestFile
             });
         }
-        return PopulateDependencyResolutionService(constructorGradleResults);
+        return PopulateDependencyResolutionService(gradleResults);
     }
     
     private async Task<IEnumerable<DependencyResolutionResult>> TryToFallback(string projectDirectory, string workingDirectory,
@@ -227,12 +227,12 @@ public sealed class GradleDependencyResolver : IDependencyResolver
         try
         {
             // We keep the build files we are going to change
-            var someTasks = new List<Task>
+            var keepFileTasks = new List<Task>
             {
                 KeepModuleFiles(originalContentOfFiles, projectDirectory, resolveOptions.Modules),
                 KeepPropertiesFile(originalContentOfFiles, projectDirectory)
             };
-            await Task.WhenAll(someTasks);
+            await Task.WhenAll(keepFileTasks);
             
             // maven fallback
             var results = new List<DependencyResolutionResult>();
