@@ -173,8 +173,8 @@ public sealed class GradleResolveOptionsAnalyzer : IResolveOptionsAnalyzer
 
     private bool SettingsFileExist(string relativePath, IEnumerable<string> files)
     {
-        string absoluteDirectory = _fileSystem.Path.GetDirectoryName(relativePath) ?? string.Empty;
-        return GetSettingsGradleFiles(files, absoluteDirectory).Any();
+        string directory = _fileSystem.Path.GetDirectoryName(relativePath) ?? string.Empty;
+        return GetSettingsGradleFiles(files, directory).Any();
     }
 
     private async Task<GradleResolveOptions> GetGradleResolveConfigurationForSingleFile(IEnumerable<string> files, string gradleBuild, string projectDirectory, ExecutionEnvironment targetExecutionEnvironment)
