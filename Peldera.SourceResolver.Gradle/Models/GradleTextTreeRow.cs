@@ -226,7 +226,7 @@ namespace Peldera.SourceResolver.Gradle.Models
             out string groupId, out string artifactId, out string version, out int hierarchyIndex, out bool fail)
         {
             //sample input blueprint: "+--- io.swagger:swagger-annotations:1.5.21 -> 1.6.12"
-            var dependencySplitBySpace = flatDependencyLine.TrimEnd().Split(':');
+            var dependencySplitByColon = flatDependencyLine.TrimEnd().Split(':');
             hierarchyIndex = GetHierarchyLevel(flatDependencyLine);
 
             //initialize out variables
@@ -241,12 +241,12 @@ namespace Peldera.SourceResolver.Gradle.Models
                 return;
             }
 
-            groupId = dependencySplitBySpace[0].Trim(_dependencyCharsPrefix).Substring(hierarchyIndex).Trim();
+            groupId = dependencySplitByColon[0].Trim(_dependencyCharsPrefix).Substring(hierarchyIndex).Trim();
 
-            if (dependencySplitBySpace.Length == 3)
+            if (dependencySplitByColon.Length == 3)
             {
-                artifactId = dependencySplitBySpace[1].Trim();
-                var releaseVersionSplit = dependencySplitBySpace[2].Split("->");
+                artifactId = dependencySplitByColon[1].Trim();
+                var releaseVersionSplit = dependencySplitByColon[2].Split("->");
                 if (releaseVersionSplit.Last()
                     .EndsWith("FAILED", StringComparison.OrdinalIgnoreCase))
                 {
@@ -256,7 +256,7 @@ namespace Peldera.SourceResolver.Gradle.Models
 
                 version = CleanVersion(releaseVersionSplit.Last());
             }
-            else if (dependencySplitBySpace.Length < 2)
+            else if (dependencySplitByColon.Length < 2)
             {
                 return;
             }
@@ -266,7 +266,7 @@ namespace Peldera.SourceResolver.Gradle.Models
 
             //third or second item can be artifact:originalVersion -> releaseVersion
             //or second item can be released version by itself if a "->" separator was not used in the version
-            var versionSplit = dependencySplitBySpace[1].Split("->");
+            var versionSplit = dependencySplitByColon[1].Split("->");
 
             if (versionSplit.Length == 2) //if two split parts, the second splitted item is end version
             {
@@ -282,9 +282,9 @@ namespace Peldera.SourceResolver.Gradle.Models
             }
 
             //cross project dependencies
-            if (dependencySplitBySpace.Length == 2 && dependencySplitBySpace[0].TrimEnd().EndsWith("project"))
+            if (dependencySplitByColon.Length == 2 && dependencySplitByColon[0].TrimEnd().EndsWith("project"))
             {
-                artifactId = dependencySplitBySpace[1];
+                artifactId = dependencySplitByColon[1];
             }
         }
 
