@@ -13,7 +13,7 @@ namespace Peldera.SourceResolver.Gradle.Models
 {
     public sealed class GradleTextTreeRow : IGradleTextTreeRow
     {
-        private static readonly Regex PrivateVersionSuffix = new Regex(
+        private static readonly Regex RangedVersionRegex = new Regex(
             "^(?<openRange>[()\\[\\]])(?<rangeLimits>[^()\\[\\]]+)(?<closeRange>[()\\[\\]])$|^(?<rangeLowerbound>[^+]*)\\+$",
             RegexOptions.Compiled);
 
@@ -326,7 +326,7 @@ namespace Peldera.SourceResolver.Gradle.Models
 
         private bool IsRangedVersion(string version)
         {
-            return PrivateVersionSuffix.Match(version).Success;
+            return RangedVersionRegex.Match(version).Success;
         }
 
         private sealed class GroupDependencies
