@@ -62,18 +62,18 @@ public sealed class GradlePreRequisiteChecker
 
     private static string CollectWrapperVersion(string output)
     {
-        var versionWasSuccessful = VersionMatcher.Match(output);
+        var versionMatch = VersionMatcher.Match(output);
 
-        if (!versionWasSuccessful.Success)
+        if (!versionMatch.Success)
         {
             return string.Empty;
         }
 
-        if (!versionWasSuccessful.Groups["version"].Success)
+        if (!versionMatch.Groups["version"].Success)
         {
             return string.Empty;
         }
 
-        return versionWasSuccessful.Groups["version"].Value;
+        return versionMatch.Groups["version"].Value;
     }
 }
