@@ -215,13 +215,13 @@ public sealed class GradleCommandExecutor : IGradleCommandExecutor, IExecutionEn
     {
        try
        {
-           var wrapPath = executionModule + " --version";
+           var wrapperVersionCommand = executionModule + " --version";
            var preRequisiteChecker = new GradlePreRequisiteChecker(_logger,
-               _preRequisitesFactory.Create(wrapPath, CheckWrapperVersion(workingDirectory, envVars), WrapperDownloadFail, 
+               _preRequisitesFactory.Create(wrapperVersionCommand, CheckWrapperVersion(workingDirectory, envVars), WrapperDownloadFail, 
                    new SwitchGradleDownloadUrl(_util, workingDirectory, gradleVersion: null)),
-               _preRequisitesFactory.Create(wrapPath, CheckWrapperVersion(workingDirectory, envVars), WrapperDownloadFail, 
+               _preRequisitesFactory.Create(wrapperVersionCommand, CheckWrapperVersion(workingDirectory, envVars), WrapperDownloadFail, 
                    new SwitchGradleDownloadUrl(_util, workingDirectory, _environmentVariableProvider.GetEnvironmentVariable("GRADLE_VERSION"))), 
-               _preRequisitesFactory.Create(wrapPath, CheckWrapperVersion(workingDirectory, envVars), output => output.ExitCode != 0));
+               _preRequisitesFactory.Create(wrapperVersionCommand, CheckWrapperVersion(workingDirectory, envVars), output => output.ExitCode != 0));
            var version = await preRequisiteChecker.Check();
            if (version == null)
            {
