@@ -105,7 +105,7 @@ public sealed class ManualProjectBuilder : BaseProjectBuilder
                             var moduleNameCorrected = !matcher.Groups["path"].Value.IsNullOrEmpty()
                                 ? $"{matcher.Groups["path"].Value}:{matcher.Groups["name"].Value}"
                                 : matcher.Groups["name"].Value ?? "";
-                            await this.AddModule(projectDirectory, basePath, settingsFileContent, moduleNameCorrected.ToString(),
+                            await this.AddModule(projectDirectory, basePath, settingsFileContent, moduleNameCorrected,
                                 modules, executionEnvironment, useWrapper);
                         }
                         else
