@@ -192,11 +192,11 @@ public sealed class ManualProjectBuilder : BaseProjectBuilder
             "build.gradle.kts"
         };
 
-        foreach (var buildFilePrefix in buildFiles)
+        foreach (var buildFileName in buildFiles)
         {
             var buildFileParts = !isFlatModule ? new List<string> {basePath} : new List<string> {_fileSystem.Path.GetDirectoryName(basePath)!};
             buildFileParts.AddRange(module.Split(':'));
-            buildFileParts.Add(buildFilePrefix);
+            buildFileParts.Add(buildFileName);
 
             var relativePath = _fileSystem.Path.Combine(buildFileParts.ToArray());
             
