@@ -63,8 +63,8 @@ public sealed class MavenTemplate : AbstractTemplate
         };
 
         XmlSerializer serializer = new(typeof(MavenProject));
-        await using Utf8StringWriter sww = new();
-        await using XmlWriter writer = XmlWriter.Create(sww, new XmlWriterSettings
+        await using Utf8StringWriter stringWriter = new();
+        await using XmlWriter writer = XmlWriter.Create(stringWriter, new XmlWriterSettings
                                                               {
                                                                   Async = true,
                                                                   Indent = true,
@@ -73,7 +73,7 @@ public sealed class MavenTemplate : AbstractTemplate
                                                               });
 
         serializer.Serialize(writer, mavenProject);
-        string result = sww.ToString();
+        string result = stringWriter.ToString();
         
         string newFileName = Path.Combine(_fileSystem.Path.GetDirectoryName(buildFile) ?? string.Empty, "pom.xml");
         await _fileSystem.WriteFileAsync(newFileName, result, _cancellationToken.ScanCombinedCancellationToken);
