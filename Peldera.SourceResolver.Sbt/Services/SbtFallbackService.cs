@@ -130,8 +130,8 @@ public sealed class SbtFallbackService : ISbtFallbackService
 
     private async Task<string> ReadIvyDependencyTemplate()
     {
-        await using var workflowFile = _resourceProvider.GetResourceStream<NamespaceProvider>(@"Resources.ivy.xml");
-        using var reader = new StreamReader(workflowFile);
+        await using var resourceStream = _resourceProvider.GetResourceStream<NamespaceProvider>(@"Resources.ivy.xml");
+        using var reader = new StreamReader(resourceStream);
 
         return await reader.ReadToEndAsync(_cancellationToken.ScanCombinedCancellationToken);
     }
@@ -155,9 +155,9 @@ public sealed class SbtFallbackService : ISbtFallbackService
         try 
         {
             var fileName = _fileSystem.Path.Combine(fileDir, @"jars", $"{module}.jar");
-            await using var workflowFile = _resourceProvider.GetResourceStream<NamespaceProvider>(@"Resources.jar-file.jar");
+            await using var resourceStream = _resourceProvider.GetResourceStream<NamespaceProvider>(@"Resources.jar-file.jar");
 
-            await _fileSystem.CopyTo(workflowFile, fileName, _cancellationToken.ScanCombinedCancellationToken);
+            await _fileSystem.CopyTo(resourceStream, fileName, _cancellationToken.ScanCombinedCancellationToken);
         }
         catch (Exception ex)
         {

@@ -189,11 +189,11 @@ public abstract class AbstractTemplate : IFallbackTemplate
             return string.Empty;
         }
 
-        await using Stream workflowFile =
+        await using Stream resourceStream =
             new EmbeddedResourceKey<INamespaceProvider>(TemplateName)
                 .OpenResourceStream();
         
-        using StreamReader reader = new(workflowFile);
+        using StreamReader reader = new(resourceStream);
         return await reader.ReadToEndAsync();
     }
     
