@@ -77,8 +77,7 @@ namespace Peldera.SourceResolver.Sbt
             {
                 _logger.Error("Sbt package manager is not installed");
 
-                var failedResult = _dependencyResolutionService.EndDependencyResolution();
-                return failedResult.ToArray();
+                return _dependencyResolutionService.EndDependencyResolution().ToArray();
             }
 
             try

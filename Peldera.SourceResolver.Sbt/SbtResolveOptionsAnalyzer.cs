@@ -32,9 +32,7 @@ namespace Peldera.SourceResolver.Sbt
         public async Task<DependencyResolutionConfiguration> GenerateResolveOptions(IEnumerable<string> relativeFilePaths, string baseDirectory)
         {
             var metricTags = new Dictionary<string, string> { { "PackageManager", "Sbt" } };
-            var resolveOption = await _executionTimeCollector.CollectExecutionTimeForPackageManagerAsync(() => GenerateResolveOptionsAnalyzer(baseDirectory, relativeFilePaths), "ResolveOptionsAnalyzerPM", metricTags);
-
-            return resolveOption;
+            return await _executionTimeCollector.CollectExecutionTimeForPackageManagerAsync(() => GenerateResolveOptionsAnalyzer(baseDirectory, relativeFilePaths), "ResolveOptionsAnalyzerPM", metricTags);
         }
 
         private async Task<DependencyResolutionConfiguration> GenerateResolveOptionsAnalyzer(string baseDirectory, IEnumerable<string> relativeFilePaths)

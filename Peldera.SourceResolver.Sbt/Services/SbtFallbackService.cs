@@ -104,9 +104,7 @@ public sealed class SbtFallbackService : ISbtFallbackService
     private string CreateDependencyFolder(string organization)
     {
         var userFilePath = _userContext.GetUserFilePath();
-        var completeFolderPath = _fileSystem.Path.Combine(userFilePath, ".ivy2", "local", organization);
-
-        return completeFolderPath;
+        return _fileSystem.Path.Combine(userFilePath, ".ivy2", "local", organization);
     }
 
     private IEnumerable<string> GetFailedModules(string commandOutput)

@@ -145,9 +145,7 @@ public sealed class SbtService : ISbtService
     {
         try
         {
-            var dependencies = SbtTextTreeRow.Parse(await _fileSystem.ReadFileAsync(dotFilePath, _logger, _cancellationToken.ScanCombinedCancellationToken));
-    
-            return dependencies;
+            return SbtTextTreeRow.Parse(await _fileSystem.ReadFileAsync(dotFilePath, _logger, _cancellationToken.ScanCombinedCancellationToken));
         }
         catch (BuildDependenciesHierarchyException ex)
         {
