@@ -40,16 +40,16 @@ namespace Peldera.SourceResolver.Sbt
             var dependencyResolutionConfiguration = new DependencyResolutionConfiguration();
             var sbtResolutionConfiguration = new SbtResolutionConfiguration();
             var sbtManifestFilesRelativePaths = GetManifestFilesRelativePaths(sbtResolutionConfiguration, relativeFilePaths);
-            foreach (var absolutePath in sbtManifestFilesRelativePaths)
+            foreach (var relativeFilePath in sbtManifestFilesRelativePaths)
             {
                 try
                 {
-                    _logger.Debug("Found sbt file: " + absolutePath);
-                    dependencyResolutionConfiguration.FileResolveConfigurations.Add(absolutePath, new ResolveOptions(Infrastructure.DependencyType.Sbt, nameof(SbtDependencyResolver), false));
+                    _logger.Debug("Found sbt file: " + relativeFilePath);
+                    dependencyResolutionConfiguration.FileResolveConfigurations.Add(relativeFilePath, new ResolveOptions(Infrastructure.DependencyType.Sbt, nameof(SbtDependencyResolver), false));
                 }
                 catch (System.Exception exception)
                 {
-                    _logger.Warning($"Fail to add {absolutePath} to resolution", exception);
+                    _logger.Warning($"Fail to add {relativeFilePath} to resolution", exception);
                 }
             }
 
