@@ -106,14 +106,14 @@ public sealed class SbtService : ISbtService
     {
         var result = new List<DependencyServiceResolutionResult<SbtTextTreeRow>>();
 
-        var uniquePaths = dotFilesPaths.Select(GetDotFilePath).Distinct();
+        var uniquePaths = dotFilesPaths.Select(GetDotFileDirectory).Distinct();
 
-        foreach (var dotFilePath in uniquePaths)
+        foreach (var dotFileDirectory in uniquePaths)
         {
-            _logger.Info($"Collecting dependencies from: {dotFilePath}");
+            _logger.Info($"Collecting dependencies from: {dotFileDirectory}");
 
-            var dependenciesCompile = _fileSystem.Path.Combine(dotFilePath, "dependencies-compile.dot");
-            var dependenciesTest = _fileSystem.Path.Combine(dotFilePath, "dependencies-test.dot");
+            var dependenciesCompile = _fileSystem.Path.Combine(dotFileDirectory, "dependencies-compile.dot");
+            var dependenciesTest = _fileSystem.Path.Combine(dotFileDirectory, "dependencies-test.dot");
             
             try
             {
@@ -126,7 +126,7 @@ public sealed class SbtService : ISbtService
             }
             catch (Exception ex)
             {
-                _logger.Warning($"An error occured while parsing dependencies for path: {dotFilePath}", ex);
+                _logger.Warning($"An error occured while parsing dependencies for path: {dotFileDirectory}", ex);
                 continue;
             }
             finally
@@ -139,7 +139,7 @@ public sealed class SbtService : ISbtService
         return result;
     }
 
-    private string GetDotFilePath(string s) => _fileSystem.Path.GetDirectoryName(s) ?? string.Empty;
+    private string GetDotFileDirectory(string s) => _fileSystem.Path.GetDirectoryName(s) ?? string.Empty;
 
     private async Task<DependencyServiceResolutionResult<SbtTextTreeRow>> GetDependencies(string dotFilePath)
     {
