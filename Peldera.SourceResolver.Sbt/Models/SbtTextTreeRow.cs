@@ -75,7 +75,7 @@ public sealed class SbtTextTreeRow : ITextTreeRow
             // Details: https://www.scala-sbt.org/0.13/docs/Dependency-Management.html#Conflict+management
             var source = match.Groups["source"].Value;
             var target = match.Groups["target"].Value;
-            var isEvicted = match.Groups["evicted"].Value;
+            var evictedAttribute = match.Groups["evicted"].Value;
             // Self-edges are skipped so that no node becomes its own child.
             if (source == target)
             {
@@ -84,7 +84,7 @@ public sealed class SbtTextTreeRow : ITextTreeRow
 
             var root = GetNode(allDependencies, source) ?? CreateNode(allDependencies, source, true);
             // Set from the latest edge leaving this source, so an earlier value is overwritten.
-            root.Evicted = !string.IsNullOrEmpty(isEvicted);
+            root.Evicted = !string.IsNullOrEmpty(evictedAttribute);
 
             var child = GetNode(allDependencies, target) ?? CreateNode(allDependencies, target, false);
             // Any node that appears as a target stops being a root, even if it was first seen as a
