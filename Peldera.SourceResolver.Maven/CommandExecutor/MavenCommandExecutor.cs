@@ -36,27 +36,27 @@ namespace Peldera.SourceResolver.Maven.CommandExecutor
             ExecutionEnvironment executionEnvironment)
         {
             var executionEnvironmentInfo = ExecutionEnvironmentInfo.Empty;
-            var javaVersionOutput = await GetToolVersionOutput(executionEnvironment, Constants.PackageManager, CheckMavenInstallCommand);
-            if (string.IsNullOrWhiteSpace(javaVersionOutput))
+            var mavenVersionOutput = await GetToolVersionOutput(executionEnvironment, Constants.PackageManager, CheckMavenInstallCommand);
+            if (string.IsNullOrWhiteSpace(mavenVersionOutput))
             {
                 // Failed to resolve execution environment. It is possible the package manager is not supported
                 return executionEnvironmentInfo;
             }
 
-            var javaVersion = ToolVersionParser.ParseToolVersion(_logger, Constants.Tool, javaVersionOutput,
+            var javaVersion = ToolVersionParser.ParseToolVersion(_logger, Constants.Tool, mavenVersionOutput,
                 ParseJavaVersionRegex);
 
             var packageManagerVersion = ToolVersionParser.ParseToolVersion(_logger, Constants.PackageManager,
-                javaVersionOutput, ParsePackageManagerVersionRegex);
+                mavenVersionOutput, ParsePackageManagerVersionRegex);
             return executionEnvironmentInfo.WithPackageManagerInfo(Constants.PackageManager, packageManagerVersion)
                 .WithLanguageInfo(Constants.Tool, javaVersion);
         }
 
         public async Task<bool> IsMavenInstalled()
         {
-            var isMavenInstalled =
+            var versionOutput =
                 await GetToolVersionOutput(ExecutionEnvironment.Maven, Constants.PackageManager, CheckMavenInstallCommand);
-            return isMavenInstalled != null;
+            return versionOutput != null;
         }
 
         public Task<bool> IsNativeMavenApiInstalled()
