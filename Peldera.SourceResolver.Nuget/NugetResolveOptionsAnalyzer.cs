@@ -85,18 +85,18 @@ public sealed class NugetResolveOptionsAnalyzer : IResolveOptionsAnalyzer
                 LogException(nugetConfigRelativePath, ex);
             }
         }
-        foreach (var nugetConfigRelativePath in manifestFiles.ToArray())
+        foreach (var manifestFile in manifestFiles.ToArray())
         {
             try
             {
                 Maybe<string> nugetConfigFullPath = externalConfig == null ? Maybe<string>.None : Maybe<string>.Set(externalConfig);
-                var executionEnvironment = await _dotnetFrameworkProvider.GetDotnetEnvironment(baseDirectory, nugetConfigRelativePath);
-                resolveOptions.FileResolveConfigurations.TryAdd(nugetConfigRelativePath,
+                var executionEnvironment = await _dotnetFrameworkProvider.GetDotnetEnvironment(baseDirectory, manifestFile);
+                resolveOptions.FileResolveConfigurations.TryAdd(manifestFile,
                     new NugetResolveOptions(nugetConfigFullPath, executionEnvironment));
             }
             catch (Exception ex)
             {
-                LogException(nugetConfigRelativePath, ex);
+                LogException(manifestFile, ex);
             }
         }
         var legacyManifestFiles = GetLegacyManifestFiles(relativeFilePaths);
