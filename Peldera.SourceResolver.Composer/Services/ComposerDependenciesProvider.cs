@@ -25,9 +25,9 @@ public sealed class ComposerDependenciesProvider : IComposerDependenciesProvider
     {
         if (composerCommandResults.AllDependencies.All(x => x.Name != dependency.Name)) return null;
         
-        var nugetPackage = composerCommandResults.AllDependencies.First(x => x.Name == dependency.Name);
+        var installedDependency = composerCommandResults.AllDependencies.First(x => x.Name == dependency.Name);
         var isDevelopment = composerCommandResults.ProdDependencies.FirstOrDefault(x => x.Name == dependency.Name) == null;
-        var composerDependency = CreateDependency(Guid.NewGuid(), dependency.Name, nugetPackage.Version, isDirect, isDevelopment);
+        var composerDependency = CreateDependency(Guid.NewGuid(), dependency.Name, installedDependency.Version, isDirect, isDevelopment);
 
         var children = new List<ResolvedDependencyV2>();
         foreach (var childDependency in dependency.Dependencies)
