@@ -17,13 +17,11 @@ public static class LockFileOptionsExtensions
     {
         if (!options.TryGetValue(key, out var value1))
         {
-            var obj = default(TValue);
-            value1 = obj;
+            value1 = default(TValue);
         }
 
         value = value1;
-        var strs = options.ShallowClone(key);
-        return strs;
+        return options.ShallowClone(key);
     }
         
     private static IDictionary<TKey, TValue> ShallowClone<TKey, TValue>(this IDictionary<TKey, TValue> dict,
