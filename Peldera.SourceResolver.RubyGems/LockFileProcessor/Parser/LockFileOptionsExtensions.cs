@@ -15,12 +15,12 @@ public static class LockFileOptionsExtensions
     public static IDictionary<TKey, TValue> RemoveKey<TKey, TValue>(this IDictionary<TKey, TValue> options, TKey key,
         out TValue value)
     {
-        if (!options.TryGetValue(key, out var value1))
+        if (!options.TryGetValue(key, out var existingValue))
         {
-            value1 = default(TValue);
+            existingValue = default(TValue);
         }
 
-        value = value1;
+        value = existingValue;
         return options.ShallowClone(key);
     }
         
