@@ -221,7 +221,7 @@ namespace Peldera.SourceResolver.RubyGems.LockFileProcessor.Parser
 
             var name = match.Groups[2].Value;
             var versionString = match.Groups[3].Value;
-            var matchGroups1NestedGroup = match.Groups[5]?.Value;
+            var pinnedSourceMarker = match.Groups[5]?.Value;
             if (!string.IsNullOrEmpty(versionString))
             {
                 versionString = string.Join(", ", versionString.Split(',').Select(s => s.Trim()));
@@ -229,7 +229,7 @@ namespace Peldera.SourceResolver.RubyGems.LockFileProcessor.Parser
             var dep = new GemDependency(name, new GemVersion(versionString));
 
             // Link this dependency to a source
-            if (!string.IsNullOrEmpty(matchGroups1NestedGroup))
+            if (!string.IsNullOrEmpty(pinnedSourceMarker))
             {
                 var sources = Specs.Where((v, _) => v.Name == dep.Name).ToList();
 
