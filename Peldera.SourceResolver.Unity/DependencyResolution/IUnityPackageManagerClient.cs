@@ -7,5 +7,5 @@ public interface IUnityPackageManagerClient
     public Task<IDictionary<string, PackageLockDependencyEntry>> ResolveLock(string baseDirectory, string relativeFilePath);
     public Task<IDictionary<string, string>> Resolve(string baseDirectory, string relativeFilePath);
     
-    public Task<IDictionary<string, string>> ResolveTransitive(string baseDirectory, string packagesDirectory);
+    public Task<IDictionary<string, string>> ResolveTransitive(string baseDirectory, string relativeFileName);
 }
