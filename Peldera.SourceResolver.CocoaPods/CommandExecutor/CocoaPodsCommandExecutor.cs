@@ -45,7 +45,7 @@ public sealed class CocoaPodsCommandExecutor : ICocoaPodsCommandExecutor
     public async Task<ExecutionEnvironmentInfo> GetExecutionEnvironmentInfo(ExecutionEnvironment executionEnvironment)
     {
         var podVersionRaw = await GetToolVersionOutput(executionEnvironment, PackageManager, CheckAvailable);
-        var packageManagerVersion = podVersionRaw == null ? string.Empty : ToolVersionParser.ParseToolVersion(_logger, PackageManager, podVersionRaw, (Regex?)null);
+        var packageManagerVersion = podVersionRaw == null ? string.Empty : ToolVersionParser.ParseToolVersion(_logger, PackageManager, podVersionRaw, null);
 
         return ExecutionEnvironmentInfo.Empty.WithPackageManagerInfo(PackageManager, packageManagerVersion);
     }
