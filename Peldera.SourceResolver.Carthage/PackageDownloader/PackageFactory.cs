@@ -17,12 +17,12 @@ namespace Peldera.SourceResolver.Carthage.PackageDownloader
             if (!packageLineMatch.Success)
                 return null;
 
-            var count = packageLineMatch.Groups["constraint"].Value;
+            var constraintSign = packageLineMatch.Groups["constraint"].Value;
             var version = packageLineMatch.Groups["version"].Value;
             var repositoryType = packageLineMatch.Groups["type"].Value;
             var url = packageLineMatch.Groups["url"].Value;
 
-            var versionConstraint = count.ToCarthageVersionConstraint(version);
+            var versionConstraint = constraintSign.ToCarthageVersionConstraint(version);
             var type = repositoryType.ToCarthagePackageRepositoryType();
 
             return new CarthagePackage(origin, type, url, versionConstraint);
