@@ -228,8 +228,8 @@ namespace Peldera.SourceResolver.Carthage.Services
                     {
                         try
                         {
-                            var immediateFolderName = manifestDependency.Url.Trim('"', '\'');
-                            var folder = immediateFolderName[(1 + immediateFolderName.LastIndexOf('/'))..];
+                            var url = manifestDependency.Url.Trim('"', '\'');
+                            var folder = url[(1 + url.LastIndexOf('/'))..];
                             var packagePath = Path.Combine(projectPath, CarthageCheckouts, folder);
 
                             await RecursiveBuildDependenciesTree(manifestDependency, packagePath, childDependency);
