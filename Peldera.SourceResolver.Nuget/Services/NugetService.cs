@@ -267,11 +267,11 @@ public sealed class NugetService : INugetService
 
     private bool ShouldResolvePartialResults(int exitCode) => _shouldResolvePartialResults && exitCode != 0;
 
-    public async Task<ResolveAssetsDependenciesModel> ParseProjectAssetsJson(string relativeFilePath, string output)
+    public async Task<ResolveAssetsDependenciesModel> ParseProjectAssetsJson(string relativeFilePath, string projectAssetsPath)
     {
         _logger.Debug($"Found project.assets.json file for manifest '{relativeFilePath}', parsing it for dependencies.");
         var projectAssetsParser = new ProjectAssetsParser(_fileSystem, _logger, _cancellationToken.ScanCombinedCancellationToken);
-        return await projectAssetsParser.ParseProjectAssets(output, relativeFilePath);
+        return await projectAssetsParser.ParseProjectAssets(projectAssetsPath, relativeFilePath);
     }
 
     public async Task<ResolveDependenciesModel> ParsePackagesLockfile(string relativeFilePath, string lockfilePath)
