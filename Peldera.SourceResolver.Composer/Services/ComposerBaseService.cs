@@ -143,17 +143,17 @@ public abstract class ComposerBaseService : IComposerService
     
     protected static Exception ParseInstallCommandError(CommandResult processOutput, string command)
     {
-        var fullErrorMessage = Regex.Match(processOutput.Error, PrivateArtifactoryError);
-        if (!fullErrorMessage.Success)
+        var privateArtifactoryMatch = Regex.Match(processOutput.Error, PrivateArtifactoryError);
+        if (!privateArtifactoryMatch.Success)
         {
             return new InstallDependenciesFailureException(
                 "Failed to install Composer dependencies",
                 ResolvingModuleType.COMPOSER, command, processOutput.Error, processOutput.Output);
         }
 
-        var users = fullErrorMessage.Groups[1].Captures.Select(x => "Can't access address: " + x.Value);
+        var unreachableArtifacts = privateArtifactoryMatch.Groups[1].Captures.Select(x => "Can't access address: " + x.Value);
         return new PrivateArtifactoryInaccessibleException(
-            "Failed to install Composer dependencies " + Environment.NewLine + string.Join(Environment.NewLine, users), ResolvingModuleType.COMPOSER, command, processOutput.Error, processOutput.Output);
+            "Failed to install Composer dependencies " + Environment.NewLine + string.Join(Environment.NewLine, unreachableArtifacts), ResolvingModuleType.COMPOSER, command, processOutput.Error, processOutput.Output);
     }
 
     private async Task<ComposerShowOutput> GetDependenciesTree(string composerPath, string workingDirectory)
