@@ -111,8 +111,7 @@ public abstract class ComposerBaseService : IComposerService
         var output = await GetDependenciesTree(ComposerPath, workingDirectory);
         if (output.Dependencies.IsNullOrEmpty())
         {
-            var command = $"'{ComposerPath} {ArgsToInstallDependenciesUsingConfig}' command did not install any dependencies.";
-            _logger.Info(command);
+            _logger.Info($"'{ComposerPath} {ArgsToInstallDependenciesUsingConfig}' command did not install any dependencies.");
         }
 
         return output.Dependencies;
@@ -123,8 +122,7 @@ public abstract class ComposerBaseService : IComposerService
         var output = await GetDependenciesList(ComposerPath, workingDirectory, ArgsToListDependencies);
         if (output.Dependencies.IsNullOrEmpty())
         {
-            var command = $"'{ComposerPath} {ArgsToInstallDependenciesUsingConfig}' command did not install any dependencies.";
-            _logger.Info(command);
+            _logger.Info($"'{ComposerPath} {ArgsToInstallDependenciesUsingConfig}' command did not install any dependencies.");
         }
 
         return output.Dependencies;
@@ -135,8 +133,7 @@ public abstract class ComposerBaseService : IComposerService
         var output = await GetDependenciesList(ComposerPath, workingDirectory, ArgsToListDependenciesNoDev);
         if (output.Dependencies.IsNullOrEmpty())
         {
-            var command = $"'{ComposerPath} {ArgsToInstallDependenciesUsingConfig}' command did not install any dependencies.";
-            _logger.Info(command);
+            _logger.Info($"'{ComposerPath} {ArgsToInstallDependenciesUsingConfig}' command did not install any dependencies.");
         }
         return output.Dependencies;
     }
