@@ -85,13 +85,12 @@ public abstract class ComposerBaseService : IComposerService
 
     private async Task<ComposerCommandResults> GetCommandResults(string workingDirectory)
     {
-        var composerCommandResults = new ComposerCommandResults()
+        return new ComposerCommandResults()
         {
             DependenciesTree = await GetDependenciesTree(workingDirectory),
             ProdDependencies = await GetProdDependencies(workingDirectory),
             AllDependencies = await GetAllDependencies(workingDirectory)
         };
-        return composerCommandResults;
     }
 
     protected abstract Task InstallDependencies(string workingDirectory);
