@@ -41,8 +41,8 @@ public sealed class DotNetInfoService : IDotNetInfoService
     
     private static string ExtractGroupFromRegexMatch(Regex regex, string input, string group)
     {
-        var matchNetCoreAppVersion = regex.Match(input);
+        var match = regex.Match(input);
 
-        return !matchNetCoreAppVersion.Success ? string.Empty : matchNetCoreAppVersion.Groups[group].Value;
+        return !match.Success ? string.Empty : match.Groups[group].Value;
     }
 }
