@@ -114,13 +114,13 @@ public sealed class FrameworkDependenciesProvider : IFrameworkDependenciesProvid
         string refDirectoryPath,
         string dotNetVersion)
     {
-        var listXmlPath = GetVersionDirectory(versionsDirectories, refDirectoryPath, dotNetVersion);
-        if (listXmlPath.IsNullOrEmpty())
+        var versionDirectory = GetVersionDirectory(versionsDirectories, refDirectoryPath, dotNetVersion);
+        if (versionDirectory.IsNullOrEmpty())
         {
             return null;
         }
 
-        return _fileSystem.Path.Combine(listXmlPath, "data", "FrameworkList.xml");
+        return _fileSystem.Path.Combine(versionDirectory, "data", "FrameworkList.xml");
     }
 
     private string GetVersionDirectory(
