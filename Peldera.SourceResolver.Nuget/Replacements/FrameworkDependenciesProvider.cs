@@ -154,8 +154,8 @@ public sealed class FrameworkDependenciesProvider : IFrameworkDependenciesProvid
             return _fileSystem.Path.Combine(refDirectoryPath, directory);
         }
 
-        var maxSemanticVersion = new SemanticVersion(0, 0, 0);
-        var biggestDirectorySemanticVersion = maxSemanticVersion;
+        var zeroSemanticVersion = new SemanticVersion(0, 0, 0);
+        var biggestDirectorySemanticVersion = zeroSemanticVersion;
 
         foreach (var directory in versionsDirectories)
         {
@@ -167,7 +167,7 @@ public sealed class FrameworkDependenciesProvider : IFrameworkDependenciesProvid
             biggestDirectorySemanticVersion = GetPacksDotNetVersion(semanticVersion, biggestDirectorySemanticVersion, dotNetSemanticVersion);
         }
 
-        if (biggestDirectorySemanticVersion.Equals(maxSemanticVersion))
+        if (biggestDirectorySemanticVersion.Equals(zeroSemanticVersion))
         {
             return null;
         }
