@@ -59,9 +59,7 @@ public sealed class DependencyResolvingService : IDependencyResolvingService
                 return GetPmNotAvailableResult(config).ToArray();
             }
 
-            var results = await dependencyResolver.ResolveDependencies(baseDirectory, config.ManifestFileRelativePath, config.ResolveOptions);
-
-            return results;
+            return await dependencyResolver.ResolveDependencies(baseDirectory, config.ManifestFileRelativePath, config.ResolveOptions);
         }
         catch (Exception e)
         {
