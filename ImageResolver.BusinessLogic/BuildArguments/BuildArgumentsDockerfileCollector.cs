@@ -31,12 +31,10 @@ public sealed class BuildArgumentsDockerfileCollector
 
         var lines = _fileSystem.ReadAllLinesAsync(Path.Combine(basePath, relativePath)).Result;
 
-        var itemsFound = lines.
+        return lines.
             Select(line => _argInstructionMatcher.Match(line)).
             Where(match => match.Success).
             GroupBy(match => match.Groups["key"].Value).
             ToDictionary(group => group.Key, group => group.Last().Groups["value"].Value);
-
-        return itemsFound;
     }
 }
