@@ -92,12 +92,10 @@ namespace ImageResolver.BusinessLogic.BuildArguments
 
         private IDictionary<string, string> MergeArgumentsByPriority(IEnumerable<string> sortedFilesRelativePath)
         {
-            var groupAndKeepLastValue = sortedFilesRelativePath
+            return sortedFilesRelativePath
                 .SelectMany(path => _setOfArguments[path])
                 .GroupBy(a => a.Key)
                 .ToDictionary(group => group.Key, group => group.First().Value);
-
-            return groupAndKeepLastValue;
         }
 
         private sealed class SettingsPathComparer : IComparer<string>
