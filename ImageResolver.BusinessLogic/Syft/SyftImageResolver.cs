@@ -70,11 +70,11 @@ namespace ImageResolver.BusinessLogic.Syft
 
             _logger.Info($"Found {syftOutput?.Artifacts.Count} packages and {syftOutput?.Source?.Target?.Layers.Count} layers by Syft for image: {image} [imageId:{syftOutput?.Source?.Target?.ImageId}] with distro: {syftOutput?.Distro?.Distribution}");
 
-            var artifactsWithoutAType = syftOutput?.Artifacts.Where(a => string.IsNullOrEmpty(a.Name) || string.IsNullOrEmpty(a.Version)).ToList();
+            var artifactsWithoutNameOrVersion = syftOutput?.Artifacts.Where(a => string.IsNullOrEmpty(a.Name) || string.IsNullOrEmpty(a.Version)).ToList();
 
-            if (artifactsWithoutAType != null && artifactsWithoutAType.Any())
+            if (artifactsWithoutNameOrVersion != null && artifactsWithoutNameOrVersion.Any())
             {
-                _logger.Warning($"Syft found {artifactsWithoutAType.Count} packages without version / name. Remove them from output analysis");
+                _logger.Warning($"Syft found {artifactsWithoutNameOrVersion.Count} packages without version / name. Remove them from output analysis");
             }
 
             var imageId = SyftExtractor.RemoveSha256(syftOutput?.Source?.Target?.ImageId);
