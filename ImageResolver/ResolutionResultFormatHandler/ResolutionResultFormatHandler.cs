@@ -67,8 +67,7 @@ public class ResolutionResultFormatHandler : IResolutionResultFormatHandler
             var imagesWithPaths = HandleInput(baseDirectory, images, filesToScan);
             // syft's output goes to a folder of its own, not into the folder the source resolution reads meanwhile
             cacheDirectory = Directory.CreateTempSubdirectory("containers-scan-").FullName;
-            var resolution = await _syftImageResolver.GetContainerResolutionFromBuiltImages(imagesWithPaths, cacheDirectory, scanId, tenantId, "");
-            return resolution;
+            return await _syftImageResolver.GetContainerResolutionFromBuiltImages(imagesWithPaths, cacheDirectory, scanId, tenantId, "");
         }
         catch (Exception e)
         {
