@@ -213,9 +213,13 @@ public sealed class SbtService : ISbtService
         }
         else if (string.IsNullOrEmpty(contentSbtOpts))
         {
-            // Any other existing content is written back unchanged, replacing the proxy lines
-            // written above.
+            // Any other existing content is written back unchanged, followed by the proxy lines.
             txt = "-Dsbt.ivy=true\n-Dsbt.coursier=false";
+        }
+
+        if (!proxiesParameters.IsNullOrEmpty())
+        {
+            txt = $"{txt}\n{proxiesParameters.Replace(" ", "\n")}";
         }
 
         await _fileSystem.WriteFileAsync(fileName, txt);
@@ -227,7 +231,7 @@ public sealed class SbtService : ISbtService
         // The check prevents adding the plugin line twice when the project already declares it.
         if (!txt.Contains("addSbtPlugin(\"net.virtual-void\" % \"sbt-dependency-graph\" % \"0.10.0-RC1\")"))
         {
-            txt += "addSbtPlugin(\"net.virtual-void\" % \"sbt-dependency-graph\" % \"0.10.0-RC1\")";
+            txt += "\naddSbtPlugin(\"net.virtual-void\" % \"sbt-dependency-graph\" % \"0.10.0-RC1\")";
         }
 
         if (!_fileSystem.FileExists(pluginsFilePath))
