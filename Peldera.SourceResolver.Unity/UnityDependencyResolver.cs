@@ -96,7 +96,7 @@ public sealed class UnityDependencyResolver : IDependencyResolver
 
         foreach ((var name, var lockDependency) in lockDependencies)
         {
-            var rootDependencyV2 = new ResolvedDependencyV2(Guid.NewGuid(), name, lockDependency.Version, true, false,
+            var rootDependencyV2 = new ResolvedDependencyV2(Guid.NewGuid(), name, lockDependency.Version, lockDependency.Depth == 0, false,
                 ResolvingModuleType.PackageJson);
             dependencies[rootDependencyV2.Id.ToString()] = rootDependencyV2;
             _dependencyResolutionService.AddDependency(rootDependencyV2);

@@ -108,7 +108,7 @@ public sealed class UnityDependencyResolver : IDependencyResolver
         // Lock file resolution
         foreach (var (name, entry) in await _client.ResolveLock(baseDirectory, unityResolveOptions.LockFile!))
         {
-            var parentDependency = new ResolvedDependencyV2(Guid.NewGuid(), name, entry.Version, true, false,
+            var parentDependency = new ResolvedDependencyV2(Guid.NewGuid(), name, entry.Version, entry.Depth == 0, false,
                 ResolvingModuleType.Unity, false, false);
             dependencies[parentDependency.Id.ToString()!] = parentDependency;
             _resolutionService.AddDependency(parentDependency);
@@ -144,7 +144,7 @@ public sealed class UnityDependencyResolver : IDependencyResolver
         foreach (var transitiveManifestPath in unityResolveOptions.TransitiveManifestPaths)
         {
             // the file is declared as package.json in the dependencies and it is lib path
-            var packageDirectory = Path.GetDirectoryName(transitiveManifestPath);
+            var packageDirectory = Path.GetFileName(Path.GetDirectoryName(transitiveManifestPath));
             var transitiveDataTask = _client.ResolveTransitive(baseDirectory, transitiveManifestPath);
 
             if (dependencies.TryGetValue(packageDirectory!, out var parentDependency))

@@ -31,7 +31,7 @@ public sealed class UnityResolverTests : IDisposable
         Assert.Equal(("Packages/manifest.json", DependencyResolverStatus.Success), (result.PackageManagerFile, result.DependencyResolverStatus));
         Assert.Equal(["com.unity.ext.nunit", "com.unity.modules.imgui"], result.Named("com.unity.test-framework").ChildNames());
         Assert.Equal(["com.unity.modules.imgui"], result.Named("com.unity.ugui").ChildNames());
-        Assert.Equal("1.0.6", result.Named("com.unity.ext.nunit").Id.Version);
+        Assert.Equal(("1.0.6", false), (result.Named("com.unity.ext.nunit").Id.Version, result.Named("com.unity.ext.nunit").IsDirect));
     }
 
     [Fact]
