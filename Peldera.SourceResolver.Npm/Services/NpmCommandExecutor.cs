@@ -302,8 +302,8 @@ public class NpmCommandExecutor : INpmCommandExecutor, IExecutionEnvironmentInfo
             }
 
             var resolvedPath = d.Resolved.Replace("file:", string.Empty);
-            // Resolves the relative path
-            resolvedPath = _fileSystem.Path.Combine(_fileSystem.Path.GetFullPath(resolvedPath), "package.json");
+            // The path is relative to the package's link under node_modules: resolved from the root it keeps the folders that end the workspace's path
+            resolvedPath = _fileSystem.Path.Combine(_fileSystem.Path.GetFullPath(resolvedPath, _fileSystem.Path.GetPathRoot(dirPath)!), "package.json");
             return _fileSystem.Path.Combine(dirPath, "package.json").EndsWith(resolvedPath);
         });
 

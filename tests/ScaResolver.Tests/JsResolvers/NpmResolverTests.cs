@@ -69,6 +69,18 @@ public sealed class NpmResolverTests : IDisposable
     }
 
     [Fact]
+    public async Task A_workspace_named_otherwise_than_its_folder_has_its_own_dependencies_as_direct_ones()
+    {
+        _scan.Write("web/package.json", """{"name":"root","version":"1.0.0","workspaces":["libs/c"]}""");
+        _scan.Write("web/libs/c/package.json", """{"name":"pkg-c","version":"1.0.0","dependencies":{"ms":"2.1.2"}}""");
+
+        var results = await _scan.Resolve("web/package.json", "web/libs/c/package.json");
+
+        var workspace = Assert.Single(results, r => r.PackageManagerFile == "web/libs/c/package.json");
+        Assert.Equal(("ms", true), (Assert.Single(workspace.Dependencies).Id.Name, workspace.Named("ms").IsDirect));
+    }
+
+    [Fact]
     public async Task Reports_the_failure_when_npm_cannot_install_a_dependency()
     {
         _scan.Write("package.json", """{"name":"app","dependencies":{"no-such-package-peldera-test-0":"1.0.0"}}""");
