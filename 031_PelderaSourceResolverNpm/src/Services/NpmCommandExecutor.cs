@@ -165,7 +165,7 @@ public class NpmCommandExecutor : INpmCommandExecutor
         {
             command = _npmCommandProvider.BuildAuditSignaturesCommand(npmPath);
         }
-        catch (NotImplementedException)
+        catch (NotSupportedException)
         {
             _logger.Warning("NPM audit signatures not implemented");
             return false;
