@@ -9,7 +9,7 @@ public sealed class PipPython314 : ExecutionEnvironment
     internal PipPython314(bool allocateEnvironment = false)
         : base(
             executionEnvironment: nameof(PipPython314),
-            dependencyType: DependencyType.Pip,
+            dependencyType: DependencyType.PipPython,
             imageName: "cx-pip-python314-cli:f4ae202",
             allocateEnvironment: allocateEnvironment)
     {
