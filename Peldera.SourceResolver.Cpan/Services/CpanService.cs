@@ -68,8 +68,7 @@ public sealed class CpanService : ICpanService
                 .SetMessage($"Failed to install dependencies for CPAN.");
             throw ParseInstallCommandError(installOutput, "install");
         }
-        _scanArguments.AdditionalScanArguments.TryGetValue(DependencyType.ProductionDependency, out var addArgs);
-        var treeCommand = $"tree {addArgs}".Trim();
+        var treeCommand = "tree";
         var processOutput = await _cpanCommandExecutor.ExecuteCpanCommand(workingDirectory, _cartonPath, treeCommand);
         if (processOutput.ExitCode != 0)
         {
