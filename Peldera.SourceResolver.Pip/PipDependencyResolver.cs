@@ -61,7 +61,7 @@ namespace Peldera.SourceResolver.Pip
 
             _dependencyResolutionService.ResetDependencyResolution();
             _dependencyResolutionService.SetPackageManagerFile(relativeFilePath);
-            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Strong);
+            _dependencyResolutionService.SetResolvingModuleType(ResolvingModuleType.Python);
             _dependencyResolutionService.SetDependencyResolverStatus(DependencyResolverStatus.NotResolved);
 
             var (pipService, pythonSelectedVersion) = await GetPipConfigs(internalScope, resolveOptions);

@@ -69,8 +69,6 @@ namespace Peldera.SourceResolver.Pip.DependencyResolution
       var venvName = GenerateVirtualEnvName;
       var venvPath = _fileSystem.Path.Combine(_temporaryFilesPath, venvName);
       string workingFolder = _fileSystem.Path.Combine(baseDirectory, _fileSystem.Path.GetDirectoryName(manifestFilePath) ?? string.Empty);
-      await commandExecutor.CreateVirtualEnv(venvPath, workingFolder);
-
       string manifestDirectoryPath = _fileSystem.Path.GetDirectoryName(manifestFilePath) ?? ".";
       string manifestDirectoryRelativePath = manifestDirectoryPath != "."
         ? _fileSystem.Path.GetRelativePath(baseDirectory, manifestDirectoryPath)
@@ -83,6 +81,8 @@ namespace Peldera.SourceResolver.Pip.DependencyResolution
 
       try
       {
+        await commandExecutor.CreateVirtualEnv(venvPath, workingFolder);
+
         envFolder = CreateEnvFolder(venvPath);
 
         // Core project and core dev dependencies
