@@ -3,6 +3,8 @@ using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Pip.CommandExecution;
 using Peldera.SourceResolver.Pip.Models;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
 
 namespace Peldera.SourceResolver.Pip.DependencyResolution;
 
@@ -19,7 +21,9 @@ internal sealed class InstallPipFullDependenciesStrategy : IInstallPipDependenci
         string pipAdditionalParameters, IScanMetadataCollectionScope scope, IPipCommandExecutor pipCommandExecutor,
         IDictionary<string, string> proxyEnvVars)
     {
-        await pipCommandExecutor.InstallRequirementsFile(proxyEnvVars, pipAdditionalParameters, requirementsFilePath, workingFolder, envName);
+        var installResult = await pipCommandExecutor.InstallRequirementsFile(proxyEnvVars, pipAdditionalParameters, requirementsFilePath, workingFolder, envName);
+        if (installResult.ExitCode != 0)
+            throw new InstallDependenciesFailureException("Failed to install pip requirements file", ResolvingModuleType.Pip, requirementsFilePath, installResult.Error, installResult.Output);
         return new InstallationResultDto();
     }
 

@@ -1,5 +1,7 @@
 using Peldera.SourceResolver.Infrastructure.Diagnostics;
 using Peldera.SourceResolver.Infrastructure.ScanArgumentsConfiguration;
+using Peldera.SourceResolver.PackageManagersDomain;
+using Peldera.SourceResolver.PackageManagersDomain.Exceptions;
 using Peldera.SourceResolver.Pip.Models;
 
 namespace Peldera.SourceResolver.Pip.Services;
@@ -22,7 +24,9 @@ internal sealed class InstallPipFullDependenciesStrategy : IInstallPipDependenci
         IDictionary<string, string>? proxyEnvVars,
         string pipAdditionalParameters)
     {
-        await pipCommandExecutor.InstallPip(requirementsFilePath, proxyEnvVars,envName, workingFolder, pipAdditionalParameters);
+        var installResult = await pipCommandExecutor.InstallPip(requirementsFilePath, proxyEnvVars,envName, workingFolder, pipAdditionalParameters);
+        if (installResult.ExitCode != 0)
+            throw new InstallDependenciesFailureException("Failed to install pip requirements file", ResolvingModuleType.Pip, requirementsFilePath, installResult.Error, installResult.Output);
         return new InstallationResultDto();
     }
 
