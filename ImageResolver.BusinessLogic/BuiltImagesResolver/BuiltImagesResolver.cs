@@ -59,7 +59,7 @@ public class BuiltImagesResolver : IBuiltImagesResolver
 
             var imagesOutput = _dockerCommandExecutor
                 .ExecuteDockerCommand(cacheDir,
-                    $"images --no-trunc --quiet {imageReference}").Output;
+                    $"images --no-trunc --quiet {imageReference}", retrieveOutput: true).Output;
             containerStage.ImageId = imagesOutput;
 
             var layers = _fileSystem.ReadAndWriteToDirectory(outputTarPath, outputPath);

@@ -6,7 +6,7 @@ using Peldera.Logging.Apm.Extensions;
 
 namespace ImageResolver.BusinessLogic.LayerDownloader;
 
-public sealed class DownloadLayersStep : IDownloadLayersStep
+public sealed class DownloadLayersStep : IDownloadLayersStep, IDisposable
 {
     private readonly ILayerDownloader _layerDownloader;
     private readonly IExtendedLogger _logger;
@@ -92,4 +92,6 @@ public sealed class DownloadLayersStep : IDownloadLayersStep
         var path = Guid.NewGuid().ToString();
         return new DisposableFolder(Path.Combine(baseDirectory, path), _logger, _operatingSystemProvider).Create();
     }
+
+    public void Dispose() => _imagesFolder?.Dispose();
 }

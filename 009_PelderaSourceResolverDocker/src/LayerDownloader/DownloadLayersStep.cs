@@ -11,7 +11,7 @@ using System.IO;
 
 namespace Peldera.SourceResolver.Docker.LayerDownloader;
 
-public sealed class DownloadLayersStep : IDownloadLayersStep
+public sealed class DownloadLayersStep : IDownloadLayersStep, IDisposable
 {
     private readonly ILayerDownloader _layerDownloader;
     private readonly IExtendedLogger _logger;
@@ -87,4 +87,6 @@ public sealed class DownloadLayersStep : IDownloadLayersStep
         var repository = new DisposableFolder(localRepositoryPath, _logger, _operatingSystemProvider);
         return repository.Create();
     }
+
+    public void Dispose() => _imagesFolder?.Dispose();
 }
