@@ -8,6 +8,6 @@ public static class ResolvedDependencyCreator
     public static ResolvedDependencyV2 CreateNuget(Guid nodeId, string name, string version, bool isDirect, IEnumerable<string> targetFrameworks)
     {
         return new ResolvedDependencyV2(nodeId, name, version,
-            isDirect, false, ResolvingModuleType.LegacyCentralManagement, false, false, null, null, targetFrameworks);
+            isDirect, false, ResolvingModuleType.Nuget, false, false, null, null, targetFrameworks);
     }
 }

@@ -184,6 +184,15 @@ public sealed class TargetFrameworkProvider : ITargetFrameworkProvider
         (dotNetPlatform switch
         {
             DotNetPlatform.Unknown => string.Empty,
+            DotNetPlatform.Net11 => "net11",
+            DotNetPlatform.Net20 => "net20",
+            DotNetPlatform.Net35 => "net35",
+            DotNetPlatform.Net40 => "net40",
+            DotNetPlatform.Net403 => "net403",
+            DotNetPlatform.Net45 => "net45",
+            DotNetPlatform.Net451 => "net451",
+            DotNetPlatform.Net452 => "net452",
+            DotNetPlatform.Net46 => "net46",
             DotNetPlatform.Net461 => "net461",
             DotNetPlatform.Net462 => "net462",
             DotNetPlatform.Net47 => "net47",
