@@ -26,7 +26,7 @@ internal sealed class InstallPipFullDependenciesStrategy : IInstallPipDependenci
     {
         var installResult = await pipCommandExecutor.InstallPip(requirementsFilePath, proxyEnvVars,envName, workingFolder, pipAdditionalParameters);
         if (installResult.ExitCode != 0)
-            throw new InstallDependenciesFailureException("Failed to install pip requirements file", ResolvingModuleType.Pip, requirementsFilePath, installResult.Error, installResult.Output);
+            throw new InstallDependenciesFailureException("Failed to install pip requirements file", ResolvingModuleType.Pip, null, installResult.Error, installResult.Output);
         return new InstallationResultDto();
     }
 
