@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan;
 using Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder;
+using Peldera.SourceResolver.Yarn.DependencyProvider;
 
 namespace Peldera.SourceResolver.Yarn.Services;
 
@@ -8,7 +9,7 @@ public interface IWorkspaceManager
 {
     DependencyResolutionResult GetWorkspaceDependencies(
         IDependencyResolutionService dependencyResolutionService,
-        IDictionary<string, DependencyProvider.YarnPackageLockDependency> yarnLock,
+        IDictionary<string, YarnPackageLockDependency> yarnLock,
         string workspaceFilePath,
         string workspaceContent,
         IEnumerable<MissingPackage>? failedToInstall = null);
